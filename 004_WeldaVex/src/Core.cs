@@ -1,0 +1,19 @@
+using BepInEx;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace WeldaVex
+{
+    internal enum FlightSit { Attack, Home, Follow, Circle, Scout, Dome, Hover, TakeOff, Arrive }
+
+    internal enum RavenAct { Sit, Land, Arrive, Outing, Hover, Command, Dome, Strike, FlyOff }
+
+    /// <summary>
+    /// Lets another part of the mod take the raven, which calls Yield on its current user first.
+    /// </summary>
+    internal interface IRavenUser
+    {
+        void Yield();
+    }
+}
