@@ -515,7 +515,7 @@ namespace WeldaVex
             var f = FavFood(item, munin);
             if (f == null || FavKnown(item)) return null;
 
-            var n = Hints(item), room = (munin ? 2 : 3);
+            int n = Hints(item), room = (munin ? 2 : 3);
             // The counter stops at the number of hints; past that, the last hint repeats and
             // nothing more is written.
             if (n >= room) n = room - 1; else Write(item, FavHintKey, (n + 1).ToString());

@@ -372,7 +372,7 @@ namespace WeldaVex
         /// One generator serves all picks and all optional-part rolls. System.Random is not
         /// thread-safe.
         /// </summary>
-        private static readonly Random Rng = new Random();
+        private static readonly System.Random Rng = new System.Random();
 
         /// <summary>
         /// Pick history per source list, keyed by the list object (see Fresh).

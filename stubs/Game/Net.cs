@@ -1,0 +1,3 @@
+public partial class ZPackage { }
+public partial struct ZDOID { }
+public partial class ZNetView : UnityEngine.MonoBehaviour { }

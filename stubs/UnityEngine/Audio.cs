@@ -1,0 +1,5 @@
+namespace UnityEngine
+{
+    public partial class AudioClip : Object { }
+    public partial class AudioSource : Behaviour { }
+}

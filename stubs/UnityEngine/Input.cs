@@ -1,0 +1,5 @@
+namespace UnityEngine
+{
+    public static partial class Input { }
+    public enum KeyCode { None }
+}
