@@ -18,6 +18,15 @@ namespace WeldaVex
             return s != null ? s : RavenItem.Icon(munin);
         }
 
+        /// <summary>
+        /// An icon that belongs to no one side (the ravens' group, the book): its own picture,
+        /// else Hugin's raven.
+        /// </summary>
+        internal static Sprite For(string id)
+        {
+            return For(id, false);
+        }
+
         internal static Sprite ForEffect(string id, bool munin)
         {
             return For(id, munin);
@@ -100,6 +109,16 @@ namespace WeldaVex
 
             Cache[id] = s; // negative too, so a broken file isn't retried EVERY frame
             return s;
+        }
+
+        /// <summary>
+        /// Fills the texture from image bytes (PNG or JPG) through the same LoadImage as the icons.
+        /// False when LoadImage was not found or the bytes are no image.
+        /// </summary>
+        internal static bool Decode(Texture2D texture, byte[] bytes)
+        {
+            if (bytes == null || LoadImage == null) return false;
+            return (bool)LoadImage.Invoke(null, new object[] { texture, bytes });
         }
 
         internal static void Reload()

@@ -69,7 +69,97 @@ namespace WeldaVex
         /// </summary>
         private static TMP_Text _fitLabel;
 
+        /// <summary>
+        /// The panel and the screen it sits on, kept so the window can be sized again after it is
+        /// built.
+        /// </summary>
+        private static RectTransform _panel;
+        private static RectTransform _screen;
+        private static float _sizePct = 90f;
+        /// <summary>
+        /// The frame on which the last key was bound, so that key runs nothing on that same frame.
+        /// </summary>
+        private static int _boundFrame = -1;
+        /// <summary>
+        /// The icon under the pointer and the box that shows its text beside the pointer.
+        /// </summary>
+        private static RavenBookHover _hover;
+        private static Vector2 _hoverAt;
+        private static RectTransform _tip;
+        private static TMP_Text _tipText;
+        private const float TipWidth = 340f;
+
         internal static bool IsOpen { get { return _root != null && _root.activeInHierarchy; } }
+
+        /// <summary>
+        /// Window size in percent of the game's own interface scale. Set from the config, and a
+        /// change applies at once to an open book.
+        /// </summary>
+        internal static float SizePct
+        {
+            get { return _sizePct; }
+            set { _sizePct = value; Fit(); }
+        }
+
+        /// <summary>
+        /// True on the frame a shortcut was just recorded, so the key pressed to bind it does not
+        /// also fire what it was bound to.
+        /// </summary>
+        internal static bool JustBound { get { return Time.frameCount == _boundFrame; } }
+
+        /// <summary>
+        /// The pointer came onto an icon: its text shows beside the pointer.
+        /// </summary>
+        internal static void HoverOn(RavenBookHover hover, Vector2 at)
+        {
+            _hover = hover;
+            HoverMove(hover, at);
+        }
+
+        /// <summary>
+        /// The text follows the pointer and is read again, so it can change while shown.
+        /// </summary>
+        internal static void HoverMove(RavenBookHover hover, Vector2 at)
+        {
+            if (hover == null || hover != _hover || _tip == null) return;
+            _hoverAt = at;
+            string text = hover.Text != null ? hover.Text() : null;
+            // An icon with nothing to say shows no box.
+            if (string.IsNullOrEmpty(text)) { _tip.gameObject.SetActive(false); return; }
+            if (_tipText.text != text) _tipText.text = text;
+            float h = _tipText.GetPreferredValues(text, TipWidth - 20f, 0f).y;
+            _tip.sizeDelta = new Vector2(TipWidth, h + 14f);
+            // Right of the pointer and below it, or left of it on the right side of the screen, so
+            // the box stays in view.
+            bool left = at.x > Screen.width * 0.6f;
+            _tip.pivot = new Vector2(left ? 1f : 0f, 1f);
+            _tip.position = new Vector3(at.x + (left ? -14f : 18f), at.y - 14f, 0f);
+            _tip.gameObject.SetActive(true);
+            _tip.SetAsLastSibling();
+        }
+
+        /// <summary>
+        /// The pointer left the icon, or the icon went away: the box hides. A late exit from an
+        /// icon no longer hovered changes nothing.
+        /// </summary>
+        internal static void HoverOff(RavenBookHover hover)
+        {
+            if (hover != _hover) return;
+            _hover = null;
+            if (_tip != null) _tip.gameObject.SetActive(false);
+        }
+
+        // The panel at the configured size, made smaller when its 900×640 would not fit the
+        // screen it sits on.
+        private static void Fit()
+        {
+            if (_panel == null) return;
+            float k = _sizePct / 100f;
+            Rect room = _screen != null ? _screen.rect : new Rect(0f, 0f, 0f, 0f);
+            // Before the first layout the screen has no size yet; the configured size stands.
+            if (room.width > 0f && room.height > 0f) k = Mathf.Min(k, Mathf.Min(room.width / 900f, room.height / 640f));
+            _panel.localScale = new Vector3(k, k, 1f);
+        }
         /// <summary>
         /// Counts as recording only while the window is open, so a stale id left over from a closed
         /// book does not count.
@@ -106,6 +196,7 @@ namespace WeldaVex
             _root.SetActive(true);
             // Draws over any sibling the root might share.
             _root.transform.SetAsLastSibling();
+            Fit();
             Show(_tab);
         }
 
@@ -116,6 +207,7 @@ namespace WeldaVex
             // The outfit stage is shut even when another tab is showing, since closing it twice is
             // harmless here.
             OutfitStage.Close();
+            HoverOff(_hover);
             if (_root != null) _root.SetActive(false);
         }
 
@@ -144,12 +236,16 @@ namespace WeldaVex
             // The outfit stage is ticked every frame; the live text lines are renewed only once a
             // second.
             if (_tab == OutfitTab) TickOutfit();
+            // The hovered icon's text is read every frame, where the pointer last was.
+            if (_hover != null) HoverMove(_hover, _hoverAt);
             if (Time.unscaledTime >= _nextRefresh)
             {
                 // Set from the current time, not the old deadline, so a stall does not cause a
                 // burst of catch-up renewals.
                 _nextRefresh = Time.unscaledTime + 1f;
                 Renew();
+                // A changed screen size is caught here too.
+                Fit();
             }
         }
 
@@ -207,6 +303,8 @@ namespace WeldaVex
                 dim.color = new Color(0f, 0f, 0f, 0.45f);
 
                 RectTransform panel = Rect("Panel", screen);
+                _screen = screen;
+                _panel = panel;
                 panel.anchorMin = panel.anchorMax = new Vector2(0.5f, 0.5f);
                 // Panel 900×640. The insets below are measured from these edges: 114 at the top
                 // for the title and tabs, 72 at the bottom for the buttons.
@@ -312,6 +410,17 @@ namespace WeldaVex
                     Show(KeysTab);
                 });
                 Bottom(_resetKeys, -204f, 260f);
+
+                // The hover box, last on the screen so it draws over the panel. It never takes
+                // the pointer, or it would end the hover it shows.
+                _tip = Rect("Tip", screen);
+                _tip.anchorMin = _tip.anchorMax = Vector2.zero;
+                Image tipBack = _tip.gameObject.AddComponent<Image>();
+                tipBack.color = new Color(0.05f, 0.04f, 0.03f, 0.94f);
+                tipBack.raycastTarget = false;
+                _tipText = Text(_tip, "", 16f, TextAlignmentOptions.TopLeft, Color.white);
+                Stretch(_tipText.rectTransform, Vector2.zero, Vector2.one, new Vector2(10f, 7f), new Vector2(-10f, -7f));
+                _tip.gameObject.SetActive(false);
 
                 _root.SetActive(false);
             }
@@ -1055,6 +1164,7 @@ namespace WeldaVex
             {
                 if (!RavenKeys.Down(key)) continue;
                 RavenKeys.Set(_capturing, new KeyboardShortcut(key, RavenKeys.HeldModifiers(key)));
+                _boundFrame = Time.frameCount;
                 _capturing = null;
                 Show(KeysTab, true);
                 // Stops here, because _capturing is now null and Set must not run again with it.

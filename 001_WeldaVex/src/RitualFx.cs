@@ -31,6 +31,17 @@ namespace WeldaVex
 
         internal static void Play(Player p) { RavenFx.Broadcast(Rpc, p, Spawn); }
 
+        /// <summary>
+        /// The ritual of one raven with its trophy: the local player's own stone answers with that
+        /// trophy's glow here, then the light and sound go out to everyone. Both ravens share the
+        /// same light; the side only tells whose ritual it was.
+        /// </summary>
+        internal static void Play(Player p, bool munin, string trophy)
+        {
+            Stone(p, trophy);
+            Play(p);
+        }
+
         private static void Spawn(Player p)
         {
             Vector3 over = p.transform.position + Vector3.up * 1.2f;

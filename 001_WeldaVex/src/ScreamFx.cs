@@ -121,19 +121,29 @@ namespace WeldaVex
         // given pitch and volume, audible from further away than usual.
         internal static void Caw(Player p, float pitch, float volume)
         {
+            // Head height above the player's root. Spawn uses the same offset.
+            CawAt(p.transform, p.transform.position + Vector3.up * 1.4f, pitch, volume, true);
+        }
+
+        /// <summary>
+        /// The same caw from any bird, not only one on a player: spawned at a point near the
+        /// transform, and parented to it when follow is set, so the sound moves with the bird.
+        /// Heard only here, like Caw.
+        /// </summary>
+        internal static void CawAt(Transform from, Vector3 at, float pitch, float volume, bool follow)
+        {
             // Caw can run before any Spawn, so the search may happen here first, with the visible
             // template.
             if (!_searched)
             {
                 FindSound(Shoulder.Template(true));
             }
-            // Head height above the player's root. Spawn uses the same offset.
-            Vector3 at = p.transform.position + Vector3.up * 1.4f;
+            Transform parent = follow ? from : null;
             GameObject[] spawned = null;
             if (_sound != null)
             {
-                // Parented to the player so the sound follows them while it plays.
-                GameObject sfx = UnityEngine.Object.Instantiate(_sound, at, p.transform.rotation, p.transform);
+                // Parented to the bird when it follows, so the sound moves with it while it plays.
+                GameObject sfx = UnityEngine.Object.Instantiate(_sound, at, from.rotation, parent);
                 // Prefabs without their own timed cleanup are removed after 4 seconds, so repeated
                 // shouts do not pile up objects.
                 if (sfx.GetComponent<TimedDestruction>() == null)
@@ -144,7 +154,7 @@ namespace WeldaVex
             }
             else if (_soundList != null)
             {
-                spawned = _soundList.Create(at, p.transform.rotation, p.transform);
+                spawned = _soundList.Create(at, from.rotation, parent);
             }
             if (spawned == null)
             {

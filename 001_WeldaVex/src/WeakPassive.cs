@@ -91,6 +91,12 @@ namespace WeldaVex
             // The cooldown never drops below ten seconds, however much Trust shortens it; e.g. 30
             // minutes gives 1800 s before that.
             WorldTime.Set(p.m_customData, key, Mathf.Max(10f, Trust.Sooner(munin, Cooldown())));
+            Say(p, munin, tag, fallback);
+        }
+
+        // The raven's own line for the passive, or the built-in one when none is composed.
+        private static void Say(Player p, bool munin, string tag, string fallback)
+        {
             string line = Plugin.Instance != null ? Plugin.Instance.ComposeTagged(p, munin, tag) : null;
             RavenSkills.SayFromShoulder(p, munin, string.IsNullOrEmpty(line) ? fallback : line);
         }
@@ -103,7 +109,38 @@ namespace WeldaVex
             if (p == null || c.GetHealth() >= before) { return; }
             if (!Ready(p, true, AngerKey)) { return; }
 
-            Begin(p, true, AngerKey, "anger", "Ах ти ж падло! Тепер я злий. Бий їх!");
+            Begin(p, true, AngerKey, "anger", AngerLine);
+            Anger(p);
+        }
+
+        private const string AngerLine = "Ах ти ж падло! Тепер я злий. Бий їх!";
+        private const string StepLine = "Дихай рівно, я підкажу ритм. Ноги втомлюватимуться менше.";
+
+        /// <summary>
+        /// The dev panel's button: Munin's anger as it comes in the game (line, effect, message),
+        /// with no hit needed, no power spent and the real cooldown left as it is.
+        /// </summary>
+        internal static void TestAnger(Player p)
+        {
+            if (p == null || p.IsDead()) { return; }
+            Say(p, true, "anger", AngerLine);
+            Anger(p);
+        }
+
+        /// <summary>
+        /// The dev panel's button: Hugin's light step as it comes in the game, with no running
+        /// needed, no power spent and the real cooldown left as it is.
+        /// </summary>
+        internal static void TestStep(Player p)
+        {
+            if (p == null || p.IsDead()) { return; }
+            Say(p, false, "lightstep", StepLine);
+            Step(p);
+        }
+
+        // The anger buff itself and its message.
+        private static void Anger(Player p)
+        {
             SE_Stats se = RavenFx.Template(ref _anger, AngerName);
             // With the default 10%, the result depends on what Trust.Mul returns for Munin with
             // step 0.05.
@@ -142,7 +179,13 @@ namespace WeldaVex
                 }
             }
 
-            Begin(p, false, StepKey, "lightstep", "Дихай рівно, я підкажу ритм. Ноги втомлюватимуться менше.");
+            Begin(p, false, StepKey, "lightstep", StepLine);
+            Step(p);
+        }
+
+        // The light step buff itself and its message.
+        private static void Step(Player p)
+        {
             SE_Stats se = RavenFx.Template(ref _step, StepName);
             float pct = StepPercent * Trust.Mul(false, 0.05f);
             se.m_name = "Легкий крок";
@@ -188,7 +231,7 @@ namespace WeldaVex
                 foreach (bool munin in both)
                 {
                     ShoulderLife life = Shoulder.LocalLife(munin);
-                    if (life != null) { life.Hurt(); }
+                    if (life != null) { life.Hurt(__state - __instance.GetHealth(), __instance.GetMaxHealth()); }
                 }
             }
 

@@ -27,6 +27,18 @@ namespace WeldaVex
         private static readonly System.Random Rng = new System.Random();
         private static readonly Dictionary<string, string> LastTagged = new Dictionary<string, string>();
 
+        /// <summary>
+        /// Substitutions a caller adds for its next line only, such as {target} for a strike or a
+        /// scouting report, or {food} and {kind} for the hunger lines. They go on top of the usual
+        /// values. Whoever fills it clears it again once the line is composed.
+        /// </summary>
+        internal static readonly Dictionary<string, string> Extra = new Dictionary<string, string>();
+
+        /// <summary>
+        /// What a player may be doing, in the words Memory.Options weighs memories by.
+        /// </summary>
+        private static readonly string[] Doings = { "chop", "mine", "build", "craft", "sleep", "swim", "sail", "pet", "fall" };
+
         /// <summary>Створює стартові файли, якщо їх ще нема. В уже наявні дописує нові фрази.</summary>
         internal static void EnsureDefaults(string dir)
         {
@@ -328,16 +340,294 @@ namespace WeldaVex
         /// <summary>Фраза Хугіна чи Муніна саме для цієї події; та сама фраза двічі поспіль не повторюється.</summary>
         internal static string ComposeTag(string dir, Player p, bool munin, string tag)
         {
+            // The tone of the lines follows this raven's trust.
+            Tone.Use(munin);
             Diary.Summary s = Diary.Summarize(Diary.WindowSeconds);
             Dictionary<string, string> values = Values(dir, p, s);
             List<string> quips = ReadTagged(Path.Combine(dir, munin ? MuninQuipsFile : HuginQuipsFile), munin ? Quips.Munin : Quips.Hugin);
             List<string> pool = Usable(quips, tag, values);
+            // A line put together from parts takes its share when the raven's book has the tag,
+            // and all of it when there is no whole line.
+            string built = Built(dir, munin, tag, values, pool.Count > 0);
+            if (built != null) return built;
             string prev;
             if (pool.Count > 1 && LastTagged.TryGetValue(tag, out prev)) pool.Remove(prev);
             if (pool.Count == 0) return null;
             string line = pool[Rng.Next(pool.Count)];
             LastTagged[tag] = line;
             return Fill(line, values);
+        }
+
+        /// <summary>
+        /// A raven's thought when asked for one: what it sees right now (an enemy near, your wounds,
+        /// another player, the night, the place) or what happened in the window, the most pressing
+        /// first. Topics in recent (the last few thoughts) are passed over while another topic has
+        /// a line. The line goes in Title, its topic in Tag.
+        /// </summary>
+        internal static Remark ComposeThought(string dir, Player p, bool munin, List<string> recent, float windowSeconds)
+        {
+            // The tone of the lines follows this raven's trust.
+            Tone.Use(munin);
+            Diary.Summary s = Diary.Summarize(windowSeconds);
+            Dictionary<string, string> values = Values(dir, p, s);
+            List<string> quips = ReadTagged(Path.Combine(dir, munin ? MuninQuipsFile : HuginQuipsFile), munin ? Quips.Munin : Quips.Hugin);
+            List<Pick> picks = Rank(s);
+            Seen(dir, p, values, picks);
+            picks.Sort((a, b) => b.Score.CompareTo(a.Score));
+            // The second pass lets a recent topic back in when nothing else had a line.
+            for (int pass = 0; pass < 2; pass++)
+            {
+                foreach (Pick c in picks)
+                {
+                    if (pass == 0 && recent != null && recent.Contains(c.Tag)) continue;
+                    string line = Line(dir, munin, c.Tag, quips, values);
+                    if (line == null) continue;
+                    Remark r = new Remark();
+                    r.Tag = c.Tag;
+                    r.Title = line;
+                    return r;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A raven already on the shoulder speaks instead of flying in: the shoulder's own lines
+        /// (the sh_ tags), the wanted event first, then the rest by weight, down to sh_here and
+        /// sh_idle. Only the wanted event may fall back to its ordinary line. Tag is the event,
+        /// so the next remark can avoid it.
+        /// </summary>
+        internal static Remark ComposeShoulderQuip(string dir, Player p, bool munin, string preferTag, float windowSeconds)
+        {
+            // The tone of the lines follows this raven's trust.
+            Tone.Use(munin);
+            Diary.Summary s = Diary.Summarize(windowSeconds);
+            Dictionary<string, string> values = Values(dir, p, s);
+            List<string> quips = ReadTagged(Path.Combine(dir, munin ? MuninQuipsFile : HuginQuipsFile), munin ? Quips.Munin : Quips.Hugin);
+            List<string> tags = new List<string>();
+            if (!string.IsNullOrEmpty(preferTag)) tags.Add(preferTag);
+            foreach (Pick c in Rank(s))
+            {
+                if (!tags.Contains(c.Tag)) tags.Add(c.Tag);
+            }
+            foreach (string tag in tags)
+            {
+                string line = Line(dir, munin, "sh_" + tag, quips, values);
+                if (line == null && tag == preferTag) line = Line(dir, munin, tag, quips, values);
+                if (line == null) continue;
+                Remark r = new Remark();
+                r.Tag = tag;
+                r.Title = line;
+                return r;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Something the raven remembers, told when asked: the strongest of what its item keeps
+        /// (Memory.Options, weighed by what you are doing and who is near), or your numbers over a
+        /// whole life. A memory told before opens as told again. The told memory then rests. A
+        /// raven that may not keep memories of this player has only the numbers.
+        /// </summary>
+        internal static string ComposeMemory(string dir, Player p, bool munin)
+        {
+            // The tone of the lines follows this raven's trust.
+            Tone.Use(munin);
+            Diary.Summary s = Diary.Summarize(Diary.WindowSeconds);
+            Dictionary<string, string> values = Values(dir, p, s);
+            List<string> quips = ReadTagged(Path.Combine(dir, munin ? MuninQuipsFile : HuginQuipsFile), munin ? Quips.Munin : Quips.Hugin);
+            ItemDrop.ItemData hugin, muninItem;
+            RavenItem.Worn(p, out hugin, out muninItem);
+            ItemDrop.ItemData item = munin ? muninItem : hugin;
+            if (!Memory.Remembers(item, p)) item = null;
+            Dictionary<string, string[]> names = ReadNames(Path.Combine(dir, NamesFile));
+            List<Memory.Mem> list;
+            foreach (Memory.Option o in Memory.Options(item, p, Doing(s), FriendNear(p), out list))
+            {
+                Dictionary<string, string> v = new Dictionary<string, string>(values);
+                if (o.M != null) Recall(names, o.M, v);
+                // Every memory has its "again" opening for a second telling.
+                string tag = o.M != null && o.M.Told > 0 && Patterns.Has(dir, munin, o.Tag + "_again") ? o.Tag + "_again" : o.Tag;
+                string line = Line(dir, munin, tag, quips, v);
+                if (line == null) continue;
+                Memory.MarkTold(item, list, o.M);
+                return line;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// One line of a raven sitting on a perch (perch_land, perch_greet, perch_idle and the
+        /// like), put together from the perch parts of its book. It takes the tone of that raven's
+        /// own trust level, calls its owner by name, in the owner's gender; extra holds the
+        /// perch's own substitutions, such as {stranger}. Null when no line fits.
+        /// </summary>
+        internal static string ComposePerch(string dir, bool munin, string tag, int level, string name, bool female, Dictionary<string, string> extra)
+        {
+            Dictionary<string, string> values = new Dictionary<string, string>();
+            // Without a name, lines that need one do not fit.
+            if (!string.IsNullOrEmpty(name)) values["name"] = name;
+            if (extra != null)
+            {
+                foreach (KeyValuePair<string, string> pair in extra) values[pair.Key] = pair.Value;
+            }
+            // The tone is the perched raven's, not the local player's; the shared tier is put
+            // back afterwards.
+            int tier = Tone.Tier;
+            Tone.Tier = Tone.TierOf(level);
+            Patterns.ThreadWant = null;
+            try
+            {
+                string line = Patterns.Compose(dir, munin, tag, values, delegate(string t) { return AllKnown(t, values); });
+                return line != null ? Fill(line, values, female) : null;
+            }
+            finally
+            {
+                Tone.Tier = tier;
+            }
+        }
+
+        /// <summary>
+        /// One line for the tag: put together from parts or a whole line from the quips file. When
+        /// the raven's book and the quips both have the tag, Patterns.Share decides which.
+        /// </summary>
+        private static string Line(string dir, bool munin, string tag, List<string> quips, Dictionary<string, string> values)
+        {
+            List<string> pool = Usable(quips, tag, values);
+            string built = Built(dir, munin, tag, values, pool.Count > 0);
+            if (built != null) return built;
+            return pool.Count > 0 ? Fill(pool[Rng.Next(pool.Count)], values) : null;
+        }
+
+        /// <summary>
+        /// A line put together from the parts of the raven's book (hugin_patterns.txt,
+        /// munin_patterns.txt), in the tone set by Tone.Use. Null when the book lacks the tag,
+        /// when nothing in it fits, or when a whole line is there and the roll went its way.
+        /// </summary>
+        private static string Built(string dir, bool munin, string tag, Dictionary<string, string> values, bool haveWhole)
+        {
+            if (!Patterns.Has(dir, munin, tag)) return null;
+            if (haveWhole && Rng.NextDouble() >= Patterns.Share) return null;
+            // A single line follows no thread of a talk.
+            Patterns.ThreadWant = null;
+            string line = Patterns.Compose(dir, munin, tag, values, delegate(string t) { return AllKnown(t, values); });
+            return line != null ? Fill(line, values) : null;
+        }
+
+        /// <summary>
+        /// What the raven sees right now, as topics beside the events, with their substitutions:
+        /// the nearest enemy ({seen} in every case, {seen_count}), your wounds, another player
+        /// near ({friend}), the night, and the place, which is always there.
+        /// </summary>
+        private static void Seen(string dir, Player p, Dictionary<string, string> v, List<Pick> picks)
+        {
+            if (p == null) return;
+            Vector3 at = p.transform.position;
+            Character foe = null;
+            float best = float.MaxValue;
+            int foes = 0;
+            foreach (Character c in Character.GetAllCharacters())
+            {
+                if (c == null || c == p || c.IsDead() || c.IsPlayer() || !BaseAI.IsEnemy(p, c)) continue;
+                float d = Vector3.Distance(c.transform.position, at);
+                if (d > Senses.FoeRange) continue;
+                foes++;
+                // As in Senses, a boss counts among the enemies but is never the one named.
+                if (!c.IsBoss() && d < best) { best = d; foe = c; }
+            }
+            if (foe != null)
+            {
+                AddCreature(v, ReadNames(Path.Combine(dir, NamesFile)), "seen", HitInfo.Token(foe));
+                v["seen_count"] = foes.ToString();
+                picks.Add(new Pick("see_enemy", 85, 0));
+            }
+            if (p.GetHealth() < p.GetMaxHealth() * 0.35f) picks.Add(new Pick("see_hurt", 90, 0));
+            string friend = FriendNear(p);
+            if (friend != null)
+            {
+                v["friend"] = friend;
+                picks.Add(new Pick("see_friend", 50, 0));
+            }
+            if (EnvMan.instance != null && EnvMan.IsNight()) picks.Add(new Pick("see_night", 32, 0));
+            picks.Add(new Pick("see_place", 20, 0));
+        }
+
+        /// <summary>The name of another living player within 30 m, or null.</summary>
+        private static string FriendNear(Player p)
+        {
+            if (p == null) return null;
+            foreach (Player q in Player.GetAllPlayers())
+            {
+                if (q == null || q == p || q.IsDead()) continue;
+                if (Vector3.Distance(q.transform.position, p.transform.position) < 30f) return q.GetPlayerName();
+            }
+            return null;
+        }
+
+        /// <summary>The weightiest thing done lately that memories are weighed by, or "".</summary>
+        private static string Doing(Diary.Summary s)
+        {
+            foreach (Pick c in Rank(s))
+            {
+                if (Array.IndexOf(Doings, c.Tag) >= 0) return c.Tag;
+            }
+            return "";
+        }
+
+        /// <summary>
+        /// The substitutions of one memory: {m_when}; {m_where} and {m_where_in}; who in every case
+        /// ({m_who}, _gen, _ins, _acc, _genpl), the cause of a death not by a creature
+        /// ({m_cause}); {m_friend} and {m_item}; and its number in the form the kind needs.
+        /// </summary>
+        private static void Recall(Dictionary<string, string[]> names, Memory.Mem m, Dictionary<string, string> v)
+        {
+            v["m_when"] = Memory.When(m.Day);
+            // A land or a dungeon memory names the land itself; the others where they happened.
+            string place = m.Kind == "biome" || m.Kind == "dungeon" ? m.Who : m.Biome;
+            string[] biome;
+            if (place != null && Biomes.TryGetValue(place, out biome)) { v["m_where"] = biome[0]; v["m_where_in"] = biome[1]; }
+            bool death = m.Kind == "death" || m.Kind == "fdeath";
+            int boss = Array.IndexOf(Strike.Bosses, m.Who);
+            if (boss >= 0 && boss < Memory.BossAcc.Length)
+            {
+                v["m_who"] = Strike.BossNames[boss];
+                v["m_who_gen"] = Memory.BossGen[boss];
+                v["m_who_ins"] = Memory.BossIns[boss];
+                v["m_who_acc"] = Memory.BossAcc[boss];
+            }
+            else if (death && m.Extra == "x") v["m_cause"] = Memory.Cause(m.Who);
+            else if (m.Kind == "friend") v["m_friend"] = m.Who;
+            else if (m.Kind == "metal") v["m_item"] = m.Who;
+            else if (m.Kind != "biome" && m.Kind != "dungeon")
+            {
+                AddCreature(v, names, "m_who", m.Who);
+                // Beasts are animate: the accusative is the genitive.
+                if (v.ContainsKey("m_who_gen")) v["m_who_acc"] = v["m_who_gen"];
+            }
+            // The companions of a boss fight.
+            if (m.Kind == "boss" && m.Extra.Length > 0) v["m_friend"] = m.Extra;
+            int n = m.N;
+            switch (m.Kind)
+            {
+                case "death": case "grudge": case "boss": case "badday":
+                    v["m_times"] = Times(n); break;
+                case "near":
+                    v["m_hp"] = n.ToString(); break;
+                case "slaughter":
+                    v["m_count"] = n + " " + Memory.Plural(n, "ворог", "вороги", "ворогів"); break;
+                case "voyage":
+                    v["m_km"] = (n / 1000f).ToString("0.0").Replace('.', ',') + " км"; break;
+                case "fall":
+                    v["m_m"] = n + " " + Memory.Plural(n, "метр", "метри", "метрів"); break;
+                case "tomb":
+                    v["m_min"] = n + " " + Memory.Plural(n, "хвилину", "хвилини", "хвилин"); break;
+                case "recent":
+                    // A recent memory keeps what it was in Extra: near, hard, star…
+                    if (m.Extra == "near") v["m_hp"] = n.ToString();
+                    else if (m.Extra == "hard") v["m_lost"] = n.ToString();
+                    else if (m.Extra == "star") v["m_stars"] = n + " " + Memory.Plural(n, "зірка", "зірки", "зірок");
+                    break;
+            }
         }
 
         /// <summary>
@@ -409,6 +699,8 @@ namespace WeldaVex
             { v["biome"] = biome[0]; v["biome_in"] = biome[1]; }
             // Статистика персонажа
             try { Stats.Fill(v, s); } catch { }
+            // What the caller added for this one line comes last and wins.
+            foreach (KeyValuePair<string, string> pair in Extra) v[pair.Key] = pair.Value;
             return v;
         }
 
@@ -443,6 +735,9 @@ namespace WeldaVex
             {
                 if (!line.StartsWith(prefix)) continue;
                 string text = line.Substring(prefix.Length).Trim();
+                // A line marked for some trust tiers only (~2, ~23) is taken in those, without
+                // its mark; Tone.Use has set the tier.
+                if (!Tone.Take(ref text)) continue;
                 if (text.Length > 0 && AllKnown(text, values)) result.Add(text);
             }
             return result;
@@ -467,6 +762,18 @@ namespace WeldaVex
             foreach (KeyValuePair<string, string> pair in values)
                 text = text.Replace("{" + pair.Key + "}", pair.Value);
             text = Grammar.Fix(text);
+            if (text.Length > 0) text = char.ToUpper(text[0]) + text.Substring(1);
+            return text.Replace("\\n", "\n");
+        }
+
+        /// <summary>
+        /// As Fill, with the gender given: for lines about someone who is not the local player.
+        /// </summary>
+        private static string Fill(string text, Dictionary<string, string> values, bool female)
+        {
+            foreach (KeyValuePair<string, string> pair in values)
+                text = text.Replace("{" + pair.Key + "}", pair.Value);
+            text = Grammar.Fix(text, female);
             if (text.Length > 0) text = char.ToUpper(text[0]) + text.Substring(1);
             return text.Replace("\\n", "\n");
         }
@@ -509,7 +816,7 @@ namespace WeldaVex
             return lines;
         }
 
-        private static Dictionary<string, string[]> ReadNames(string path)
+        internal static Dictionary<string, string[]> ReadNames(string path)
         {
             Dictionary<string, string[]> names = new Dictionary<string, string[]>();
             List<string> lines = ReadPlain(path, DefaultsEvents.CreatureNames);
@@ -526,7 +833,7 @@ namespace WeldaVex
         }
 
         // Назва біому і де саме: «Чорнолісся» — «у Чорноліссі».
-        private static readonly Dictionary<string, string[]> Biomes = new Dictionary<string, string[]>
+        internal static readonly Dictionary<string, string[]> Biomes = new Dictionary<string, string[]>
         {
             { "Meadows", new[] { "Левади", "на Левадах" } },
             { "BlackForest", new[] { "Чорнолісся", "у Чорноліссі" } },

@@ -7,7 +7,11 @@ namespace WeldaVex
 {
     internal enum FlightSit { Attack, Home, Follow, Circle, Scout, Dome, Hover, TakeOff, Arrive }
 
-    internal enum RavenAct { Sit, Land, Arrive, Outing, Hover, Command, Dome, Strike, FlyOff }
+    /// <summary>
+    /// What holds the raven right now. None, the first, is the bird left to itself on the
+    /// shoulder: what AnimDirector.Of answers when nothing holds it.
+    /// </summary>
+    internal enum RavenAct { None, Sit, Land, Arrive, Outing, Hover, Command, Dome, Strike, FlyOff }
 
     /// <summary>
     /// Lets another part of the mod take the raven, which calls Yield on its current user first.

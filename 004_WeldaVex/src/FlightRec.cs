@@ -18,7 +18,7 @@ namespace WeldaVex
         internal static string Last = "";
 
         // Кістки моделі ворона, за якими стежимо (шукаються за іменем).
-        private static readonly string[] BoneNames = {
+        internal static readonly string[] BoneNames = {
             "Armature", "Hip", "Spine", "Spine1", "Neck",
             "Wing1.l", "Wing1.r", "wing2.l", "wing2.r", "Leg1.l", "Leg1.r", "Tail" };
 

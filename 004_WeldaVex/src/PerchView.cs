@@ -19,7 +19,7 @@ namespace WeldaVex
         internal static float HearNear = 15f;
 
         private ZNetView _nv;
-        private Perches.Def _def;
+        private WsModel _def;
         private Transform[] _seats;
         private GameObject[] _birds;
         private string[] _shown;

@@ -131,7 +131,7 @@ namespace WeldaVex
             if (!munin && Shoulder.HuginAway) return false;
             ShoulderPin pin = o.GetComponent<ShoulderPin>();
             var life = o.GetComponent<ShoulderLife>();
-            return pin != null && pin.enabled && AnimDirector.Of(o) == AnimDirector.State.Idle &&
+            return pin != null && pin.enabled && AnimDirector.Of(o) == RavenAct.None &&
                    life != null && life.Level > 0 && !life.Sleepy;
         }
 

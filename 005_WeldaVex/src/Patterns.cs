@@ -119,7 +119,9 @@ namespace WeldaVex
                     // skip blank lines without closing the open list, so the TalkPatterns block
                     // must begin with its own @ or [ line; otherwise its lines join the last list
                     // of this array.
-                    l.Add(""); l.AddRange(TalkPatterns.Munin); _allM = l.ToArray();
+                    // The perch lines (PerchPatterns) follow in the same book; their block opens
+                    // with its own [ line too.
+                    l.Add(""); l.AddRange(TalkPatterns.Munin); l.AddRange(PerchPatterns.Munin); _allM = l.ToArray();
                 }
                 return _allM;
             }
@@ -129,7 +131,7 @@ namespace WeldaVex
             {
                 var l = new System.Collections.Generic.List<string>(Hugin);
                 // Same layout as for Munin: own array, one empty entry, then TalkPatterns.Hugin.
-                l.Add(""); l.AddRange(TalkPatterns.Hugin); _allH = l.ToArray();
+                l.Add(""); l.AddRange(TalkPatterns.Hugin); l.AddRange(PerchPatterns.Hugin); _allH = l.ToArray();
             }
             return _allH;
         }

@@ -795,6 +795,11 @@ namespace WeldaVex
 
         internal int MuninChance { get { return _muninChance.Value; } }
 
+        /// <summary>
+        /// The folder of the editable phrase files, for callers that compose their own lines.
+        /// </summary>
+        internal string PhraseDir { get { return _phraseDir; } }
+
         internal string ComposeTagged(Player p, bool munin, string tag)
         {
             try { return Composer.ComposeTag(_phraseDir, p, munin, tag); }

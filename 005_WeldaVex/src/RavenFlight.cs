@@ -26,6 +26,33 @@ namespace WeldaVex
             return munin ? Munin : Hugin;
         }
 
+        /// <summary>
+        /// One bird's own way of flying: the raven's numbers, each moved by up to Spread either
+        /// way by the seed, so the same seed always gives the same bird. Nerves (from 1.35 for a
+        /// raven new to you down to 0.8 for a trusting one) make it quicker off the mark, sharper in
+        /// the turns, faster in the beat and less given to gliding; NervesWeight says how much.
+        /// </summary>
+        internal static FlightStyle Personal(bool munin, int seed, float nerves)
+        {
+            FlightStyle b = For(munin);
+            System.Random rng = new System.Random(seed);
+            float spread = RavenMotor.Spread;
+            // With a spread of 0.08 each factor lies between 0.92 and 1.08.
+            System.Func<float> own = () => 1f + ((float)rng.NextDouble() * 2f - 1f) * spread;
+            // A weight of 0 leaves the nerves out; 1 takes them whole.
+            float n = Mathf.Lerp(1f, nerves, Mathf.Clamp01(RavenMotor.NervesWeight));
+            return new FlightStyle
+            {
+                Cruise = b.Cruise * own(),
+                Top = b.Top * own(),
+                Accel = b.Accel * own() * n,
+                Turn = b.Turn * own() * n,
+                Bank = b.Bank * own(),
+                Glide = Mathf.Clamp01(b.Glide * own() / n),
+                Beat = b.Beat * own() * n
+            };
+        }
+
         // Offsets by distance: none from 6 m out, blended between the
         // table's entries, and back to none at the closest end.
         internal static readonly float[] FixAt = { 4f, 2f, 1f, 0.5f };
@@ -81,7 +108,7 @@ namespace WeldaVex
         internal static float LaunchSeconds = 1.2f;
         private readonly Transform _t;
         private readonly ShoulderLife _life;
-        private readonly FlightStyle _s;
+        private FlightStyle _s;
         private readonly bool _munin;
         internal Vector3 Vel;
         private Vector3 _acc;
@@ -94,6 +121,11 @@ namespace WeldaVex
         internal static float ChaseFrom = 4f, ChaseFull = 10f, ChaseBoost = 0.7f;
         internal float Speed { get { return Vel.magnitude; } }
         private float _age;
+        /// <summary>
+        /// Seconds flown since the launch, counted by Toward. A body launched already in the air
+        /// starts at LaunchSeconds.
+        /// </summary>
+        internal float Age { get { return _age; } }
 
         internal FlightBody(Transform t, ShoulderLife life, bool munin, Vector3 vel)
         {
@@ -139,6 +171,33 @@ namespace WeldaVex
                 || _nearFor > HoverWait);
         }
         internal void Airborne() { _age = LaunchSeconds; }
+
+        /// <summary>
+        /// A new leg of a flight already going: the approach of the last leg is forgotten, so the
+        /// bird lands only at the end of this one. Speed, heading and age carry on.
+        /// </summary>
+        internal void NewLeg()
+        {
+            _final = false;
+            _nearFor = 0f;
+            _hintYaw = _seatYaw = float.NaN;
+            _hintWeight = 0f;
+        }
+
+        /// <summary>
+        /// The transform was placed from outside (a driven path): the heading, bank and pitch are
+        /// taken from where it now points, and the turning push is dropped, so free flight picks up
+        /// from there without a jerk.
+        /// </summary>
+        internal void Synced()
+        {
+            Quaternion body = _t.rotation * Quaternion.Inverse(Quaternion.Euler(Shoulder.Rotation));
+            Vector3 e = body.eulerAngles;
+            _yaw = e.y;
+            _pitch = -Mathf.DeltaAngle(0f, e.x);
+            _bank = -Mathf.DeltaAngle(0f, e.z);
+            _acc = Vector3.zero;
+        }
         internal void MarkFinal() { _final = true; }
         internal static float LandBehind = 0.4f, LandOut = 0.2f;
         internal void Bounce(float back, float up) { Vel = -Vel * back + Vector3.up * up; }
@@ -146,7 +205,11 @@ namespace WeldaVex
         private float _hintYaw = float.NaN, _seatYaw = float.NaN;
         private float _hintWeight;
         internal float AccelMul = 1f;
-        internal FlightStyle Style { get { return _s; } }
+        /// <summary>
+        /// The numbers this body flies by. The motor sets them per leg and per frame: the bird's
+        /// personal style scaled by its template mix.
+        /// </summary>
+        internal FlightStyle Style { get { return _s; } set { _s = value; } }
         internal bool Final { get { return _final; } }
         internal void FaceHint(Vector3 forward, float weight)
         {

@@ -363,8 +363,8 @@ namespace WeldaVex
         }
 
 
-        // Whichever of Hugin and Munin sits there now.
-        internal static ItemDrop.ItemData On(Player p, bool munin)
+        // Whichever of Hugin and Munin sits there now; with no side given, Hugin.
+        internal static ItemDrop.ItemData On(Player p, bool munin = false)
         {
             ItemDrop.ItemData hugin, both;
             RavenItem.Worn(p, out hugin, out both);

@@ -951,7 +951,7 @@ namespace WeldaVex
         }
 
         // Sets a pin's icon, on the pin and on its element if it's already drawn.
-        private static void Icon(Minimap.PinData pin, Sprite icon)
+        internal static void Icon(Minimap.PinData pin, Sprite icon)
         {
             if (pin == null || icon == null) return;
             pin.m_icon = icon;
@@ -962,7 +962,7 @@ namespace WeldaVex
 
         // The enemy's own trophy from its drop table, else the trophy whose name is
         // closest to its prefab's, else the default enemy icon; cached per name.
-        private static Sprite Trophy(Character c)
+        internal static Sprite Trophy(Character c)
         {
             // The cache is keyed by display name, and a null name shares the empty key. The first
             // character seen for a name decides the icon for all of them.

@@ -27,6 +27,21 @@ namespace WeldaVex
         internal bool Munin;
         internal int Level;
 
+        // The bird's flight templates: the motor asks for one, and this life eases the blend
+        // along, putting a switch in at the top of a wing beat, or once it has waited long enough.
+        internal readonly TemplateMix Mix = new TemplateMix();
+        // The motor that flies this bird, made by RavenMotor.Of the first time it is asked for.
+        internal RavenMotor Motor;
+        // How fast the bird's own clock runs against the game's: 1 in the world, slower on the
+        // flight stage when it plays in slow motion.
+        internal float TimeScale = 1f;
+        // The animator state the bird was in when a flight took the animator from it, 0 for none.
+        // Once the animator has the bird again, it goes on from the end of that state.
+        internal int PendingState;
+        // The plain idle state seen on each raven's animator, [0] Hugin and [1] Munin, 0 until
+        // one is seen; a fresh model of the same raven can be put straight onto it.
+        internal static readonly int[] KnownIdle = new int[2];
+
         private Transform _head;
         private Transform _spine;
         private Quaternion _spineBase;
@@ -239,6 +254,12 @@ namespace WeldaVex
                 if (!value) {
                     Unlevel(); _tuck = 0f; _reach = 0f; FlapRate = 1f; Flare = 0f;
                 }
+                // The animator has the bird again: it goes on from the end of the state a flight
+                // left pending. A landing takes that state itself instead.
+                if (!value && !_landing && PendingState != 0 && _anim != null && _anim.enabled && _anim.isInitialized) {
+                    _anim.Play(PendingState, 0, 1f);
+                    PendingState = 0;
+                }
                 if (!value && _rootBones != null) {
                     for (int i = 0; i < _rootBones.Length; i++)
                         if (_rootBones[i] != null) _rootBones[i].localPosition = _rootPos[i];
@@ -409,6 +430,9 @@ namespace WeldaVex
             // The animator state is remembered so it can be played at its end once the landing
             // finishes.
             if (from >= 0f && _anim.isInitialized) _landState = _anim.GetCurrentAnimatorStateInfo(0).fullPathHash;
+            // Without one, the state a flight left pending is the one the landing ends in.
+            if (_landState == 0) _landState = PendingState;
+            PendingState = 0;
             _landWay0 = Way(_landT);
             // With the animator off, StepLand samples the landing clip by hand.
             _anim.enabled = false;
@@ -454,7 +478,7 @@ namespace WeldaVex
             // Before touch-down the landing runs at _landRate. After touch-down it always runs at
             // normal speed.
             float rate = at < _landTouch ? _landRate : 1f;
-            if (!LandHold) _landT += Time.deltaTime * LandSpeed * rate / span;
+            if (!LandHold) _landT += Time.deltaTime * TimeScale * LandSpeed * rate / span;
             if (LandNudge != 0f) {
                 // The nudge is capped below 1, so a nudge alone can never end the landing.
                 _landT = Mathf.Clamp(_landT + LandNudge, 0f, 0.999f);
@@ -955,7 +979,9 @@ namespace WeldaVex
                 if (to - from < 0.02f) { from = 0f; to = 1f; }
             }
             float span = (to - from) * clip.length;
-            float step = Time.deltaTime * FlyClipSpeed / Mathf.Max(0.05f, span);
+            float step = Time.deltaTime * TimeScale * FlyClipSpeed / Mathf.Max(0.05f, span);
+            // Where the loop stood before this step, to catch the top of a wing beat below.
+            float was = _flyT;
             // With flapping at or above 0.05, or with no measured glide phase or loop, the loop
             // advances at the flap rate. The rate is floored at 0.05, so it never stalls.
             if (FlapRate >= 0.05f || _glidePhase < 0f || _loopA < 0f || !FlyAuto) {
@@ -969,6 +995,10 @@ namespace WeldaVex
                 float toGlide = Mathf.Repeat(_glidePhase - (inBeat - Mathf.Floor(inBeat)), 1f);
                 if (toGlide > 0.02f && toGlide < 0.98f) _flyT += Mathf.Min(step, toGlide / beats);
             }
+            // A template switch waiting for its beat goes in as a new beat begins, so the pose
+            // changes where the wings are at the top.
+            int strokes = Mathf.Max(1, _loopBeats);
+            if (Mix.Waiting && Mathf.FloorToInt(was * strokes) != Mathf.FloorToInt(_flyT * strokes)) Mix.Commit();
 
             Transform top = _anim.transform;
             Vector3 pos = top.localPosition;
@@ -1022,7 +1052,7 @@ namespace WeldaVex
             if (_kl == null) WingKeys.Find(transform, out _kl, out _kr);
             float phase = _flyT - Mathf.Floor(_flyT);
             float key = WingKeys.KeyX(phase);
-            _mods.Step(phase, key, Flight, Munin, Time.deltaTime, _addL, _addR);
+            _mods.Step(phase, key, Flight, Munin, Time.deltaTime * TimeScale, _addL, _addR);
             Quaternion body = transform.rotation * Quaternion.Inverse(Quaternion.Euler(Shoulder.Rotation));
             WingKeys.Apply(_kl, _kr, body, key, _addL, _addR);
         }
@@ -1354,6 +1384,10 @@ namespace WeldaVex
 
         internal void Apply() {
             if (this.Player == null) return;
+            // The template blend runs on the bird's own clock. A switch that found no beat top in
+            // time goes in anyway once it is due.
+            if (Mix.Due) Mix.Commit();
+            Mix.Tick(Time.deltaTime * TimeScale);
             _wingsOn = WingsFx.On(this.Player);
             _furyOn = Munin && Fury.Shown(this.Player);
             if (!_furyOn) { _furyNext = 0f; _furyFlareFrom = -1f; }
@@ -1373,7 +1407,7 @@ namespace WeldaVex
             }
 
             // Still freezes the animation, and drowsy ravens play at half speed.
-            if (_anim != null) _anim.speed = Still ? 0f : Droopy ? 0.5f : 1f;
+            if (_anim != null) _anim.speed = (Still ? 0f : Droopy ? 0.5f : 1f) * TimeScale;
 
             IdleVariety();
             Blend();
@@ -1747,7 +1781,7 @@ namespace WeldaVex
             if (cs == null || cs.Length == 0 || cs[0].clip == null) return;
             string nm = cs[0].clip.name.ToLowerInvariant();
             bool alt = nm.Contains("idle2") || nm.Contains("idle3") || nm.Contains("idle4");
-            if (!alt) { if (nm.Contains("idle")) _baseIdle = s.fullPathHash; return; }
+            if (!alt) { if (nm.Contains("idle")) { _baseIdle = s.fullPathHash; KnownIdle[Munin ? 1 : 0] = _baseIdle; } return; }
             // Until a plain idle has been seen there is nothing to fall back to, so alternatives
             // are let through.
             if (_baseIdle == 0) return;

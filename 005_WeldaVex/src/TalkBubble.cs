@@ -44,6 +44,11 @@ internal sealed class TalkBubble : MonoBehaviour
     }
 
     private Player _owner;
+    /// <summary>
+    /// Set instead of the owner for a talk between two ravens on a perch: the bubble stands over
+    /// the perch and the perch's birds speak it.
+    /// </summary>
+    private PerchView _perch;
     private bool _local;
     private bool _ending;
     private List<Line> _lines;
@@ -62,6 +67,7 @@ internal sealed class TalkBubble : MonoBehaviour
     // --- static bloom ---------------------------------------------------
 
     private static readonly Dictionary<Player, TalkBubble> Shown = new();
+    private static readonly Dictionary<PerchView, TalkBubble> ShownAt = new();
 
     /// <summary>
     /// Display time per line scales reading time by 0.55 and is held between 2.5 and 8 seconds; a
@@ -95,6 +101,36 @@ internal sealed class TalkBubble : MonoBehaviour
         b.Build(owner, lines, local);
         Shown[owner] = b;
     }
+
+    /// <summary>
+    /// As Playing, for the talk over one perch.
+    /// </summary>
+    internal static bool PlayingAt(PerchView perch) =>
+        perch != null && ShownAt.TryGetValue(perch, out var b) && b != null && !b._ending;
+
+    /// <summary>
+    /// A talk between the two ravens of a perch, in a bubble over the perch. local is true when
+    /// the ravens are the local player's, which keeps the bubble on screen like the shoulder talk.
+    /// </summary>
+    internal static void PlayAt(PerchView perch, List<Line> lines, bool local)
+    {
+        if (perch == null || lines == null || lines.Count == 0)
+            return;
+        // As with Play, a second talk over the same perch replaces the running one.
+        if (ShownAt.TryGetValue(perch, out var old) && old != null)
+            Destroy(old.gameObject);
+
+        var obj = new GameObject("RavenWatch_Talk", typeof(RectTransform));
+        obj.transform.SetParent(RavenSpeech.Host.transform, false);
+        var b = obj.AddComponent<TalkBubble>();
+        b._perch = perch;
+        b.Build(null, lines, local);
+        ShownAt[perch] = b;
+    }
+
+    // Where the bubble stands: over the perch's ravens, or over the owner's head.
+    private Vector3 Anchor() =>
+        _perch != null ? _perch.TalkPoint() : _owner.transform.position + Vector3.up * 2.55f;
 
     private void Build(Player owner, List<Line> lines, bool local)
     {
@@ -331,6 +367,13 @@ internal sealed class TalkBubble : MonoBehaviour
         // right after it appears.
         _at = Time.time + Pace(l.Text) + (_next >= _lines.Count ? 2f : 0f);
 
+        // On a perch the speaking bird takes its talking pose and the other one listens.
+        if (_perch != null)
+        {
+            _perch.Speaking(l.Munin, Pace(l.Text));
+            return;
+        }
+
         // The speaking raven plays its talk animation.
         var go = Shoulder.ModelOf(_owner, l.Munin);
         var anim = go != null ? go.GetComponentInChildren<Animator>() : null;
@@ -345,12 +388,14 @@ internal sealed class TalkBubble : MonoBehaviour
     {
         var chat = Chat.instance;
         var me = Player.m_localPlayer;
-        if (chat == null || me == null || _owner == null)
+        if (chat == null || me == null || (_owner == null && _perch == null))
             return;
-        if (!_local && Vector3.Distance(me.transform.position, _owner.transform.position) > 30f)
+        Vector3 from = _perch != null ? _perch.transform.position : _owner.transform.position;
+        if (!_local && Vector3.Distance(me.transform.position, from) > 30f)
             return;
+        // Another player's ravens are named with their owner; a perch's with nobody's name.
         string title = "<color=" + (l.Munin ? "#FF6A55" : "#6EC1FF") + ">" + Plugin.RavenName(l.Munin) +
-                       "</color><color=#8A93A0> → " + Plugin.RavenName(!l.Munin) + (_local ? "" : " · " + _owner.GetPlayerName()) + "</color>";
+                       "</color><color=#8A93A0> → " + Plugin.RavenName(!l.Munin) + (_local || _owner == null ? "" : " · " + _owner.GetPlayerName()) + "</color>";
         // Chat output is best effort; any exception here must not stop the bubble's own schedule.
         try
         {
@@ -371,7 +416,8 @@ internal sealed class TalkBubble : MonoBehaviour
 
     private void Update()
     {
-        if (_owner == null)
+        // The bubble goes with its owner, or with its perch.
+        if (_owner == null && _perch == null)
         {
             Destroy(gameObject);
             return;
@@ -382,7 +428,8 @@ internal sealed class TalkBubble : MonoBehaviour
         {
             _lookAt = Time.time + 0.25f;
             // Ending here only stops new lines; the bubble still fades out through Place.
-            if (!Shoulder.Present(_owner, false) || !Shoulder.Present(_owner, true))
+            if (_perch != null ? _perch.Bird(false) == null || _perch.Bird(true) == null
+                    : !Shoulder.Present(_owner, false) || !Shoulder.Present(_owner, true))
             {
                 _ending = true;
                 // Pushing _next past the end stops both Say and StartThinking from running again,
@@ -485,7 +532,7 @@ internal sealed class TalkBubble : MonoBehaviour
             aim = 0f;
         else
         {
-            var world = _owner.transform.position + Vector3.up * 2.55f;
+            var world = Anchor();
             var sp = cam.WorldToScreenPoint(world);
             bool onScreen = sp.z > 0f && sp.x >= 0f && sp.x <= Screen.width &&
                             sp.y >= 0f && sp.y <= Screen.height;
@@ -510,7 +557,7 @@ internal sealed class TalkBubble : MonoBehaviour
                 if (!_local)
                 {
                     var lp = Player.m_localPlayer;
-                    float d = Vector3.Distance(lp != null ? lp.transform.position : cam.transform.position, _owner.transform.position);
+                    float d = Vector3.Distance(lp != null ? lp.transform.position : cam.transform.position, Anchor());
                     // Other players' bubbles fade linearly between 19.5 and 30 m and vanish at the
                     // same 30 m limit used for chat.
                     aim *= 1f - Mathf.InverseLerp(19.5f, 30f, d);
@@ -524,7 +571,12 @@ internal sealed class TalkBubble : MonoBehaviour
         {
             // Only removes the map entry if it still points at this bubble, since Play may already
             // have registered a replacement for the same owner.
-            if (Shown.TryGetValue(_owner, out var b) && b == this)
+            if (_perch != null)
+            {
+                if (ShownAt.TryGetValue(_perch, out var at) && at == this)
+                    ShownAt.Remove(_perch);
+            }
+            else if (Shown.TryGetValue(_owner, out var b) && b == this)
                 Shown.Remove(_owner);
             Destroy(gameObject);
         }
@@ -543,5 +595,12 @@ internal sealed class TalkBubble : MonoBehaviour
             foreach (var d in dead)
                 Shown.Remove(d);
         }
+        // The same sweep for talks over a perch, which may outlive the perch.
+        var gone = new List<PerchView>();
+        foreach (var kv in ShownAt)
+            if (kv.Value == this || kv.Key == null)
+                gone.Add(kv.Key);
+        foreach (var g in gone)
+            ShownAt.Remove(g);
     }
 }

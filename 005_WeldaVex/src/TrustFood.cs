@@ -51,6 +51,26 @@ namespace WeldaVex
 
         internal static bool Away(ItemDrop.ItemData item) { return AwayLeft(item) > 0f; }
 
+        /// <summary>
+        /// Trust that food may still give today. A raven eats once a game day, so once it has
+        /// eaten that is nothing; before that, whatever its level still lacks.
+        /// </summary>
+        internal static float FoodLeftToday(ItemDrop.ItemData item)
+        {
+            if (item == null || FedToday(item)) return 0f;
+            return Mathf.Max(0f, Need(item) - Points(item));
+        }
+
+        /// <summary>
+        /// Trust lost to hunger as it goes, the same as a hungry day in Tick: only an awakened
+        /// raven of this player that is not yet full melts.
+        /// </summary>
+        internal static void Melt(ItemDrop.ItemData item, float points)
+        {
+            if (item == null || points <= 0f || Full(item) || !Active(item) || Stranger(item, Player.m_localPlayer)) return;
+            SetPoints(item, Points(item) - points);
+        }
+
         internal static string AwayAction(bool munin, ItemDrop.ItemData item, string what)
         {
             return Plugin.RavenName(munin) + " відлетів: " + what + ".\nПовернеться за " + RavenAbilities.Span(AwayLeft(item)) + ".";
@@ -246,7 +266,12 @@ namespace WeldaVex
             "Голодний ворон — злий ворон. А я, курва, дуже голодний.", "Оце за вчора. А завтра буде за сьогодні, якщо не нагодуєш.",
             "Шлунок порожній, терпець теж. На, тримай!" };
         internal static float TalkTrust = 1f, TalkDailyCap = 10f;
-        internal sealed class Food { public string Prefab; public int Points; public string Name; }
+        /// <summary>
+        /// Class is how far along the way the food comes from, 1 to 5; Fill is how much satiety one
+        /// piece gives, by that class.
+        /// </summary>
+        internal sealed class Food { public string Prefab; public int Points; public string Name; public int Class; public float Fill; }
+        static readonly float[] NextOrderPeck = new float[2];
         static readonly string[] _foodsFrom = new string[2];
         static readonly ObjectDB[] _foodsDb = new ObjectDB[2];
     }

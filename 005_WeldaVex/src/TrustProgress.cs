@@ -37,11 +37,15 @@ namespace WeldaVex
                 GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(parts[0].Trim()) : null;
                 ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                 if (item == null) continue;
+                // The class comes from the satiety table by prefab, else from the points.
+                int cls = Satiety.ClassOf(parts[0].Trim(), points, 0);
                 foods.Add(new Food
                 {
                     Prefab = parts[0].Trim(),
                     Points = points,
-                    Name = Localization.instance != null ? Localization.instance.Localize(item.m_itemData.m_shared.m_name) : item.m_itemData.m_shared.m_name
+                    Name = Localization.instance != null ? Localization.instance.Localize(item.m_itemData.m_shared.m_name) : item.m_itemData.m_shared.m_name,
+                    Class = cls,
+                    Fill = Satiety.FillOfClass(cls)
                 });
             }
             _foods[slot] = foods; _foodsFrom[slot] = source; _foodsDb[slot] = ObjectDB.instance;

@@ -28,6 +28,29 @@ namespace WeldaVex
                 ? (munin ? "Ти не мій. На!" : "Ти не мій господар.") : line);
         }
         /// <summary>
+        /// A hungry raven told to fly pecks the hand that gives the order instead, with one of its
+        /// hunger lines. At most once a minute per raven, and like the starving peck it never takes
+        /// the health to zero or below.
+        /// </summary>
+        internal static void OrderPeck(Player p, bool munin, ItemDrop.ItemData item)
+        {
+            int slot = munin ? 1 : 0;
+            if (p == null || item == null || Time.time < NextOrderPeck[slot]) return;
+            NextOrderPeck[slot] = Time.time + 60f;
+            if (p.IsDead() || p.GetHealth() <= StarvePeckDamage) return;
+            p.SetHealth(p.GetHealth() - StarvePeckDamage);
+            if (DamageText.instance != null)
+                DamageText.instance.ShowText(HitData.DamageModifier.Normal, p.GetTopPoint(), StarvePeckDamage, true);
+            ScreamFx.Caw(p, munin ? 0.85f : 1.3f, 0.5f);
+            string[] lines = munin ? MuninStarveLines : HuginStarveLines;
+            int line = UnityEngine.Random.Range(0, lines.Length);
+            // The same complaint is never said twice in a row, shared with the starving pecks.
+            if (line == LastStarveLine[slot]) line = (line + 1) % lines.Length;
+            LastStarveLine[slot] = line;
+            RavenSkills.SayFromShoulder(p, munin, lines[line]);
+        }
+
+        /// <summary>
         /// The raven on the deed's side gets half, and the other raven gets 0.35. Amount 20 gives
         /// 10 and 7, and each share is capped daily in DeedFor.
         /// </summary>

@@ -152,6 +152,8 @@ namespace UnityEngine
 
         private Component AddInternal(Type type, bool wake)
         {
+            foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent>(true))
+                if (r.m_Type0 != null && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             Component c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
             c.name = name;
