@@ -8,6 +8,7 @@ using UnityEngine;
 //   raven quick [hugin|munin]        a quick raven right now
 //   raven visit [hugin|munin]        a regular raven right now
 //   raven diary                      what Huginn/Muninn has seen lately
+//   raven ready | shoulder | tilt | test | eyes | perks   the settings' in-game helpers
 //
 // Console text for another player goes through routed RPCs: the client asks
 // the server (which checks its own adminlist), the server passes the command
@@ -20,7 +21,7 @@ namespace WeldaVex
         private const string RpcAsk = "RavenWatch_AdminCmd"; // client -> server
         private const string RpcRun = "RavenWatch_AdminRun"; // server -> owning client
         private const string RpcOut = "RavenWatch_AdminOut"; // any -> client (console text)
-        private static readonly string[] Words = { "help", "quick", "visit", "diary" };
+        private static readonly string[] Words = { "help", "quick", "visit", "diary", "ready", "shoulder", "tilt", "test", "eyes", "perks" };
 
         internal static void Register()
         {
@@ -164,6 +165,17 @@ namespace WeldaVex
                     case "quick": return Plugin.Instance.AdminQuick(Raven(a, 1));
                     case "visit": return Plugin.Instance.AdminVisit(Raven(a, 1));
                     case "diary": return Plugin.Instance.AdminDiary();
+                    case "ready": RavenSeat.Reset(me); return "raven: образа минула, ворони знову сядуть на плечі";
+                    case "shoulder": return Shoulder(a);
+                    case "tilt":
+                        Plugin.Instance.SaveTilt(Num(a, 2, WeldaVex.Shoulder.HuginTilt), Num(a, 1, WeldaVex.Shoulder.MuninTilt));
+                        return "raven: " + WeldaVex.Shoulder.Describe();
+                    case "test": DevPanel.Toggle(DevPanel.AnimTab); return "raven: " + DevPanel.Said();
+                    case "eyes":
+                        // Live only: one value for every level; the saved list comes back on restart.
+                        EyeGlow.SetList(Num(a, 1, 100f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        return "raven: очі світяться на " + Num(a, 1, 100f) + "% від гри";
+                    case "perks": return Perks.ListIds();
                     default: return Help();
                 }
             }
@@ -176,7 +188,34 @@ namespace WeldaVex
                 "RavenWatch, команди адміна (в кінці можна дописати @Нік — виконати в іншого гравця):\n" +
                 "  raven quick [hugin|munin]  — швидкий ворон прямо зараз\n" +
                 "  raven visit [hugin|munin]  — звичайний ворон прямо зараз\n" +
-                "  raven diary                — що Хугін зараз знає про останні хвилини\n";
+                "  raven diary                — що Хугін зараз знає про останні хвилини\n" +
+                "  raven ready                — ворони більше не ображаються, сядуть знову\n" +
+                "  raven shoulder <розмір> [x y z [rx ry rz]] — розмір і місце воронів на плечах\n" +
+                "  raven tilt <мунін> [хугін] — нахил воронів, градуси\n" +
+                "  raven test                 — тестове вікно\n" +
+                "  raven eyes <відсоток>      — як світяться очі (до перезапуску)\n" +
+                "  raven perks                — id бонусів і мінусів\n";
+        }
+
+        // raven shoulder <size> [x y z [rx ry rz]]: what is not given stays as it is; no size only shows.
+        private static string Shoulder(string[] a)
+        {
+            if (a.Length > 1)
+            {
+                Vector3 off = WeldaVex.Shoulder.Offset, rot = WeldaVex.Shoulder.Rotation;
+                if (a.Length > 4) off = new Vector3(Num(a, 2, off.x), Num(a, 3, off.y), Num(a, 4, off.z));
+                if (a.Length > 7) rot = new Vector3(Num(a, 5, rot.x), Num(a, 6, rot.y), Num(a, 7, rot.z));
+                Plugin.Instance.SaveShoulder(Num(a, 1, WeldaVex.Shoulder.Scale), off, rot);
+            }
+            return "raven: " + WeldaVex.Shoulder.Describe();
+        }
+
+        // The word at i as a number (either decimal mark), or the fallback.
+        private static float Num(string[] a, int i, float fallback)
+        {
+            float v;
+            return a.Length > i && float.TryParse(a[i].Replace(',', '.'), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out v) ? v : fallback;
         }
 
         // hugin | munin : the second word picks a raven, anything else = the one that's due

@@ -7,11 +7,11 @@ namespace WeldaVex
     internal class DevPanel : MonoBehaviour
     {
         /// <summary>
-        /// Tab indices match the order of Tabs; any index other than AnimTab or SoundsTab draws the
+        /// Tab indices match the order of Tabs; any index other than AnimTab, SoundsTab, FlightTab or TurnTab draws the
         /// passives page.
         /// </summary>
-        internal const int AnimTab = 0, SoundsTab = 1, PassivesTab = 2;
-        private static readonly string[] Tabs = { "Анімації", "Звуки", "Пасивки" };
+        internal const int AnimTab = 0, SoundsTab = 1, PassivesTab = 2, FlightTab = 3, TurnTab = 4;
+        private static readonly string[] Tabs = { "Анімації", "Звуки", "Пасивки", "Політ", "Розворот" };
         private static DevPanel _inst;
         /// <summary>
         /// Starts true, so a freshly opened window owns the mouse until F8 hands it to the game.
@@ -20,6 +20,8 @@ namespace WeldaVex
 
         private LandPanel _land;
         private SoundPanel _sounds;
+        private readonly FlightPanel _flight = new FlightPanel();
+        private readonly PerchTurnPanel _turn = new PerchTurnPanel();
         private Rect _rect = new Rect(20, 60, 560, 760);
         private int _tab;
         private string _note = "";
@@ -145,6 +147,8 @@ namespace WeldaVex
             {
                 case AnimTab: _land.Body(); break;
                 case SoundsTab: _sounds.Body(_rect.height - 40); break;
+                case FlightTab: _flight.Body(_rect.height - 40); break;
+                case TurnTab: _turn.Body(_rect.height - 40); break;
                 default: Passives(); break;
             }
             GUILayout.BeginHorizontal();

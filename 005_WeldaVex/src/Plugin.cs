@@ -3,6 +3,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq.Expressions;
 using UnityEngine;
@@ -204,6 +205,7 @@ namespace WeldaVex
             Grammar.MigrateFiles(_phraseDir);
             Phrases.EnsureDefaults(_phraseDir);
             Composer.EnsureDefaults(_phraseDir);
+            Patterns.EnsureFiles(_phraseDir);
 
             var harmony = new Harmony(Guid);
             // Each class is patched on its own, so one failed patch is logged and the other
@@ -1231,6 +1233,41 @@ namespace WeldaVex
                 // by Group.Decided on a later tick.
                 Group.Ask(p.transform.position);
             }
+
+            bool gapOk = Time.time - _lastVisit >= Mathf.Max(0f, _minGapMinutes.Value) * 60f;
+            ZNet zn = ZNet.instance;
+            EnvMan env = EnvMan.instance;
+            double now = zn.GetTimeSeconds();
+            double day = env.m_dayLengthSec;
+            if (day <= 0) return;
+
+            double planned;
+            string got;
+            bool has = p.m_customData.TryGetValue(NextVisitKey, out got) && double.TryParse(got, NumberStyles.Float, CultureInfo.InvariantCulture, out planned);
+
+            if (!has) { ScheduleNext(p, now, day); return; }
+
+            // Parsed again because `planned` from the TryParse above is not definitely assigned to
+            // the compiler. `has` already proves the string parses.
+            planned = double.Parse(got, NumberStyles.Float, CultureInfo.InvariantCulture);
+            // A visit planned much too far ahead (the world clock went back) is planned again.
+            if (planned - now > Math.Max(_maxDays.Value, 1f) * day * 1.5) { ScheduleNext(p, now, day); return; }
+            // The next visit is planned before this one is sent, so a raven that fails still
+            // leaves a future date.
+            if (now < planned || _pendingKey != null || !gapOk || Group.Waiting) return;
+
+            bool useMunin = UnityEngine.Random.Range(0, 100) < _muninChance.Value;
+            _lastVisit = Time.time;
+            // Scheduling here means a lost raven only gets the early retry from the pending
+            // timeout.
+            ScheduleNext(p, now, day);
+            if (OnShoulder(p, useMunin))
+            {
+                FromShoulder(p, useMunin, _composeWindow > 0f ? _composeWindow : Diary.WindowSeconds, null);
+                return;
+            }
+            Visit(useMunin, "", "");
+            _pendingScheduled = true;
         }
 
         internal static bool MomentLine(string tag)

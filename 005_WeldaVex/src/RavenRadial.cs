@@ -59,6 +59,10 @@ internal class RavenRadial : ScriptableObject, IRadialConfig
             GroupElement group = UnityEngine.Object.Instantiate<GroupElement>(RadialData.SO.GroupElement);
             group.Init(RavenRing.Instance, this, radial);
             elements.Add(group);
+            // and the orders ring
+            GroupElement orders = UnityEngine.Object.Instantiate<GroupElement>(RadialData.SO.GroupElement);
+            orders.Init(OrdersRing.Instance, this, radial);
+            elements.Add(orders);
         }
         foreach (RavenAbility a in RavenAbilities.All)
         {
