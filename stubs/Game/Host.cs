@@ -191,12 +191,25 @@ public static class Host
         GameObject go = new GameObject("Player");
         go.SetActive(false);
         go.AddComponent<ZNetView>();
+        // The body's bones the ravens sit on.
+        Transform bone = go.transform;
+        foreach (string b in new[] { "Visual", "Armature", "Hips", "Spine", "Spine1", "Spine2" }) bone = Child(b, bone);
+        Child("Head", Child("Neck", bone));
+        Child("LeftShoulder", bone);
+        Child("RightShoulder", bone);
         Player player = go.AddComponent<Player>();
         go.SetActive(true);
         player.SetPlayerName(name);
         player.SetLocalPlayer();
         player.OnSpawned(false);
         return player;
+    }
+
+    private static Transform Child(string name, Transform parent)
+    {
+        Transform t = new GameObject(name).transform;
+        t.SetParent(parent, false);
+        return t;
     }
 
     // A trader in the world, selling the given prefabs.
