@@ -206,6 +206,8 @@ namespace WeldaVex
                 if (a.Length > 4) off = new Vector3(Num(a, 2, off.x), Num(a, 3, off.y), Num(a, 4, off.z));
                 if (a.Length > 7) rot = new Vector3(Num(a, 5, rot.x), Num(a, 6, rot.y), Num(a, 7, rot.z));
                 Plugin.Instance.SaveShoulder(Num(a, 1, WeldaVex.Shoulder.Scale), off, rot);
+                // The size is set when a raven is drawn: the ones already sitting are drawn again.
+                WeldaVex.Shoulder.Redraw();
             }
             return "raven: " + WeldaVex.Shoulder.Describe();
         }

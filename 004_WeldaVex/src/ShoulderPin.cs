@@ -321,7 +321,7 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 				_settleLen += Quaternion.Angle(_settleRot, base.transform.rotation) / 180f * 0.35f;
 			}
 			float p = (Time.time - _settleStart) / _settleLen;
-			if (p >= 1f) _settleStart = -1f;
+			if (p >= 1f) { _settleStart = -1f; AnimDirector.Release(gameObject, this); } // the settle stands in for a landing: it ends the hold the same way
 			else
 			{
 				float e = p * p * (3f - 2f * p); // smoothstep

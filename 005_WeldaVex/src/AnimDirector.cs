@@ -46,6 +46,7 @@ namespace WeldaVex
             // Set before the yield, so a release from the old user does not free the bird again.
             if (was.User != null && !ReferenceEquals(was.User, user) && was.User is IRavenUser old) old.Yield();
             if (was.Act == RavenAct.Outing && act > RavenAct.Outing) Outing.Interrupted(bird);
+            if (was.Act == RavenAct.Command && act > RavenAct.Command) Orders.Interrupted(bird, act);
             if (LogOn && Plugin.Instance != null)
                 Plugin.Instance.Log("Raven anim: " + bird.name + " " + act + " (" + why + "), was " + was.Act);
             return true;

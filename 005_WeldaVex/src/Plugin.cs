@@ -1388,7 +1388,7 @@ namespace WeldaVex
             // values are accepted. With 3 and 5 days of 1800 s each, the next visit comes
             // 5400–9000 s later.
             float lo = Mathf.Max(0.1f, Mathf.Min(_minDays.Value, _maxDays.Value));
-            float hi = Mathf.Max(_minDays.Value, _maxDays.Value);
+            float hi = Mathf.Max(lo, Mathf.Max(_minDays.Value, _maxDays.Value));
             double next = now + UnityEngine.Random.Range(lo, hi) * day;
             p.m_customData[NextVisitKey] = next.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
         }
@@ -1796,10 +1796,11 @@ namespace WeldaVex
                 // A quick raven carries no after-talk text, so an empty string is sent for it.
                 pkg.Write(_sendQuick ? "" : (_adminText ?? ""));
                 pkg.Write(_sendQuick);
+                // The status is set first: on the host the server's reply arrives during the call.
+                _status = "Надсилаю…";
                 // The request goes to the server, which checks admin rights and mutes before
                 // routing the visit.
                 ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), RpcRequest, pkg);
-                _status = "Надсилаю…";
             }
             GUI.enabled = true;
             if (!string.IsNullOrEmpty(_status))

@@ -570,6 +570,7 @@ namespace WeldaVex
                 Shadow.Publish(p);
                 Fury.Publish(p);
                 Outfits.Publish(p, huginItem, muninItem);
+                PovBelt.Tick(p);
                 RavenSeat.Tick(p);
                 Loyal.Tick(p);
                 RavenTalk.Tick(p);

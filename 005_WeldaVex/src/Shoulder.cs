@@ -161,9 +161,10 @@ namespace WeldaVex
             if (Time.time < _next) return;
             _next = Time.time + 0.5f;
 
-            // Senses, outings and the animation schedule are ticked here too.
+            // Senses, outings, orders and the animation schedule are ticked here too.
             Senses.Tick();
             Outing.Tick();
+            Orders.Tick();
             AnimDirector.Schedule();
 
             // Until the player has left the place they were spawned in, the

@@ -45,7 +45,8 @@ namespace BepInEx
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
+            // Not written yet: the file appears with the plug-in's first bound setting.
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
 
         public PluginInfo Info { get; }

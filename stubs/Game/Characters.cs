@@ -205,7 +205,9 @@ public partial class Character : MonoBehaviour
     public Vector3 GetVelocity() { return m_body != null ? m_body.linearVelocity : m_velocity; }
     public Rigidbody GetBody() { return m_body; }
     public bool IsOnGround() { return m_onGround; }
-    public bool IsSwimming() { return InWater() && !m_onGround; }
+    // Water deeper than the swim depth carries the character, as does water it jumped or fell into.
+    public float m_swimDepth = 2f;
+    public bool IsSwimming() { return m_waterLevel - transform.position.y > m_swimDepth || InWater() && !m_onGround; }
     public bool InWater() { return m_waterLevel > transform.position.y + 1f; }
     public void SetWaterLevel(float level) { m_waterLevel = level; }
     public bool IsFlying() { return m_flying; }
@@ -460,6 +462,7 @@ public partial class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_maxCarryWeight = 300f;
     public float m_baseStamina = 50f;
+    public float m_runStaminaDrain = 10f;
     public float m_eiterRegen = 1f;
     public float m_baseEitr;
     public string m_guardianPower = "";
@@ -548,6 +551,12 @@ public partial class Player : Humanoid
         float dt = Time.deltaTime;
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         UpdateFood(dt);
+        if (IsRunning())
+        {
+            float drain = m_runStaminaDrain;
+            m_seman.ModifyRunStaminaDrain(drain, ref drain);
+            UseStamina(drain * dt);
+        }
         UpdateActionQueue(dt);
         UpdateAttackBowDraw(GetCurrentWeapon(), dt);
         if (m_emote.Length > 0 && Time.time > m_emoteUntil) StopEmote();
@@ -680,11 +689,12 @@ public partial class Player : Humanoid
     }
 
     // The player's belongings go into a grave; the stand-in only takes them out of the inventory.
+    // What is still worn after everything is taken off stays with the player.
     public void CreateTombStone()
     {
         UnequipAllItems();
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
-            m_inventory.RemoveItem(item);
+            if (!item.m_equipped) m_inventory.RemoveItem(item);
     }
 
     public override bool IsDead() { return m_dead; }

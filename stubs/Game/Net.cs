@@ -1,4 +1,4 @@
-// Stand-in for the host game's network layer. One process and the local game is the server:
+// Stand-in for the host game's network layer. One process and the local game is the server (a test may make it a client):
 // packages really write and read their values, ZDOs keep their data, and RPCs (routed and per
 // view) are delivered at once to the handlers registered in this process.
 using System;
@@ -326,7 +326,8 @@ public class ZRpcHandler
     }
 }
 
-// Calls addressed by peer id; this process is the only peer, so calls to everybody or to it run here.
+// Calls addressed by peer id; this process is the only peer, so calls to everybody or to it run here, and calls
+// from peers a test plays arrive through Receive.
 public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -357,13 +358,18 @@ public partial class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         long me = ZDOMan.GetSessionID();
-        if (targetPeerID != Everybody && targetPeerID != me)
-        {
-            m_outbox.Add(new Outgoing { m_target = targetPeerID, m_method = methodName, m_parameters = parameters });
-            return;
-        }
+        // A call to everybody also goes out to the connected peers, kept with target Everybody.
+        bool others = targetPeerID != me && (targetPeerID != Everybody || (ZNet.instance != null && ZNet.instance.m_peers.Count > 0));
+        if (others) m_outbox.Add(new Outgoing { m_target = targetPeerID, m_method = methodName, m_parameters = parameters });
+        if (targetPeerID != Everybody && targetPeerID != me) return;
+        Receive(me, methodName, parameters);
+    }
+
+    // A call arriving for this process, sent by the given peer (this process, or another peer a test plays).
+    public void Receive(long senderPeerID, string methodName, params object[] parameters)
+    {
         ZRpcHandler h;
-        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out h)) h.Invoke(me, parameters);
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out h)) h.Invoke(senderPeerID, parameters);
     }
 }
 
@@ -383,7 +389,7 @@ public partial class ZSocket : ISocket
     public string GetHostName() { return m_hostName; }
 }
 
-// Another player's connection; there are none unless a test adds one to ZNet.m_peers.
+// Another player's connection (or the server's, for a client); there are none unless a test adds one to ZNet.m_peers.
 public partial class ZNetPeer
 {
     public ISocket m_socket;
@@ -396,6 +402,7 @@ public partial class ZNetPeer
     public ZNetPeer(ISocket socket, bool server)
     {
         m_socket = socket;
+        m_server = server;
     }
 }
 
@@ -432,7 +439,10 @@ public partial class ZNet : MonoBehaviour
         ZDOMan unused = ZDOMan.instance;
     }
 
-    public bool IsServer() { return true; }
+    // This process is the server unless a test makes it a client of a server peer in m_peers.
+    public bool m_isServer = true;
+
+    public bool IsServer() { return m_isServer; }
     public bool IsDedicated() { return false; }
     public long GetUID() { return ZDOMan.GetSessionID(); }
 
@@ -449,8 +459,13 @@ public partial class ZNet : MonoBehaviour
         return null;
     }
 
-    // This process is the server, so there is no server peer.
-    public ZNetPeer GetServerPeer() { return null; }
+    // A server has no server peer; a client's is the peer marked as the server.
+    public ZNetPeer GetServerPeer()
+    {
+        if (m_isServer) return null;
+        foreach (ZNetPeer p in m_peers) if (p != null && p.m_server) return p;
+        return null;
+    }
 
     public void SetCharacterID(ZDOID id) { m_characterID = id; }
 

@@ -124,6 +124,9 @@ namespace UnityEngine
         private static string s_Pending;
         private static string s_Click;
 
+        // Every frame's OnGUI round is a pass, also one in which nothing is drawn.
+        static GUI() { Loop.GuiBegin += Pass; }
+
         public static GUISkin skin { get { return s_Skin ?? (s_Skin = new GUISkin()); } set { s_Skin = value; } }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;

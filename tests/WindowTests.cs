@@ -1,0 +1,508 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Valheim.UI;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    [Collection("world")]
+    public sealed class WindowTests : IDisposable
+    {
+        private readonly World _world;
+        private readonly string _landSaved = LandPanel.Saved.Value;
+        private GameObject _perch;
+
+        public WindowTests(World world)
+        {
+            _world = world;
+        }
+
+        public void Dispose()
+        {
+            if (DevPanel.IsOpen)
+            {
+                GUI.ClickNext("Закрити");
+                Loop.Frame();
+            }
+            LandPanel.Saved.Value = _landSaved;
+            PerchTurn.Reset();
+            File.Delete(PerchTurn.FilePath);
+            File.Delete(RavenMotor.FilePath);
+            FlightStage.Replay = null;
+            Radial.Close();
+            RavenBook.Close();
+            Orders.ReturnBoth(_world.Player);
+            if (_perch != null) UnityEngine.Object.Destroy(_perch);
+            RavenKeys.ClearAll();
+            RavenSkills.ResetCooldowns();
+            _world.Clear();
+        }
+
+        private static string ConfigText()
+        {
+            return File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"));
+        }
+
+        private ZDO PlayerZdo { get { return _world.Player.GetComponent<ZNetView>().GetZDO(); } }
+
+        private static void Tap(KeyCode key)
+        {
+            Input.Press(key);
+            Loop.Run(0.05f);
+            Input.Release(key);
+            Loop.Run(0.1f);
+        }
+
+        private static RadialBase Radial { get { return Hud.instance.m_radialMenu; } }
+
+        // What the wheel holds, found by pointing at each piece in turn.
+        private static List<RadialMenuElement> Pieces()
+        {
+            var list = new List<RadialMenuElement>();
+            for (int i = 0; ; i++)
+            {
+                Radial.Select(i);
+                if (Radial.Selected == null) return list;
+                list.Add(Radial.Selected);
+            }
+        }
+
+        private static RadialMenuElement Piece(string name)
+        {
+            return Pieces().Single(e => e.Name == name);
+        }
+
+        private static string[] OpenWheel()
+        {
+            Radial.Open(Hud.instance.m_config);
+            Loop.Frame();
+            return Pieces().Select(e => e.Name).ToArray();
+        }
+
+        private static void Point(string name)
+        {
+            int i = Pieces().FindIndex(e => e.Name == name);
+            Assert.True(i >= 0, name + " is not on the wheel");
+            Radial.Select(i);
+        }
+
+        private static void Pick(params string[] path)
+        {
+            foreach (string name in path)
+            {
+                Point(name);
+                Tap(KeyCode.Mouse0);
+            }
+        }
+
+        private static bool Grey(RadialMenuElement e)
+        {
+            return e.Icon.color != Color.white;
+        }
+
+        private static GameObject Book { get { return GameObject.Find("RavenWatch_Book"); } }
+
+        private static string[] BookTexts()
+        {
+            return Book.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+        }
+
+        private static void Click(string caption)
+        {
+            Book.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>(true).text == caption).onClick.Invoke();
+            Loop.Frame();
+        }
+
+        // The row of the key page that names the gift.
+        private static Transform Row(string label)
+        {
+            return Book.GetComponentsInChildren<TMP_Text>().First(t => t.text == label && t.transform.parent.GetComponentInChildren<Button>() != null).transform.parent;
+        }
+
+        private static void Bind(string label, KeyCode key)
+        {
+            Row(label).GetComponentInChildren<Button>().onClick.Invoke();
+            Tap(key);
+        }
+
+        private static void OpenBookOn(string tab)
+        {
+            RavenKeys.Set("book", new KeyboardShortcut(KeyCode.B));
+            Tap(KeyCode.B);
+            Click(tab);
+        }
+
+        private static void Gui(string label)
+        {
+            GUI.ClickNext(label);
+            Loop.Frame();
+            Loop.Frame();
+        }
+
+        [Fact]
+        public void RavensGroupJoinsTheWheelOnlyWithAWornRavenAndOpensTheBook()
+        {
+            Assert.DoesNotContain("Ворони", OpenWheel());
+            Radial.Close();
+            _world.Seat(false, 1, 0f);
+            Assert.Contains("Ворони", OpenWheel());
+            Pick("Ворони");
+            // The book takes the first seat clockwise from the top; light (level 2) and Munin's gifts stay hidden.
+            Assert.Equal(new[] { "Кільце ворона", "Книга воронів", "Накази", "Думка Хугіна", "Розвідка", "Удар в очі" },
+                Pieces().Select(e => e.Name).ToArray());
+            Assert.True(Grey(Piece("Розвідка")));
+            Assert.Contains("бракує сили", Piece("Розвідка").SubTitle);
+            Assert.False(Grey(Piece("Думка Хугіна")));
+            Pick("Книга воронів");
+            Assert.False(Hud.InRadial());
+            Assert.Contains("КНИГА ВОРОНІВ", BookTexts());
+        }
+
+        [Fact]
+        public void RavenRingKeyHeldAndReleasedOnAPieceFeedsHugin()
+        {
+            ItemDrop.ItemData hugin = _world.Seat(false, 1, 50f);
+            _world.Give("Raspberry", 2);
+            RavenKeys.Set("ring", new KeyboardShortcut(KeyCode.R));
+            int shown = MessageHud.Shown.Count;
+            Input.Press(KeyCode.R);
+            Loop.Run(0.5f);
+            Assert.Equal("Кільце ворона", Radial.CurrentConfig.LocalizedName);
+            Point("Погодувати Хугіна");
+            Input.Release(KeyCode.R);
+            Loop.Run(0.2f);
+            Assert.False(Hud.InRadial());
+            Assert.Contains("Хугін з'їв: $item_raspberry. Довіра +5.", World.MessagesSince(shown));
+            Assert.Equal(1, _world.Player.GetInventory().CountItems("$item_raspberry"));
+            Assert.True(Trust.FedToday(hugin));
+
+            // A tap leaves the ring open for a click; released over the middle it does nothing.
+            Tap(KeyCode.R);
+            Assert.True(Hud.InRadial());
+            Assert.Equal("сьогодні вже ситий", Piece("Погодувати Хугіна").SubTitle);
+            Tap(KeyCode.Escape);
+            Input.Press(KeyCode.R);
+            Loop.Run(0.5f);
+            Radial.Select(-1);
+            Input.Release(KeyCode.R);
+            Loop.Run(0.2f);
+            Assert.False(Hud.InRadial());
+            Assert.Single(World.MessagesSince(shown));
+        }
+
+        [Fact]
+        public void RingPiecesThatCannotActSayWhyAndTheKeyWaitsForOpenWindows()
+        {
+            _world.Seat(false, 1, 50f);
+            Trust.SetLevel(_world.Seat(true, 1, 50f), 0, 0f);
+            RavenKeys.Set("ring", new KeyboardShortcut(KeyCode.R));
+            Tap(KeyCode.R);
+            Assert.Equal("нема ягід, грибів, меду чи риби", Piece("Погодувати Хугіна").SubTitle);
+            Assert.Equal("ще спить", Piece("Погодувати Муніна").SubTitle);
+            Assert.True(Grey(Piece("Погодувати Муніна")));
+            Pick("Зняти Хугіна");
+            Tap(KeyCode.R);
+            Assert.Equal("не на плечі", Piece("Погодувати Хугіна").SubTitle);
+            Assert.StartsWith("ще ображений: ", Piece("Посадити Хугіна").SubTitle);
+            Assert.True(Grey(Piece("Посадити Хугіна")));
+            Tap(KeyCode.Escape);
+
+            Chat.instance.m_hasFocus = true;
+            Tap(KeyCode.R);
+            Chat.instance.m_hasFocus = false;
+            Assert.False(Hud.InRadial());
+            InventoryGui.instance.Show(null);
+            Tap(KeyCode.R);
+            InventoryGui.instance.Hide();
+            Assert.False(Hud.InRadial());
+        }
+
+        [Fact]
+        public void BookKeysTabWritesTheCapturedShortcutIntoTheConfig()
+        {
+            _world.Seat(false, 1, 0f);
+            OpenBookOn("Клавіші");
+            Row("Розвідка").GetComponentInChildren<Button>().onClick.Invoke();
+            Assert.Contains("Натисни клавішу…", BookTexts());
+            Input.Press(KeyCode.LeftShift);
+            Tap(KeyCode.J);
+            Input.Release(KeyCode.LeftShift);
+            Assert.Contains("Hugin scout = J + LeftShift\n", ConfigText());
+            Assert.Contains("Shift+J", Row("Розвідка").GetComponentsInChildren<TMP_Text>().Select(t => t.text));
+        }
+
+        [Fact]
+        public void KeyCaptureMarksClashesCancelsOnEscAndClearsOnBackspace()
+        {
+            _world.Seat(false, 1, 0f);
+            OpenBookOn("Клавіші");
+            Bind("Думка Хугіна", KeyCode.Alpha1);
+            Bind("Удар в очі", KeyCode.B);
+            string[] texts = BookTexts();
+            Assert.Contains(texts, t => t.Contains("Також на цій клавіші: гра: панель швидкого доступу 1."));
+            Assert.Contains(texts, t => t.Contains("Також на цій клавіші: ця ж книга: Книга воронів."));
+            Assert.Contains(texts, t => t.Contains("Також на цій клавіші: ця ж книга: Удар в очі."));
+            Assert.Equal(3, texts.Count(t => t == "<color=#E6C77C><b>!</b></color>"));
+
+            Bind("Думка Хугіна", KeyCode.Escape);
+            Assert.DoesNotContain("Натисни клавішу…", BookTexts());
+            Assert.Contains("Hugin thought = Alpha1\n", ConfigText());
+            Bind("Думка Хугіна", KeyCode.Backspace);
+            Assert.Contains("Hugin thought = \n", ConfigText());
+            Tap(KeyCode.Escape);
+            Assert.Null(Book);
+        }
+
+        [Fact]
+        public void ClearAllKeysEmptiesTheKeysAndTheBookGivesWayToTheInventory()
+        {
+            _world.Seat(false, 1, 0f);
+            RavenKeys.Set("scout", new KeyboardShortcut(KeyCode.J));
+            OpenBookOn("Дари");
+            InventoryGui.instance.Show(null);
+            Loop.Frame();
+            InventoryGui.instance.Hide();
+            Assert.Null(Book);
+            OpenBookOn("Клавіші");
+            Click("Прибрати всі клавіші");
+            Assert.Contains("Hugin scout = \n", ConfigText());
+            Assert.Contains("Book of ravens = \n", ConfigText());
+            Assert.Contains("—", Row("Відкрити книгу воронів").GetComponentsInChildren<TMP_Text>().Select(t => t.text));
+        }
+
+        [Fact]
+        public void WardrobePieceIsWornAndPublishedOnThePlayerZdo()
+        {
+            ItemDrop.ItemData hugin = _world.Seat(false, 4, 50f);
+            OpenBookOn("Вбрання");
+            Click("$item_helmetbronze");
+            Assert.Equal("HelmetBronze|", PlayerZdo.GetString(Outfits.KeyH, ""));
+            Assert.Equal("HelmetBronze", hugin.m_customData["RavenWatch_OutfitHead"]);
+            Assert.Contains("На голові: <color=#E6C77C>$item_helmetbronze</color>", BookTexts());
+            Click("$item_helmetbronze");
+            Assert.Equal("|", PlayerZdo.GetString(Outfits.KeyH, ""));
+        }
+
+        [Fact]
+        public void WardrobeIsLockedBelowLevelThreeAndPiecesOpenWithTheirLevel()
+        {
+            ItemDrop.ItemData hugin = _world.Seat(false, 2, 50f);
+            OpenBookOn("Вбрання");
+            Assert.Contains(BookTexts(), t => t.Contains("Вбрання відкриється на 3-му рівні довіри."));
+            Assert.DoesNotContain("$item_helmetbronze", BookTexts());
+            Trust.SetLevel(hugin, 3, 0f);
+            Click("Дари");
+            Click("Вбрання");
+            Assert.Contains("<b>На голову (0 із 1)</b>", BookTexts());
+            Assert.Contains("Поки нічого: відкриється з довірою.", BookTexts());
+            Assert.DoesNotContain("$item_helmetbronze", BookTexts());
+        }
+
+        [Fact]
+        public void RavenTestOpensTheTestWindowWhoseTabsSaveAndFire()
+        {
+            _world.Seat(false, 2, 50f);
+            Assert.Contains("raven: Тестове вікно: Анімації. F8 — мишка між вікном і грою.", World.Console("raven test"));
+            Loop.Frame();
+            Assert.Contains("Ворони: тест", GUI.Drawn);
+            Assert.Contains("Хугін: сидить", GUI.Drawn);
+            Gui("−");
+            Gui("Зберегти");
+            Assert.Contains("app.back=0.25;", ConfigText());
+            Gui("Скинути все");
+            Gui("Зберегти");
+            Assert.Contains("app.back=0.3;", ConfigText());
+
+            string chosen = Path.Combine(Paths.ConfigPath, "RavenWatch", "sounds_chosen.txt");
+            Gui("Звуки");
+            Gui("Ворони");
+            Gui("☆");
+            Assert.Contains("sfx_crow_idle", File.ReadAllLines(chosen));
+            Gui("★");
+            Assert.DoesNotContain("sfx_crow_idle", File.ReadAllLines(chosen));
+
+            int shown = MessageHud.Shown.Count;
+            Gui("Пасивки");
+            Gui("▶");
+            Assert.Contains("Легкий крок: запущено.", GUI.Drawn);
+            Assert.NotEmpty(World.MessagesSince(shown));
+        }
+
+        [Fact]
+        public void TestWindowHoldsTheMouseUntilF8SkipsAbsentRavensAndResetsCooldowns()
+        {
+            _world.Seat(true, 2, 50f);
+            World.Console("raven test");
+            Loop.Frame();
+            Assert.True(TextInput.IsVisible());
+            Tap(KeyCode.F8);
+            Assert.False(TextInput.IsVisible());
+            Gui("Пасивки");
+            // Hugin is not worn, so the first ▶ that answers is Munin's.
+            Gui("▶");
+            Assert.Contains("Злість: запущено.", GUI.Drawn);
+            _world.Player.m_customData["RavenWatch_cd_scout"] = "99999999";
+            Gui("Скинути перезарядки всіх дарів");
+            Assert.Contains("Перезарядки й образи скинуто.", GUI.Drawn);
+            Assert.DoesNotContain(_world.Player.m_customData.Keys, k => k.StartsWith("RavenWatch_cd_"));
+        }
+
+        [Fact]
+        public void WorkshopTabsSaveTheFlightAndThePerchTurn()
+        {
+            _world.Seat(false, 1, 50f);
+            World.Console("raven test");
+            Gui("Політ");
+            Gui("Зберегти");
+            Assert.Contains("hugin.cruise=9", File.ReadAllLines(RavenMotor.FilePath));
+            Assert.Contains("Збережено в flight.txt (і в лог).", GUI.Drawn);
+
+            Gui("Розворот");
+            Gui("+");
+            Gui("Зберегти");
+            Assert.Contains("seconds 0.9", File.ReadAllLines(PerchTurn.FilePath));
+            Gui("Скинути до вбудованого");
+            Assert.Contains("0.85", GUI.Drawn);
+            Gui("Відкрити збережене");
+            Assert.Contains("0.90", GUI.Drawn);
+        }
+
+        [Fact]
+        public void BlackBoxKeepsTheLastFlightAndTakesANote()
+        {
+            _world.Seat(false, 1, 50f);
+            World.Console("raven test");
+            Gui("Політ");
+            Gui("Зберегти останні 20 с");
+            string file = BlackBox.Last.File;
+            Assert.Contains("## Hugin: ", File.ReadAllText(file));
+            Assert.Contains(GUI.Drawn, t => t.StartsWith("Чорна скринька: Хугін ") && t.EndsWith(Path.GetFileName(file)));
+            Gui(GUI.Drawn.First(t => t.Contains("▶ Відтворити на картинці (Хугін")));
+            Gui("Дописати");
+            Assert.Contains("Дописано в файл запису.", GUI.Drawn);
+            Assert.Matches(@" \d+\.\d\d с \(Хугін\): \n$", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void OrdersRingSendsHuginAlongAndCallsHimBack()
+        {
+            _world.Seat(false, 1, 50f);
+            int shown = MessageHud.Shown.Count;
+            OpenWheel();
+            Pick("Ворони", "Накази", "Лети поруч (Хугін)");
+            Assert.Equal(Orders.Follow, PlayerZdo.GetInt(Orders.KeyH, 0));
+            Assert.Contains("Хугін: лечу поруч", World.MessagesSince(shown));
+            OpenWheel();
+            Pick("Ворони", "Накази", "Хугін: ще", "Повернись");
+            Assert.Equal(Orders.None, PlayerZdo.GetInt(Orders.KeyH, 0));
+            Assert.Contains("Хугін: «Лети поруч» — повертаюсь на плече", World.MessagesSince(shown));
+        }
+
+        [Fact]
+        public void OrdersThatCannotBeGivenSayWhyOnTheRingAndInTheCorner()
+        {
+            ItemDrop.ItemData hugin = _world.Seat(false, 1, 50f);
+            int shown = MessageHud.Shown.Count;
+            OpenWheel();
+            Pick("Ворони", "Накази");
+            Assert.Equal("не на плечі", Piece("Лети поруч (Мунін)").SubTitle);
+            Pick("Хугін: ще", "Бочка (Хугін)");
+            OpenWheel();
+            Pick("Ворони", "Накази", "Хугін: ще");
+            Assert.Equal("виконує «Бочка»", Piece("Петля (Хугін)").SubTitle);
+            Pick("Петля (Хугін)");
+            Assert.Contains("Хугін: петля — виконує «Бочка»", World.MessagesSince(shown));
+            OpenWheel();
+            Pick("Ворони", "Накази", "Хугін: ще", "Повернись");
+            OpenWheel();
+            Pick("Ворони", "Накази", "Хугін: ще");
+            Assert.Matches("^ще 1[0-9] с$", Piece("Бочка (Хугін)").SubTitle);
+            Power.SetValue(hugin, 0f);
+            OpenWheel();
+            Pick("Ворони", "Накази");
+            Assert.Equal("мало сили", Piece("Лети поруч (Хугін)").SubTitle);
+            Trust.SetLevel(hugin, 0, 0f);
+            OpenWheel();
+            Pick("Ворони", "Накази");
+            Assert.Equal("ще спить", Piece("Лети поруч (Хугін)").SubTitle);
+        }
+
+        // A perch as PerchView expects it: a network object with seat_0, seat_1 under it.
+        private PerchView BuildPerch(int seats)
+        {
+            _perch = new GameObject("RavenWatch_Perch");
+            _perch.transform.position = _world.Player.transform.position + Vector3.forward * 3f;
+            _perch.AddComponent<ZNetView>();
+            for (int i = 0; i < seats; i++) new GameObject("seat_" + i).transform.SetParent(_perch.transform, false);
+            return _perch.AddComponent<PerchView>();
+        }
+
+        // Who sits on each seat, as the perch's record says: H, M or "".
+        private string[] Sitters()
+        {
+            ZDO zdo = _perch.GetComponent<ZNetView>().GetZDO();
+            return new[] { 0, 1 }.Select(i => zdo.GetString(Perches.SeatKey(i), "").Split('|')[0]).ToArray();
+        }
+
+        [Fact]
+        public void PerchTakesHuginOnEAndMuninOnAltEAndFeedsThemStrength()
+        {
+            // A new day begins, so today's count of perch strength starts from nothing.
+            double day = EnvMan.instance.m_dayLengthSec;
+            ZNet.instance.SetNetTime(Math.Ceiling(ZNet.instance.GetTimeSeconds() / day) * day);
+            ItemDrop.ItemData hugin = _world.Seat(false, 1, 10f);
+            ItemDrop.ItemData munin = _world.Seat(true, 1, 10f);
+            PerchView perch = BuildPerch(2);
+            int shown = MessageHud.Shown.Count;
+            perch.Interact(_world.Player, false, false);
+            perch.Interact(_world.Player, false, true);
+            Loop.Run(1f);
+            Assert.Contains("Хугін: летить на жердину за 3 м", World.MessagesSince(shown));
+            Assert.Contains("Мунін: летить на жердину за 3 м", World.MessagesSince(shown));
+            Assert.Equal(new[] { "H", "M" }, Sitters().OrderBy(s => s));
+            Assert.Contains("Забрати Хугіна", perch.GetHoverText());
+
+            float before = Power.Get(hugin);
+            Loop.Run(60f);
+            // In the open a perch pays half its norm of 40 a day (1200 s): 1 a minute.
+            Assert.True(Power.Get(hugin) - before >= 1f);
+            Assert.Contains("просто неба · сила ×0.5 · норма 40 на день", perch.GetHoverText());
+            Assert.Contains("сьогодні 1/40 сили", perch.GetHoverText());
+
+            perch.Interact(_world.Player, false, false);
+            Loop.Run(1f);
+            Assert.Contains("Хугін: повертається на плече", World.MessagesSince(shown));
+            Assert.DoesNotContain("H", Sitters());
+            Assert.False(Perches.On(hugin));
+            Assert.True(Perches.On(munin));
+        }
+
+        [Fact]
+        public void APerchSaysWhyARavenCannotSitAndAPerchedRavenTakesNoOrders()
+        {
+            _world.Seat(false, 1, 10f);
+            ItemDrop.ItemData munin = _world.Seat(true, 1, 10f);
+            Trust.SetLevel(munin, 0, 0f);
+            PerchView perch = BuildPerch(1);
+            Assert.Contains("Посадити Муніна <color=#9A9A9A>— ще спить</color>", perch.GetHoverText());
+            int shown = MessageHud.Shown.Count;
+            perch.Interact(_world.Player, false, true);
+            perch.Interact(_world.Player, false, false);
+            Trust.SetLevel(munin, 1, 0f);
+            Loop.Run(1f);
+            Assert.Contains("Посадити Муніна <color=#9A9A9A>— нема місця</color>", perch.GetHoverText());
+            perch.Interact(_world.Player, false, true);
+            Assert.Equal(new[] { "Мунін: ще спить", "Хугін: летить на жердину за 3 м", "Мунін: нема місця" }, World.MessagesSince(shown));
+            OpenWheel();
+            Pick("Ворони", "Накази");
+            Assert.Equal("на жердині", Piece("Лети поруч (Хугін)").SubTitle);
+        }
+    }
+}
