@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using UnityEngine;
 
 namespace WeldaVex
@@ -11,7 +10,7 @@ namespace WeldaVex
     /// portal, a fish, a long go at trees or ore), a boss, a death, a narrow escape, a land crossed
     /// or learnt, one of them being fed, a thought just spoken, and, at the Director's pace, the
     /// weather, the hour, the road and each other. A talk is composed from the dialogue tables
-    /// (TalkPatterns in the pattern files, PerchPatterns for the perch), shown in a TalkBubble over
+    /// (TalkPatterns and PerchPatterns, in the pattern files), shown in a TalkBubble over
     /// the player and sent to the players nearby. Perches ask here for their ravens' talks.
     /// </summary>
     internal static class RavenTalk
@@ -113,14 +112,6 @@ namespace WeldaVex
         private static readonly Dictionary<Ev, float> GoLast = new Dictionary<Ev, float>();
         // The land the player is in (a biome's name), to know where a crossing came from.
         private static string _land;
-
-        private sealed class Table
-        {
-            public readonly Dictionary<string, List<string>> Templates = new Dictionary<string, List<string>>();
-            public readonly Dictionary<string, List<string>> Parts = new Dictionary<string, List<string>>();
-        }
-
-        private static Table _perchH, _perchM;
 
         /// <summary>
         /// The talk sent to the players nearby must be registered under the same name everywhere.
@@ -479,15 +470,9 @@ namespace WeldaVex
                     bool munin = step[0] == 'm';
                     string tag = step.Substring(2);
                     tone(munin);
-                    string got, line;
-                    if (tag.StartsWith("dlg_perch_", StringComparison.Ordinal))
-                        line = FromPerch(munin, tag, want, known, out got);
-                    else
-                    {
-                        Patterns.ThreadWant = want;
-                        line = Patterns.Compose(dir, munin, tag, v, known);
-                        got = Patterns.ThreadGot;
-                    }
+                    Patterns.ThreadWant = want;
+                    string line = Patterns.Compose(dir, munin, tag, v, known);
+                    string got = Patterns.ThreadGot;
                     if (string.IsNullOrEmpty(line))
                     {
                         if (lines.Count < 2) return null;
@@ -499,99 +484,6 @@ namespace WeldaVex
             }
             finally { Patterns.ThreadWant = null; }
             return lines;
-        }
-
-        // The perch talks live only in PerchPatterns, which the pattern files don't carry; read in
-        // the same form: [tag] templates and @part lists, a part line led by its ^thread.
-        private static Table Perch(bool munin)
-        {
-            Table t = munin ? _perchM : _perchH;
-            if (t != null) return t;
-            t = new Table();
-            List<string> open = null;
-            foreach (string raw in munin ? PerchPatterns.Munin : PerchPatterns.Hugin)
-            {
-                string s = raw.Trim();
-                if (s.Length == 0) continue;
-                if (s.StartsWith("@"))
-                {
-                    string key = s.Substring(1).Trim();
-                    if (!t.Parts.TryGetValue(key, out open)) { open = new List<string>(); t.Parts[key] = open; }
-                }
-                else if (s.StartsWith("["))
-                {
-                    int end = s.IndexOf(']');
-                    if (end > 1)
-                    {
-                        string key = s.Substring(1, end - 1);
-                        List<string> list;
-                        if (!t.Templates.TryGetValue(key, out list)) { list = new List<string>(); t.Templates[key] = list; }
-                        list.Add(s.Substring(end + 1).Trim());
-                    }
-                    open = null;
-                }
-                else if (open != null) open.Add(s);
-            }
-            if (munin) _perchM = t;
-            else _perchH = t;
-            return t;
-        }
-
-        // One perch line: a template of the tag with each {part} filled by a line of that part that
-        // suits the tone and, when a thread is wanted, carries it (unmarked lines when none does).
-        private static string FromPerch(bool munin, string tag, string want, Func<string, bool> known, out string got)
-        {
-            got = null;
-            Table t = Perch(munin);
-            List<string> pool;
-            if (!t.Templates.TryGetValue(tag, out pool)) return null;
-            var fit = new List<string>();
-            foreach (string raw in pool) { string s = raw; if (Tone.Take(ref s)) fit.Add(s); }
-            if (fit.Count == 0) return null;
-            string tpl = fit[UnityEngine.Random.Range(0, fit.Count)];
-            var sb = new StringBuilder();
-            int pos = 0;
-            while (pos < tpl.Length)
-            {
-                int at = tpl.IndexOf('{', pos);
-                int close = at >= 0 ? tpl.IndexOf('}', at) : -1;
-                if (at < 0 || close < 0) { sb.Append(tpl.Substring(pos)); break; }
-                sb.Append(tpl, pos, at - pos);
-                pos = close + 1;
-                string name = tpl.Substring(at + 1, close - at - 1);
-                List<string> list;
-                // Not a part ({name}, {нього|неї}): left for Fill.
-                if (!t.Parts.TryGetValue(name, out list)) { sb.Append('{').Append(name).Append('}'); continue; }
-                var marked = new List<string>();
-                var threads = new List<string>();
-                var loose = new List<string>();
-                foreach (string raw in list)
-                {
-                    string s = raw;
-                    if (!Tone.Take(ref s)) continue;
-                    string thread = null;
-                    if (s.Length > 1 && s[0] == '^')
-                    {
-                        int space = s.IndexOf(' ');
-                        thread = space > 1 ? s.Substring(1, space - 1) : s.Substring(1);
-                        s = space > 1 ? s.Substring(space + 1).TrimStart() : "";
-                    }
-                    if (s.Length == 0 || !known(s)) continue;
-                    if (thread == null) loose.Add(s);
-                    else if (want == null || Array.IndexOf(thread.Split('|'), want) >= 0) { marked.Add(s); threads.Add(thread); }
-                }
-                int n = marked.Count + (want == null || marked.Count == 0 ? loose.Count : 0);
-                if (n == 0) return null;
-                int pick = UnityEngine.Random.Range(0, n);
-                if (pick < marked.Count)
-                {
-                    sb.Append(marked[pick]);
-                    if (got == null) got = threads[pick].Split('|')[0];
-                }
-                else sb.Append(loose[pick - marked.Count]);
-            }
-            string line = sb.ToString().Trim();
-            return known(line) ? line : null;
         }
 
         // ---------------------------------------------------------- words

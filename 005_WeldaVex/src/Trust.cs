@@ -304,6 +304,15 @@ namespace WeldaVex
             if (RavenSkills.OffShoulder(p, munin, out why)) return;
             // The interval is at least one minute, even if the configured value is smaller.
             NextStarvePeck[slot] = Time.time + Mathf.Max(60f, StarvePeckMinutes * 60f);
+            HungerPeck(p, munin, slot);
+        }
+
+        /// <summary>
+        /// The hungry raven's peck, with a caw and one of its hunger lines; shared by the starving
+        /// peck and the peck at an order.
+        /// </summary>
+        static void HungerPeck(Player p, bool munin, int slot)
+        {
             // Skipped when the peck would take health to zero or below, so starving never kills
             // the player.
             if (p.IsDead() || p.GetHealth() <= StarvePeckDamage) return;

@@ -37,17 +37,7 @@ namespace WeldaVex
             int slot = munin ? 1 : 0;
             if (p == null || item == null || Time.time < NextOrderPeck[slot]) return;
             NextOrderPeck[slot] = Time.time + 60f;
-            if (p.IsDead() || p.GetHealth() <= StarvePeckDamage) return;
-            p.SetHealth(p.GetHealth() - StarvePeckDamage);
-            if (DamageText.instance != null)
-                DamageText.instance.ShowText(HitData.DamageModifier.Normal, p.GetTopPoint(), StarvePeckDamage, true);
-            ScreamFx.Caw(p, munin ? 0.85f : 1.3f, 0.5f);
-            string[] lines = munin ? MuninStarveLines : HuginStarveLines;
-            int line = UnityEngine.Random.Range(0, lines.Length);
-            // The same complaint is never said twice in a row, shared with the starving pecks.
-            if (line == LastStarveLine[slot]) line = (line + 1) % lines.Length;
-            LastStarveLine[slot] = line;
-            RavenSkills.SayFromShoulder(p, munin, lines[line]);
+            HungerPeck(p, munin, slot);
         }
 
         /// <summary>
