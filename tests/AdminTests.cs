@@ -14,7 +14,7 @@ namespace WeldaVex.Tests
     {
         private const long Server = 900L, Astrid = 555L, Bjorn = 556L;
         private readonly World _world;
-        private readonly Ravens _ravens = new Ravens();
+        private readonly Ravens _ravens;
         private readonly bool _adminByServer = Mute.AdminByServer;
         private readonly int _outbox = ZRoutedRpc.instance.m_outbox.Count;
         private Player P => _world.Player;
@@ -22,12 +22,12 @@ namespace WeldaVex.Tests
         public AdminTests(World world)
         {
             _world = world;
-            Ravens.ClearPauses();
+            _ravens = new Ravens(world);
         }
 
         public void Dispose()
         {
-            if (Plugin.Instance.WindowOpen) Click("Закрити");
+            if (Plugin.Instance.WindowOpen) World.Gui("Закрити");
             ZNet.instance.m_isServer = true;
             ZNet.instance.m_peers.Clear();
             ZNet.instance.m_adminList.Clear();
@@ -65,35 +65,18 @@ namespace WeldaVex.Tests
 
         private static string Text(ZRoutedRpc.Outgoing o) => Pkg(o).ReadString();
 
-        private static void Press(KeyCode key)
-        {
-            Input.Press(key);
-            Loop.Frame();
-            Input.Release(key);
-            Loop.Frame();
-        }
-
-        /// <summary>Clicks a control of an open window and returns the texts drawn after the click.</summary>
-        private static string[] Click(string label)
-        {
-            GUI.ClickNext(label);
-            Loop.Frame();
-            Loop.Frame();
-            return GUI.Drawn.ToArray();
-        }
-
         [Fact]
         public void InsertOpensTheSendRavenWindowAndSendsMuninToTheChosenPlayer()
         {
-            Press(KeyCode.Insert);
+            World.Tap(KeyCode.Insert);
             Assert.Contains("Надіслати ворона", GUI.Drawn);
-            Click("Tester");
-            Click("Мунін");
-            Click("Випадкові фрази");
+            World.Gui("Tester");
+            World.Gui("Мунін");
+            World.Gui("Випадкові фрази");
             string title = GUI.Drawn[GUI.Drawn.IndexOf("Над головою (порожньо — випадкова фраза Муніна):") + 1];
-            string[] drawn = Click("Надіслати: Tester");
+            string[] drawn = World.Gui("Надіслати: Tester");
             Assert.Contains("Мунін вирушив.", drawn);
-            Click("Хугін");
+            World.Gui("Хугін");
             Loop.Run(2f);
             Raven munin = Ravens.Bird(true);
             Assert.True(Ravens.Landed(munin));
@@ -105,7 +88,7 @@ namespace WeldaVex.Tests
         {
             Client(false);
             int shown = MessageHud.Shown.Count;
-            Press(KeyCode.Insert);
+            World.Tap(KeyCode.Insert);
             Assert.False(Plugin.Instance.WindowOpen);
             Assert.Contains("Панель воронів — лише для адміна сервера", World.MessagesSince(shown));
         }
@@ -133,19 +116,19 @@ namespace WeldaVex.Tests
         public void MutingTheHeroInTheWindowWritesTheListAndNoRavenIsSentToHim()
         {
             string file = Path.Combine(Paths.ConfigPath, Plugin.Name, "muted_players.txt");
-            Press(KeyCode.Insert);
-            Click("Tester");
-            string[] drawn = Click("без воронів");
+            World.Tap(KeyCode.Insert);
+            World.Gui("Tester");
+            string[] drawn = World.Gui("без воронів");
             Assert.Contains("host  # Tester", File.ReadAllLines(file));
             Assert.True(Mute.SelfMuted);
             Assert.Contains("Tester: ворони вимкнені.", drawn);
             Assert.Contains("Tester: ворони вимкнені", drawn);
 
             ZRoutedRpc.instance.Receive(ZDOMan.GetSessionID(), "WeldaVex_Request", Ravens.Package(ZDOMan.GetSessionID(), false, "", "", false));
-            Assert.Contains("Цьому гравцю ворони вимкнені (галочка «без воронів»).", Click("Хугін"));
+            Assert.Contains("Цьому гравцю ворони вимкнені (галочка «без воронів»).", World.Gui("Хугін"));
             Assert.False(Ravens.LandsWithin(Ravens.Bird(false), 2f));
 
-            Assert.Contains("Tester: ворони знову прилітають.", Click("без воронів"));
+            Assert.Contains("Tester: ворони знову прилітають.", World.Gui("без воронів"));
             Assert.DoesNotContain("host  # Tester", File.ReadAllLines(file));
             Assert.False(Mute.SelfMuted);
         }
@@ -154,13 +137,13 @@ namespace WeldaVex.Tests
         public void TheServerMutesOnlyForAnAdminAndOnlyAPlayerItKnows()
         {
             Peer("Astrid", Astrid, "astrid-host");
-            Press(KeyCode.Insert);
+            World.Tap(KeyCode.Insert);
             ZRoutedRpc.instance.Receive(Astrid, "WeldaVex_MuteSet", Ravens.Package(ZDOMan.GetSessionID(), true));
             Assert.Equal("Сервер відмовив: тебе немає в adminlist.txt.", Text(Sent("WeldaVex_Reply").Single()));
             Assert.False(Mute.SelfMuted);
 
             ZRoutedRpc.instance.Receive(ZDOMan.GetSessionID(), "WeldaVex_MuteSet", Ravens.Package(777L, true));
-            Assert.Contains("Гравця не знайдено на сервері.", Click("Хугін"));
+            Assert.Contains("Гравця не знайдено на сервері.", World.Gui("Хугін"));
         }
 
         [Fact]
@@ -223,8 +206,8 @@ namespace WeldaVex.Tests
         [Fact]
         public void NoReactiveRavenComesWhenTwoPlayersCloseByHadOneLately()
         {
-            _ravens.Set("3. Reactive Hugin", "Munin chance percent", 0);
-            _ravens.Set("5. Raven items", "Own lines per 10 minutes", 20f);
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            World.Set("5. Raven items", "Own lines per 10 minutes", 20f);
             Diary.ClearEvents();
             Ask(Astrid, 10f);
             Ask(Bjorn, 20f);
@@ -237,8 +220,8 @@ namespace WeldaVex.Tests
         [Fact]
         public void APlayerBeyondTheGroupRadiusDoesNotCountTowardTheLimit()
         {
-            _ravens.Set("3. Reactive Hugin", "Munin chance percent", 0);
-            _ravens.Set("5. Raven items", "Own lines per 10 minutes", 20f);
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            World.Set("5. Raven items", "Own lines per 10 minutes", 20f);
             Diary.ClearEvents();
             Ask(Astrid, 10f);
             Ask(Bjorn, 60f);
@@ -249,8 +232,8 @@ namespace WeldaVex.Tests
         [Fact]
         public void AReactiveRavenStillComesWhenTheServerDoesNotAnswerTheGroupQuestion()
         {
-            _ravens.Set("3. Reactive Hugin", "Munin chance percent", 0);
-            _ravens.Set("5. Raven items", "Own lines per 10 minutes", 20f);
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            World.Set("5. Raven items", "Own lines per 10 minutes", 20f);
             Diary.ClearEvents();
             Client(true);
             _ravens.NearDeath(P);

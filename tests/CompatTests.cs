@@ -21,16 +21,8 @@ namespace WeldaVex.Tests
         public void Dispose()
         {
             if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
-            if (Plugin.Instance.WindowOpen) Tap(KeyCode.Insert);
+            if (Plugin.Instance.WindowOpen) World.Tap(KeyCode.Insert);
             _world.Clear();
-        }
-
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            Loop.Run(0.05f);
-            Input.Release(key);
-            Loop.Run(0.1f);
         }
 
         private static string[] LogSince(int count)
@@ -113,7 +105,7 @@ namespace WeldaVex.Tests
         [Fact]
         public void EveryWorldLoadStartsTheSessionAfresh()
         {
-            Tap(KeyCode.Insert);
+            World.Tap(KeyCode.Insert);
             foreach (Vector3 step in new[] { Vector3.forward * 10f, Vector3.forward * -10f })
             {
                 _world.Player.transform.position += step;

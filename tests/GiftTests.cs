@@ -12,30 +12,18 @@ namespace WeldaVex.Tests
     {
         private readonly World _world;
         private readonly Player _p;
-        private readonly Vector3 _home;
-        private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly List<Minimap.PinData> _pins;
 
         public GiftTests(World world)
         {
             _world = world;
             _p = world.Player;
-            _home = _p.transform.position;
             _pins = Minimap.instance.m_pins.ToList();
-            _p.GetSEMan().RemoveAllStatusEffects(true);
-            RavenSkills.ResetCooldowns();
         }
 
         public void Dispose()
         {
-            foreach (GameObject go in _spawned) UnityEngine.Object.Destroy(go);
             Minimap.instance.m_pins.RemoveAll(pin => !_pins.Contains(pin));
-            _p.SetInInterior(false);
-            _p.TeleportTo(_home, Quaternion.identity, false);
-            _p.SetHealth(_p.GetMaxHealth());
-            _p.GetSEMan().RemoveAllStatusEffects(true);
-            RavenKeys.ClearAll();
-            RavenSkills.ResetCooldowns();
             _world.Clear();
         }
 
@@ -55,10 +43,7 @@ namespace WeldaVex.Tests
         {
             RavenKeys.ClearAll();
             RavenKeys.Set(id, new KeyboardShortcut(KeyCode.X));
-            Input.Press(KeyCode.X);
-            Loop.Run(0.1f);
-            Input.Release(KeyCode.X);
-            Loop.Run(0.1f);
+            World.Tap(KeyCode.X);
         }
 
         // The raven's lines still over the player.
@@ -66,51 +51,6 @@ namespace WeldaVex.Tests
         {
             return UnityEngine.Object.FindObjectsByType<SpeechCard>(FindObjectsSortMode.None)
                 .Where(c => c.Talker == _p.gameObject && c.IsMunin == munin && !c.Ending).Select(c => c.Text).ToArray();
-        }
-
-        private static string[] Shown(Action act)
-        {
-            int m = MessageHud.Shown.Count;
-            act();
-            return World.MessagesSince(m);
-        }
-
-        // G, then each named piece pointed at and clicked.
-        private static void Radial(params string[] path)
-        {
-            Valheim.UI.RadialBase radial = Hud.instance.m_radialMenu;
-            radial.Open(Hud.instance.m_config);
-            foreach (string name in path)
-            {
-                for (int i = 0; i < 40 && radial.Selected?.Name != name; i++) radial.Select(i);
-                Assert.Equal(name, radial.Selected?.Name);
-                Input.Press(KeyCode.Mouse0);
-                Loop.Frame();
-                Input.Release(KeyCode.Mouse0);
-                Loop.Frame();
-            }
-        }
-
-        private Character Creature(string name, Vector3 offset, bool ai = true, bool boss = false, float health = 100f)
-        {
-            var go = new GameObject(name);
-            go.transform.position = _p.transform.position + offset;
-            go.AddComponent<ZNetView>();
-            Character c = ai ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
-            c.m_name = name;
-            c.m_health = health;
-            c.m_boss = boss;
-            if (ai) go.AddComponent<MonsterAI>();
-            _spawned.Add(go);
-            return c;
-        }
-
-        private T Thing<T>(string name, Vector3 offset) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.position = _p.transform.position + offset;
-            _spawned.Add(go);
-            return go.AddComponent<T>();
         }
 
         [Fact]
@@ -141,31 +81,31 @@ namespace WeldaVex.Tests
         public void AnAsleepRavenOnlyGrumblesAtAThoughtOnItsOwnCooldown()
         {
             Seat(true);
-            Shown(() => Press("mthought"));
+            World.Shown(() => Press("mthought"));
             Assert.Single(Said(true));
-            Assert.Contains(Shown(() => Press("mthought")), m => m.StartsWith("Мунін тебе ігнорує. Зачекай "));
+            Assert.Contains(World.Shown(() => Press("mthought")), m => m.StartsWith("Мунін тебе ігнорує. Зачекай "));
             Assert.Single(Said(true));
         }
 
         [Fact]
         public void HuginsScoutClearsTheMapAndComesBackWithEnemyOreAndDungeonPins()
         {
-            _p.TeleportTo(_home + new Vector3(3000f, 0f, 3000f), Quaternion.identity, false);
+            _p.TeleportTo(_p.transform.position + new Vector3(3000f, 0f, 3000f), Quaternion.identity, false);
             Seat(false, 3, 100f);
-            Character enemy = Creature("Greydwarf", new Vector3(40f, 0f, 0f), ai: false);
+            Character enemy = _world.Creature("Greydwarf", new Vector3(40f, 0f, 0f));
             GameObject trophy = ObjectDB.instance.GetItemPrefab("TrophyGreydwarf");
             enemy.gameObject.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy });
-            Thing<MineRock5>("rock", new Vector3(0f, 0f, 30f)).m_dropItems.m_drops.Add(
+            _world.Spawn<MineRock5>("rock", new Vector3(0f, 0f, 30f)).m_dropItems.m_drops.Add(
                 new DropTable.DropData { m_item = Host.MakeItem("CopperOre", ItemDrop.ItemData.ItemType.Material, 50) });
-            Thing<MineRock5>("rock", new Vector3(0f, 0f, -30f)).m_dropItems.m_drops.Add(
+            _world.Spawn<MineRock5>("rock", new Vector3(0f, 0f, -30f)).m_dropItems.m_drops.Add(
                 new DropTable.DropData { m_item = Host.MakeItem("SilverOre", ItemDrop.ItemData.ItemType.Material, 50) });
             _p.AddUniqueKey("defeated_gdking");
-            Thing<Location>("Crypt2", new Vector3(-60f, 0f, 0f)).m_hasInterior = true;
+            _world.Spawn<Location>("Crypt2", new Vector3(-60f, 0f, 0f)).m_hasInterior = true;
             Vector3 far = _p.transform.position + new Vector3(0f, 0f, 280f);
             Assert.False(Minimap.instance.IsExplored(far));
-            Assert.Contains("Хугін полетів на розвідку. Дивись на мапу.", Shown(() => Press("scout")));
+            Assert.Contains("Хугін полетів на розвідку. Дивись на мапу.", World.Shown(() => Press("scout")));
             Assert.True(Minimap.instance.IsExplored(far));
-            string[] back = Shown(() => Loop.Run(12f));
+            string[] back = World.Shown(() => Loop.Run(12f));
             _p.RemoveUniqueKey("defeated_gdking");
             Assert.Same(trophy.GetComponent<ItemDrop>().m_itemData.GetIcon(),
                 Minimap.instance.m_pins.Except(_pins).Single(pin => pin.m_name == "Greydwarf").m_icon);
@@ -179,7 +119,7 @@ namespace WeldaVex.Tests
             Seat(false, 3, 100f);
             int power = Power.Current(false);
             _p.SetInInterior(true);
-            Assert.Contains("Тут, під землею, Хугіну нікуди злетіти.\nВийди під небо — тоді й розвідаємо.", Shown(() => Press("scout")));
+            Assert.Contains("Тут, під землею, Хугіну нікуди злетіти.\nВийди під небо — тоді й розвідаємо.", World.Shown(() => Press("scout")));
             Assert.Equal(power, Power.Current(false));
         }
 
@@ -193,7 +133,7 @@ namespace WeldaVex.Tests
             Assert.True(zdo.GetBool("RavenWatch_Light", false));
             Assert.NotNull(_p.transform.Find("RavenWatch_Light"));
             Assert.Equal(power - 20, Power.Current(false));
-            Assert.Contains("Світляк Хугіна згас", Shown(() => Press("light")));
+            Assert.Contains("Світляк Хугіна згас", World.Shown(() => Press("light")));
             Assert.False(zdo.GetBool("RavenWatch_Light", true));
             Assert.Equal(power - 20, Power.Current(false));
         }
@@ -221,7 +161,7 @@ namespace WeldaVex.Tests
         {
             Seat(false, 5, 200f);
             Press("shadow");
-            Character enemy = Creature("Greydwarf", new Vector3(0f, 0f, 1.5f));
+            Character enemy = _world.Creature("Greydwarf", new Vector3(0f, 0f, 1.5f), ai: true);
             float health = _p.GetHealth();
             Loop.Run(4f);
             Assert.Equal(health, _p.GetHealth());
@@ -237,7 +177,7 @@ namespace WeldaVex.Tests
         {
             Seat(false, 3, 200f);
             Press("dome");
-            Creature("Greydwarf", new Vector3(0f, 0f, 1.5f));
+            _world.Creature("Greydwarf", new Vector3(0f, 0f, 1.5f), ai: true);
             float health = _p.GetHealth();
             Loop.Run(4f);
             Assert.Equal(health, _p.GetHealth());
@@ -251,11 +191,11 @@ namespace WeldaVex.Tests
         {
             Seat(false, 3, 200f);
             int power = Power.Current(false);
-            Character boss = Creature("Eikthyr", new Vector3(0f, 0f, 50f), ai: false, boss: true);
-            Assert.Contains("Біля боса Хугін купол не розкриє", Shown(() => Press("dome")));
+            Character boss = _world.Creature("Eikthyr", new Vector3(0f, 0f, 50f), boss: true);
+            Assert.Contains("Біля боса Хугін купол не розкриє", World.Shown(() => Press("dome")));
             UnityEngine.Object.Destroy(boss.gameObject);
             _p.SetInInterior(true);
-            Assert.Contains("Під землею Хугін купол не розкриє", Shown(() => Press("dome")));
+            Assert.Contains("Під землею Хугін купол не розкриє", World.Shown(() => Press("dome")));
             Assert.Equal(power, Power.Current(false));
         }
 
@@ -264,8 +204,8 @@ namespace WeldaVex.Tests
         {
             Seat(false, 5, 400f);
             Press("shadow");
-            MonsterAI boss = Creature("Eikthyr", new Vector3(0f, 0f, 10f), boss: true).GetComponent<MonsterAI>();
-            MonsterAI troll = Creature("Troll", new Vector3(0f, 0f, 10f)).GetComponent<MonsterAI>();
+            MonsterAI boss = _world.Creature("Eikthyr", new Vector3(0f, 0f, 10f), ai: true, boss: true).GetComponent<MonsterAI>();
+            MonsterAI troll = _world.Creature("Troll", new Vector3(0f, 0f, 10f), ai: true).GetComponent<MonsterAI>();
             Loop.Run(0.5f);
             Assert.Same(_p, boss.GetTargetCreature());
             Assert.Null(troll.GetTargetCreature());
@@ -282,8 +222,8 @@ namespace WeldaVex.Tests
         public void HuginsPeckFliesToTheEnemyBlindsItAndCountsTheFlight()
         {
             ItemDrop.ItemData hugin = Seat(false, 1, 100f);
-            Character enemy = Creature("Greydwarf", new Vector3(0f, 0f, 10f), health: 300f);
-            string[] shown = Shown(() => { Press("hstrike"); Loop.Run(4f); });
+            Character enemy = _world.Creature("Greydwarf", new Vector3(0f, 0f, 10f), ai: true, health: 300f);
+            string[] shown = World.Shown(() => { Press("hstrike"); Loop.Run(4f); });
             Assert.InRange(enemy.GetHealth(), 0f, 280f);
             Assert.Contains(shown, m => m.StartsWith("Удар в очі: Greydwarf −") && m.EndsWith("осліплено)"));
             Assert.False(enemy.GetComponent<MonsterAI>().CanSeeTarget(_p));
@@ -294,9 +234,9 @@ namespace WeldaVex.Tests
         public void MuninsClawsFromTheRadialTearUpToThreeEnemiesThatLimpAndBleed()
         {
             Seat(true, 1, 100f);
-            Character[] pack = Enumerable.Range(0, 4).Select(i => Creature("Neck", new Vector3(i, 0f, 8f), ai: false, health: 300f)).ToArray();
+            Character[] pack = Enumerable.Range(0, 4).Select(i => _world.Creature("Neck", new Vector3(i, 0f, 8f), health: 300f)).ToArray();
             int seen = MessageHud.Shown.Count;
-            Radial("Ворони", "Кігті");
+            World.Radial("Ворони", "Кігті");
             Loop.Run(4f);
             Character[] torn = pack.Where(c => c.GetHealth() < 300f).ToArray();
             Assert.Equal(3, torn.Length);
@@ -312,11 +252,11 @@ namespace WeldaVex.Tests
         {
             ItemDrop.ItemData hugin = Seat(false, 1, 200f);
             hugin.m_customData["RavenWatch_strikes"] = "4";
-            Assert.Contains(Shown(() => { Press("hstrike"); Loop.Run(10f); }), m => m.StartsWith("Удар в очі: нікого в межах 30 м"));
+            Assert.Contains(World.Shown(() => { Press("hstrike"); Loop.Run(10f); }), m => m.StartsWith("Удар в очі: нікого в межах 30 м"));
             Assert.Equal("4", hugin.m_customData["RavenWatch_strikes"]);
             RavenSkills.ResetCooldowns();
-            Creature("Greydwarf", new Vector3(0f, 0f, 10f), ai: false);
-            Assert.Contains("Хугін: вишкіл 2-го рівня! Удар сильніший.", Shown(() => Press("hstrike")));
+            _world.Creature("Greydwarf", new Vector3(0f, 0f, 10f));
+            Assert.Contains("Хугін: вишкіл 2-го рівня! Удар сильніший.", World.Shown(() => Press("hstrike")));
             Assert.Equal("5", hugin.m_customData["RavenWatch_strikes"]);
             Loop.Run(4f);
         }
@@ -325,10 +265,10 @@ namespace WeldaVex.Tests
         public void ABossKilledWithTheRavenOnTheShoulderStrengthensItsStrike()
         {
             ItemDrop.ItemData hugin = Seat(false, 1, 100f);
-            Character boss = Creature("Eikthyr", new Vector3(0f, 0f, 20f), ai: false, boss: true, health: 500f);
+            Character boss = _world.Creature("Eikthyr", new Vector3(0f, 0f, 20f), boss: true, health: 500f);
             Loop.Run(1f);
             boss.Damage(new HitData(1000f));
-            Assert.Contains("Хугін: удар сильнішає — 20 → 45", Shown(() => Loop.Run(8f)));
+            Assert.Contains("Хугін: удар сильнішає — 20 → 45", World.Shown(() => Loop.Run(8f)));
             Assert.Equal("Eikthyr", hugin.m_customData["RavenWatch_bossesSeen"]);
         }
 
@@ -336,8 +276,8 @@ namespace WeldaVex.Tests
         public void MuninsScreamStaggersTheEnemiesNearbyAndSendsThemRunning()
         {
             Seat(true, 2, 100f);
-            Character near = Creature("Greydwarf", new Vector3(0f, 0f, 3f));
-            Character far = Creature("Greydwarf", new Vector3(0f, 0f, 12f), ai: false);
+            Character near = _world.Creature("Greydwarf", new Vector3(0f, 0f, 3f), ai: true);
+            Character far = _world.Creature("Greydwarf", new Vector3(0f, 0f, 12f));
             Press("scream");
             Assert.True(near.IsStaggering());
             Assert.False(far.IsStaggering());
@@ -349,7 +289,7 @@ namespace WeldaVex.Tests
         public void MuninsScreamAtNobodyIsNotedInTheCorner()
         {
             Seat(true, 2, 100f);
-            Assert.Contains("Мунін накричав на порожнечу", Shown(() => Press("scream")));
+            Assert.Contains("Мунін накричав на порожнечу", World.Shown(() => Press("scream")));
         }
 
         [Fact]
@@ -401,44 +341,44 @@ namespace WeldaVex.Tests
         {
             Seat(true, 4, 200f);
             int power = Power.Current(true);
-            Assert.Contains("Ти й так цілий, нема чого латати", Shown(() => Press("heal")));
+            Assert.Contains("Ти й так цілий, нема чого латати", World.Shown(() => Press("heal")));
             Assert.Equal(power, Power.Current(true));
         }
 
         [Fact]
         public void AGiftSaysWhyWhenHuginIsNotThereIsAsleepAwayOrNotYetTrusted()
         {
-            Assert.Contains("Хугін зараз не на тобі", Shown(() => Press("scout")));
+            Assert.Contains("Хугін зараз не на тобі", World.Shown(() => Press("scout")));
             ItemDrop.ItemData hugin = _world.Buy("RavenWatch_Hugin");
             _p.UseItem(_p.GetInventory(), hugin, true);
             Loop.Run(1f);
-            Assert.Contains("Хугін ще летить до тебе", Shown(() => Press("scout")));
+            Assert.Contains("Хугін ще летить до тебе", World.Shown(() => Press("scout")));
             Loop.Run(12f);
-            Assert.Contains(Shown(() => Press("scout")), m => m.StartsWith("Хугін спить і тебе не чує.\nПринеси "));
+            Assert.Contains(World.Shown(() => Press("scout")), m => m.StartsWith("Хугін спить і тебе не чує.\nПринеси "));
             Trust.SetLevel(hugin, 1, 0f);
-            Assert.Contains("Світло Хугіна: відкриється на 2-му рівні довіри", Shown(() => Press("light")));
+            Assert.Contains("Світло Хугіна: відкриється на 2-му рівні довіри", World.Shown(() => Press("light")));
             hugin.m_customData["RavenWatch_awayUntil"] = (WorldTime.Now + 120.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            Assert.Contains(Shown(() => Press("thought")), m => m.StartsWith("Хугін ще тебе соромиться й відлетів.\nПовернеться за "));
+            Assert.Contains(World.Shown(() => Press("thought")), m => m.StartsWith("Хугін ще тебе соромиться й відлетів.\nПовернеться за "));
         }
 
         [Fact]
         public void AGiftWaitsWhileHuginIsBusyAndForItsCooldownAndStrength()
         {
             ItemDrop.ItemData hugin = Seat(false, 3, 200f);
-            Creature("Greydwarf", new Vector3(0f, 0f, 10f), ai: false);
+            _world.Creature("Greydwarf", new Vector3(0f, 0f, 10f));
             Press("hstrike");
-            Assert.Contains("Хугін в атаці — зараз повернеться", Shown(() => Press("thought")));
+            Assert.Contains("Хугін в атаці — зараз повернеться", World.Shown(() => Press("thought")));
             Loop.Run(5f);
-            Assert.Contains(Shown(() => Press("hstrike")), m => m.StartsWith("Хугін ще переводить подих. Зачекай "));
+            Assert.Contains(World.Shown(() => Press("hstrike")), m => m.StartsWith("Хугін ще переводить подих. Зачекай "));
             Assert.True(_p.m_customData.ContainsKey("RavenWatch_cd_hstrike"));
             Press("dome");
-            Assert.Contains("Хугін тримає над тобою купол.\nНатисни «Під крилом» ще раз — і він повернеться.", Shown(() => Press("thought")));
+            Assert.Contains("Хугін тримає над тобою купол.\nНатисни «Під крилом» ще раз — і він повернеться.", World.Shown(() => Press("thought")));
             Press("dome");
             Power.SetValue(hugin, 10f);
-            Assert.Contains("Хугін знесилений: 10/20 сили.\nДай йому перепочити, сили прийдуть.", Shown(() => Press("light")));
+            Assert.Contains("Хугін знесилений: 10/20 сили.\nДай йому перепочити, сили прийдуть.", World.Shown(() => Press("light")));
             Power.SetValue(hugin, 200f);
             Press("scout");
-            Assert.Contains(Shown(() => Press("thought")), m => m.StartsWith("Хугін на розвідці.\nПовернеться за "));
+            Assert.Contains(World.Shown(() => Press("thought")), m => m.StartsWith("Хугін на розвідці.\nПовернеться за "));
             Loop.Run(45f);
         }
     }

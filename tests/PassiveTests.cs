@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -12,30 +10,19 @@ namespace WeldaVex.Tests
     {
         private readonly World world;
         private readonly float runSpeed;
-        private readonly List<GameObject> spawned = new List<GameObject>();
-        private readonly Dictionary<ConfigEntryBase, object> settings = new Dictionary<ConfigEntryBase, object>();
 
         public PassiveTests(World world)
         {
             this.world = world;
-            RavenSkills.ResetCooldowns();
             runSpeed = Me.m_runSpeed;
             Me.m_runSpeed = 0f;
-            Me.SetHealth(Me.GetMaxHealth());
         }
 
         public void Dispose()
         {
-            StrengthTests.Restore(settings);
-            foreach (GameObject go in spawned) UnityEngine.Object.Destroy(go);
-            if (Me.IsDead()) Revive();
             Me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
             Me.m_runSpeed = runSpeed;
-            Me.AddStamina(Me.GetMaxStamina());
-            Me.SetHealth(Me.GetMaxHealth());
-            Me.GetSEMan().RemoveAllStatusEffects();
             world.Clear();
-            RavenSkills.ResetCooldowns();
             ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoCraftCost.ToString());
         }
 
@@ -45,13 +32,11 @@ namespace WeldaVex.Tests
 
         private static void Away(ItemDrop.ItemData raven, bool away) => StrengthTests.Away(raven, away);
 
-        private void Setting(string key, object value) => StrengthTests.Setting(settings, "5. Raven items", key, value);
+        private static void Setting(string key, object value) => World.Set("5. Raven items", key, value);
 
-        private Character Foe(Vector3 offset) => StrengthTests.Creature(spawned, Me.transform.position + offset);
+        private Character Foe(Vector3 offset) => world.Creature("$enemy_greydwarf", offset, health: 50f);
 
-        private void Hurt(float damage) => StrengthTests.Hit(Me, damage, null);
-
-        private void Revive() => StrengthTests.Revive(Me);
+        private void Hurt(float damage) => World.Hit(Me, damage);
 
         private void Run(bool run, float seconds)
         {
@@ -158,7 +143,7 @@ namespace WeldaVex.Tests
                 }
                 Hurt(100f);
                 Assert.True(Me.IsDead(), why);
-                Revive();
+                world.Revive();
             }
             Assert.Contains("Хугін знесилений: 40/50 сили.\nДай йому перепочити, сили прийдуть.", World.MessagesSince(shown));
         }
@@ -188,7 +173,7 @@ namespace WeldaVex.Tests
         private float Swing()
         {
             Character foe = Foe(Vector3.forward * 2f);
-            StrengthTests.Hit(foe, 10f, Me);
+            World.Hit(foe, 10f, Me);
             return 50f - foe.GetHealth();
         }
 
@@ -241,7 +226,7 @@ namespace WeldaVex.Tests
             Assert.True(hugin.m_equipped);
 
             int shown = MessageHud.Shown.Count;
-            Revive();
+            world.Revive();
             Loop.Run(6f);
             Assert.Contains("Вірність!\nХугін не пішов у могилу — летить до тебе.", World.MessagesSince(shown));
             Assert.True(Has("RavenWatch_LoyalH"));
@@ -260,10 +245,10 @@ namespace WeldaVex.Tests
                 Hurt(100f);
                 Assert.Equal(why == "world", munin.m_equipped);
                 Assert.Equal(why == "world", Me.GetInventory().ContainsItem(munin));
-                Revive();
+                world.Revive();
                 Loop.Run(6f);
                 ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoCraftCost.ToString());
-                world.Clear();
+                world.Unseat();
             }
             Assert.DoesNotContain(World.MessagesSince(shown), s => s.StartsWith("Впертість!"));
         }

@@ -4,70 +4,30 @@ using System.Globalization;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace WeldaVex.Tests
 {
-    /// <summary>What the raven item and trust tests share: settings, world time, spawned things, clicks and reads.</summary>
-    internal sealed class ItemsKit : IDisposable
+    /// <summary>What the raven item and trust tests share: right clicks and reads of the player and his bag.</summary>
+    internal sealed class ItemsKit
     {
         private readonly World _world;
-        private readonly List<(ConfigEntryBase entry, object old)> _settings = new List<(ConfigEntryBase, object)>();
-        private readonly double _netOffset = ZNet.instance.GetTimeSeconds() - Time.timeAsDouble;
-        private readonly List<GameObject> _spawned = new List<GameObject>();
-        private readonly Vector3 _home;
-        private readonly bool _guide = Guide.Enabled;
 
-        // The Guide raven is left out: buying and waking ravens would queue its stages for later tests.
         public ItemsKit(World world)
         {
             _world = world;
-            _home = world.Player.transform.position;
-            Guide.Enabled = false;
         }
 
         public Player P => _world.Player;
 
-        public void Set(string section, string key, object value)
-        {
-            ConfigEntryBase e = Plugin.Instance.Config[new ConfigDefinition(section, key)];
-            _settings.Add((e, e.BoxedValue));
-            e.BoxedValue = value;
-        }
-
-        /// <summary>Moves the world clock on (game days, sulks, away times), not the frames.</summary>
-        public static void Jump(double seconds)
-        {
-            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
-            Loop.Run(2f);
-        }
-
         public static int Today => EnvMan.instance.GetDay();
-
-        public T Spawn<T>(string name, Vector3 offset) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.position = P.transform.position + offset;
-            _spawned.Add(go);
-            return go.AddComponent<T>();
-        }
 
         /// <summary>A right click on the item in the bag.</summary>
         public void RightClick(ItemDrop.ItemData item)
         {
             P.UseItem(P.GetInventory(), item, true);
             Loop.Run(0.6f);
-        }
-
-        /// <summary>The centre and corner messages the action brought.</summary>
-        public static string[] Shown(Action act)
-        {
-            int m = MessageHud.Shown.Count;
-            act();
-            return World.MessagesSince(m);
         }
 
         /// <summary>The lines over the player's head now.</summary>
@@ -77,47 +37,8 @@ namespace WeldaVex.Tests
 
         public int Zdo(string key) => P.GetComponent<ZNetView>().GetZDO().GetInt(key, 0);
 
-        public static string Data(ItemDrop.ItemData item, string key) => item.m_customData.TryGetValue(key, out string v) ? v : null;
-
         public int Count(string prefab) =>
             P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
-        /// <summary>Opens the Book of ravens with its key and turns to the tab.</summary>
-        public void OpenBook(string tab)
-        {
-            RavenKeys.Set(RavenKeys.BookId, new KeyboardShortcut(KeyCode.B));
-            Input.Press(KeyCode.B);
-            Loop.Run(0.1f);
-            Input.Release(KeyCode.B);
-            Loop.Run(0.1f);
-            Click(tab);
-        }
-
-        /// <summary>Clicks the first shown button with this caption.</summary>
-        public static void Click(string caption)
-        {
-            UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-                .First(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<TMP_Text>(true)?.text == caption)
-                .onClick.Invoke();
-        }
-
-        public void Dispose()
-        {
-            RavenBook.Close();
-            RavenKeys.ClearAll();
-            foreach (GameObject go in _spawned) if (go != null) UnityEngine.Object.Destroy(go);
-            for (int i = _settings.Count - 1; i >= 0; i--) _settings[i].entry.BoxedValue = _settings[i].old;
-            ZNet.instance.SetNetTime(Time.timeAsDouble + _netOffset);
-            P.transform.position = _home;
-            P.SetInShelter(false);
-            P.SetInInterior(false);
-            P.SetWaterLevel(-10000f);
-            P.SetSleeping(false);
-            if (P.IsDead()) P.OnSpawned();
-            P.SetHealth(P.GetMaxHealth());
-            _world.Clear();
-            Guide.Enabled = _guide;
-        }
     }
 
     [Collection("world")]
@@ -138,7 +59,10 @@ namespace WeldaVex.Tests
         public void Dispose()
         {
             _undo();
-            kit.Dispose();
+            P.SetInShelter(false);
+            P.SetWaterLevel(-10000f);
+            P.SetSleeping(false);
+            world.Clear();
         }
 
         private static Transform Bird(Player p, bool munin) =>
@@ -171,7 +95,7 @@ namespace WeldaVex.Tests
             ItemDrop.ItemData stone = world.Buy("RavenWatch_FateStone");
             kit.RightClick(hugin);
             hugin.m_customData["RavenWatch_bonus"] = "gone=0";
-            string[] shown = ItemsKit.Shown(() => kit.RightClick(stone));
+            string[] shown = World.Shown(() => kit.RightClick(stone));
             Assert.StartsWith("Камінь долі розсипався.\nХугін: ", Assert.Single(shown));
             Assert.NotEqual("gone=0", hugin.m_customData["RavenWatch_bonus"]);
             Assert.DoesNotContain(stone, P.GetInventory().GetAllItems());
@@ -182,7 +106,7 @@ namespace WeldaVex.Tests
         {
             world.Buy("RavenWatch_Hugin");
             ItemDrop.ItemData stone = world.Buy("RavenWatch_FateStone");
-            Assert.Equal(new[] { "Камінь долі мовчить.\nСпершу посади ворона на плече." }, ItemsKit.Shown(() => kit.RightClick(stone)));
+            Assert.Equal(new[] { "Камінь долі мовчить.\nСпершу посади ворона на плече." }, World.Shown(() => kit.RightClick(stone)));
             Assert.Contains(stone, P.GetInventory().GetAllItems());
         }
 
@@ -225,9 +149,9 @@ namespace WeldaVex.Tests
             kit.RightClick(hugin);
             Assert.True(hugin.m_equipped);
             Assert.False(P.IsItemEquiped(hugin));
-            Assert.Equal(new[] { "Хугін сумно злетів з плеча.\nНе сяде ще 30 хв." }, ItemsKit.Shown(() => kit.RightClick(hugin)));
+            Assert.Equal(new[] { "Хугін сумно злетів з плеча.\nНе сяде ще 30 хв." }, World.Shown(() => kit.RightClick(hugin)));
             Assert.False(hugin.m_equipped);
-            Assert.StartsWith("Хугін ще сумує.\nСяде через ", Assert.Single(ItemsKit.Shown(() => kit.RightClick(hugin))));
+            Assert.StartsWith("Хугін ще сумує.\nСяде через ", Assert.Single(World.Shown(() => kit.RightClick(hugin))));
             Assert.False(hugin.m_equipped);
             Assert.Contains("образа минула", World.Console("raven ready").Single());
             kit.RightClick(hugin);
@@ -242,7 +166,7 @@ namespace WeldaVex.Tests
             kit.RightClick(munin);
             Assert.True(munin.m_equipped);
             ItemDrop.ItemData second = world.Buy("RavenWatch_Hugin");
-            Assert.Equal(new[] { "На правому плечі вже сидить Хугін.\nДвом там тісно." }, ItemsKit.Shown(() => kit.RightClick(second)));
+            Assert.Equal(new[] { "На правому плечі вже сидить Хугін.\nДвом там тісно." }, World.Shown(() => kit.RightClick(second)));
             Assert.False(second.m_equipped);
         }
 
@@ -251,7 +175,7 @@ namespace WeldaVex.Tests
         {
             ItemDrop.ItemData hugin = world.Seat(false, 1);
             hugin.m_customData["RavenWatch_awayUntil"] = (ZNet.instance.GetTimeSeconds() + 300).ToString(CultureInfo.InvariantCulture);
-            Assert.Equal(new[] { "Хугіна нема на плечі — образи не буде." }, ItemsKit.Shown(() => kit.RightClick(hugin)));
+            Assert.Equal(new[] { "Хугіна нема на плечі — образи не буде." }, World.Shown(() => kit.RightClick(hugin)));
             Assert.False(P.m_customData.ContainsKey("RavenWatch_seatHugin"));
             kit.RightClick(hugin);
             Assert.True(hugin.m_equipped);
@@ -261,7 +185,7 @@ namespace WeldaVex.Tests
         public void DyingTakesTheRavenOffWithoutASulkAndTheGraveGivesHimBackToTheShoulder()
         {
             ItemDrop.ItemData hugin = world.Seat(false, 2);
-            string[] shown = ItemsKit.Shown(() =>
+            string[] shown = World.Shown(() =>
             {
                 P.Damage(new HitData(P.GetMaxHealth() * 2f));
                 Loop.Run(1f);
@@ -274,7 +198,7 @@ namespace WeldaVex.Tests
             P.OnSpawned();
             P.SetHealth(P.GetMaxHealth());
             P.GetInventory().AddItem(hugin);
-            Loop.Run(1f);
+            Loop.Run(2f);
             Assert.True(hugin.m_equipped);
             Assert.Equal(1, kit.Zdo("RavenWatch_Shoulder"));
         }
@@ -292,7 +216,7 @@ namespace WeldaVex.Tests
             P.m_customData["RavenWatch_shoulderItems"] = saved.GetBase64();
             world.Give("Torch", P.GetInventory().GetEmptySlots());
 
-            string[] shown = ItemsKit.Shown(() =>
+            string[] shown = World.Shown(() =>
             {
                 P.EquipInventoryItems();
                 Loop.Run(1f);
@@ -410,9 +334,9 @@ namespace WeldaVex.Tests
         private void Outings()
         {
             world.Seat(false, 3).m_customData["RavenWatch_fedDay"] = ItemsKit.Today.ToString();
-            kit.Set("5. Raven items", "Raven outings chance percent", 100f);
-            kit.Set("5. Raven items", "Raven outings check from minutes", 5f);
-            kit.Set("5. Raven items", "Raven outings check to minutes", 5f);
+            World.Set("5. Raven items", "Raven outings chance percent", 100f);
+            World.Set("5. Raven items", "Raven outings check from minutes", 5f);
+            World.Set("5. Raven items", "Raven outings check to minutes", 5f);
         }
 
         // The director looks on the next frame; what it decided is read before the next tick could call a raven back.
@@ -499,9 +423,9 @@ namespace WeldaVex.Tests
             ItemDrop.ItemData hugin = world.Seat(false, 3);
             Traverse.Create(typeof(Backup)).Field("_nextSave").SetValue(-1f);
             Loop.Run(3f);
-            string id = ItemsKit.Data(hugin, "RavenWatch_id");
+            string id = World.Data(hugin, "RavenWatch_id");
             Assert.Matches("^[0-9a-f]{12}$", id);
-            Assert.Equal("1", ItemsKit.Data(hugin, "RavenWatch_gen"));
+            Assert.Equal("1", World.Data(hugin, "RavenWatch_gen"));
             Assert.Equal("1", P.m_customData["RavenWatch_gen_" + id]);
             Assert.StartsWith("h;", P.m_customData["RavenWatch_copy_" + id]);
             Assert.Equal(hugin.m_customData, Copy(id));
@@ -523,16 +447,16 @@ namespace WeldaVex.Tests
             dupe.m_equipped = false;
             P.GetInventory().AddItem(dupe);
             string echo = "Цей ворон був лише відлунням:\nсправжнього повернули біля каменів. Лишилось пір'я.";
-            Assert.Equal(new[] { echo }, ItemsKit.Shown(() => Loop.Run(3f)));
+            Assert.Equal(new[] { echo }, World.Shown(() => Loop.Run(3f)));
             Assert.DoesNotContain(dupe, P.GetInventory().GetAllItems());
             Assert.True(hugin.m_equipped);
             Assert.Equal(3, kit.Count("Feathers"));
 
             // brought back at the stones in another world: this one is the older generation now
-            string key = "rw_" + ItemsKit.Data(hugin, "RavenWatch_id") + "_g2";
+            string key = "rw_" + World.Data(hugin, "RavenWatch_id") + "_g2";
             ZoneSystem.instance.SetGlobalKey(key);
             _undo += () => ZoneSystem.instance.RemoveGlobalKey(key);
-            Assert.Equal(new[] { echo }, ItemsKit.Shown(() => Loop.Run(3f)));
+            Assert.Equal(new[] { echo }, World.Shown(() => Loop.Run(3f)));
             Assert.DoesNotContain(hugin, P.GetInventory().GetAllItems());
             Assert.Equal(0, kit.Zdo("RavenWatch_Shoulder"));
             Assert.False(P.m_customData.ContainsKey("RavenWatch_seatHugin"));

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BepInEx.Configuration;
@@ -12,25 +11,17 @@ namespace WeldaVex.Tests
     public sealed class StrengthTests : IDisposable
     {
         private readonly World world;
-        private readonly List<GameObject> spawned = new List<GameObject>();
-        private readonly Dictionary<ConfigEntryBase, object> settings = new Dictionary<ConfigEntryBase, object>();
         private long character;
 
         public StrengthTests(World world)
         {
             this.world = world;
-            world.Player.SetHealth(world.Player.GetMaxHealth());
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.5f;
         }
 
         public void Dispose()
         {
-            Restore(settings);
-            foreach (GameObject go in spawned) UnityEngine.Object.Destroy(go);
-            if (world.Player.IsDead()) Revive(world.Player);
-            world.Player.SetHealth(world.Player.GetMaxHealth());
-            world.Player.GetSEMan().RemoveAllStatusEffects();
             world.Clear();
             if (character != 0) Me.SetPlayerID(character, Me.GetPlayerName());
             EnvMan.instance.m_debugTimeOfDay = false;
@@ -43,76 +34,23 @@ namespace WeldaVex.Tests
             return float.Parse(raven.m_customData["RavenWatch_power"], CultureInfo.InvariantCulture);
         }
 
-        internal static void Setting(Dictionary<ConfigEntryBase, object> saved, string section, string key, object value)
-        {
-            ConfigEntryBase e = Plugin.Instance.Config[new ConfigDefinition(section, key)];
-            if (!saved.ContainsKey(e)) saved[e] = e.BoxedValue;
-            e.BoxedValue = value;
-        }
-
-        internal static void Restore(Dictionary<ConfigEntryBase, object> saved)
-        {
-            foreach (var s in saved) s.Key.BoxedValue = s.Value;
-        }
-
-        private void Setting(string section, string key, object value) => Setting(settings, section, key, value);
-
         internal static void Away(ItemDrop.ItemData raven, bool away)
         {
             if (away) raven.m_customData["RavenWatch_awayUntil"] = (ZNet.instance.GetTimeSeconds() + 600).ToString("R", CultureInfo.InvariantCulture);
             else raven.m_customData.Remove("RavenWatch_awayUntil");
         }
 
-        private T Spawn<T>(string name, Vector3 offset) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.position = Me.transform.position + offset;
-            spawned.Add(go);
-            return go.AddComponent<T>();
-        }
-
-        internal static Character Creature(List<GameObject> spawned, Vector3 at, bool boss = false)
-        {
-            var go = new GameObject(boss ? "Eikthyr" : "Greydwarf");
-            go.transform.position = at;
-            go.AddComponent<ZNetView>();
-            var c = go.AddComponent<Humanoid>();
-            c.m_name = boss ? "$enemy_eikthyr" : "$enemy_greydwarf";
-            c.m_health = 50f;
-            c.m_boss = boss;
-            spawned.Add(go);
-            return c;
-        }
-
-        private Character Creature(Vector3 offset, bool boss = false) => Creature(spawned, Me.transform.position + offset, boss);
-
-        // With no attacker the hit is a fall.
-        internal static void Hit(Character target, float damage, Character attacker)
-        {
-            var hit = new HitData { m_damage = { m_damage = damage } };
-            if (attacker != null) hit.SetAttacker(attacker);
-            else hit.m_hitType = HitData.HitType.Fall;
-            target.Damage(hit);
-        }
-
         private void Kill(bool boss = false)
         {
-            Hit(Creature(Vector3.forward * 3f, boss), 1000f, Me);
+            World.Hit(world.Creature(boss ? "$enemy_eikthyr" : "$enemy_greydwarf", Vector3.forward * 3f, boss: boss, health: 50f), 1000f, Me);
         }
 
         private void Read(string label, Vector3 offset)
         {
-            var stone = Spawn<RuneStone>("RuneStone", offset);
+            var stone = world.Spawn<RuneStone>("RuneStone", offset);
             stone.m_label = label;
             stone.m_text = "Руни " + label;
             stone.Interact(Me, false, false);
-        }
-
-        // The stand-in has no respawn: the same player comes back to life.
-        internal static void Revive(Player p)
-        {
-            p.OnSpawned(false);
-            p.SetHealth(p.GetMaxHealth());
         }
 
         private string[] Notes(int since)
@@ -146,17 +84,11 @@ namespace WeldaVex.Tests
             var munin = world.Seat(true, 2);
             Power.SetValue(hugin, 5f);
             Power.SetValue(munin, 5f);
-            Setting("6. Keys", "Hugin light", new KeyboardShortcut(KeyCode.F7));
-            Setting("6. Keys", "Munin scream", new KeyboardShortcut(KeyCode.F8));
+            World.Set("6. Keys", "Hugin light", new KeyboardShortcut(KeyCode.F7));
+            World.Set("6. Keys", "Munin scream", new KeyboardShortcut(KeyCode.F8));
             int shown = MessageHud.Shown.Count;
 
-            foreach (KeyCode key in new[] { KeyCode.F7, KeyCode.F8 })
-            {
-                Input.Press(key);
-                Loop.Run(0.1f);
-                Input.Release(key);
-                Loop.Run(0.1f);
-            }
+            foreach (KeyCode key in new[] { KeyCode.F7, KeyCode.F8 }) World.Tap(key);
 
             string[] said = World.MessagesSince(shown);
             Assert.Contains("Хугін знесилений: 5/20 сили.\nДай йому перепочити, сили прийдуть.", said);
@@ -195,15 +127,15 @@ namespace WeldaVex.Tests
         [Fact]
         public void ADeathPaysMuninOnlyOnceInTheWindow()
         {
-            Setting("5. Raven items", "Ravens stay after death chance", 0f);
+            World.Set("5. Raven items", "Ravens stay after death chance", 0f);
             foreach (float paid in new[] { 40f, 0f })
             {
                 var munin = world.Seat(true, 1, 50f);
                 float m = Strength(munin);
-                Hit(Me, 1000f, null);
+                World.Hit(Me, 1000f);
                 Assert.True(Me.IsDead());
                 Assert.Equal(m + paid, Strength(munin));
-                Revive(Me);
+                world.Revive();
             }
             Me.m_customData.Remove("RavenWatch_deathPower");
         }
@@ -211,6 +143,9 @@ namespace WeldaVex.Tests
         [Fact]
         public void LearningPaysHuginFiveAThingAndTwentyAMinuteAndSkillsApart()
         {
+            // Early in a day, so no new day pays in between.
+            double day = EnvMan.instance.m_dayLengthSec;
+            World.Clock((Math.Floor(ZNet.instance.GetTimeSeconds() / day) + 1) * day);
             var hugin = world.Seat(false, 3, 50f);
             Loop.Run(61f);
             float h = Strength(hugin);
@@ -242,7 +177,7 @@ namespace WeldaVex.Tests
             var hugin = world.Seat(false, 3, 50f);
             var munin = world.Seat(true, 3, 50f);
             float h = Strength(hugin), m = Strength(munin);
-            var vegvisir = Spawn<Vegvisir>("Vegvisir", Vector3.right * -40f);
+            var vegvisir = world.Spawn<Vegvisir>("Vegvisir", Vector3.right * -40f);
             vegvisir.m_locations.Add(new Vegvisir.VegvisirLocation { m_locationName = "Eikthyrnir" + Guid.NewGuid().ToString("N") });
 
             vegvisir.Interact(Me, false, false);
@@ -294,8 +229,7 @@ namespace WeldaVex.Tests
             Me.m_customData["RavenWatch_places"] = Me.m_customData["RavenWatch_places"].Replace("|biome:DeepNorth|", "|");
             int shown = MessageHud.Shown.Count;
 
-            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_dayLengthSec);
-            Loop.Run(2f);
+            World.Jump(EnvMan.instance.m_dayLengthSec);
             Assert.Equal(h + 10f, Strength(hugin));
             Assert.Equal(m + 10f, Strength(munin));
 
@@ -332,16 +266,16 @@ namespace WeldaVex.Tests
         {
             var munin = world.Seat(true, 1, 50f);
             float m = Strength(munin);
-            Character foe = Creature(Vector3.forward * 2f);
+            Character foe = world.Creature("$enemy_greydwarf", Vector3.forward * 2f, health: 50f);
 
             GameObject shield = Host.MakeItem("ShieldWood", ItemDrop.ItemData.ItemType.Shield, 1);
             shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_timedBlockBonus = 2f;
             Me.GetInventory().AddItem(shield, 1);
             Me.UseItem(null, Me.GetInventory().GetAllItems().Last(), true);
             Me.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false);
-            Hit(Me, 5f, foe);
+            World.Hit(Me, 5f, foe);
             Loop.Run(1f);
-            Hit(Me, 5f, foe);
+            World.Hit(Me, 5f, foe);
             Me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
             Assert.Equal(m + 2f, Strength(munin));
 
@@ -356,7 +290,7 @@ namespace WeldaVex.Tests
                 Me.Pickup(UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab(loot), Me.transform.position, Quaternion.identity));
             Assert.Equal(m + 5f, Strength(munin));
 
-            Hit(Me, 20f, foe);
+            World.Hit(Me, 20f, foe);
             Assert.Equal(m + 6f, Strength(munin));
         }
 
@@ -368,7 +302,7 @@ namespace WeldaVex.Tests
 
             foreach (bool nest in new[] { true, false })
             {
-                var piece = Spawn<Destructible>(nest ? "Spawner_GreydwarfNest" : "Rock", Vector3.forward * 4f);
+                var piece = world.Spawn<Destructible>(nest ? "Spawner_GreydwarfNest" : "Rock", Vector3.forward * 4f);
                 if (nest) piece.gameObject.AddComponent<SpawnArea>();
                 var hit = new HitData { m_damage = { m_damage = 10f } };
                 hit.SetAttacker(Me);
@@ -385,27 +319,11 @@ namespace WeldaVex.Tests
             }
             Assert.Equal(m + 25f, Strength(munin));
 
-            Setting("1. Visits", "Enabled", false);
-            Hit(Me, Me.GetMaxHealth() * 0.9f, null);
+            World.Set("1. Visits", "Enabled", false);
+            World.Hit(Me, Me.GetMaxHealth() * 0.9f);
             Loop.Run(14f);
             Assert.False(Me.IsDead());
             Assert.Equal(m + 35f, Strength(munin));
-        }
-
-        private static void Radial(params string[] names)
-        {
-            Valheim.UI.RadialBase wheel = Hud.instance.m_radialMenu;
-            wheel.Open(Hud.instance.m_config);
-            foreach (string name in names)
-            {
-                int i = 0;
-                for (wheel.Select(0); wheel.Selected != null && wheel.Selected.Name != name;) wheel.Select(++i);
-                Assert.NotNull(wheel.Selected);
-                Input.Press(KeyCode.Mouse0);
-                Loop.Frame();
-                Input.Release(KeyCode.Mouse0);
-                Loop.Frame();
-            }
         }
 
         // A character of its own, so no stage queued by another test comes first.
@@ -413,7 +331,8 @@ namespace WeldaVex.Tests
         {
             character = Me.GetPlayerID();
             Me.SetPlayerID(character + 1000000, Me.GetPlayerName());
-            Setting("1. Visits", "Enabled", false);
+            Guide.Enabled = true;
+            World.Set("1. Visits", "Enabled", false);
             Me.m_customData.Remove("WeldaVex.guideDone");
             Me.m_customData.Remove("WeldaVex.guideWait");
             Plugin.Instance.RemoveOurTexts();
@@ -468,13 +387,13 @@ namespace WeldaVex.Tests
             hugin.m_customData["RavenWatch_satAt"] = (ZNet.instance.GetTimeSeconds() - 480).ToString("R", CultureInfo.InvariantCulture);
             int shown = MessageHud.Shown.Count;
 
-            Radial("Ворони", "Накази", "Лети поруч (Хугін)");
+            World.Radial("Ворони", "Накази", "Лети поруч (Хугін)");
             Assert.Contains("Хугін: лети поруч — голодний — не полетить", World.MessagesSince(shown));
             Assert.Equal(Me.GetMaxHealth() - 10f, Me.GetHealth());
 
             hugin.m_customData["RavenWatch_sat"] = "60";
-            Radial("Ворони", "Накази", "Лети поруч (Хугін)");
-            Radial("Ворони", "Накази", "Обидва — до мене");
+            World.Radial("Ворони", "Накази", "Лети поруч (Хугін)");
+            World.Radial("Ворони", "Накази", "Обидва — до мене");
             Assert.Contains("Хугін: лечу поруч", World.MessagesSince(shown));
             Assert.Contains("Хугін: «Лети поруч» — повертаюсь на плече", World.MessagesSince(shown));
         }

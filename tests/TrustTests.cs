@@ -22,13 +22,13 @@ namespace WeldaVex.Tests
         public void Dispose()
         {
             P.m_customData.Remove("RavenWatch_trader_Hildir");
-            kit.Dispose();
+            world.Clear();
         }
 
         // A boss's Sacrificial stone near the player, with its trophy hung by the player.
         private ItemStand Stone(string trophy)
         {
-            BossStone stone = kit.Spawn<BossStone>("BossStone_" + trophy, Vector3.forward * 6f);
+            BossStone stone = world.Spawn<BossStone>("BossStone_" + trophy, Vector3.forward * 6f);
             ItemStand stand = stone.gameObject.AddComponent<ItemStand>();
             stand.m_supportedItems.Add(ObjectDB.instance.GetItemPrefab(trophy).GetComponent<ItemDrop>());
             stone.m_itemStand = stand;
@@ -40,17 +40,17 @@ namespace WeldaVex.Tests
         private static void Mark(ItemDrop.ItemData item, string key, object value) =>
             item.m_customData["RavenWatch_" + key] = Convert.ToString(value, CultureInfo.InvariantCulture);
 
-        private static string Trusted(ItemDrop.ItemData item) => ItemsKit.Data(item, "RavenWatch_trust");
+        private static string Trusted(ItemDrop.ItemData item) => World.Data(item, "RavenWatch_trust");
 
         private static string AwayFor(double seconds) => (ZNet.instance.GetTimeSeconds() + seconds).ToString("R", CultureInfo.InvariantCulture);
 
-        private static string Only(string caption) => Assert.Single(ItemsKit.Shown(() => ItemsKit.Click(caption)));
+        private static string Only(string caption) => Assert.Single(World.Shown(() => World.Click(caption)));
 
         // A talk with Hildir, a deed of the peaceful side once a game day.
         private void VisitHildir()
         {
             P.m_customData.Remove("RavenWatch_trader_Hildir");
-            Trader hildir = kit.Spawn<Trader>("Hildir", Vector3.right * 3f);
+            Trader hildir = world.Spawn<Trader>("Hildir", Vector3.right * 3f);
             hildir.m_name = "Hildir";
             hildir.Interact(P, false, false);
             StoreGui.instance.Hide();
@@ -62,11 +62,11 @@ namespace WeldaVex.Tests
             ItemDrop.ItemData hugin = world.Seat(false, 2);
             Trust.SetLevel(hugin, 2, 50f);
             world.Give("Raspberry", 2);
-            kit.OpenBook("Довіра");
+            World.OpenBook("Довіра");
             Assert.Equal("Хугін з'їв: $item_raspberry. Довіра +5.", Only("Нагодувати"));
             Assert.Equal(1, kit.Count("Raspberry"));
             Assert.Equal("55", Trusted(hugin));
-            Assert.Equal(ItemsKit.Today.ToString(), ItemsKit.Data(hugin, "RavenWatch_fedDay"));
+            Assert.Equal(ItemsKit.Today.ToString(), World.Data(hugin, "RavenWatch_fedDay"));
             Assert.NotEmpty(kit.Said());
         }
 
@@ -75,11 +75,11 @@ namespace WeldaVex.Tests
         {
             ItemDrop.ItemData hugin = world.Seat(false, 2);
             world.Give("Raspberry", 1);
-            kit.OpenBook("Довіра");
+            World.OpenBook("Довіра");
             Mark(hugin, "trustLevel", 0);
             Assert.Equal("Хугін ще спить: спершу ритуал.", Only("Нагодувати"));
             Mark(hugin, "trustLevel", 2);
-            string owner = ItemsKit.Data(hugin, "RavenWatch_owner");
+            string owner = World.Data(hugin, "RavenWatch_owner");
             Mark(hugin, "owner", 1);
             Mark(hugin, "ownerName", "Sigrun");
             Assert.Equal("Хугін не твій — з твоїх рук не їсть.\nЙого господар: Sigrun.", Only("Нагодувати"));
@@ -106,36 +106,36 @@ namespace WeldaVex.Tests
             ItemDrop.ItemData hugin = world.Seat(false);
             Stone("TrophyEikthyr");
             world.Give("TrophyEikthyr", 2);
-            kit.OpenBook("Довіра");
+            World.OpenBook("Довіра");
             Assert.Equal("Хугін розплющив очі й упізнав тебе!", Only("Розбудити"));
             Assert.Equal(0, kit.Count("TrophyEikthyr"));
-            Assert.Equal("1", ItemsKit.Data(hugin, "RavenWatch_trustLevel"));
-            Assert.Equal(P.GetPlayerID().ToString(), ItemsKit.Data(hugin, "RavenWatch_owner"));
-            Assert.Equal("Tester", ItemsKit.Data(hugin, "RavenWatch_ownerName"));
+            Assert.Equal("1", World.Data(hugin, "RavenWatch_trustLevel"));
+            Assert.Equal(P.GetPlayerID().ToString(), World.Data(hugin, "RavenWatch_owner"));
+            Assert.Equal("Tester", World.Data(hugin, "RavenWatch_ownerName"));
 
-            Assert.Contains("Хугін полетів до Одіна з новиною.", ItemsKit.Shown(() => Loop.Run(8f)));
+            Assert.Contains("Хугін полетів до Одіна з новиною.", World.Shown(() => Loop.Run(8f)));
             Assert.Equal(0, kit.Zdo("RavenWatch_Shoulder"));
-            Assert.Contains("Хугін повернувся.", ItemsKit.Shown(() => Loop.Run(62f)));
+            Assert.Contains("Хугін повернувся.", World.Shown(() => Loop.Run(62f)));
             Assert.Equal(1, kit.Zdo("RavenWatch_Shoulder"));
         }
 
         [Fact]
         public void TheLevelUpRitualTakesTheNextBossTrophiesAndHuginComesBackGrownHalfAnHourLater()
         {
-            kit.Set("7. Trust", "Shy raven chance percent at level 2", 0f);
+            World.Set("7. Trust", "Shy raven chance percent at level 2", 0f);
             ItemDrop.ItemData hugin = world.Seat(false, 1);
             Trust.SetLevel(hugin, 1, 100f);
             Stone("TrophyTheElder");
             world.Give("TrophyTheElder", 2);
-            kit.OpenBook("Довіра");
+            World.OpenBook("Довіра");
             Assert.Equal("Хугін довіряє тобі більше: 2 із 7.", Only("Провести ритуал"));
             Assert.Equal(0, kit.Count("TrophyTheElder"));
-            Assert.Equal("2", ItemsKit.Data(hugin, "RavenWatch_trustLevel"));
+            Assert.Equal("2", World.Data(hugin, "RavenWatch_trustLevel"));
             Assert.Equal(1, kit.Zdo("RavenWatch_ShoulderLv"));
 
-            Assert.Contains("Хугін полетів до Одіна з новиною.", ItemsKit.Shown(() => Loop.Run(8f)));
-            Assert.DoesNotContain("Хугін повернувся і підріс.", ItemsKit.Shown(() => ItemsKit.Jump(29 * 60)));
-            Assert.Contains("Хугін повернувся і підріс.", ItemsKit.Shown(() => ItemsKit.Jump(60)));
+            Assert.Contains("Хугін полетів до Одіна з новиною.", World.Shown(() => Loop.Run(8f)));
+            Assert.DoesNotContain("Хугін повернувся і підріс.", World.Shown(() => World.Jump(29 * 60)));
+            Assert.Contains("Хугін повернувся і підріс.", World.Shown(() => World.Jump(60)));
             Assert.Equal(1, kit.Zdo("RavenWatch_Shoulder"));
             Assert.Equal(2, kit.Zdo("RavenWatch_ShoulderLv"));
         }
@@ -147,7 +147,7 @@ namespace WeldaVex.Tests
             Trust.SetLevel(hugin, 1, 100f);
             ItemStand stand = Stone("TrophyTheElder");
             world.Give("TrophyTheElder", 1);
-            kit.OpenBook("Довіра");
+            World.OpenBook("Довіра");
             // each step spoils one more thing; the checks go from the last of these to the first
             Assert.Equal("Потрібно: $item_trophytheelder ×2 (є 1).", Only("Провести ритуал"));
             stand.Interact(P, false, false);
@@ -189,17 +189,17 @@ namespace WeldaVex.Tests
             Mark(hugin, "deedToday", 38);
             VisitHildir();
             Assert.Equal("102", Trusted(hugin));
-            Assert.Equal("40", ItemsKit.Data(hugin, "RavenWatch_deedToday"));
+            Assert.Equal("40", World.Data(hugin, "RavenWatch_deedToday"));
         }
 
         [Fact]
         public void HungryDaysMeltTrustThreeDaysAtMostAndAFullBarStaysFrozen()
         {
-            kit.Set("7. Trust", "Shy raven chance percent at level 2", 0f);
+            World.Set("7. Trust", "Shy raven chance percent at level 2", 0f);
             ItemDrop.ItemData hugin = world.Seat(false, 2), munin = world.Seat(true, 2);
             Trust.SetLevel(hugin, 2, 100f);
             Trust.SetLevel(munin, 2, 200f);
-            ItemsKit.Jump(5 * 1200);
+            World.Jump(5 * 1200);
             Assert.Equal("70", Trusted(hugin));
             Assert.Equal("200", Trusted(munin));
         }
@@ -218,19 +218,19 @@ namespace WeldaVex.Tests
         [Fact]
         public void AShyRavenFliesOffTheShoulderAndComesBackLater()
         {
-            kit.Set("7. Trust", "Shy raven chance percent at level 1", 100f);
+            World.Set("7. Trust", "Shy raven chance percent at level 1", 100f);
             ItemDrop.ItemData hugin = world.Seat(false, 1);
-            Assert.Contains("Хугін ще тебе соромиться й відлетів.\nЗгодом повернеться.", ItemsKit.Shown(() => ItemsKit.Jump(10 * 60 + 1)));
-            Assert.Equal("shy", ItemsKit.Data(hugin, "RavenWatch_awayWhy"));
+            Assert.Contains("Хугін ще тебе соромиться й відлетів.\nЗгодом повернеться.", World.Shown(() => World.Jump(10 * 60 + 1)));
+            Assert.Equal("shy", World.Data(hugin, "RavenWatch_awayWhy"));
             Assert.Equal(0, kit.Zdo("RavenWatch_Shoulder"));
-            Assert.Contains("Хугін повернувся на плече.", ItemsKit.Shown(() => ItemsKit.Jump(6 * 60 + 1)));
+            Assert.Contains("Хугін повернувся на плече.", World.Shown(() => World.Jump(6 * 60 + 1)));
             Assert.Equal(1, kit.Zdo("RavenWatch_Shoulder"));
         }
 
         [Fact]
         public void AStarvingRavenPecksButNeverDownToDeath()
         {
-            kit.Set("7. Trust", "Starving peck minutes", 1f);
+            World.Set("7. Trust", "Starving peck minutes", 1f);
             ItemDrop.ItemData hugin = world.Seat(false, 2);
             Mark(hugin, "fedDay", ItemsKit.Today - 2);
             Mark(hugin, "decayDay", ItemsKit.Today);

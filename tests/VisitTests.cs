@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -12,30 +11,21 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    /// <summary>Shared set-up for the visit and admin tests: settings, the game's ravens, what they say.</summary>
+    /// <summary>Shared set-up for the visit and admin tests: the game's ravens, what they say, other players.</summary>
     internal sealed class Ravens : IDisposable
     {
-        private readonly List<(ConfigEntryBase entry, object old)> _settings = new List<(ConfigEntryBase, object)>();
-        private readonly double _netOffset = ZNet.instance.GetTimeSeconds() - Time.timeAsDouble;
-        private readonly bool _guide = Guide.Enabled;
+        private readonly World _world;
 
-        /// <summary>No raven is due: the Guide is off and the planned visit four days ahead, unless a test says otherwise.
+        /// <summary>No raven is due: the planned visit is four days ahead and no pause is left, unless a test says otherwise.
         /// Dispose gives the hero back his saved data and his land.</summary>
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>(Player.m_localPlayer.m_customData);
 
-        public Ravens()
+        public Ravens(World world)
         {
-            Guide.Enabled = false;
+            _world = world;
             double next = ZNet.instance.GetTimeSeconds() + 4 * EnvMan.instance.m_dayLengthSec;
             Player.m_localPlayer.m_customData["WeldaVex.nextVisit"] = next.ToString("R", CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>Sets a setting of the plug-in for this test; Dispose puts it back.</summary>
-        public void Set(string section, string key, object value)
-        {
-            ConfigEntryBase e = Plugin.Instance.Config[new ConfigDefinition(section, key)];
-            _settings.Add((e, e.BoxedValue));
-            e.BoxedValue = value;
+            ClearPauses();
         }
 
         /// <summary>The game's Hugin or Munin standing in the world.</summary>
@@ -60,6 +50,9 @@ namespace WeldaVex.Tests
                 .Where(c => c.Talker == talker && !c.Ending)
                 .Select(c => c.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == "text").text).ToArray();
 
+        /// <summary>A card's words without the colour and bold marks it puts on the names.</summary>
+        public static string Plain(string card) => System.Text.RegularExpressions.Regex.Replace(card, "<[^>]+>", "");
+
         /// <summary>Runs the world in one-second steps until a card shows over the talker; its line, or null.</summary>
         public static string SaysWithin(GameObject talker, float seconds)
         {
@@ -72,14 +65,12 @@ namespace WeldaVex.Tests
             return null;
         }
 
-        public static string Custom(Player p, string key) => p.m_customData.TryGetValue(key, out string v) ? v : null;
-
-        public static double NextVisit(Player p) => double.Parse(Custom(p, "WeldaVex.nextVisit"), CultureInfo.InvariantCulture);
+        public static double NextVisit(Player p) => double.Parse(World.Data(p, "WeldaVex.nextVisit"), CultureInfo.InvariantCulture);
 
         /// <summary>Moves the world clock to just after the planned visit and lets the 5-second tick see it.</summary>
         public static void ReachPlannedVisit(Player p)
         {
-            ZNet.instance.SetNetTime(NextVisit(p) + 1.0);
+            World.Clock(NextVisit(p) + 1.0);
             Loop.Run(6f);
         }
 
@@ -92,20 +83,9 @@ namespace WeldaVex.Tests
             t.Field("_quietCooldown").SetValue(-1f);
         }
 
-        /// <summary>A creature standing near the hero; Dispose removes what is left of it.</summary>
-        public Character Foe(string name, bool boss = false)
-        {
-            var go = new GameObject(name);
-            go.transform.position = Player.m_localPlayer.transform.position + Vector3.forward * 3f;
-            go.AddComponent<ZNetView>();
-            Character c = go.AddComponent<Character>();
-            c.m_name = "$enemy_" + name.ToLowerInvariant();
-            c.m_boss = boss;
-            _spawned.Add(go);
-            return c;
-        }
+        /// <summary>A creature standing near the hero.</summary>
+        public Character Foe(string name) => _world.Creature("$enemy_" + name.ToLowerInvariant(), Vector3.forward * 3f, health: 10f);
 
-        private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly Dictionary<string, string> _files = new Dictionary<string, string>();
 
         public static string PhraseDir => Path.Combine(Paths.ConfigPath, Plugin.Name);
@@ -121,12 +101,8 @@ namespace WeldaVex.Tests
         /// <summary>Another player standing at the given distance from the hero.</summary>
         public Player Other(string name, float distance)
         {
-            var go = new GameObject(name);
-            go.transform.position = Player.m_localPlayer.transform.position + Vector3.right * distance;
-            go.AddComponent<ZNetView>();
-            Player p = go.AddComponent<Player>();
+            Player p = _world.Spawn<ZNetView>(name, Vector3.right * distance).gameObject.AddComponent<Player>();
             p.SetPlayerName(name);
-            _spawned.Add(go);
             return p;
         }
 
@@ -147,31 +123,16 @@ namespace WeldaVex.Tests
             return pkg;
         }
 
-        /// <summary>One hit of the given damage from the attacker (null: a fall).</summary>
-        public static void Hit(Character target, Character attacker, float damage)
-        {
-            var hit = new HitData(damage);
-            if (attacker != null) hit.SetAttacker(attacker);
-            else hit.m_hitType = HitData.HitType.Fall;
-            target.Damage(hit);
-        }
-
         /// <summary>A creature's hit that leaves the hero under 15 % health, then the hero lives on.</summary>
         public void NearDeath(Player p)
         {
-            Hit(p, Foe("Greydwarf"), p.GetHealth() - p.GetMaxHealth() * 0.1f);
+            World.Hit(p, p.GetHealth() - p.GetMaxHealth() * 0.1f, Foe("Greydwarf"));
         }
 
         public void Dispose()
         {
-            foreach (GameObject go in _spawned) if (go != null) UnityEngine.Object.Destroy(go);
             foreach (KeyValuePair<string, string> f in _files) File.WriteAllText(f.Key, f.Value);
-            Player.m_localPlayer.SetHealth(Player.m_localPlayer.GetMaxHealth());
-            for (int i = _settings.Count - 1; i >= 0; i--) _settings[i].entry.BoxedValue = _settings[i].old;
-            WeldaVex.Diary.ClearEvents();
             Plugin.Instance.RemoveOurTexts();
-            ZNet.instance.SetNetTime(Time.timeAsDouble + _netOffset);
-            Guide.Enabled = _guide;
             Player.m_localPlayer.SetCurrentBiome(Heightmap.Biome.Meadows);
             Player.m_localPlayer.m_customData.Clear();
             foreach (KeyValuePair<string, string> kv in _saved) Player.m_localPlayer.m_customData[kv.Key] = kv.Value;
@@ -183,22 +144,22 @@ namespace WeldaVex.Tests
     public sealed class VisitTests : IDisposable
     {
         private readonly World _world;
-        private readonly Ravens _ravens = new Ravens();
+        private readonly Ravens _ravens;
         private Player P => _world.Player;
 
         public VisitTests(World world)
         {
             _world = world;
-            Ravens.ClearPauses();
+            _ravens = new Ravens(world);
         }
 
         /// <summary>The hero takes on more than he can carry; the ravens always remark on a moment, and may again.</summary>
         private void Overload()
         {
-            _ravens.Set("3. Reactive Hugin", "Munin chance percent", 0);
-            _ravens.Set("5. Raven items", "Moment word chance", 100f);
-            _ravens.Set("5. Raven items", "Moment talk chance", 0f);
-            _ravens.Set("5. Raven items", "Own lines per 10 minutes", 20f);
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            World.Set("5. Raven items", "Moment word chance", 100f);
+            World.Set("5. Raven items", "Moment talk chance", 0f);
+            World.Set("5. Raven items", "Own lines per 10 minutes", 20f);
             Traverse.Create(typeof(RavenTalk)).Field("NextKind").GetValue<Dictionary<Ev, float>>().Clear();
             P.SetEncumbered(true);
         }
@@ -221,7 +182,7 @@ namespace WeldaVex.Tests
         [Fact]
         public void APlannedVisitLandsARavenThatWaitsForE()
         {
-            _ravens.Set("1. Visits", "Munin chance percent", 0);
+            World.Set("1. Visits", "Munin chance percent", 0);
             Loop.Run(6f);
             double planned = Ravens.NextVisit(P);
             Raven hugin = Ravens.Bird(false);
@@ -230,7 +191,7 @@ namespace WeldaVex.Tests
             Ravens.ReachPlannedVisit(P);
             Assert.True(Ravens.Landed(hugin));
             Assert.True(hugin.m_exclamation.activeSelf);
-            Assert.NotNull(Ravens.Custom(P, "WeldaVex.lastTag"));
+            Assert.NotNull(World.Data(P, "WeldaVex.lastTag"));
             Assert.True(Ravens.NextVisit(P) >= planned + 3 * EnvMan.instance.m_dayLengthSec);
             string title = hugin.GetHoverText();
             string text = Plugin.CurrentText(hugin).m_text;
@@ -241,13 +202,13 @@ namespace WeldaVex.Tests
             Assert.True(hugin.Interact(P, false, false));
             Loop.Run(0.5f);
             Assert.False(hugin.m_exclamation.activeSelf);
-            Assert.Contains(Ravens.Cards(hugin.gameObject), c => c.Contains("#6EC1FF") && c.Contains(text));
+            Assert.Contains(Ravens.Cards(hugin.gameObject), c => c.Contains("#6EC1FF") && Ravens.Plain(c).Contains(text));
         }
 
         [Fact]
         public void ANarrowEscapeBringsAQuickRavenThatSaysItsLineAtOnce()
         {
-            _ravens.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
             Diary.ClearEvents();
             Raven hugin = Ravens.Bird(false);
             _ravens.NearDeath(P);
@@ -256,25 +217,25 @@ namespace WeldaVex.Tests
             Loop.Run(30f);
             Assert.True(Ravens.Landed(hugin));
             Assert.False(hugin.m_exclamation.activeSelf);
-            Assert.Equal("near_death", Ravens.Custom(P, "WeldaVex.lastTag"));
+            Assert.Equal("near_death", World.Data(P, "WeldaVex.lastTag"));
             Assert.Contains(Ravens.Cards(hugin.gameObject), c => c.Contains("#6EC1FF") && c.Contains("Tester"));
         }
 
         [Fact]
         public void AQuickRavenSkipsADullEventAndWaitsOutTheBusyPauseAfterTheLastRaven()
         {
-            _ravens.Set("3. Reactive Hugin", "Munin chance percent", 0);
-            _ravens.Set("3. Reactive Hugin", "Min importance", 81);
-            _ravens.Set("3. Reactive Hugin", "Cooldown minutes", 0f);
-            _ravens.Set("3. Reactive Hugin", "Cooldown minutes max", 0f);
-            _ravens.Set("3. Reactive Hugin", "Busy cooldown minutes", 2f);
-            _ravens.Set("5. Raven items", "Own lines per 10 minutes", 20f);
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            World.Set("3. Reactive Hugin", "Min importance", 81);
+            World.Set("3. Reactive Hugin", "Cooldown minutes", 0f);
+            World.Set("3. Reactive Hugin", "Cooldown minutes max", 0f);
+            World.Set("3. Reactive Hugin", "Busy cooldown minutes", 2f);
+            World.Set("5. Raven items", "Own lines per 10 minutes", 20f);
             Diary.ClearEvents();
             Raven hugin = Ravens.Bird(false);
             _ravens.NearDeath(P);
             Assert.False(Ravens.LandsWithin(hugin, 70f));
 
-            _ravens.Set("3. Reactive Hugin", "Min importance", 40);
+            World.Set("3. Reactive Hugin", "Min importance", 40);
             Assert.True(Ravens.LandsWithin(hugin, 10f));
             Loop.Run(20f);
             P.SetHealth(P.GetMaxHealth());
@@ -286,8 +247,8 @@ namespace WeldaVex.Tests
         [Fact]
         public void AWornRavenSpeaksFromTheShoulderAndNoneComesWhileBothAreAway()
         {
-            _ravens.Set("3. Reactive Hugin", "Munin chance percent", 0);
-            _ravens.Set("5. Raven items", "Own lines per 10 minutes", 20f);
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            World.Set("5. Raven items", "Own lines per 10 minutes", 20f);
             ItemDrop.ItemData hugin = _world.Seat(false, 1), munin = _world.Seat(true, 1);
             Diary.ClearEvents();
             _ravens.NearDeath(P);
@@ -326,12 +287,12 @@ namespace WeldaVex.Tests
         {
             ItemDrop.ItemData hugin = _world.Seat(false, 1);
             int kills = DiaryCount("вбивств");
-            Ravens.Hit(_ravens.Foe("Greydwarf"), P, 100f);
-            Ravens.Hit(_ravens.Foe("Neck"), _ravens.Foe("Wolf"), 100f);
+            World.Hit(_ravens.Foe("Greydwarf"), 100f, P);
+            World.Hit(_ravens.Foe("Neck"), 100f, _ravens.Foe("Wolf"));
             P.SetCurrentBiome(Heightmap.Biome.BlackForest);
             Loop.Run(6f);
             Assert.Equal(kills + 1, DiaryCount("вбивств"));
-            Assert.Contains("|BlackForest|", Ravens.Custom(P, "RavenWatch_lands"));
+            Assert.Contains("|BlackForest|", World.Data(P, "RavenWatch_lands"));
             Assert.Contains("biome|BlackForest", hugin.m_customData["RavenWatch_memory"]);
         }
 
@@ -375,7 +336,7 @@ namespace WeldaVex.Tests
             string text = Plugin.CurrentText(munin).m_text;
             munin.Interact(P, false, false);
             Loop.Run(0.5f);
-            Assert.Contains(Ravens.Cards(munin.gameObject), c => c.Contains("#FF6A55") && c.Contains(text.Split('\n')[0]));
+            Assert.Contains(Ravens.Cards(munin.gameObject), c => c.Contains("#FF6A55") && Ravens.Plain(c).Contains(text.Split('\n')[0]));
 
             Player other = _ravens.Other("Astrid", 30f);
             int chat = Chat.instance.m_chatBuffer.Count;
@@ -440,13 +401,13 @@ namespace WeldaVex.Tests
         [Fact]
         public void APlannedVisitWaitsWhileVisitsAreOffTheHeroIsMutedOrARavenCameLately()
         {
-            _ravens.Set("1. Visits", "Munin chance percent", 0);
+            World.Set("1. Visits", "Munin chance percent", 0);
             Raven hugin = Ravens.Bird(false);
             Loop.Run(6f);
-            _ravens.Set("1. Visits", "Enabled", false);
+            World.Set("1. Visits", "Enabled", false);
             Ravens.ReachPlannedVisit(P);
             Assert.False(Ravens.Landed(hugin));
-            _ravens.Set("1. Visits", "Enabled", true);
+            World.Set("1. Visits", "Enabled", true);
             Mute.SelfMuted = true;
             try { Loop.Run(6f); }
             finally { Mute.SelfMuted = false; }
@@ -458,7 +419,7 @@ namespace WeldaVex.Tests
             Loop.Run(12f);
             Ravens.ReachPlannedVisit(P);
             Assert.False(Ravens.Landed(hugin));
-            _ravens.Set("1. Visits", "Min minutes between any visits", 0f);
+            World.Set("1. Visits", "Min minutes between any visits", 0f);
             Loop.Run(6f);
             Assert.True(Ravens.Landed(hugin));
         }
@@ -479,14 +440,14 @@ namespace WeldaVex.Tests
         public void MinAndMaxDaysTheWrongWayRoundStillPlanAndTheGapIsAtLeastATenthOfADay()
         {
             double day = EnvMan.instance.m_dayLengthSec;
-            _ravens.Set("1. Visits", "Min days between visits", 5f);
-            _ravens.Set("1. Visits", "Max days between visits", 3f);
+            World.Set("1. Visits", "Min days between visits", 5f);
+            World.Set("1. Visits", "Max days between visits", 3f);
             P.m_customData.Remove("WeldaVex.nextVisit");
             Loop.Run(6f);
             Assert.InRange(Ravens.NextVisit(P) - ZNet.instance.GetTimeSeconds(), 3 * day - 6, 5 * day);
 
-            _ravens.Set("1. Visits", "Min days between visits", 0f);
-            _ravens.Set("1. Visits", "Max days between visits", 0f);
+            World.Set("1. Visits", "Min days between visits", 0f);
+            World.Set("1. Visits", "Max days between visits", 0f);
             UnityEngine.Random.InitState(7);
             P.m_customData.Remove("WeldaVex.nextVisit");
             Loop.Run(6f);
@@ -496,9 +457,9 @@ namespace WeldaVex.Tests
         [Fact]
         public void AnUnansweredRavenLeavesAndAVisitThatNeverLandedComesBackWithinHalfADay()
         {
-            _ravens.Set("1. Visits", "Munin chance percent", 0);
-            _ravens.Set("1. Visits", "Leaves after minutes", 1f);
-            _ravens.Set("1. Visits", "Min minutes between any visits", 0f);
+            World.Set("1. Visits", "Munin chance percent", 0);
+            World.Set("1. Visits", "Leaves after minutes", 1f);
+            World.Set("1. Visits", "Min minutes between any visits", 0f);
             Raven hugin = Ravens.Bird(false);
             double day = EnvMan.instance.m_dayLengthSec;
             Loop.Run(6f);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -26,22 +25,12 @@ namespace WeldaVex.Tests
 
         public void Dispose()
         {
-            if (DevPanel.IsOpen)
-            {
-                GUI.ClickNext("Закрити");
-                Loop.Frame();
-            }
+            if (DevPanel.IsOpen) World.Gui("Закрити");
             LandPanel.Saved.Value = _landSaved;
             PerchTurn.Reset();
             File.Delete(PerchTurn.FilePath);
             File.Delete(RavenMotor.FilePath);
             FlightStage.Replay = null;
-            Radial.Close();
-            RavenBook.Close();
-            Orders.ReturnBoth(_world.Player);
-            if (_perch != null) UnityEngine.Object.Destroy(_perch);
-            RavenKeys.ClearAll();
-            RavenSkills.ResetCooldowns();
             _world.Clear();
         }
 
@@ -52,54 +41,9 @@ namespace WeldaVex.Tests
 
         private ZDO PlayerZdo { get { return _world.Player.GetComponent<ZNetView>().GetZDO(); } }
 
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            Loop.Run(0.05f);
-            Input.Release(key);
-            Loop.Run(0.1f);
-        }
-
-        private static RadialBase Radial { get { return Hud.instance.m_radialMenu; } }
-
-        // What the wheel holds, found by pointing at each piece in turn.
-        private static List<RadialMenuElement> Pieces()
-        {
-            var list = new List<RadialMenuElement>();
-            for (int i = 0; ; i++)
-            {
-                Radial.Select(i);
-                if (Radial.Selected == null) return list;
-                list.Add(Radial.Selected);
-            }
-        }
-
         private static RadialMenuElement Piece(string name)
         {
-            return Pieces().Single(e => e.Name == name);
-        }
-
-        private static string[] OpenWheel()
-        {
-            Radial.Open(Hud.instance.m_config);
-            Loop.Frame();
-            return Pieces().Select(e => e.Name).ToArray();
-        }
-
-        private static void Point(string name)
-        {
-            int i = Pieces().FindIndex(e => e.Name == name);
-            Assert.True(i >= 0, name + " is not on the wheel");
-            Radial.Select(i);
-        }
-
-        private static void Pick(params string[] path)
-        {
-            foreach (string name in path)
-            {
-                Point(name);
-                Tap(KeyCode.Mouse0);
-            }
+            return World.Pieces().Single(e => e.Name == name);
         }
 
         private static bool Grey(RadialMenuElement e)
@@ -114,12 +58,6 @@ namespace WeldaVex.Tests
             return Book.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
         }
 
-        private static void Click(string caption)
-        {
-            Book.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>(true).text == caption).onClick.Invoke();
-            Loop.Frame();
-        }
-
         // The row of the key page that names the gift.
         private static Transform Row(string label)
         {
@@ -129,38 +67,24 @@ namespace WeldaVex.Tests
         private static void Bind(string label, KeyCode key)
         {
             Row(label).GetComponentInChildren<Button>().onClick.Invoke();
-            Tap(key);
-        }
-
-        private static void OpenBookOn(string tab)
-        {
-            RavenKeys.Set("book", new KeyboardShortcut(KeyCode.B));
-            Tap(KeyCode.B);
-            Click(tab);
-        }
-
-        private static void Gui(string label)
-        {
-            GUI.ClickNext(label);
-            Loop.Frame();
-            Loop.Frame();
+            World.Tap(key);
         }
 
         [Fact]
         public void RavensGroupJoinsTheWheelOnlyWithAWornRavenAndOpensTheBook()
         {
-            Assert.DoesNotContain("Ворони", OpenWheel());
-            Radial.Close();
+            Assert.DoesNotContain("Ворони", World.Radial());
+            World.Wheel.Close();
             _world.Seat(false, 1, 0f);
-            Assert.Contains("Ворони", OpenWheel());
-            Pick("Ворони");
+            Assert.Contains("Ворони", World.Radial());
+            World.Pick("Ворони");
             // The book takes the first seat clockwise from the top; light (level 2) and Munin's gifts stay hidden.
             Assert.Equal(new[] { "Кільце ворона", "Книга воронів", "Накази", "Думка Хугіна", "Розвідка", "Удар в очі" },
-                Pieces().Select(e => e.Name).ToArray());
+                World.Pieces().Select(e => e.Name).ToArray());
             Assert.True(Grey(Piece("Розвідка")));
             Assert.Contains("бракує сили", Piece("Розвідка").SubTitle);
             Assert.False(Grey(Piece("Думка Хугіна")));
-            Pick("Книга воронів");
+            World.Pick("Книга воронів");
             Assert.False(Hud.InRadial());
             Assert.Contains("КНИГА ВОРОНІВ", BookTexts());
         }
@@ -174,8 +98,8 @@ namespace WeldaVex.Tests
             int shown = MessageHud.Shown.Count;
             Input.Press(KeyCode.R);
             Loop.Run(0.5f);
-            Assert.Equal("Кільце ворона", Radial.CurrentConfig.LocalizedName);
-            Point("Погодувати Хугіна");
+            Assert.Equal("Кільце ворона", World.Wheel.CurrentConfig.LocalizedName);
+            World.Point("Погодувати Хугіна");
             Input.Release(KeyCode.R);
             Loop.Run(0.2f);
             Assert.False(Hud.InRadial());
@@ -184,13 +108,13 @@ namespace WeldaVex.Tests
             Assert.True(Trust.FedToday(hugin));
 
             // A tap leaves the ring open for a click; released over the middle it does nothing.
-            Tap(KeyCode.R);
+            World.Tap(KeyCode.R);
             Assert.True(Hud.InRadial());
             Assert.Equal("сьогодні вже ситий", Piece("Погодувати Хугіна").SubTitle);
-            Tap(KeyCode.Escape);
+            World.Tap(KeyCode.Escape);
             Input.Press(KeyCode.R);
             Loop.Run(0.5f);
-            Radial.Select(-1);
+            World.Wheel.Select(-1);
             Input.Release(KeyCode.R);
             Loop.Run(0.2f);
             Assert.False(Hud.InRadial());
@@ -203,23 +127,23 @@ namespace WeldaVex.Tests
             _world.Seat(false, 1, 50f);
             Trust.SetLevel(_world.Seat(true, 1, 50f), 0, 0f);
             RavenKeys.Set("ring", new KeyboardShortcut(KeyCode.R));
-            Tap(KeyCode.R);
+            World.Tap(KeyCode.R);
             Assert.Equal("нема ягід, грибів, меду чи риби", Piece("Погодувати Хугіна").SubTitle);
             Assert.Equal("ще спить", Piece("Погодувати Муніна").SubTitle);
             Assert.True(Grey(Piece("Погодувати Муніна")));
-            Pick("Зняти Хугіна");
-            Tap(KeyCode.R);
+            World.Pick("Зняти Хугіна");
+            World.Tap(KeyCode.R);
             Assert.Equal("не на плечі", Piece("Погодувати Хугіна").SubTitle);
             Assert.StartsWith("ще ображений: ", Piece("Посадити Хугіна").SubTitle);
             Assert.True(Grey(Piece("Посадити Хугіна")));
-            Tap(KeyCode.Escape);
+            World.Tap(KeyCode.Escape);
 
             Chat.instance.m_hasFocus = true;
-            Tap(KeyCode.R);
+            World.Tap(KeyCode.R);
             Chat.instance.m_hasFocus = false;
             Assert.False(Hud.InRadial());
             InventoryGui.instance.Show(null);
-            Tap(KeyCode.R);
+            World.Tap(KeyCode.R);
             InventoryGui.instance.Hide();
             Assert.False(Hud.InRadial());
         }
@@ -228,11 +152,11 @@ namespace WeldaVex.Tests
         public void BookKeysTabWritesTheCapturedShortcutIntoTheConfig()
         {
             _world.Seat(false, 1, 0f);
-            OpenBookOn("Клавіші");
+            World.OpenBook("Клавіші");
             Row("Розвідка").GetComponentInChildren<Button>().onClick.Invoke();
             Assert.Contains("Натисни клавішу…", BookTexts());
             Input.Press(KeyCode.LeftShift);
-            Tap(KeyCode.J);
+            World.Tap(KeyCode.J);
             Input.Release(KeyCode.LeftShift);
             Assert.Contains("Hugin scout = J + LeftShift\n", ConfigText());
             Assert.Contains("Shift+J", Row("Розвідка").GetComponentsInChildren<TMP_Text>().Select(t => t.text));
@@ -242,7 +166,7 @@ namespace WeldaVex.Tests
         public void KeyCaptureMarksClashesCancelsOnEscAndClearsOnBackspace()
         {
             _world.Seat(false, 1, 0f);
-            OpenBookOn("Клавіші");
+            World.OpenBook("Клавіші");
             Bind("Думка Хугіна", KeyCode.Alpha1);
             Bind("Удар в очі", KeyCode.B);
             string[] texts = BookTexts();
@@ -256,7 +180,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Hugin thought = Alpha1\n", ConfigText());
             Bind("Думка Хугіна", KeyCode.Backspace);
             Assert.Contains("Hugin thought = \n", ConfigText());
-            Tap(KeyCode.Escape);
+            World.Tap(KeyCode.Escape);
             Assert.Null(Book);
         }
 
@@ -265,13 +189,13 @@ namespace WeldaVex.Tests
         {
             _world.Seat(false, 1, 0f);
             RavenKeys.Set("scout", new KeyboardShortcut(KeyCode.J));
-            OpenBookOn("Дари");
+            World.OpenBook("Дари");
             InventoryGui.instance.Show(null);
             Loop.Frame();
             InventoryGui.instance.Hide();
             Assert.Null(Book);
-            OpenBookOn("Клавіші");
-            Click("Прибрати всі клавіші");
+            World.OpenBook("Клавіші");
+            World.Click("Прибрати всі клавіші");
             Assert.Contains("Hugin scout = \n", ConfigText());
             Assert.Contains("Book of ravens = \n", ConfigText());
             Assert.Contains("—", Row("Відкрити книгу воронів").GetComponentsInChildren<TMP_Text>().Select(t => t.text));
@@ -281,12 +205,12 @@ namespace WeldaVex.Tests
         public void WardrobePieceIsWornAndPublishedOnThePlayerZdo()
         {
             ItemDrop.ItemData hugin = _world.Seat(false, 4, 50f);
-            OpenBookOn("Вбрання");
-            Click("$item_helmetbronze");
+            World.OpenBook("Вбрання");
+            World.Click("$item_helmetbronze");
             Assert.Equal("HelmetBronze|", PlayerZdo.GetString(Outfits.KeyH, ""));
             Assert.Equal("HelmetBronze", hugin.m_customData["RavenWatch_OutfitHead"]);
             Assert.Contains("На голові: <color=#E6C77C>$item_helmetbronze</color>", BookTexts());
-            Click("$item_helmetbronze");
+            World.Click("$item_helmetbronze");
             Assert.Equal("|", PlayerZdo.GetString(Outfits.KeyH, ""));
         }
 
@@ -294,12 +218,12 @@ namespace WeldaVex.Tests
         public void WardrobeIsLockedBelowLevelThreeAndPiecesOpenWithTheirLevel()
         {
             ItemDrop.ItemData hugin = _world.Seat(false, 2, 50f);
-            OpenBookOn("Вбрання");
+            World.OpenBook("Вбрання");
             Assert.Contains(BookTexts(), t => t.Contains("Вбрання відкриється на 3-му рівні довіри."));
             Assert.DoesNotContain("$item_helmetbronze", BookTexts());
             Trust.SetLevel(hugin, 3, 0f);
-            Click("Дари");
-            Click("Вбрання");
+            World.Click("Дари");
+            World.Click("Вбрання");
             Assert.Contains("<b>На голову (0 із 1)</b>", BookTexts());
             Assert.Contains("Поки нічого: відкриється з довірою.", BookTexts());
             Assert.DoesNotContain("$item_helmetbronze", BookTexts());
@@ -313,24 +237,24 @@ namespace WeldaVex.Tests
             Loop.Frame();
             Assert.Contains("Ворони: тест", GUI.Drawn);
             Assert.Contains("Хугін: сидить", GUI.Drawn);
-            Gui("−");
-            Gui("Зберегти");
+            World.Gui("−");
+            World.Gui("Зберегти");
             Assert.Contains("app.back=0.25;", ConfigText());
-            Gui("Скинути все");
-            Gui("Зберегти");
+            World.Gui("Скинути все");
+            World.Gui("Зберегти");
             Assert.Contains("app.back=0.3;", ConfigText());
 
             string chosen = Path.Combine(Paths.ConfigPath, "RavenWatch", "sounds_chosen.txt");
-            Gui("Звуки");
-            Gui("Ворони");
-            Gui("☆");
+            World.Gui("Звуки");
+            World.Gui("Ворони");
+            World.Gui("☆");
             Assert.Contains("sfx_crow_idle", File.ReadAllLines(chosen));
-            Gui("★");
+            World.Gui("★");
             Assert.DoesNotContain("sfx_crow_idle", File.ReadAllLines(chosen));
 
             int shown = MessageHud.Shown.Count;
-            Gui("Пасивки");
-            Gui("▶");
+            World.Gui("Пасивки");
+            World.Gui("▶");
             Assert.Contains("Легкий крок: запущено.", GUI.Drawn);
             Assert.NotEmpty(World.MessagesSince(shown));
         }
@@ -342,14 +266,14 @@ namespace WeldaVex.Tests
             World.Console("raven test");
             Loop.Frame();
             Assert.True(TextInput.IsVisible());
-            Tap(KeyCode.F8);
+            World.Tap(KeyCode.F8);
             Assert.False(TextInput.IsVisible());
-            Gui("Пасивки");
+            World.Gui("Пасивки");
             // Hugin is not worn, so the first ▶ that answers is Munin's.
-            Gui("▶");
+            World.Gui("▶");
             Assert.Contains("Злість: запущено.", GUI.Drawn);
             _world.Player.m_customData["RavenWatch_cd_scout"] = "99999999";
-            Gui("Скинути перезарядки всіх дарів");
+            World.Gui("Скинути перезарядки всіх дарів");
             Assert.Contains("Перезарядки й образи скинуто.", GUI.Drawn);
             Assert.DoesNotContain(_world.Player.m_customData.Keys, k => k.StartsWith("RavenWatch_cd_"));
         }
@@ -359,18 +283,18 @@ namespace WeldaVex.Tests
         {
             _world.Seat(false, 1, 50f);
             World.Console("raven test");
-            Gui("Політ");
-            Gui("Зберегти");
+            World.Gui("Політ");
+            World.Gui("Зберегти");
             Assert.Contains("hugin.cruise=9", File.ReadAllLines(RavenMotor.FilePath));
             Assert.Contains("Збережено в flight.txt (і в лог).", GUI.Drawn);
 
-            Gui("Розворот");
-            Gui("+");
-            Gui("Зберегти");
+            World.Gui("Розворот");
+            World.Gui("+");
+            World.Gui("Зберегти");
             Assert.Contains("seconds 0.9", File.ReadAllLines(PerchTurn.FilePath));
-            Gui("Скинути до вбудованого");
+            World.Gui("Скинути до вбудованого");
             Assert.Contains("0.85", GUI.Drawn);
-            Gui("Відкрити збережене");
+            World.Gui("Відкрити збережене");
             Assert.Contains("0.90", GUI.Drawn);
         }
 
@@ -379,13 +303,13 @@ namespace WeldaVex.Tests
         {
             _world.Seat(false, 1, 50f);
             World.Console("raven test");
-            Gui("Політ");
-            Gui("Зберегти останні 20 с");
+            World.Gui("Політ");
+            World.Gui("Зберегти останні 20 с");
             string file = BlackBox.Last.File;
             Assert.Contains("## Hugin: ", File.ReadAllText(file));
             Assert.Contains(GUI.Drawn, t => t.StartsWith("Чорна скринька: Хугін ") && t.EndsWith(Path.GetFileName(file)));
-            Gui(GUI.Drawn.First(t => t.Contains("▶ Відтворити на картинці (Хугін")));
-            Gui("Дописати");
+            World.Gui(GUI.Drawn.First(t => t.Contains("▶ Відтворити на картинці (Хугін")));
+            World.Gui("Дописати");
             Assert.Contains("Дописано в файл запису.", GUI.Drawn);
             Assert.Matches(@" \d+\.\d\d с \(Хугін\): \n$", File.ReadAllText(file));
         }
@@ -395,12 +319,10 @@ namespace WeldaVex.Tests
         {
             _world.Seat(false, 1, 50f);
             int shown = MessageHud.Shown.Count;
-            OpenWheel();
-            Pick("Ворони", "Накази", "Лети поруч (Хугін)");
+            World.Radial("Ворони", "Накази", "Лети поруч (Хугін)");
             Assert.Equal(Orders.Follow, PlayerZdo.GetInt(Orders.KeyH, 0));
             Assert.Contains("Хугін: лечу поруч", World.MessagesSince(shown));
-            OpenWheel();
-            Pick("Ворони", "Накази", "Хугін: ще", "Повернись");
+            World.Radial("Ворони", "Накази", "Хугін: ще", "Повернись");
             Assert.Equal(Orders.None, PlayerZdo.GetInt(Orders.KeyH, 0));
             Assert.Contains("Хугін: «Лети поруч» — повертаюсь на плече", World.MessagesSince(shown));
         }
@@ -410,36 +332,28 @@ namespace WeldaVex.Tests
         {
             ItemDrop.ItemData hugin = _world.Seat(false, 1, 50f);
             int shown = MessageHud.Shown.Count;
-            OpenWheel();
-            Pick("Ворони", "Накази");
+            World.Radial("Ворони", "Накази");
             Assert.Equal("не на плечі", Piece("Лети поруч (Мунін)").SubTitle);
-            Pick("Хугін: ще", "Бочка (Хугін)");
-            OpenWheel();
-            Pick("Ворони", "Накази", "Хугін: ще");
+            World.Pick("Хугін: ще", "Бочка (Хугін)");
+            World.Radial("Ворони", "Накази", "Хугін: ще");
             Assert.Equal("виконує «Бочка»", Piece("Петля (Хугін)").SubTitle);
-            Pick("Петля (Хугін)");
+            World.Pick("Петля (Хугін)");
             Assert.Contains("Хугін: петля — виконує «Бочка»", World.MessagesSince(shown));
-            OpenWheel();
-            Pick("Ворони", "Накази", "Хугін: ще", "Повернись");
-            OpenWheel();
-            Pick("Ворони", "Накази", "Хугін: ще");
+            World.Radial("Ворони", "Накази", "Хугін: ще", "Повернись");
+            World.Radial("Ворони", "Накази", "Хугін: ще");
             Assert.Matches("^ще 1[0-9] с$", Piece("Бочка (Хугін)").SubTitle);
             Power.SetValue(hugin, 0f);
-            OpenWheel();
-            Pick("Ворони", "Накази");
+            World.Radial("Ворони", "Накази");
             Assert.Equal("мало сили", Piece("Лети поруч (Хугін)").SubTitle);
             Trust.SetLevel(hugin, 0, 0f);
-            OpenWheel();
-            Pick("Ворони", "Накази");
+            World.Radial("Ворони", "Накази");
             Assert.Equal("ще спить", Piece("Лети поруч (Хугін)").SubTitle);
         }
 
         // A perch as PerchView expects it: a network object with seat_0, seat_1 under it.
         private PerchView BuildPerch(int seats)
         {
-            _perch = new GameObject("RavenWatch_Perch");
-            _perch.transform.position = _world.Player.transform.position + Vector3.forward * 3f;
-            _perch.AddComponent<ZNetView>();
+            _perch = _world.Spawn<ZNetView>("RavenWatch_Perch", Vector3.forward * 3f).gameObject;
             for (int i = 0; i < seats; i++) new GameObject("seat_" + i).transform.SetParent(_perch.transform, false);
             return _perch.AddComponent<PerchView>();
         }
@@ -500,8 +414,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Посадити Муніна <color=#9A9A9A>— нема місця</color>", perch.GetHoverText());
             perch.Interact(_world.Player, false, true);
             Assert.Equal(new[] { "Мунін: ще спить", "Хугін: летить на жердину за 3 м", "Мунін: нема місця" }, World.MessagesSince(shown));
-            OpenWheel();
-            Pick("Ворони", "Накази");
+            World.Radial("Ворони", "Накази");
             Assert.Equal("на жердині", Piece("Лети поруч (Хугін)").SubTitle);
         }
     }
