@@ -365,7 +365,7 @@ namespace WeldaVex
                 : "Не вийшло (вже в ударі чи куполі).";
         }
 
-        private static float Row(string name, float v, float min, float max, float step)
+        internal static float Row(string name, float v, float min, float max, float step)
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label(name, GUILayout.Width(170f));

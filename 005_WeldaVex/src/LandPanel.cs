@@ -181,24 +181,24 @@ namespace WeldaVex
 
             GUILayout.Space(6f);
             GUILayout.Label("<b>Захід</b> — точка збоку від плеча, звідки ворон іде на фінал:");
-            FlightBody.ApproachBack = Row("Назад від плеча, м", FlightBody.ApproachBack, -3f, 3f, 0.05f);
-            FlightBody.ApproachUp = Row("Вгору від плеча, м", FlightBody.ApproachUp, 0f, 3f, 0.05f);
-            FlightBody.ApproachSide = Row("Убік від плеча, м", FlightBody.ApproachSide, 0f, 4f, 0.05f);
-            RavenFlight.TurnFrom = Row("Розвертається як ти, ближче, м", RavenFlight.TurnFrom, 1f, 15f, 0.5f);
-            FlightBody.BrakeGain = Row("Гальмування біля цілі", FlightBody.BrakeGain, 0.5f, 8f, 0.1f);
+            FlightBody.ApproachBack = FlightPanel.Row("Назад від плеча, м", FlightBody.ApproachBack, -3f, 3f, 0.05f);
+            FlightBody.ApproachUp = FlightPanel.Row("Вгору від плеча, м", FlightBody.ApproachUp, 0f, 3f, 0.05f);
+            FlightBody.ApproachSide = FlightPanel.Row("Убік від плеча, м", FlightBody.ApproachSide, 0f, 4f, 0.05f);
+            RavenFlight.TurnFrom = FlightPanel.Row("Розвертається як ти, ближче, м", RavenFlight.TurnFrom, 1f, 15f, 0.5f);
+            FlightBody.BrakeGain = FlightPanel.Row("Гальмування біля цілі", FlightBody.BrakeGain, 0.5f, 8f, 0.1f);
 
             GUILayout.Space(6f);
             GUILayout.Label("<b>Зависання над плечем</b> — куди цілить на фіналі і коли сідає:");
-            FlightBody.LandAbove = Row("Над сідлом, м", FlightBody.LandAbove, 0f, 1.5f, 0.05f);
-            FlightBody.LandBehind = Row("Позаду сідла, м", FlightBody.LandBehind, -1f, 1.5f, 0.05f);
-            FlightBody.LandOut = Row("Назовні від сідла, м", FlightBody.LandOut, -1f, 1f, 0.05f);
-            FlightBody.LandReach = Row("Сідає ближче ніж, м", FlightBody.LandReach, 0.1f, 1.5f, 0.05f);
-            FlightBody.HoverStill = Row("…і повільніше ніж, м/с", FlightBody.HoverStill, 0.2f, 5f, 0.1f);
-            FlightBody.HoverTurned = Row("…і повернута менш ніж, °", FlightBody.HoverTurned, 5f, 180f, 5f);
-            FlightBody.HoverWait = Row("Або зависла поруч, с", FlightBody.HoverWait, 0.1f, 5f, 0.1f);
-            FlightBody.TurnBelow = Row("Обертається на місці до, м/с", FlightBody.TurnBelow, 0f, 4f, 0.1f);
-            RavenFlight.FlareDistance = Row("Гальмує крилами з, м", RavenFlight.FlareDistance, 0.5f, 8f, 0.1f);
-            FlightBody.HoverBeat = Row("Змахи при гальмуванні ×", FlightBody.HoverBeat, 0.3f, 3f, 0.05f);
+            FlightBody.LandAbove = FlightPanel.Row("Над сідлом, м", FlightBody.LandAbove, 0f, 1.5f, 0.05f);
+            FlightBody.LandBehind = FlightPanel.Row("Позаду сідла, м", FlightBody.LandBehind, -1f, 1.5f, 0.05f);
+            FlightBody.LandOut = FlightPanel.Row("Назовні від сідла, м", FlightBody.LandOut, -1f, 1f, 0.05f);
+            FlightBody.LandReach = FlightPanel.Row("Сідає ближче ніж, м", FlightBody.LandReach, 0.1f, 1.5f, 0.05f);
+            FlightBody.HoverStill = FlightPanel.Row("…і повільніше ніж, м/с", FlightBody.HoverStill, 0.2f, 5f, 0.1f);
+            FlightBody.HoverTurned = FlightPanel.Row("…і повернута менш ніж, °", FlightBody.HoverTurned, 5f, 180f, 5f);
+            FlightBody.HoverWait = FlightPanel.Row("Або зависла поруч, с", FlightBody.HoverWait, 0.1f, 5f, 0.1f);
+            FlightBody.TurnBelow = FlightPanel.Row("Обертається на місці до, м/с", FlightBody.TurnBelow, 0f, 4f, 0.1f);
+            RavenFlight.FlareDistance = FlightPanel.Row("Гальмує крилами з, м", RavenFlight.FlareDistance, 0.5f, 8f, 0.1f);
+            FlightBody.HoverBeat = FlightPanel.Row("Змахи при гальмуванні ×", FlightBody.HoverBeat, 0.3f, 3f, 0.05f);
 
             GUILayout.Space(6f);
             GUILayout.Label("<b>Поправки на фіналі</b> за відстанню до сідла (від 6 м — без поправки), " +
@@ -209,21 +209,21 @@ namespace WeldaVex
                 // The distances must fall strictly, so each stays between its neighbours.
                 float max = i == 0 ? 5.9f : at[i - 1] - 0.1f;
                 float min = i == at.Length - 1 ? 0.1f : at[i + 1] + 0.1f;
-                at[i] = Row("Відстань " + (i + 1) + ", м", at[i], min, max, 0.1f);
+                at[i] = FlightPanel.Row("Відстань " + (i + 1) + ", м", at[i], min, max, 0.1f);
                 RavenFlight.FlyFixes[i] = Vec(RavenFlight.FlyFixes[i], 50f);
             }
 
             GUILayout.Space(6f);
             GUILayout.Label("<b>Кліп посадки</b>:");
             float lead = ShoulderLife.LandLead, after = ShoulderLife.LandAfter;
-            ShoulderLife.LandLead = Row("Грає до торкання, с", ShoulderLife.LandLead, 0f, 2f, 0.05f);
-            ShoulderLife.LandAfter = Row("Грає після торкання, с", ShoulderLife.LandAfter, 0f, 5f, 0.1f);
+            ShoulderLife.LandLead = FlightPanel.Row("Грає до торкання, с", ShoulderLife.LandLead, 0f, 2f, 0.05f);
+            ShoulderLife.LandAfter = FlightPanel.Row("Грає після торкання, с", ShoulderLife.LandAfter, 0f, 5f, 0.1f);
             // The played window is measured once per clip; a new lead or after measures it again.
             if (lead != ShoulderLife.LandLead || after != ShoulderLife.LandAfter) ShoulderLife.ReLand();
-            ShoulderLife.LandSpeed = Row("Темп кліпу ×", ShoulderLife.LandSpeed, 0.25f, 3f, 0.05f);
-            ShoulderLife.BlendLand = Row("Перехід у посадку, с", ShoulderLife.BlendLand, 0f, 1.5f, 0.05f);
-            ShoulderLife.BlendTakeOff = Row("Перехід у зліт, с", ShoulderLife.BlendTakeOff, 0f, 1.5f, 0.05f);
-            ShoulderPin.LandTurnRate = Row("Доводить поворот ×", ShoulderPin.LandTurnRate, 0.5f, 4f, 0.1f);
+            ShoulderLife.LandSpeed = FlightPanel.Row("Темп кліпу ×", ShoulderLife.LandSpeed, 0.25f, 3f, 0.05f);
+            ShoulderLife.BlendLand = FlightPanel.Row("Перехід у посадку, с", ShoulderLife.BlendLand, 0f, 1.5f, 0.05f);
+            ShoulderLife.BlendTakeOff = FlightPanel.Row("Перехід у зліт, с", ShoulderLife.BlendTakeOff, 0f, 1.5f, 0.05f);
+            ShoulderPin.LandTurnRate = FlightPanel.Row("Доводить поворот ×", ShoulderPin.LandTurnRate, 0.5f, 4f, 0.1f);
 
             GUILayout.Space(6f);
             GUILayout.Label("<b>Поправки під час посадки</b> за ходом кліпу, см вправо/вгору/вперед:");
@@ -285,23 +285,9 @@ namespace WeldaVex
         /// <summary>A point as three sliders in centimetres (right, up, forward), kept in metres.</summary>
         private static Vector3 Vec(Vector3 v, float cm)
         {
-            v.x = Row("   вправо, см", v.x * 100f, -cm, cm, 1f) / 100f;
-            v.y = Row("   вгору, см", v.y * 100f, -cm, cm, 1f) / 100f;
-            v.z = Row("   вперед, см", v.z * 100f, -cm, cm, 1f) / 100f;
-            return v;
-        }
-
-        private static float Row(string name, float v, float min, float max, float step)
-        {
-            GUILayout.BeginHorizontal();
-            GUILayout.Label(name, GUILayout.Width(190f));
-            if (GUILayout.Button("−", GUILayout.Width(26f))) v = Mathf.Clamp(v - step, min, max);
-            float s = GUILayout.HorizontalSlider(v, min, max, GUILayout.Width(150f));
-            // A moved slider snaps to the step; an untouched one keeps its value exactly.
-            if (Mathf.Abs(s - v) > 0.000001f) v = Mathf.Clamp(Mathf.Round(s / step) * step, min, max);
-            if (GUILayout.Button("+", GUILayout.Width(26f))) v = Mathf.Clamp(v + step, min, max);
-            GUILayout.Label(step < 1f ? v.ToString("0.00") : v.ToString("0"), GUILayout.Width(48f));
-            GUILayout.EndHorizontal();
+            v.x = FlightPanel.Row("   вправо, см", v.x * 100f, -cm, cm, 1f) / 100f;
+            v.y = FlightPanel.Row("   вгору, см", v.y * 100f, -cm, cm, 1f) / 100f;
+            v.z = FlightPanel.Row("   вперед, см", v.z * 100f, -cm, cm, 1f) / 100f;
             return v;
         }
     }
