@@ -31,6 +31,7 @@ namespace WeldaVex.Tests
             File.Delete(PerchTurn.FilePath);
             File.Delete(RavenMotor.FilePath);
             FlightStage.Replay = null;
+            if (_perch != null) UnityEngine.Object.Destroy(_perch);
             _world.Clear();
         }
 
@@ -350,12 +351,14 @@ namespace WeldaVex.Tests
             Assert.Equal("ще спить", Piece("Лети поруч (Хугін)").SubTitle);
         }
 
-        // A perch as PerchView expects it: a network object with seat_0, seat_1 under it.
-        private PerchView BuildPerch(int seats)
+        // The shipped perch built as a player builds it: its piece from the hammer's table, placed 3 m ahead.
+        private PerchView PlacePerch()
         {
-            _perch = _world.Spawn<ZNetView>("RavenWatch_Perch", Vector3.forward * 3f).gameObject;
-            for (int i = 0; i < seats; i++) new GameObject("seat_" + i).transform.SetParent(_perch.transform, false);
-            return _perch.AddComponent<PerchView>();
+            Piece piece = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces
+                .Select(p => p.GetComponent<Piece>()).Single(p => p.m_name == "Жердина");
+            Assert.True(_world.Player.PlacePiece(piece, _world.Player.transform.position + Vector3.forward * 3f, Quaternion.identity, false));
+            _perch = PerchView.All.Last().gameObject;
+            return _perch.GetComponent<PerchView>();
         }
 
         // Who sits on each seat, as the perch's record says: H, M or "".
@@ -373,7 +376,7 @@ namespace WeldaVex.Tests
             ZNet.instance.SetNetTime(Math.Ceiling(ZNet.instance.GetTimeSeconds() / day) * day);
             ItemDrop.ItemData hugin = _world.Seat(false, 1, 10f);
             ItemDrop.ItemData munin = _world.Seat(true, 1, 10f);
-            PerchView perch = BuildPerch(2);
+            PerchView perch = PlacePerch();
             int shown = MessageHud.Shown.Count;
             perch.Interact(_world.Player, false, false);
             perch.Interact(_world.Player, false, true);
@@ -381,6 +384,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Хугін: летить на жердину за 3 м", World.MessagesSince(shown));
             Assert.Contains("Мунін: летить на жердину за 3 м", World.MessagesSince(shown));
             Assert.Equal(new[] { "H", "M" }, Sitters().OrderBy(s => s));
+            Assert.True(PlayerZdo.GetBool("RavenWatch_PerchH", false) && PlayerZdo.GetBool("RavenWatch_PerchM", false));
             Assert.Contains("Забрати Хугіна", perch.GetHoverText());
 
             float before = Power.Get(hugin);
@@ -396,6 +400,14 @@ namespace WeldaVex.Tests
             Assert.DoesNotContain("H", Sitters());
             Assert.False(Perches.On(hugin));
             Assert.True(Perches.On(munin));
+
+            perch.Interact(_world.Player, false, false);
+            Loop.Run(1f);
+            shown = MessageHud.Shown.Count;
+            perch.GetComponent<WearNTear>().Damage(new HitData(1000f));
+            Loop.Run(1f);
+            Assert.Equal(new[] { "Хугін: жердину зламано — летить до тебе", "Мунін: жердину зламано — летить до тебе" }, World.MessagesSince(shown));
+            Assert.False(Perches.On(hugin) || Perches.On(munin) || PlayerZdo.GetBool("RavenWatch_PerchH", false) || PlayerZdo.GetBool("RavenWatch_PerchM", false));
         }
 
         [Fact]
@@ -404,7 +416,10 @@ namespace WeldaVex.Tests
             _world.Seat(false, 1, 10f);
             ItemDrop.ItemData munin = _world.Seat(true, 1, 10f);
             Trust.SetLevel(munin, 0, 0f);
-            PerchView perch = BuildPerch(1);
+            PerchView perch = PlacePerch();
+            // Another player's Hugin sits on the second seat, as its owner's record reaches this perch.
+            _perch.GetComponent<ZNetView>().GetZDO().Set(Perches.SeatKey(1),
+                new Perches.Occupant { Level = 1, Pid = 42, Uid = ZDOMan.GetSessionID(), Token = "inga", Name = "Інга" }.Record());
             Assert.Contains("Посадити Муніна <color=#9A9A9A>— ще спить</color>", perch.GetHoverText());
             int shown = MessageHud.Shown.Count;
             perch.Interact(_world.Player, false, true);

@@ -107,8 +107,8 @@ namespace WeldaVex
         }
 
         /// <summary>
-        /// Reads lines "perch &lt;prefab&gt;", then "name", "perday", "pose" and "stand" (11 numbers each)
-        /// for that perch; "#" lines are notes.
+        /// Reads lines "perch &lt;prefab&gt;", then "name", "perday", "pose" and "stand" (11 numbers each),
+        /// "cost", "station" and a "part" line per part for that perch; "#" lines are notes.
         /// </summary>
         private static List<WsModel> LoadDefs()
         {
@@ -139,6 +139,9 @@ namespace WeldaVex
                     else if (key == "perday" && float.TryParse(rest, NumberStyles.Float, C, out v) && v > 0f) cur.PerDay = v;
                     else if (key == "pose") Numbers(rest, cur.Pose);
                     else if (key == "stand") Numbers(rest, cur.Stand);
+                    else if (key == "cost") cur.Cost = rest;
+                    else if (key == "station") cur.Station = rest;
+                    else if (key == "part") cur.Parts.Add(Part(rest));
                 }
             }
             catch (System.Exception ex)
@@ -148,12 +151,132 @@ namespace WeldaVex
             return defs;
         }
 
+        /// <summary>"&lt;game prefab or @seat&gt; x y z [rx ry rz [sx sy sz]]": where the part stands, turned and scaled.</summary>
+        private static WsPart Part(string text)
+        {
+            int sp = text.IndexOf(' ');
+            float[] n = { 0f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f };
+            Numbers(sp < 0 ? "" : text.Substring(sp + 1), n);
+            return new WsPart
+            {
+                Src = sp < 0 ? text : text.Substring(0, sp), Pos = new Vector3(n[0], n[1], n[2]),
+                Rot = new Vector3(n[3], n[4], n[5]), Scale = new Vector3(n[6], n[7], n[8])
+            };
+        }
+
+        // The perch the plug-in ships: two seats on a rail on a post, built with the hammer at a workbench.
+        private static readonly string[] BuiltIn =
+        {
+            "# Жердини, які будує молот. «perch» починає жердину й дає назву її префаба; рядки після нього — її:",
+            "# name — назва; perday — скільки сили дає за ігровий день; cost — ціна (предмет:кількість …);",
+            "# station — біля чого будувати; part — деталь: префаб гри або @seat (місце для ворона), далі x y z,",
+            "# поворот x y z і розмір x y z; pose і stand — пози лап, по 11 чисел.",
+            "# Рядки з # на початку пропускаються. Зміни діють після перезапуску гри.",
+            "perch RavenWatch_Perch",
+            "name Жердина",
+            "perday 40",
+            "cost Wood:4",
+            "station piece_workbench",
+            "part wood_pole2 0 0 0",
+            "part wood_pole 0 1.9 0 0 0 90",
+            "part @seat -0.25 2 0",
+            "part @seat 0.25 2 0",
+        };
+
+        /// <summary>Writes perches.txt with the shipped perch when it is missing; a file there is never overwritten.</summary>
+        internal static void EnsureDefs()
+        {
+            if (File.Exists(DefsPath)) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(DefsPath));
+            // UTF-8 without a byte order mark, so the first line still starts with #.
+            File.WriteAllLines(DefsPath, BuiltIn, new System.Text.UTF8Encoding(false));
+        }
+
         private static void Numbers(string text, float[] into)
         {
             string[] parts = text.Split(new[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
             // Missing numbers stay 0 and extra ones are ignored.
             for (int i = 0; i < into.Length && i < parts.Length; i++)
                 float.TryParse(parts[i], NumberStyles.Float, C, out into[i]);
+        }
+
+        // ----- the perch as a piece the hammer builds -----
+
+        // Made once and shared by every network scene and object database; kept switched off, so
+        // the pieces stay prefabs and never wake in the world.
+        private static GameObject _holder;
+        private static readonly List<GameObject> Pieces = new List<GameObject>();
+
+        /// <summary>Each definition as a piece, made from the scene's prefabs, into the network scene.</summary>
+        internal static void Register(ZNetScene scene)
+        {
+            if (_holder == null)
+            {
+                _holder = new GameObject("RavenWatch_Perches");
+                _holder.SetActive(false);
+                Object.DontDestroyOnLoad(_holder);
+                foreach (WsModel d in Defs) Pieces.Add(MakePiece(d, scene.m_prefabs));
+            }
+            foreach (GameObject p in Pieces)
+                if (!scene.m_prefabs.Contains(p)) scene.m_prefabs.Add(p);
+            Register(ObjectDB.instance);
+        }
+
+        /// <summary>The pieces into the hammer's piece table, once they are made.</summary>
+        internal static void Register(ObjectDB db)
+        {
+            GameObject hammer = db != null ? db.GetItemPrefab("Hammer") : null;
+            if (hammer == null) return;
+            List<GameObject> table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+            foreach (GameObject p in Pieces)
+                if (!table.Contains(p)) table.Add(p);
+        }
+
+        /// <summary>
+        /// The piece of a definition: named by its Id, with its name, cost and station, a child per
+        /// part (seat_N for the seats, the game prefab's look for the rest) and the perch view.
+        /// </summary>
+        private static GameObject MakePiece(WsModel d, List<GameObject> from)
+        {
+            GameObject go = new GameObject(d.Id);
+            go.transform.SetParent(_holder.transform, false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<WearNTear>();
+            Piece piece = go.AddComponent<Piece>();
+            piece.m_name = d.Name;
+            GameObject station = from.Find(g => g != null && g.name == d.Station);
+            piece.m_craftingStation = station != null ? station.GetComponent<CraftingStation>() : null;
+            List<Piece.Requirement> cost = new List<Piece.Requirement>();
+            foreach (string c in d.Cost.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] f = c.Split(':');
+                GameObject item = from.Find(g => g != null && g.name == f[0]);
+                int amount;
+                if (f.Length == 2 && item != null && int.TryParse(f[1], NumberStyles.Integer, C, out amount))
+                    cost.Add(new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount });
+            }
+            piece.m_resources = cost.ToArray();
+            int seats = 0;
+            foreach (WsPart part in d.Parts)
+            {
+                Transform t;
+                if (part.Src == "@seat") t = new GameObject("seat_" + seats++).transform;
+                else
+                {
+                    // A part the game has no prefab for is left out.
+                    GameObject src = from.Find(g => g != null && g.name == part.Src);
+                    if (src == null) continue;
+                    t = Object.Instantiate(src, go.transform, false).transform;
+                    // Only its look is kept: its own network view, piece and wear go.
+                    foreach (MonoBehaviour b in t.GetComponentsInChildren<MonoBehaviour>(true)) Object.DestroyImmediate(b);
+                }
+                t.SetParent(go.transform, false);
+                t.localPosition = part.Pos;
+                t.localEulerAngles = part.Rot;
+                t.localScale = part.Scale;
+            }
+            go.AddComponent<PerchView>();
+            return go;
         }
 
         // ----- seats on the wire -----
@@ -1094,6 +1217,26 @@ namespace WeldaVex
                 if (s != null && s.Perch == id) Home(me, munin, item, "жердину зламано — летить до тебе");
             }
         }
+    }
+
+    // The perch pieces go into the network scene before it indexes its prefabs, and onto the
+    // hammer when an object database wakes or takes over the menu's lists.
+    [HarmonyPatch(typeof(ZNetScene), "Awake")]
+    internal static class PerchesScenePatch
+    {
+        static void Prefix(ZNetScene __instance) { Perches.Register(__instance); }
+    }
+
+    [HarmonyPatch(typeof(ObjectDB), "Awake")]
+    internal static class PerchesDbPatch
+    {
+        static void Postfix(ObjectDB __instance) { Perches.Register(__instance); }
+    }
+
+    [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
+    internal static class PerchesDbCopyPatch
+    {
+        static void Postfix(ObjectDB __instance) { Perches.Register(__instance); }
     }
 
     /// <summary>

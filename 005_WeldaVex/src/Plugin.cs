@@ -206,6 +206,7 @@ namespace WeldaVex
             Phrases.EnsureDefaults(_phraseDir);
             Composer.EnsureDefaults(_phraseDir);
             Patterns.EnsureFiles(_phraseDir);
+            Perches.EnsureDefs();
 
             var harmony = new Harmony(Guid);
             // Each class is patched on its own, so one failed patch is logged and the other

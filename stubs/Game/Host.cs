@@ -13,6 +13,7 @@ public static class Host
         ("CryptKey", ItemDrop.ItemData.ItemType.Utility, 1),
         ("Torch", ItemDrop.ItemData.ItemType.Torch, 1),
         ("BeltStrength", ItemDrop.ItemData.ItemType.Utility, 1),
+        ("Hammer", ItemDrop.ItemData.ItemType.Tool, 1),
         ("Thunderstone", ItemDrop.ItemData.ItemType.Material, 50),
         ("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1),
         ("HelmetBronze", ItemDrop.ItemData.ItemType.Helmet, 1),
@@ -38,12 +39,12 @@ public static class Host
         "BugMeat", "AsksvinMeat", "VoltureMeat", "BoneMawSerpentMeat",
     };
 
-    // Networked effects and things the plug-in spawns by name.
+    // Networked effects and things the plug-in spawns or copies by name.
     private static readonly string[] Effects =
     {
         "vfx_offering", "vfx_skilllevelup", "fx_bossstone_attach", "fx_bossstone_activate_Eikthyr",
         "fx_bossstone_activate_TheElder", "fx_bossstone_activate_Bonemass", "fx_bossstone_activate_DragonQueen",
-        "fx_bossstone_activate_Yagluth", "demister_ball",
+        "fx_bossstone_activate_Yagluth", "demister_ball", "wood_pole2",
     };
 
     // Sounds: a prefab with an AudioSource.
@@ -76,6 +77,8 @@ public static class Host
             // the worn part
             Prefab("attach", go.transform);
         }
+        // A tool builds the pieces of its table.
+        if (type == ItemDrop.ItemData.ItemType.Tool) s.m_buildPieces = new PieceTable();
         drop.m_itemData.m_dropPrefab = go;
         return go;
     }

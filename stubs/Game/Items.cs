@@ -228,6 +228,7 @@ public partial class ItemDrop : MonoBehaviour
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
+            public PieceTable m_buildPieces;
         }
     }
 }

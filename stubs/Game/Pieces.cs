@@ -4,11 +4,29 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// A buildable piece.
+// A buildable piece: what it costs and where it is built.
 public partial class Piece : MonoBehaviour
 {
+    // One item the piece costs, and how many.
+    public partial class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
     public string m_name = "";
     public string m_description = "";
+    public Requirement[] m_resources = new Requirement[0];
+    public CraftingStation m_craftingStation;
+}
+
+// A station pieces are built near.
+public partial class CraftingStation : MonoBehaviour { }
+
+// The pieces a building tool builds.
+public partial class PieceTable
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
 }
 
 // A boat; the stand-in keeps the speed it is given.
