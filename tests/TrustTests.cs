@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -45,6 +46,8 @@ namespace WeldaVex.Tests
         private static string AwayFor(double seconds) => (ZNet.instance.GetTimeSeconds() + seconds).ToString("R", CultureInfo.InvariantCulture);
 
         private static string Only(string caption) => Assert.Single(World.Shown(() => World.Click(caption)));
+
+        private static string[] BookTexts() => GameObject.Find("RavenWatch_Book").GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
 
         // A talk with Hildir, a deed of the peaceful side once a game day.
         private void VisitHildir()
@@ -165,6 +168,25 @@ namespace WeldaVex.Tests
             Assert.Equal("Хугін відлетів: ритуал без нього не проведеш.\nПовернеться за 1 хв 30 с.", Only("Провести ритуал"));
             kit.RightClick(hugin);
             Assert.Equal("Хугін зараз не на тобі.", Only("Провести ритуал"));
+        }
+
+        [Fact]
+        public void ALostRavenIsBroughtBackFromTheBookAtTheStonesForItsTrophies()
+        {
+            // Only this test's raven has a copy in the profile.
+            foreach (string key in P.m_customData.Keys.Where(k => k.StartsWith("RavenWatch_copy_")).ToList()) P.m_customData.Remove(key);
+            string id = World.Data(world.Seat(false, 1), "RavenWatch_id");
+            world.Unseat();
+            World.OpenBook("Мої ворони");
+            Assert.Contains(BookTexts(), t => t.StartsWith("Хугін — ") && t.EndsWith(" (1)   <color=#E6C77C>$item_trophyeikthyr ×2</color>"));
+            Assert.Equal("Повернути ворона можна лише біля Жертовних каменів.", Only("Повернути"));
+            Stone("TrophyEikthyr");
+            world.Give("TrophyEikthyr", 2);
+            Loop.Run(1f);
+            Assert.Equal("Хугін повернувся.\nВін у сумці: посади його на плече.", Only("Повернути"));
+            Assert.Equal(0, kit.Count("TrophyEikthyr"));
+            Assert.Equal("2", World.Data(P.GetInventory().GetAllItems().Single(i => World.Data(i, "RavenWatch_id") == id), "RavenWatch_gen"));
+            Assert.DoesNotContain(BookTexts(), t => t.Contains("$item_trophyeikthyr"));
         }
 
         [Fact]

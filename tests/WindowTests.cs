@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -26,6 +27,8 @@ namespace WeldaVex.Tests
         public void Dispose()
         {
             if (DevPanel.IsOpen) World.Gui("Закрити");
+            if (WingPanel.IsOpen) WingPanel.Toggle();
+            RavenMotor.ToBuilt();
             LandPanel.Saved.Value = _landSaved;
             PerchTurn.Reset();
             File.Delete(PerchTurn.FilePath);
@@ -202,6 +205,19 @@ namespace WeldaVex.Tests
         }
 
         [Fact]
+        public void KeysTabBindsTheRingKeyAndLeavesOutThePlaceholderGifts()
+        {
+            _world.Seat(false, 1, 50f);
+            World.OpenBook("Клавіші");
+            Assert.DoesNotContain("Крила Одіна", BookTexts());
+            Assert.DoesNotContain("Звір Муніна", BookTexts());
+            Bind("Кільце ворона", KeyCode.R);
+            World.Tap(KeyCode.Escape);
+            World.Tap(KeyCode.R);
+            Assert.Equal("Кільце ворона", World.Wheel.CurrentConfig.LocalizedName);
+        }
+
+        [Fact]
         public void WardrobePieceIsWornAndPublishedOnThePlayerZdo()
         {
             ItemDrop.ItemData hugin = _world.Seat(false, 4, 50f);
@@ -296,6 +312,33 @@ namespace WeldaVex.Tests
             Assert.Contains("0.85", GUI.Drawn);
             World.Gui("Відкрити збережене");
             Assert.Contains("0.90", GUI.Drawn);
+        }
+
+        [Fact]
+        public void FlightAndPerchTurnSavedInTheWorkshopAreInForceWhenTheStartReadsTheSettings()
+        {
+            World.Console("raven test");
+            World.Gui("Політ");
+            // Where the speed slider was moved to.
+            RavenFlight.Hugin.Cruise = 12f;
+            World.Gui("Зберегти");
+            World.Gui("Скинути все");
+            World.Gui("Розворот");
+            World.Gui("+");
+            World.Gui("Зберегти");
+            World.Gui("Скинути до вбудованого");
+            // The part of Awake that reads the raven items' settings.
+            AccessTools.Method(typeof(Plugin), "BindRavenItem").Invoke(Plugin.Instance, null);
+            Assert.Equal(12f, RavenFlight.Hugin.Cruise);
+            Assert.Equal(0.9f, PerchTurn.Seconds, 3);
+        }
+
+        [Fact]
+        public void WingBeatButtonOfTheTestWindowOpensTheWingEditor()
+        {
+            World.Console("raven test");
+            Assert.Contains("Змах крил — 10 кадрів", World.Gui("Змах крил"));
+            Assert.True(WingPanel.IsOpen);
         }
 
         [Fact]

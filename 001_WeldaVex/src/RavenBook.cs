@@ -537,6 +537,17 @@ namespace WeldaVex
                 LivePara(delegate { return Perks.Describe(munin); }, 17f, "#FFFFFF");
             }
 
+            // Copies kept in the profile of ravens not with you, brought back at the stones for trophies.
+            List<Backup.Lost> gone = Backup.Ravens(Player.m_localPlayer).FindAll(l => !l.WithYou);
+            if (gone.Count > 0) Header(false, "Втрачені ворони — повертаються біля Жертовних каменів", false);
+            foreach (Backup.Lost lost in gone)
+            {
+                string id = lost.Id;
+                ActionRow(Plugin.RavenName(lost.Munin) + " — " + Trust.Rank(lost.Munin, lost.Level) + " (" + lost.Level + ")   <color=" + Gold + ">"
+                    + (lost.DaysLeft > 0 ? "відпочиває ще " + lost.DaysLeft + " дн." : lost.Price != null ? lost.Price.Name + " ×" + lost.Price.Count : "трофеї боса") + "</color>",
+                    "Повернути", delegate { Act(delegate { return Backup.Restore(Player.m_localPlayer, id); }); Show(1, true); });
+            }
+
             Header(false, "Бонуси й мінуси", false);
             Para("Кожен ворон при покупці отримує один випадковий бонус і один мінус, і бувають вони дуже різні. Не подобається, що випало? Камінь долі ворона (у Хальдора) перекине їх наново.", 17f, Grey);
         }
@@ -1079,7 +1090,7 @@ namespace WeldaVex
         }
 
         // Every active gift as a row of name, key button and clash mark, plus the
-        // book's own key.
+        // book's and the ring's own keys.
         private static void PageKeys()
         {
             Para("Клавіші — за бажанням, за замовчуванням їх нема. Вони <b>нічого не забирають</b> у гри й інших модів: якщо клавіша вже зайнята, спрацює і те, і дар. <color=" + Gold + ">!</color> показує, хто ще її використовує. Можна з Shift, Ctrl чи Alt.", 17f, Grey);
@@ -1087,10 +1098,11 @@ namespace WeldaVex
             {
                 Header(munin, munin ? "Мунін" : "Хугін");
                 foreach (RavenAbility ability in RavenAbilities.All)
-                    if (ability.Munin == munin && !ability.Passive) KeyRow(ability.Id, ability.Name);
+                    if (ability.Munin == munin && !ability.Passive && !RavenAbilities.Stub(ability)) KeyRow(ability.Id, ability.Name);
             }
             Header(false, "Книга");
             KeyRow("book", "Відкрити книгу воронів");
+            KeyRow(RavenKeys.RingId, "Кільце ворона");
         }
 
         private static void KeyRow(string id, string label)

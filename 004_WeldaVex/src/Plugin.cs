@@ -354,6 +354,9 @@ namespace WeldaVex
         // The built-in flight, snapshotted before anyone dials it.
         private static readonly FlightStyle HuginBuilt = Copy(RavenFlight.Hugin);
         private static readonly FlightStyle MuninBuilt = Copy(RavenFlight.Munin);
+        // A static constructor of its own takes that snapshot before Load runs: the start calls
+        // Load first, and it writes into RavenFlight before touching a field of this class.
+        static RavenMotor() { }
         private static FlightStyle Copy(FlightStyle s) { return new FlightStyle {
             Cruise = s.Cruise, Top = s.Top, Accel = s.Accel, Turn = s.Turn, Bank = s.Bank,
             Glide = s.Glide, Beat = s.Beat }; }

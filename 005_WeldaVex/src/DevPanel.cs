@@ -141,6 +141,8 @@ namespace WeldaVex
             GUILayout.BeginHorizontal();
             for (int i = 0; i < Tabs.Length; i++)
                 if (GUILayout.Button(Tabs[i], i == _tab ? _tabOn : GUI.skin.button)) _tab = i;
+            // The wing-beat editor is a window of its own, opened beside this one.
+            if (GUILayout.Button("Змах крил")) WingPanel.Toggle();
             GUILayout.EndHorizontal();
             GUILayout.Space(4);
             switch (_tab)

@@ -563,6 +563,8 @@ namespace WeldaVex
                 "Written by the test window's «Анімації» tab (console: raven test, button «Зберегти»). Empty: as built in.");
             LandPanel.Unpack(LandPanel.Saved.Value);
             WingKeys.Load();
+            RavenMotor.Load();
+            PerchTurn.Load();
             Outing.On = Config.Bind("5. Raven items", "Raven outings", true,
                 "«Адаптивні ворони»: now and then a raven leaves the shoulder to stretch its wings (flies along behind "
                 + "you or circles above), then comes back. Never underground, under a roof or in a fight.").Value;
