@@ -328,6 +328,30 @@ namespace WeldaVex.Tests
         }
 
         [Fact]
+        public void AMomentTalkIsDroppedWhileTheHeroHasMutedTheRavens()
+        {
+            // No idle talk of the two comes in between.
+            Traverse idle = Traverse.Create(typeof(RavenTalk)).Field("_idleAt");
+            float idleAt = idle.GetValue<float>();
+            idle.SetValue(float.MaxValue);
+            try
+            {
+                _world.Seat(false, 1);
+                _world.Seat(true, 1);
+                Overload();
+                World.Set("5. Raven items", "Moment talk chance", 100f);
+                Mute.SelfMuted = true;
+                Loop.Run(8f);
+                Assert.False(TalkBubble.Playing(P));
+            }
+            finally
+            {
+                Mute.SelfMuted = false;
+                idle.SetValue(idleAt);
+            }
+        }
+
+        [Fact]
         public void MuninSpeaksInARedCardAndAnotherHerosRavenIsHeardInChat()
         {
             Raven munin = Ravens.Bird(true);

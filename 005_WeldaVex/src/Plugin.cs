@@ -1270,14 +1270,24 @@ namespace WeldaVex
             _pendingScheduled = true;
         }
 
+        /// <summary>
+        /// Whether a moment may be said now, as one raven's line or as a talk of both.
+        /// </summary>
+        internal static bool MomentMay(Player p)
+        {
+            Plugin o = Instance;
+            // A moment is refused while another raven is pending or a group answer is
+            // awaited, so it never replaces a visit.
+            if (o == null || p == null || p.IsDead() || Mute.SelfMuted || o._pendingKey != null || Group.Waiting) return false;
+            if (!o._visitsEnabled.Value || !o._reactiveEnabled.Value) return false;
+            return true;
+        }
+
         internal static bool MomentLine(string tag)
         {
             Plugin o = Instance;
             Player p = Player.m_localPlayer;
-            // A moment line is refused while another raven is pending or a group answer is
-            // awaited, so it never replaces a visit.
-            if (o == null || p == null || p.IsDead() || Mute.SelfMuted || o._pendingKey != null || Group.Waiting) return false;
-            if (!o._visitsEnabled.Value || !o._reactiveEnabled.Value) return false;
+            if (!MomentMay(p)) return false;
             bool munin = UnityEngine.Random.Range(0, 100) < o._reactiveMuninChance.Value;
             if (WornButOut(p, munin))
             {

@@ -302,6 +302,8 @@ namespace WeldaVex
                 return;
             }
             _waiting = null;
+            // A moment's talk is refused where its line would be.
+            if (w.Line != null && !Plugin.MomentMay(p)) return;
             if (both && (w.Line == null || UnityEngine.Random.value < TalkChance))
             {
                 float seconds = Play(p, w.Topic, w.Values);
