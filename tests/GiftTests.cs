@@ -219,14 +219,18 @@ namespace WeldaVex.Tests
         }
 
         [Fact]
-        public void HuginsPeckFliesToTheEnemyBlindsItAndCountsTheFlight()
+        public void HuginsPeckFliesToTheEnemyLookedAtBlindsItAndCountsTheFlight()
         {
+            // Far from where the world began, with a nearer enemy behind the back.
+            _p.TeleportTo(_p.transform.position + new Vector3(3000f, 0f, 0f), Quaternion.identity, false);
             ItemDrop.ItemData hugin = Seat(false, 1, 100f);
             Character enemy = _world.Creature("Greydwarf", new Vector3(0f, 0f, 10f), ai: true, health: 300f);
+            Character behind = _world.Creature("Neck", new Vector3(0f, 0f, -6f), health: 300f);
             string[] shown = World.Shown(() => { Press("hstrike"); Loop.Run(4f); });
             Assert.InRange(enemy.GetHealth(), 0f, 280f);
             Assert.Contains(shown, m => m.StartsWith("Удар в очі: Greydwarf −") && m.EndsWith("осліплено)"));
             Assert.False(enemy.GetComponent<MonsterAI>().CanSeeTarget(_p));
+            Assert.Equal(300f, behind.GetHealth());
             Assert.Equal("1", hugin.m_customData["RavenWatch_strikes"]);
         }
 

@@ -337,6 +337,15 @@ public partial class GameCamera : MonoBehaviour
 
     public static bool InFreeFly() { return m_instance != null && m_instance.m_freeFly; }
 
+    // Follows the local player: m_distance behind the eyes, looking where the player looks.
+    private void LateUpdate()
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null || m_freeFly) return;
+        transform.forward = p.GetLookDir();
+        transform.position = p.GetEyePoint() - transform.forward * m_distance;
+    }
+
     // Kept, not shaken.
     public void AddShake(Vector3 point, float range, float strength, bool continous)
     {
