@@ -305,29 +305,21 @@ namespace WeldaVex.Tests
         [Fact]
         public void RavenEyesDimsTheEyesOfTheRavenOnTheShoulder()
         {
-            Renderer body = Shoulder.Template(false).m_visual.GetComponentInChildren<Renderer>(true);
-            Material[] had = body.sharedMaterials;
-            var eyes = new Material(Shader.Find("Standard"));
-            eyes.SetColor("_EmissionColor", Color.white);
-            body.sharedMaterials = new[] { eyes };
+            Color game = Shoulder.Template(false).m_visual.GetComponentInChildren<Renderer>(true).sharedMaterial.GetColor("_EmissionColor");
             string list = (string)Plugin.Instance.Config[new ConfigDefinition("5. Raven items", "Eye glow by trust level")].BoxedValue;
-            _undo += () =>
-            {
-                body.sharedMaterials = had;
-                EyeGlow.SetList(list);
-            };
+            _undo += () => EyeGlow.SetList(list);
             world.Seat(false, 6);
-            Assert.Equal(1f, Glow(), 3);
+            Assert.Equal(game, Glow());
             Assert.Equal("raven: очі світяться на 50% від гри", World.Console("raven eyes 50").Single());
             Loop.Run(0.5f);
-            Assert.Equal(0.5f, Glow(), 3);
+            Assert.Equal(game * 0.5f, Glow());
         }
 
-        private float Glow()
+        private Color Glow()
         {
             var block = new MaterialPropertyBlock();
             Bird(P, false).GetComponentInChildren<Renderer>().GetPropertyBlock(block);
-            return block.GetColor("_EmissionColor").r;
+            return block.GetColor("_EmissionColor");
         }
 
         // A fed raven (a starving one droops and stays), an outing for sure at each look, and the next look far off.

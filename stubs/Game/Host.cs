@@ -98,13 +98,15 @@ public static class Host
         return new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = prefab } } };
     }
 
-    // The game's ravens: Hugin ("Raven") and Munin, each with a visual child and its effects.
+    // The game's ravens: Hugin ("Raven") and Munin, each with a visual child, glowing eyes and its effects.
     private static GameObject MakeRaven(string name, bool munin, GameObject kaw, GameObject poof)
     {
         GameObject go = Prefab(name);
         GameObject visual = Prefab("Visual", go.transform);
         visual.AddComponent<Animator>();
-        Prefab("Body", visual.transform).AddComponent<SkinnedMeshRenderer>();
+        var eyes = new Material(Shader.Find("Standard"));
+        eyes.SetColor("_EmissionColor", new Color(1f, 0.8f, 0.4f));
+        Prefab("Body", visual.transform).AddComponent<SkinnedMeshRenderer>().sharedMaterial = eyes;
         GameObject mark = Prefab("exclamation", go.transform);
         Raven raven = go.AddComponent<Raven>();
         raven.m_visual = visual;
