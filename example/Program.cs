@@ -2,7 +2,10 @@
 // stand-in world (the local game is the server), starts the game, spawns the local player and runs frames;
 // then each line typed on standard input goes to the game's console, and what the game shows (log lines,
 // centre and corner messages, console output) is printed.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using UnityEngine;
 
@@ -10,9 +13,13 @@ internal static class Program
 {
     private static int _messages, _console;
 
-    private static void Main()
+    private static void Main(string[] args)
     {
-        // The loader runs before the world wakes, as in the game.
+        // The loader runs before the world wakes, as in the game. With --mods the stand-ins of Path of Valheiman
+        // and TalmeVik UI are installed beside the plug-in, and the loader takes them first.
+        if (Array.IndexOf(args, "--mods") >= 0)
+            foreach (string mod in new[] { "PathOfValheiman", "TalmeVikUI" })
+                Chainloader.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, mod + ".dll")));
         Chainloader.LoadPlugins(typeof(WeldaVex.Plugin).Assembly);
         Out("booting the stand-in world");
         Host.Boot();

@@ -23,6 +23,11 @@ namespace WeldaVex.Tests
         public World()
         {
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "weldavex-tests-" + Guid.NewGuid().ToString("N"), "BepInEx");
+#if WITH_MODS
+            // The two other plug-ins installed beside this one (tests/WithMods).
+            Chainloader.LoadPlugins(typeof(PassiveTree.Plugin).Assembly);
+            Chainloader.LoadPlugins(typeof(SeneaLUI.TalmeVikUI).Assembly);
+#endif
             Chainloader.LoadPlugins(typeof(Plugin).Assembly);
             Host.Boot();
             Host.StartGame();
