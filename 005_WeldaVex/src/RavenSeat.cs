@@ -317,7 +317,7 @@ namespace WeldaVex
         {
             if (item == null) { return false; }
 
-            bool munia;
+            bool munia, worn = item.m_equipped;
             if (Shelf.Contains(item))
             {
                 // Put back in the bag before the state below is touched: if it cannot
@@ -335,7 +335,7 @@ namespace WeldaVex
 
             // Only a raven that was both on the roster and still equipped counts as taken off; a
             // stale entry is dropped without a sulk.
-            bool was = Seated.Remove(item) && item.m_equipped;
+            bool was = Seated.Remove(item) && worn;
             item.m_equipped = false;
             RavenItem.ForgetWorn();
 

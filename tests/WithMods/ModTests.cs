@@ -95,7 +95,7 @@ namespace WeldaVex.Tests
         }
 
         [Fact]
-        public void TheShoulderCellSeatsARavenFromTheBagAndTakesItOff()
+        public void TheShoulderCellSeatsARavenFromTheBagAndTakesItOffWithASulk()
         {
             ItemDrop.ItemData hugin = _world.Buy("RavenWatch_Hugin");
             InventoryGui.instance.Show(null);
@@ -108,7 +108,9 @@ namespace WeldaVex.Tests
             Assert.Equal(new[] { hugin }, RavenSeat.Shelved(Me));
             Assert.DoesNotContain(hugin, Me.GetInventory().GetAllItems());
 
-            cell.OnPointerClick(click);
+            // Taken off through the cell, he sulks as after a right click.
+            Assert.Equal(new[] { "Хугін сумно злетів з плеча.\nНе сяде ще 30 хв." }, World.Shown(() => cell.OnPointerClick(click)));
+            Assert.True(Me.m_customData.ContainsKey("RavenWatch_seatHugin"));
             Assert.False(hugin.m_equipped);
             Assert.Empty(RavenSeat.Shelved(Me));
             Assert.Contains(hugin, Me.GetInventory().GetAllItems());
