@@ -28,7 +28,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx");
         public static string ConfigPath { get { return Path.Combine(BepInExRootPath, "config"); } }
-        public static string PluginPath { get { return Path.Combine(BepInExRootPath, "plugins"); } }
     }
 
     public class PluginInfo
@@ -105,12 +104,9 @@ namespace BepInEx.Logging
             Logger.Lines.Add(line);
             if (Logger.Echo) Console.WriteLine(line);
         }
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 }
 
@@ -227,11 +223,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public ICollection<ConfigDefinition> Keys { get { return _entries.Keys; } }
-        public int Count { get { return _entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { return _entries.ContainsKey(key); }
         public ConfigEntryBase this[ConfigDefinition key] { get { return _entries[key]; } }
-        public bool Remove(ConfigDefinition key) { return _entries.Remove(key); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -251,11 +243,6 @@ namespace BepInEx.Configuration
             }
             if (SaveOnConfigSet) Save();
             return entry;
-        }
-
-        public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
-        {
-            return Bind(definition.Section, definition.Key, defaultValue, configDescription);
         }
 
         internal void Changed(ConfigEntryBase entry) { if (SaveOnConfigSet) Save(); }
@@ -346,8 +333,6 @@ namespace BepInEx.Configuration
 
         private bool ModifiersHeld() { return Modifiers.All(Input.GetKey); }
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld(); }
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld(); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld(); }
 
         public string Serialize() { return MainKey == KeyCode.None ? "" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers)); }
         public override string ToString() { return Serialize(); }

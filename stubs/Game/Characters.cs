@@ -25,11 +25,7 @@ public partial class Character : MonoBehaviour
     public bool m_flying;
     public float m_radius = 0.5f;
 
-    public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
     public EffectList m_backstabHitEffects = new EffectList();
-    public EffectList m_deathEffects = new EffectList();
-    public EffectList m_jumpEffects = new EffectList();
 
     public Transform m_eye;
     public Transform m_head;
@@ -48,7 +44,6 @@ public partial class Character : MonoBehaviour
     protected bool m_tamed;
     protected bool m_dead;
     protected bool m_onGround = true;
-    protected bool m_inWater;
     protected float m_waterLevel = -10000f;
     protected float m_groundY;
     protected float m_currentHealth = -1f;
@@ -91,11 +86,9 @@ public partial class Character : MonoBehaviour
     public bool IsBoss() { return m_boss; }
     public Faction GetFaction() { return m_faction; }
     public int GetLevel() { return m_level; }
-    public void SetLevel(int level) { m_level = Mathf.Max(1, level); }
     public bool IsTamed() { return m_tamed; }
     public void SetTamed(bool tamed) { m_tamed = tamed; }
     public virtual string GetHoverName() { return m_name; }
-    public virtual string GetHoverText() { return m_name; }
     public bool IsOwner() { ZNetView nview = GetNView(); return nview == null || !nview.IsValid() || nview.IsOwner(); }
     public ZDOID GetZDOID() { ZNetView nview = GetNView(); return nview != null && nview.IsValid() ? nview.GetZDO().m_uid : ZDOID.None; }
 
@@ -196,14 +189,10 @@ public partial class Character : MonoBehaviour
 
     // ---- motion ----
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
-    public Vector3 GetMoveDir() { return m_moveDir; }
     public void SetRun(bool run) { m_run = run; }
-    public void SetWalk(bool walk) { m_walk = walk; }
     public Vector3 GetLookDir() { return m_lookDir; }
-    public void SetLookDir(Vector3 dir) { if (dir.sqrMagnitude > 0.0001f) m_lookDir = dir.normalized; }
     public Quaternion GetLookYaw() { return Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z).sqrMagnitude > 0.0001f ? new Vector3(m_lookDir.x, 0f, m_lookDir.z) : Vector3.forward); }
     public Vector3 GetVelocity() { return m_body != null ? m_body.linearVelocity : m_velocity; }
-    public Rigidbody GetBody() { return m_body; }
     public bool IsOnGround() { return m_onGround; }
     // Water deeper than the swim depth carries the character, as does water it jumped or fell into.
     public float m_swimDepth = 2f;
@@ -212,7 +201,6 @@ public partial class Character : MonoBehaviour
     public void SetWaterLevel(float level) { m_waterLevel = level; }
     public bool IsFlying() { return m_flying; }
     public virtual bool IsRunning() { return m_run && m_moveDir.sqrMagnitude > 0.01f && m_onGround; }
-    public bool IsWalking() { return m_walk; }
     public virtual bool InAttack() { return false; }
     public virtual bool InMinorAction() { return false; }
     public virtual bool IsBlocking() { return false; }
@@ -286,8 +274,6 @@ public partial class Character : MonoBehaviour
 
 public partial class Humanoid : Character
 {
-    public ItemDrop.ItemData[] m_defaultItems;
-
     protected Inventory m_inventory;
     protected VisEquipment m_visEquipment;
     protected Attack m_currentAttack;
@@ -322,8 +308,6 @@ public partial class Humanoid : Character
     }
 
     public Inventory GetInventory() { return m_inventory; }
-    public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
-    public ItemDrop.ItemData GetLeftItem() { return m_leftItem; }
 
     public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem ?? m_leftItem; }
     protected ItemDrop.ItemData GetCurrentBlocker() { return m_leftItem ?? m_rightItem; }
@@ -346,8 +330,6 @@ public partial class Humanoid : Character
         m_currentAttack.Start(this, GetCurrentWeapon(), target);
         return true;
     }
-
-    public Attack GetCurrentAttack() { return m_currentAttack; }
 
     // A raised block stops the hit; a blocker with a timed-block bonus parries when raised just now.
     protected override bool BlockAttack(HitData hit, Character attacker)
@@ -441,16 +423,6 @@ public partial class Humanoid : Character
         Object.Destroy(go);
         return true;
     }
-
-    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
-    {
-        if (inventory == null || item == null || amount <= 0) return false;
-        if (IsItemEquiped(item)) UnequipItem(item, false);
-        if (!inventory.ContainsItem(item)) return false;
-        inventory.RemoveItem(item);
-        ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
-        return true;
-    }
 }
 
 public partial class Player : Humanoid
@@ -463,7 +435,6 @@ public partial class Player : Humanoid
     public float m_maxCarryWeight = 300f;
     public float m_baseStamina = 50f;
     public float m_runStaminaDrain = 10f;
-    public float m_eiterRegen = 1f;
     public float m_baseEitr;
     public string m_guardianPower = "";
     public float m_guardianPowerCooldown;
@@ -473,7 +444,6 @@ public partial class Player : Humanoid
     private string m_playerName = "";
     private int m_modelIndex;
     private float m_stamina = -1f;
-    private float m_eitr;
     private bool m_sleeping;
     private bool m_inBed;
     private bool m_teleporting;
@@ -482,7 +452,6 @@ public partial class Player : Humanoid
     private bool m_inInterior;
     private bool m_godMode;
     private bool m_encumbered;
-    private bool m_noPlacementCost;
     private string m_emote = "";
     private float m_emoteUntil;
     private float m_attackDrawTime = -1f;
@@ -494,11 +463,9 @@ public partial class Player : Humanoid
     private readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
-    private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private readonly Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
     private readonly HashSet<string> m_uniques = new HashSet<string>();
     private readonly HashSet<string> m_shownTutorials = new HashSet<string>();
-    private readonly HashSet<string> m_trophies = new HashSet<string>();
 
     // One food in the player's belly.
     public partial class Food
@@ -506,9 +473,6 @@ public partial class Player : Humanoid
         public string m_name = "";
         public ItemDrop.ItemData m_item;
         public float m_time;
-        public float m_health;
-        public float m_stamina;
-        public float m_eitr;
     }
 
     public partial class MinorActionData
@@ -517,13 +481,8 @@ public partial class Player : Humanoid
 
         public ActionType m_type;
         public ItemDrop.ItemData m_item;
-        public string m_progressText = "";
         public float m_time;
         public float m_duration;
-        public string m_animation = "";
-        public string m_doneAnimation = "";
-        public float m_staminaDrain;
-        public float m_eitrDrain;
     }
 
     protected override void Awake()
@@ -563,31 +522,6 @@ public partial class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() { return s_players; }
-
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player p in s_players)
-            if (Vector3.Distance(p.transform.position, point) < range) players.Add(p);
-    }
-
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (Player p in s_players)
-            if (p.GetPlayerID() == playerID) return p;
-        return null;
-    }
-
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null;
-        float bestDist = maxRange;
-        foreach (Player p in s_players)
-        {
-            float d = Vector3.Distance(p.transform.position, point);
-            if (d < bestDist) { bestDist = d; best = p; }
-        }
-        return best;
-    }
 
     public override bool IsPlayer() { return true; }
     public long GetPlayerID() { return m_playerID; }
@@ -712,9 +646,6 @@ public partial class Player : Humanoid
         m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }
 
-    public bool IsMaterialKnown(string name) { return m_knownMaterial.Contains(name); }
-    public bool IsRecipeKnown(string name) { return m_knownRecipes.Contains(name); }
-
     public void AddKnownText(string label, string text)
     {
         if (string.IsNullOrEmpty(label)) return;
@@ -776,18 +707,7 @@ public partial class Player : Humanoid
     public float GetStamina() { return m_stamina < 0f ? GetMaxStamina() : m_stamina; }
     public void UseStamina(float v) { if (!m_godMode) m_stamina = Mathf.Max(0f, GetStamina() - v); }
     public void AddStamina(float v) { m_stamina = Mathf.Min(GetMaxStamina(), GetStamina() + v); }
-    public bool HaveStamina(float amount = 0f) { return m_godMode || GetStamina() > amount; }
     public float GetMaxEitr() { return m_baseEitr; }
-    public float GetEitr() { return m_eitr; }
-    public void UseEitr(float v) { m_eitr = Mathf.Max(0f, m_eitr - v); }
-    public void AddEitr(float v) { m_eitr = Mathf.Min(GetMaxEitr(), m_eitr + v); }
-
-    public float GetMaxCarryWeight()
-    {
-        float limit = m_maxCarryWeight;
-        m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref limit);
-        return limit;
-    }
 
     // The stand-in weighs nothing itself: a test says when the player is overloaded.
     public override bool IsEncumbered() { return m_encumbered; }
@@ -804,15 +724,8 @@ public partial class Player : Humanoid
     public void SetInBed(bool inBed) { m_inBed = inBed; }
     public bool IsTeleporting() { return m_teleporting; }
     public bool InPlaceMode() { return m_placeMode; }
-    public void SetPlaceMode(bool placeMode) { m_placeMode = placeMode; }
-    public bool IsGodMode() { return m_godMode; }
-    public void SetGodMode(bool godMode) { m_godMode = godMode; }
-    public bool NoCostCheat() { return m_noPlacementCost; }
-    public void SetNoPlacementCost(bool value) { m_noPlacementCost = value; }
     public GameObject GetHoverObject() { return m_hovering; }
-    public void SetHoverObject(GameObject go) { m_hovering = go; }
     public Ship GetControlledShip() { return m_controlledShip; }
-    public void SetControlledShip(Ship ship) { m_controlledShip = ship; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public void SetCurrentBiome(Heightmap.Biome biome) { m_currentBiome = biome; }
     public bool IsDrawingBow() { return m_attackDrawTime > 0f; }
@@ -821,8 +734,6 @@ public partial class Player : Humanoid
     {
         m_sleeping = sleep;
     }
-
-    public void SetTeleporting(bool teleporting) { m_teleporting = teleporting; }
 
     // Moves the player at once; the stand-in loads no zones on the way.
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -858,11 +769,6 @@ public partial class Player : Humanoid
     public float GetAttackDrawPercentage() { return m_attackDrawTime > 0f ? Mathf.Clamp01(m_attackDrawTime / 2f) : 0f; }
 
     // Minor actions (equip, unequip, reload) run one after another.
-    public void QueueReloadAction(ItemDrop.ItemData weapon, float duration)
-    {
-        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Reload, m_item = weapon, m_duration = duration });
-    }
-
     private void UpdateActionQueue(float dt)
     {
         if (m_actionQueue.Count == 0) return;
@@ -884,11 +790,8 @@ public partial class Player : Humanoid
     }
 
     public void StopEmote() { m_emote = ""; }
-    public string GetEmote() { return m_emote; }
-    public bool InEmote() { return m_emote.Length > 0; }
 
     // ---- guardian power ----
-    public void SetGuardianPower(string name) { m_guardianPower = name ?? ""; }
     public string GetGuardianPowerName() { return m_guardianPower; }
 
     public void StartGuardianPower()

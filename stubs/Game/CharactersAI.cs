@@ -8,7 +8,6 @@ public partial class BaseAI : MonoBehaviour
     public float m_viewAngle = 90f;
     public float m_hearRange = 20f;
     public bool m_passiveAggresive;
-    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
     public EffectList m_alertedEffects = new EffectList();
 
     protected Character m_character;
@@ -31,8 +30,6 @@ public partial class BaseAI : MonoBehaviour
 
     // One step of thinking; true when the step was handled.
     protected virtual bool UpdateAI(float dt) { return true; }
-
-    public Character GetCharacter() { return m_character; }
 
     // Players and what they spawned or tamed stand together; animals are nobody's foe; any other two
     // factions are enemies.
@@ -81,10 +78,7 @@ public partial class BaseAI : MonoBehaviour
         m_alerted = alert;
     }
 
-    public void Alert() { SetAlerted(true); }
     public bool IsAlerted() { return m_alerted; }
-    public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; }
-    public bool HuntPlayer() { return m_huntPlayer; }
 
     // The nearest enemy this creature sees or hears.
     public Character FindEnemy()
@@ -133,16 +127,12 @@ public partial class MonsterAI : BaseAI
 {
     public float m_attackRange = 2f;
     public float m_minAttackInterval = 2f;
-    public float m_interceptTime;
     public GameObject m_followTarget;
 
     private Character m_targetCreature;
     private float m_lastAttackTime = -100f;
 
     public Character GetTargetCreature() { return m_targetCreature; }
-    public void SetTarget(Character target) { m_targetCreature = target; }
-    public void SetFollowTarget(GameObject go) { m_followTarget = go; }
-    public GameObject GetFollowTarget() { return m_followTarget; }
 
     public override void OnDamaged(float damage, Character attacker)
     {

@@ -55,7 +55,6 @@ public partial class HitData
     public bool m_blockable = true;
     public bool m_dodgeable = true;
     public bool m_ranged;
-    public int m_toolTier;
     public Skills.SkillType m_skill = Skills.SkillType.None;
     public float m_skillRaiseAmount = 1f;
     public HitType m_hitType = HitType.Undefined;
@@ -89,8 +88,6 @@ public partial class HitData
             if (c != null && c.GetZDOID() == m_attacker) return c;
         return null;
     }
-
-    public HitData Clone() { return (HitData)MemberwiseClone(); }
 }
 
 public partial class Attack
@@ -104,18 +101,13 @@ public partial class Attack
     public float m_attackDuration = 0.6f;
 
     private Humanoid m_character;
-    private ItemDrop.ItemData m_weapon;
     private Character m_target;
     private float m_time;
     private bool m_triggered;
 
-    public Humanoid GetCharacter() { return m_character; }
-    public ItemDrop.ItemData GetWeapon() { return m_weapon; }
-
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, Character target)
     {
         m_character = character;
-        m_weapon = weapon;
         m_target = target;
         m_time = 0f;
         m_triggered = false;
@@ -196,7 +188,6 @@ public partial class Skills : MonoBehaviour
         public float m_accumulator;
 
         public float GetNextLevelRequirement() { return Mathf.Pow(m_level + 1f, 1.5f) * 0.5f + 0.5f; }
-        public float GetLevelPercentage() { return m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement()); }
     }
 
     public Player m_player;
@@ -218,10 +209,6 @@ public partial class Skills : MonoBehaviour
         Skill s;
         return m_skillData.TryGetValue(skillType, out s) ? s.m_level : 0f;
     }
-
-    public float GetSkillFactor(SkillType skillType) { return GetSkillLevel(skillType) / 100f; }
-
-    public void SetSkillLevel(SkillType skillType, float level) { GetSkill(skillType).m_level = Mathf.Clamp(level, 0f, 100f); }
 
     public List<Skill> GetSkillList() { return new List<Skill>(m_skillData.Values); }
 

@@ -42,14 +42,6 @@ public partial class SEMan
         return se;
     }
 
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
-    {
-        if (ObjectDB.instance == null) return null;
-        foreach (StatusEffect se in ObjectDB.instance.m_StatusEffects)
-            if (se != null && se.NameHash() == nameHash) return AddStatusEffect(se, resetTime, itemLevel, skillLevel);
-        return null;
-    }
-
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
     {
         for (int i = 0; i < m_statusEffects.Count; i++)
@@ -61,11 +53,6 @@ public partial class SEMan
             return true;
         }
         return false;
-    }
-
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
-    {
-        return se != null && RemoveStatusEffect(se.NameHash(), quiet);
     }
 
     public void RemoveAllStatusEffects(bool quiet = false)
@@ -131,22 +118,11 @@ public partial class SEMan
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain);
     }
-
-    public void ModifyStaminaRegen(ref float staminaMultiplier)
-    {
-        foreach (StatusEffect se in m_statusEffects) se.ModifyStaminaRegen(ref staminaMultiplier);
-    }
-
-    public void ModifyHealthRegen(ref float regenMultiplier)
-    {
-        foreach (StatusEffect se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier);
-    }
 }
 
 public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public string m_tooltip = "";
     public string m_startMessage = "";
@@ -154,7 +130,6 @@ public partial class StatusEffect : ScriptableObject
     public string m_stopMessage = "";
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
 
     protected Character m_character;
     protected float m_time;
@@ -195,10 +170,7 @@ public partial class StatusEffect : ScriptableObject
     }
 
     public void ResetTime() { m_time = 0f; }
-    public float GetDuration() { return m_time; }
     public float GetRemaningTime() { return m_ttl - m_time; }
-    public float GetRemainingTime() { return GetRemaningTime(); }
-    public Character GetCharacter() { return m_character; }
 
     public virtual string GetTooltipString() { return m_tooltip; }
 
@@ -234,7 +206,6 @@ public partial class SE_Stats : StatusEffect
     public float m_dodgeStaminaUseModifier;
     public float m_speedModifier;
     public float m_swimSpeedModifier;
-    public Vector3 m_jumpModifier;
     public float m_fallDamageModifier;
     public float m_addMaxCarryWeight;
     public float m_addArmor;

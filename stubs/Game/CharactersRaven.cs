@@ -28,8 +28,6 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
         public string m_label = "";
         public bool m_static;
         public bool m_munin;
-        public int m_priority;
-        public GameObject m_guardianPower;
         public Raven m_raven;
     }
 
@@ -69,13 +67,6 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
             if (t.m_key == key) return;
         m_tempTexts.Add(new RavenText { m_key = key, m_topic = topic ?? "", m_text = text ?? "", m_label = label ?? "", m_munin = munin });
     }
-
-    public static void RegisterStaticText(RavenText text)
-    {
-        if (text != null && !m_staticTexts.Contains(text)) m_staticTexts.Add(text);
-    }
-
-    public static bool IsInstantiated() { return m_instances.Count > 0; }
 
     private void Awake()
     {

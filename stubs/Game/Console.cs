@@ -42,7 +42,6 @@ public partial class Terminal : MonoBehaviour
         public bool AllowInDevBuild;
         public bool RemoteCommand;
         private ConsoleEvent m_action;
-        private ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
             bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
@@ -57,11 +56,8 @@ public partial class Terminal : MonoBehaviour
             IsSecret = isSecret;
             AllowInDevBuild = allowInDevBuild;
             RemoteCommand = remoteCommand;
-            m_tabOptionsFetcher = optionsFetcher;
             commands[Command] = this;
         }
-
-        public List<string> GetTabOptions() { return m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : null; }
 
         public void RunAction(ConsoleEventArgs args)
         {
@@ -307,8 +303,6 @@ public partial class TextInput : MonoBehaviour
 
     public bool m_visible;
 
-    public static TextInput instance { get { return m_instance; } }
-
     private void Awake()
     {
         m_instance = this;
@@ -358,7 +352,6 @@ public partial class Minimap : MonoBehaviour
 
     public List<PinData> m_pins = new List<PinData>();
     public bool m_open;
-    public float m_exploreRadius = 100f;
     public int m_textureSize = 2048;
     public float m_pixelSize = 12f;
 

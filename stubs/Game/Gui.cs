@@ -98,17 +98,6 @@ public partial class Hud : MonoBehaviour
     {
         return m_instance != null && m_instance.m_userHidden;
     }
-
-    public void ToggleHud()
-    {
-        m_userHidden = !m_userHidden;
-        m_rootObject.SetActive(!m_userHidden);
-    }
-
-    public static bool IsPieceSelectionVisible()
-    {
-        return false;
-    }
 }
 
 // The inventory window: the player's grid, a container grid, the crafting panel and dragging items.
@@ -188,11 +177,6 @@ public partial class InventoryGui : MonoBehaviour
     public static bool IsVisible()
     {
         return m_instance != null && m_instance.m_visible;
-    }
-
-    public bool IsContainerOpen()
-    {
-        return m_currentContainer != null;
     }
 
     public void Show(Container container, int activeGroup = 1)

@@ -8,7 +8,6 @@ using UnityEngine;
 public partial class ItemDrop : MonoBehaviour
 {
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private void Awake()
@@ -39,24 +38,6 @@ public partial class ItemDrop : MonoBehaviour
         drop.m_itemData.m_equipped = false;
         if (amount > 0) drop.m_itemData.m_stack = amount;
         return drop;
-    }
-
-    // Dropped by the player: not picked up again at once.
-    public void OnPlayerDrop()
-    {
-        m_autoPickup = false;
-    }
-
-    public string GetHoverName()
-    {
-        return m_itemData.m_shared.m_name;
-    }
-
-    public string GetHoverText()
-    {
-        string text = m_itemData.m_shared.m_name;
-        if (m_itemData.m_stack > 1) text += " x" + m_itemData.m_stack;
-        return text + "\n[E] Pick up";
     }
 
     // Serializable, as in the game: Instantiate gives the copy its own item data.
@@ -115,30 +96,14 @@ public partial class ItemDrop : MonoBehaviour
             return false;
         }
 
-        public bool IsWeapon()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.Bow || t == ItemType.Torch || t == ItemType.Tool;
-        }
-
         public float GetWeight()
         {
             return m_shared.m_weight * m_stack;
         }
 
-        public int GetValue()
-        {
-            return m_shared.m_value * m_stack;
-        }
-
         public float GetMaxDurability()
         {
             return m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        }
-
-        public float GetArmor()
-        {
-            return m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
         }
 
         public string GetTooltip(int stackOverride = -1)
@@ -209,22 +174,16 @@ public partial class ItemDrop : MonoBehaviour
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
-            public int m_variants;
             public float m_food;
             public float m_foodStamina;
-            public float m_foodEitr;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public float m_armor;
             public float m_armorPerLevel;
             public float m_timedBlockBonus = 1f;
-            public float m_blockPower;
-            public float m_movementModifier;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public StatusEffect m_equipStatusEffect;
-            public StatusEffect m_consumeStatusEffect;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
@@ -242,7 +201,6 @@ public partial class Inventory
     public int m_height = 4;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
-    private float m_totalWeight;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
@@ -252,18 +210,13 @@ public partial class Inventory
         m_height = h;
     }
 
-    public string GetName() { return m_name; }
     public int GetWidth() { return m_width; }
     public int GetHeight() { return m_height; }
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
-    public int NrOfItems() { return m_inventory.Count; }
-    public float GetTotalWeight() { return m_totalWeight; }
     public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
 
     public void Changed()
     {
-        m_totalWeight = 0f;
-        foreach (ItemDrop.ItemData item in m_inventory) m_totalWeight += item.GetWeight();
         if (m_onChanged != null) m_onChanged();
     }
 
@@ -293,11 +246,6 @@ public partial class Inventory
     {
         string n = isPrefabName ? (item.m_dropPrefab != null ? item.m_dropPrefab.name : null) : item.m_shared.m_name;
         return n == name && (quality < 0 || item.m_quality == quality);
-    }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true)
-    {
-        return GetItem(name) != null;
     }
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
@@ -345,12 +293,6 @@ public partial class Inventory
         return room >= stack;
     }
 
-    public bool CanAddItem(GameObject prefab, int stack = -1)
-    {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        return drop != null && CanAddItem(drop.m_itemData, stack);
-    }
-
     // Fills existing stacks of the same item first, then free cells.
     public bool AddItem(ItemDrop.ItemData item)
     {
@@ -390,13 +332,6 @@ public partial class Inventory
         there.m_stack += item.m_stack;
         Changed();
         return true;
-    }
-
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
-    {
-        ItemDrop.ItemData part = item.Clone();
-        part.m_stack = Mathf.Min(amount, item.m_stack);
-        return AddItem(part, new Vector2i(x, y));
     }
 
     // A new item made from the prefab's data.
@@ -454,13 +389,6 @@ public partial class Inventory
     {
         m_inventory.Clear();
         Changed();
-    }
-
-    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
-    {
-        if (!AddItem(item)) return false;
-        fromInventory.RemoveItem(item);
-        return true;
     }
 
     // Moves amount of item from the other inventory into cell (x, y); the same inventory moves it
@@ -643,40 +571,12 @@ public partial class ObjectDB : MonoBehaviour
         GameObject go;
         return m_itemByHash.TryGetValue(hash, out go) ? go : null;
     }
-
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect se in m_StatusEffects)
-            if (se != null && se.name.GetStableHashCode() == nameHash) return se;
-        return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe r in m_recipes)
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
-
-    public List<ItemDrop.ItemData> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        var list = new List<ItemDrop.ItemData>();
-        foreach (GameObject go in m_items)
-        {
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && go.name.StartsWith(startWith))
-                list.Add(drop.m_itemData);
-        }
-        return list;
-    }
 }
 
 public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
-    public int m_minStationLevel = 1;
 }
 
 // What a table of possible drops gives: up to a number of picks by weight.
@@ -694,33 +594,6 @@ public partial class DropTable
         public int m_stackMin;
         public int m_stackMax;
         public float m_weight;
-    }
-
-    public bool IsEmpty() { return m_drops.Count == 0; }
-
-    public List<GameObject> GetDropList()
-    {
-        var list = new List<GameObject>();
-        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) return list;
-        var left = new List<DropData>(m_drops);
-        int picks = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);
-        for (int i = 0; i < picks && left.Count > 0; i++)
-        {
-            float total = 0f;
-            foreach (DropData d in left) total += d.m_weight;
-            float roll = UnityEngine.Random.Range(0f, total);
-            int pick = left.Count - 1;
-            for (int j = 0; j < left.Count; j++)
-            {
-                roll -= left[j].m_weight;
-                if (roll <= 0f) { pick = j; break; }
-            }
-            DropData chosen = left[pick];
-            int stack = Mathf.Max(1, UnityEngine.Random.Range(chosen.m_stackMin, chosen.m_stackMax + 1));
-            for (int s = 0; s < stack; s++) list.Add(chosen.m_item);
-            if (m_oneOfEach) left.RemoveAt(pick);
-        }
-        return list;
     }
 }
 
@@ -740,12 +613,6 @@ public partial class EffectList
         public bool m_randomRotation;
         public bool m_scale;
         public string m_childTransform = "";
-    }
-
-    public bool HasEffects()
-    {
-        foreach (EffectData e in m_effectPrefabs) if (e != null && e.m_enabled && e.m_prefab != null) return true;
-        return false;
     }
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float baseScale = 1f, int variant = -1, ZDOID parentZdo = default(ZDOID))
@@ -777,13 +644,9 @@ public partial class EffectList
 public partial class Trader : MonoBehaviour
 {
     public string m_name = "Trader";
-    public float m_standRange = 15f;
     public float m_dialogHeight = 1.5f;
     public float m_hideDialogDelay = 5f;
     public List<TradeItem> m_items = new List<TradeItem>();
-    public List<string> m_randomTalk = new List<string>();
-    public List<string> m_randomGreets = new List<string>();
-    public List<string> m_randomGoodbye = new List<string>();
     public List<string> m_randomStartTrade = new List<string>();
     public List<string> m_randomBuy = new List<string>();
     public List<string> m_randomSell = new List<string>();
@@ -809,16 +672,6 @@ public partial class Trader : MonoBehaviour
         return list;
     }
 
-    public string GetHoverName()
-    {
-        return m_name;
-    }
-
-    public string GetHoverText()
-    {
-        return m_name + "\n[E] Trade";
-    }
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
@@ -835,11 +688,6 @@ public partial class Trader : MonoBehaviour
     public void OnBought(TradeItem item)
     {
         Say(m_randomBuy, "Buy");
-    }
-
-    public void OnSold()
-    {
-        Say(m_randomSell, "Sell");
     }
 
     public void Say(List<string> texts, string trigger)

@@ -79,12 +79,6 @@ public partial class ZPackage
     }
 
     public int GetPos() { return (int)m_stream.Position; }
-
-    public void SetPos(int pos)
-    {
-        m_writer.Flush();
-        m_stream.Position = pos;
-    }
 }
 
 // The id of a networked object: the session that made it and a running number.
@@ -119,7 +113,6 @@ public partial class ZDO
 {
     public ZDOID m_uid = ZDOID.None;
 
-    private int m_prefab;
     private long m_owner;
     // The view that made this ZDO in this process (for ZNetScene.FindInstance).
     internal ZNetView m_view;
@@ -133,8 +126,7 @@ public partial class ZDO
 
     public bool IsValid() { return true; }
 
-    public int GetPrefab() { return m_prefab; }
-    public void SetPrefab(int prefab) { m_prefab = prefab; }
+    public void SetPrefab(int prefab) { }
 
     public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
@@ -159,17 +151,13 @@ public partial class ZDO
 
     public int GetInt(string name, int defaultValue = 0) { return GetInt(Key(name), defaultValue); }
     public int GetInt(int hash, int defaultValue = 0) { int v; return m_ints.TryGetValue(hash, out v) ? v : defaultValue; }
-    public long GetLong(string name, long defaultValue = 0L) { return GetLong(Key(name), defaultValue); }
     public long GetLong(int hash, long defaultValue = 0L) { long v; return m_longs.TryGetValue(hash, out v) ? v : defaultValue; }
-    public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(Key(name), defaultValue); }
     public float GetFloat(int hash, float defaultValue = 0f) { float v; return m_floats.TryGetValue(hash, out v) ? v : defaultValue; }
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(Key(name), defaultValue); }
     public bool GetBool(int hash, bool defaultValue = false) { int v; return m_ints.TryGetValue(hash, out v) ? v != 0 : defaultValue; }
     public string GetString(string name, string defaultValue = "") { return GetString(Key(name), defaultValue); }
     public string GetString(int hash, string defaultValue = "") { string v; return m_strings.TryGetValue(hash, out v) ? v : defaultValue; }
-    public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(Key(name), defaultValue); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { Vector3 v; return m_vec3.TryGetValue(hash, out v) ? v : defaultValue; }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(Key(name), defaultValue); }
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { Quaternion v; return m_quats.TryGetValue(hash, out v) ? v : defaultValue; }
 
     public override string ToString() { return "ZDO " + m_uid; }
@@ -203,7 +191,6 @@ public partial class ZDOMan
     }
 
     public static long GetSessionID() { return m_sessionID; }
-    public long GetMyID() { return m_sessionID; }
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -267,7 +254,6 @@ public partial class ZNetView : MonoBehaviour
 
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
 
-    public void Register<T>(string name, Action<long, T> f) { Functions()[name.GetStableHashCode()] = new ZRpcHandler(name, f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { Functions()[name.GetStableHashCode()] = new ZRpcHandler(name, f); }
 
     // Sent to the owner; every copy of the object lives here, so this view runs it.
@@ -444,8 +430,6 @@ public partial class ZNet : MonoBehaviour
 
     public bool IsServer() { return m_isServer; }
     public bool IsDedicated() { return false; }
-    public long GetUID() { return ZDOMan.GetSessionID(); }
-
 
     public ZNetPeer GetPeer(long uid)
     {
@@ -466,8 +450,6 @@ public partial class ZNet : MonoBehaviour
         foreach (ZNetPeer p in m_peers) if (p != null && p.m_server) return p;
         return null;
     }
-
-    public void SetCharacterID(ZDOID id) { m_characterID = id; }
 
     public ZDOID LocalPlayerCharacterID
     {

@@ -15,7 +15,6 @@ public partial class Piece : MonoBehaviour
     }
 
     public string m_name = "";
-    public string m_description = "";
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
 }
@@ -32,7 +31,6 @@ public partial class PieceTable
 // A boat; the stand-in keeps the speed it is given.
 public partial class Ship : MonoBehaviour
 {
-    public string m_name = "";
     public float m_speed;
 
     public float GetSpeed() { return m_speed; }
@@ -47,8 +45,6 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
     private string m_attachedItem = "";
 
     public bool HaveAttachment() { return m_attachedItem.Length > 0; }
-    public string GetAttachedItem() { return m_attachedItem; }
-    public void SetAttachment(string prefabName) { m_attachedItem = prefabName ?? ""; }
 
     public bool CanAttach(ItemDrop.ItemData item)
     {
@@ -83,11 +79,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
 // The stone that a boss's trophy wakes.
 public partial class BossStone : MonoBehaviour
 {
-    public string m_name = "";
-    public string m_globalKey = "";
     public ItemStand m_itemStand;
-
-    public bool IsActivated() { return m_itemStand != null && m_itemStand.HaveAttachment(); }
 }
 
 // A stone with runes; reading it teaches its text.
@@ -96,13 +88,11 @@ public partial class RuneStone : MonoBehaviour, Hoverable, Interactable
     [System.Serializable]
     public partial class RandomRuneText
     {
-        public string m_topic = "";
         public string m_label = "";
         public string m_text = "";
     }
 
     public string m_name = "Rune stone";
-    public string m_topic = "";
     public string m_label = "";
     public string m_text = "";
     public List<RandomRuneText> m_randomTexts = new List<RandomRuneText>();
@@ -165,7 +155,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Chest";
     public int m_width = 5;
     public int m_height = 2;
-    public bool m_checkGuardStone;
 
     private Inventory m_inventory;
     private bool m_inUse;
@@ -176,8 +165,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     public Inventory GetInventory() { return m_inventory; }
-    public bool IsInUse() { return m_inUse; }
-    public void SetInUse(bool inUse) { m_inUse = inUse; }
 
     public string GetHoverText() { return m_name; }
     public string GetHoverName() { return m_name; }
@@ -200,7 +187,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     private readonly List<string> m_cooking = new List<string>();
 
-    public List<string> GetCooking() { return m_cooking; }
     public string GetHoverText() { return m_name; }
     public string GetHoverName() { return m_name; }
 
@@ -227,8 +213,6 @@ public partial class Destructible : MonoBehaviour
 
     private bool m_destroyed;
 
-    public DestructibleType GetDestructibleType() { return m_destructibleType; }
-
     public void Damage(HitData hit)
     {
         if (m_destroyed || hit == null) return;
@@ -251,8 +235,6 @@ public partial class FishingFloat : MonoBehaviour
 {
     public ItemDrop m_catch;
 
-    public void SetCatch(ItemDrop fish) { m_catch = fish; }
-
     private void Catch(Character owner)
     {
         Humanoid h = owner as Humanoid;
@@ -260,14 +242,11 @@ public partial class FishingFloat : MonoBehaviour
         m_catch = null;
         Object.Destroy(gameObject);
     }
-
-    public void Pull(Character owner) { Catch(owner); }
 }
 
 // Ore rock in one piece.
 public partial class MineRock : MonoBehaviour
 {
-    public string m_name = "Rock";
     public float m_health = 50f;
     public DropTable m_dropItems = new DropTable();
 
@@ -282,7 +261,6 @@ public partial class MineRock : MonoBehaviour
 // Ore rock made of parts; the stand-in keeps one health for them all.
 public partial class MineRock5 : MonoBehaviour
 {
-    public string m_name = "Rock";
     public float m_health = 80f;
     public DropTable m_dropItems = new DropTable();
 
@@ -299,7 +277,6 @@ public partial class TreeBase : MonoBehaviour
 {
     public float m_health = 30f;
     public GameObject m_logPrefab;
-    public DropTable m_dropWhenDestroyed = new DropTable();
 
     public void Damage(HitData hit)
     {
@@ -315,7 +292,6 @@ public partial class TreeBase : MonoBehaviour
 public partial class TreeLog : MonoBehaviour
 {
     public float m_health = 30f;
-    public DropTable m_dropWhenDestroyed = new DropTable();
 
     public void Damage(HitData hit)
     {
@@ -336,7 +312,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     private bool m_picked;
     private float m_pickedTime;
 
-    public bool GetPicked() { return m_picked; }
     public string GetHoverText() { return m_overrideName; }
     public string GetHoverName() { return m_overrideName; }
 
@@ -365,7 +340,6 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
 {
     public float m_tamingTime = 1800f;
     public float m_fedDuration = 30f;
-    public EffectList m_petEffect = new EffectList();
 
     private Character m_character;
     private float m_lastFed = -10000f;
@@ -377,8 +351,6 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool IsHungry() { return Time.time - m_lastFed > m_fedDuration; }
-    public void OnConsumedItem(ItemDrop item) { m_lastFed = Time.time; }
-    public void Tame() { if (m_character != null) m_character.SetTamed(true); }
     public bool IsTamed() { return m_character != null && m_character.IsTamed(); }
 
     public string GetHoverText() { return m_character != null ? m_character.GetHoverName() : ""; }
@@ -399,9 +371,6 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
 public partial class TeleportWorld : MonoBehaviour
 {
     public TeleportWorld m_target;
-    public string m_tag = "";
-
-    public bool HaveTarget() { return m_target != null; }
 
     public void Teleport(Player player)
     {
@@ -419,8 +388,6 @@ public partial class WearNTear : MonoBehaviour
     public System.Action m_onDamaged;
 
     private bool m_removed;
-
-    public float GetHealthPercentage() { return Mathf.Clamp01(m_health / 100f); }
 
     public void Damage(HitData hit)
     {
@@ -440,12 +407,7 @@ public partial class WearNTear : MonoBehaviour
 }
 
 // A nest that spawns creatures around it.
-public partial class SpawnArea : MonoBehaviour
-{
-    public List<GameObject> m_prefabs = new List<GameObject>();
-    public float m_spawnRadius = 2f;
-    public int m_maxNear = 3;
-}
+public partial class SpawnArea : MonoBehaviour { }
 
 // What falls out of a piece when it is destroyed.
 public partial class DropOnDestroyed : MonoBehaviour
@@ -473,19 +435,10 @@ public partial class TimedDestruction : MonoBehaviour
 }
 
 // Turns a light off by distance; nothing is lit in the stand-in.
-public partial class LightLod : MonoBehaviour
-{
-    public float m_lightDistance = 40f;
-    public float m_shadowDistance = 20f;
-}
+public partial class LightLod : MonoBehaviour { }
 
-// Makes a light flicker; the stand-in keeps the settings only.
-public partial class LightFlicker : MonoBehaviour
-{
-    public float m_flickerIntensity = 0.1f;
-    public float m_flickerSpeed = 10f;
-    public float m_movement = 0.1f;
-}
+// Makes a light flicker; nothing flickers in the stand-in.
+public partial class LightFlicker : MonoBehaviour { }
 
 // What a creature drops when it dies.
 public partial class CharacterDrop : MonoBehaviour

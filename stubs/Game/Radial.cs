@@ -49,11 +49,6 @@ namespace Valheim.UI
             m_array[m_count++] = item;
         }
 
-        public void AddRange(IEnumerable<T> items)
-        {
-            foreach (T item in items) Add(item);
-        }
-
         public int IndexOf(T item)
         {
             return Array.IndexOf(m_array, item, 0, m_count);

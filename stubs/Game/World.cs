@@ -40,7 +40,6 @@ public partial class PlayerProfile
     public PlayerStats[] m_playerStats = { new PlayerStats() };
 
     public string GetName() { return m_playerName; }
-    public void SetName(string name) { m_playerName = name; }
 
     public float GetStat(PlayerStatType type) { return m_playerStats[0][type]; }
 }
@@ -113,7 +112,6 @@ public partial class EnvMan : MonoBehaviour
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
 
-    private string m_forceEnv = "";
     private EnvSetup m_currentEnv = new EnvSetup("Clear");
 
     public static EnvMan instance { get { return s_instance; } }
@@ -141,14 +139,6 @@ public partial class EnvMan : MonoBehaviour
         if (s_instance == null) return false;
         float f = s_instance.GetDayFraction();
         return f < 0.25f || f > 0.75f;
-    }
-
-    public static bool IsDay() { return s_instance != null && !IsNight(); }
-
-    public void SetForceEnvironment(string env)
-    {
-        m_forceEnv = env ?? "";
-        m_currentEnv = new EnvSetup(m_forceEnv.Length > 0 ? m_forceEnv : "Clear");
     }
 
     public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
@@ -204,8 +194,6 @@ public partial class RandomEvent
 {
     public string m_name = "";
     public Vector3 m_pos;
-    public float m_time;
-    public float m_duration = 60f;
 }
 
 // Keeps the running raid, if any. Tests start and end one with SetRandomEvent.
@@ -229,8 +217,6 @@ public partial class RandEventSystem : MonoBehaviour
         if (ev != null) ev.m_pos = pos;
         m_activeEvent = ev;
     }
-
-    public RandomEvent GetActiveEvent() { return m_activeEvent; }
 
     private bool IsInsideRandomEventArea(RandomEvent re, Vector3 position)
     {
@@ -303,9 +289,6 @@ public partial class Localization
         }
     }
 
-    // Adds or replaces the word for a token (given with or without its '$').
-    public void AddWord(string key, string value) { m_translations[key.TrimStart('$')] = value; }
-
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text;
@@ -361,8 +344,6 @@ public partial class Menu : MonoBehaviour
 
     public bool m_visible;
 
-    public static Menu instance { get { return m_instance; } }
-
     private void Awake()
     {
         m_instance = this;
@@ -386,8 +367,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) { return x == other.x && y == other.y; }
     public override bool Equals(object obj) { return obj is Vector2i && Equals((Vector2i)obj); }
     public override int GetHashCode() { return x * 31 + y; }
-    public static bool operator ==(Vector2i a, Vector2i b) { return a.Equals(b); }
-    public static bool operator !=(Vector2i a, Vector2i b) { return !a.Equals(b); }
     public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 

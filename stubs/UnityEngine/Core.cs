@@ -79,18 +79,12 @@ namespace UnityEngine
         // A shallow copy is a new object to the engine.
         internal void ReId() { typeof(Object).GetField("_id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, ++_nextId); _destroyed = false; }
 
-        public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return Loop.Find<T>(includeInactive, false); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return Loop.Find<T>(false, false); }
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            return Loop.Find<T>(inactive == FindObjectsInactive.Include, false);
-        }
     }
 
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
@@ -113,7 +107,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)_components[0]; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf { get { return _active; } }
@@ -166,7 +159,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { return _components.FirstOrDefault(c => type.IsInstanceOfType(c) && c); }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return _components.Where(c => c is T && c).Cast<T>().ToArray(); }
-        public Component[] GetComponents(Type type) { return _components.Where(c => type.IsInstanceOfType(c) && c).ToArray(); }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
@@ -349,19 +341,14 @@ namespace UnityEngine
         public Transform transform { get { return _gameObject?.transform; } }
         public override string name { get { return _gameObject != null ? _gameObject.name : base.name; } set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
         public string tag { get { return _gameObject.tag; } set { _gameObject.tag = value; } }
-        public bool CompareTag(string t) { return _gameObject.CompareTag(t); }
 
         public T GetComponent<T>() { return _gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return _gameObject.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return _gameObject.TryGetComponent(out component); }
-        public T[] GetComponents<T>() { return _gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return _gameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return _gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return _gameObject.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return _gameObject.GetComponentsInChildren<T>(includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { _gameObject.GetComponentsInChildren(includeInactive, result); }
         public T GetComponentInParent<T>() { return _gameObject.GetComponentInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { return _gameObject.GetComponentsInParent<T>(includeInactive); }
     }
 
     public partial class Behaviour : Component
@@ -383,7 +370,6 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         public bool useGUILayout { get; set; } = true;
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public partial class ScriptableObject : Object
@@ -434,9 +420,7 @@ namespace UnityEngine
         public int childCount { get { return _children.Count; } }
         public Transform GetChild(int index) { return _children[index]; }
         public IEnumerator GetEnumerator() { return _children.ToArray().GetEnumerator(); }
-        public bool hasChanged { get; set; }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == _parent) return;
@@ -469,7 +453,6 @@ namespace UnityEngine
             return t;
         }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (Transform c in _children.ToArray()) c.SetParent(null, true); }
         public int GetSiblingIndex() { return _parent == null ? 0 : _parent._children.IndexOf(this); }
         public void SetSiblingIndex(int index)
         {
@@ -477,7 +460,6 @@ namespace UnityEngine
             _parent._children.Remove(this);
             _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
         }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
         public Vector3 TransformPoint(Vector3 p)
@@ -485,26 +467,18 @@ namespace UnityEngine
             Vector3 v = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
             return _parent == null ? v : _parent.TransformPoint(v);
         }
-        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (_parent != null) p = _parent.InverseTransformPoint(p);
             Vector3 v = Quaternion.Inverse(_localRotation) * (p - _localPosition);
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) { return InverseTransformPoint(new Vector3(x, y, z)); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public Vector3 TransformVector(Vector3 v) { return TransformPoint(v) - TransformPoint(Vector3.zero); }
-        public Vector3 InverseTransformVector(Vector3 v) { return InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero); }
 
         public Matrix4x4 localToWorldMatrix { get { return Matrix4x4.TRS(position, rotation, lossyScale); } }
         public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _localPosition = p; _localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
-        public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
         public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -517,20 +491,7 @@ namespace UnityEngine
             if (relativeTo == Space.Self) _localRotation = _localRotation * q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) { Rotate(new Vector3(x, y, z), relativeTo); }
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) _localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void Translate(Vector3 t, Space relativeTo = Space.Self) { position += relativeTo == Space.Self ? TransformDirection(t) : t; }
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) { Translate(new Vector3(x, y, z), relativeTo); }
     }
 
     public enum Space { World, Self }
@@ -561,35 +522,20 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get { return time; } }
         public static float realtimeSinceStartup { get { return unscaledTime; } }
-        public static float timeSinceLevelLoad { get { return time; } }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
 
     public static partial class Application
     {
-        public static bool isPlaying { get { return true; } }
-        public static bool isFocused { get; set; } = true;
-        public static bool isBatchMode { get { return true; } }
-        public static int targetFrameRate { get; set; } = -1;
-        public static string productName { get; set; } = "Game";
-        public static string version { get; set; } = "1.0";
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-persistent");
-        public static string dataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-data");
-        public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
-        public static event Action quitting;
         public static event LogCallback logMessageReceived;
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         internal static void Log(string text, string stack, LogType type) { logMessageReceived?.Invoke(text, stack, type); }
-        public static void Quit() { quitting?.Invoke(); }
     }
 
-    public enum RuntimePlatform { WindowsPlayer, LinuxPlayer, OSXPlayer }
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     // Log lines go to standard output and to Logged, which tests read.
@@ -607,38 +553,22 @@ namespace UnityEngine
         }
 
         public static void Log(object message) { Write(LogType.Log, message); }
-        public static void Log(object message, Object context) { Write(LogType.Log, message); }
         public static void LogWarning(object message) { Write(LogType.Warning, message); }
-        public static void LogWarning(object message, Object context) { Write(LogType.Warning, message); }
         public static void LogError(object message) { Write(LogType.Error, message); }
-        public static void LogError(object message, Object context) { Write(LogType.Error, message); }
         public static void LogException(Exception e) { Write(LogType.Exception, e, e.StackTrace); }
-        public static void LogException(Exception e, Object context) { LogException(e); }
-        public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args)); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args)); }
-        public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args)); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default(Color), float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default(Color), float duration = 0f, bool depthTest = true) { }
     }
 
     public static partial class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Loop.Find<T>(true, true); }
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            return Loop.All().SelectMany(g => g._components.Cast<Object>().Prepend(g)).Where(type.IsInstanceOfType).ToArray();
-        }
         public static T Load<T>(string path) where T : Object { return null; }
         public static Object Load(string path) { return null; }
-        public static void UnloadUnusedAssets() { }
     }
 
     public static partial class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
-        public static bool fullScreen { get; set; }
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -655,8 +585,6 @@ namespace UnityEngine
             "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_net",
             "character_ghost", "hitbox", "character_noenv", "vehicle", "", "", "", "", "", "", "", "", "", "" };
         public int value;
-        public static implicit operator int(LayerMask m) { return m.value; }
-        public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
         public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? Names[layer] : ""; }
         public static int NameToLayer(string name) { return string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name); }
         public static int GetMask(params string[] names)
@@ -680,7 +608,6 @@ namespace UnityEngine.SceneManagement
     {
         internal bool _valid;
         public string name { get { return _valid ? "main" : null; } }
-        public bool isLoaded { get { return _valid; } }
         public bool IsValid() { return _valid; }
     }
 

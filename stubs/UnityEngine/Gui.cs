@@ -30,8 +30,6 @@ namespace UnityEngine
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
-        public int horizontal { get { return left + right; } }
-        public int vertical { get { return top + bottom; } }
     }
 
     // The event being handled. By default a repaint; a test may set its own (mouse down, drag …) before a frame.

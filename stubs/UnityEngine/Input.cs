@@ -20,14 +20,8 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) { return _up.TryGetValue(key, out int f) && f == Time.frameCount; }
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
         public static bool anyKey { get { return _held.Count > 0; } }
-        public static bool anyKeyDown { get { foreach (var d in _down) if (d.Value == Time.frameCount) return true; return false; } }
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString { get; set; } = "";
-        public static float GetAxis(string axisName) { return 0f; }
-        public static float GetAxisRaw(string axisName) { return 0f; }
     }
 
     public enum KeyCode

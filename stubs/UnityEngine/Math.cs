@@ -22,7 +22,6 @@ namespace UnityEngine
         public static float Exp(float power) => (float)Math.Exp(power);
 
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
 
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
@@ -182,22 +181,10 @@ namespace UnityEngine
         public float width { get { return m_Width; } set { m_Width = value; } }
         public float height { get { return m_Height; } set { m_Height = value; } }
 
-        public Vector2 position
-        {
-            get { return new Vector2(m_XMin, m_YMin); }
-            set { m_XMin = value.x; m_YMin = value.y; }
-        }
-
         public Vector2 size
         {
             get { return new Vector2(m_Width, m_Height); }
             set { m_Width = value.x; m_Height = value.y; }
-        }
-
-        public Vector2 center
-        {
-            get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); }
-            set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
         }
 
         // Moving one edge keeps the opposite edge where it is.
@@ -293,7 +280,7 @@ namespace UnityEngine
         public float outTangent { get; set; }
     }
 
-    // Keys sorted by time; Evaluate is cubic Hermite between keys and holds the end values outside them.
+    // Keys sorted by time.
     public partial class AnimationCurve
     {
         private Keyframe[] m_Keys;
@@ -309,28 +296,6 @@ namespace UnityEngine
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
             float slope = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public float Evaluate(float time)
-        {
-            int n = m_Keys.Length;
-            if (n == 0) return 0f;
-            if (n == 1 || time <= m_Keys[0].time) return m_Keys[0].value;
-            if (time >= m_Keys[n - 1].time) return m_Keys[n - 1].value;
-            int i = 0;
-            while (i < n - 2 && time >= m_Keys[i + 1].time) i++;
-            Keyframe a = m_Keys[i], b = m_Keys[i + 1];
-            float dt = b.time - a.time;
-            if (dt <= 0f) return b.value;
-            // An infinite tangent makes a step.
-            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
-            float s = (time - a.time) / dt;
-            float s2 = s * s, s3 = s2 * s;
-            float h00 = 2f * s3 - 3f * s2 + 1f;
-            float h10 = s3 - 2f * s2 + s;
-            float h01 = -2f * s3 + 3f * s2;
-            float h11 = s3 - s2;
-            return h00 * a.value + h10 * dt * a.outTangent + h01 * b.value + h11 * dt * b.inTangent;
         }
 
         private void Sort() => Array.Sort(m_Keys, (p, q) => p.time.CompareTo(q.time));

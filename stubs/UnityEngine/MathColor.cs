@@ -72,19 +72,13 @@ namespace UnityEngine
             return c;
         }
 
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-        public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-        public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
 
         // Approximate, as for vectors.
         public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
         public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
 
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
         public override bool Equals(object other) => other is Color c && Equals(c);
@@ -200,7 +194,7 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    // Colour and alpha keys over 0..1; Evaluate blends (or steps, in Fixed mode) between the keys around time.
+    // Colour and alpha keys over 0..1.
     public partial class Gradient
     {
         private GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
@@ -226,49 +220,6 @@ namespace UnityEngine
             m_AlphaKeys = alphaKeys != null ? (GradientAlphaKey[])alphaKeys.Clone() : new GradientAlphaKey[0];
             Array.Sort(m_ColorKeys, (p, q) => p.time.CompareTo(q.time));
             Array.Sort(m_AlphaKeys, (p, q) => p.time.CompareTo(q.time));
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            int n = m_ColorKeys.Length;
-            if (n > 0)
-            {
-                int i = Span(n, k => m_ColorKeys[k].time, time, out float t);
-                c = i < 0 ? m_ColorKeys[0].color
-                    : i >= n - 1 ? m_ColorKeys[n - 1].color
-                    : Color.LerpUnclamped(m_ColorKeys[i].color, m_ColorKeys[i + 1].color, t);
-            }
-            float alpha = 1f;
-            int m = m_AlphaKeys.Length;
-            if (m > 0)
-            {
-                int i = Span(m, k => m_AlphaKeys[k].time, time, out float t);
-                alpha = i < 0 ? m_AlphaKeys[0].alpha
-                    : i >= m - 1 ? m_AlphaKeys[m - 1].alpha
-                    : m_AlphaKeys[i].alpha + (m_AlphaKeys[i + 1].alpha - m_AlphaKeys[i].alpha) * t;
-            }
-            c.a = alpha;
-            return c;
-        }
-
-        // Index of the key at or before time (-1 before the first, n-1 at or after the last) and the blend toward the next.
-        private int Span(int n, Func<int, float> keyTime, float time, out float t)
-        {
-            t = 0f;
-            if (time <= keyTime(0)) return -1;
-            if (time >= keyTime(n - 1)) return n - 1;
-            int i = 0;
-            if (mode == GradientMode.Fixed)
-            {
-                // Fixed: each key's value holds from the previous key up to its own time.
-                while (keyTime(i) < time) i++;
-                return i;
-            }
-            while (i < n - 2 && time >= keyTime(i + 1)) i++;
-            float span = keyTime(i + 1) - keyTime(i);
-            t = span > 0f ? (time - keyTime(i)) / span : 1f;
-            return i;
         }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemInheritVelocityMode { Initial, Current }
@@ -149,10 +148,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() { Stop(true, ParticleSystemStopBehavior.StopEmitting); }
-
-        public void Stop(bool withChildren) { Stop(withChildren, ParticleSystemStopBehavior.StopEmitting); }
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem ps in Systems(withChildren))
@@ -161,8 +156,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.m_particleCount = 0;
             }
         }
-
-        public void Clear() { Clear(true); }
 
         public void Clear(bool withChildren)
         {
@@ -181,47 +174,26 @@ namespace UnityEngine
 
         public partial struct MinMaxCurve
         {
-            ParticleSystemCurveMode m_mode;
-            float m_min, m_max, m_multiplier;
-            AnimationCurve m_curveMin, m_curveMax;
+            float m_max;
 
             public MinMaxCurve(float constant)
             {
-                m_mode = ParticleSystemCurveMode.Constant;
-                m_min = 0f;
                 m_max = constant;
-                m_multiplier = 1f;
-                m_curveMin = m_curveMax = null;
             }
 
             public MinMaxCurve(float min, float max)
             {
-                m_mode = ParticleSystemCurveMode.TwoConstants;
-                m_min = min;
                 m_max = max;
-                m_multiplier = 1f;
-                m_curveMin = m_curveMax = null;
             }
 
             public MinMaxCurve(float multiplier, AnimationCurve curve)
             {
-                m_mode = ParticleSystemCurveMode.Curve;
-                m_min = 0f;
                 m_max = multiplier;
-                m_multiplier = multiplier;
-                m_curveMin = null;
-                m_curveMax = curve;
             }
 
-            public ParticleSystemCurveMode mode { get => m_mode; set => m_mode = value; }
             // In constant mode the single constant is the maximum, as in the engine.
             public float constant { get => m_max; set => m_max = value; }
-            public float constantMin { get => m_min; set => m_min = value; }
             public float constantMax { get => m_max; set => m_max = value; }
-            public float curveMultiplier { get => m_multiplier; set => m_multiplier = value; }
-            public AnimationCurve curve { get => m_curveMax; set => m_curveMax = value; }
-            public AnimationCurve curveMin { get => m_curveMin; set => m_curveMin = value; }
-            public AnimationCurve curveMax { get => m_curveMax; set => m_curveMax = value; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -272,23 +244,17 @@ namespace UnityEngine
             public Gradient gradient { get => m_gradientMax; set => m_gradientMax = value; }
             public Gradient gradientMin { get => m_gradientMin; set => m_gradientMin = value; }
             public Gradient gradientMax { get => m_gradientMax; set => m_gradientMax = value; }
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public partial struct Burst
         {
-            float m_time;
             MinMaxCurve m_count;
 
             public Burst(float time, short count)
             {
-                m_time = time;
                 m_count = new MinMaxCurve(count);
             }
 
-            public float time { get => m_time; set => m_time = value; }
             public MinMaxCurve count { get => m_count; set => m_count = value; }
         }
 
@@ -320,18 +286,10 @@ namespace UnityEngine
             public bool enabled { get => m_ps.m_emissionEnabled; set => m_ps.m_emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => m_ps.m_rateOverTime; set => m_ps.m_rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => m_ps.m_rateOverDistance; set => m_ps.m_rateOverDistance = value; }
-            public int burstCount => m_ps.m_bursts.Length;
 
             public void SetBursts(Burst[] bursts)
             {
                 m_ps.m_bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
-            }
-
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = System.Math.Min(bursts.Length, m_ps.m_bursts.Length);
-                System.Array.Copy(m_ps.m_bursts, bursts, n);
-                return n;
             }
         }
 

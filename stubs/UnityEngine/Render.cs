@@ -18,7 +18,7 @@ namespace UnityEngine
     {
         bool m_enabled = true;
         Material[] m_materials = new Material[0];
-        // The copies this renderer made when `material(s)` was read; they are not copied again.
+        // The copies this renderer made when `materials` was read; they are not copied again.
         Material[] m_instances = new Material[0];
         ShadowCastingMode m_shadowCastingMode = ShadowCastingMode.On;
         bool m_receiveShadows = true;
@@ -49,18 +49,7 @@ namespace UnityEngine
             set => m_materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
-        // Reading `material` or `materials` gives this renderer its own copies, as in the engine.
-        public Material material
-        {
-            get
-            {
-                if (m_materials.Length == 0) return null;
-                Own();
-                return m_materials[0];
-            }
-            set => sharedMaterial = value;
-        }
-
+        // Reading `materials` gives this renderer its own copies, as in the engine.
         public Material[] materials
         {
             get
@@ -135,13 +124,11 @@ namespace UnityEngine
     {
         Mesh m_sharedMesh;
         Transform[] m_bones = new Transform[0];
-        Transform m_rootBone;
         bool m_updateWhenOffscreen;
         bool m_skinnedMotionVectors = true;
 
         public Mesh sharedMesh { get => m_sharedMesh; set => m_sharedMesh = value; }
         public Transform[] bones { get => (Transform[])m_bones.Clone(); set => m_bones = value == null ? new Transform[0] : (Transform[])value.Clone(); }
-        public Transform rootBone { get => m_rootBone; set => m_rootBone = value; }
         public bool updateWhenOffscreen { get => m_updateWhenOffscreen; set => m_updateWhenOffscreen = value; }
         public bool skinnedMotionVectors { get => m_skinnedMotionVectors; set => m_skinnedMotionVectors = value; }
 
@@ -272,7 +259,6 @@ namespace UnityEngine
             name = source.name;
         }
 
-        public Shader shader { get => m_shader; set => m_shader = value; }
         public int renderQueue { get => m_renderQueue; set => m_renderQueue = value; }
 
         public Color color { get => GetColor(s_color); set => SetColor(s_color, value); }
@@ -311,16 +297,12 @@ namespace UnityEngine
 
         // Integers are kept as floats, as in the engine.
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
 
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_textures.TryGetValue(nameID, out Texture t) ? t : null;
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public partial class Shader : Object
@@ -365,16 +347,12 @@ namespace UnityEngine
         Dictionary<int, Color> m_colors = new Dictionary<int, Color>();
         Dictionary<int, float> m_floats = new Dictionary<int, float>();
 
-        public bool isEmpty => m_colors.Count == 0 && m_floats.Count == 0;
-
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_colors[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => m_colors.TryGetValue(nameID, out Color c) ? c : default(Color);
 
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_floats.TryGetValue(nameID, out float f) ? f : 0f;
 
         public void Clear()
@@ -413,21 +391,15 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
         Color[] m_pixels;
-        TextureFormat m_format;
         bool m_mipChain;
-        bool m_readable = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            m_format = textureFormat;
             m_mipChain = mipChain;
             Resize(width, height);
         }
-
-        public TextureFormat format => m_format;
-        public bool isReadable => m_readable;
 
         // The stand-in's own resize, used when an image is loaded into the texture.
         internal void Resize(int width, int height)
@@ -443,20 +415,10 @@ namespace UnityEngine
             m_pixels[y * m_width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (m_width == 0 || m_height == 0) return default(Color);
-            x = Mathf.Clamp(x, 0, m_width - 1);
-            y = Mathf.Clamp(y, 0, m_height - 1);
-            return m_pixels[y * m_width + x];
-        }
-
         public void SetPixels(Color[] colors)
         {
             System.Array.Copy(colors, m_pixels, Mathf.Min(colors.Length, m_pixels.Length));
         }
-
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
 
         public void SetPixels32(Color32[] colors)
         {
@@ -472,10 +434,7 @@ namespace UnityEngine
         }
 
         // Pixels are kept as they are set; nothing is uploaded.
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
-        {
-            if (makeNoLongerReadable) m_readable = false;
-        }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         // Copies from the active render texture (black where nothing was rendered).
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -520,37 +479,23 @@ namespace UnityEngine
     {
         static RenderTexture s_active;
 
-        int m_depth;
-        RenderTextureFormat m_format;
         int m_antiAliasing = 1;
-        bool m_created;
         Color32[] m_pixels;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             m_width = width;
             m_height = height;
-            m_depth = depth;
-            m_format = format;
         }
 
         public static RenderTexture active { get => s_active; set => s_active = value; }
 
-        public int depth { get => m_depth; set => m_depth = value; }
-        public RenderTextureFormat format { get => m_format; set => m_format = value; }
         public int antiAliasing { get => m_antiAliasing; set => m_antiAliasing = value; }
 
-        public bool Create()
-        {
-            m_created = true;
-            return true;
-        }
-
-        public bool IsCreated() => m_created;
+        public bool Create() => true;
 
         public void Release()
         {
-            m_created = false;
             m_pixels = null;
         }
 
@@ -569,7 +514,6 @@ namespace UnityEngine
         // What a camera left in the texture: its clear colour, nothing else is drawn.
         internal void Fill(Color32 c)
         {
-            m_created = true;
             m_pixels = new Color32[m_width * m_height];
             for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = c;
         }
@@ -584,37 +528,22 @@ namespace UnityEngine
     public partial class Sprite : Object
     {
         Texture2D m_texture;
-        Rect m_rect;
-        Vector2 m_pivot;
-        float m_pixelsPerUnit;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             Sprite s = new Sprite();
             s.m_texture = texture;
-            s.m_rect = rect;
-            // The pivot is given relative to the rect and kept in pixels, as the engine reports it.
-            s.m_pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height);
-            s.m_pixelsPerUnit = pixelsPerUnit;
             return s;
         }
 
-        // With nine-slice borders (left, bottom, right, top in pixels); the mesh type is kept by nothing.
+        // With nine-slice borders (left, bottom, right, top in pixels) and a mesh type; neither is kept.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
             SpriteMeshType meshType, Vector4 border)
         {
-            Sprite s = Create(texture, rect, pivot, pixelsPerUnit);
-            s.m_border = border;
-            return s;
+            return Create(texture, rect, pivot, pixelsPerUnit);
         }
 
-        Vector4 m_border;
-        public Vector4 border => m_border;
-
         public Texture2D texture => m_texture;
-        public Rect rect => m_rect;
-        public Vector2 pivot => m_pivot;
-        public float pixelsPerUnit => m_pixelsPerUnit;
     }
 
     public partial class Camera : Behaviour
@@ -726,7 +655,6 @@ namespace UnityEngine
         LOD[] m_lods = new LOD[0];
 
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = lods == null ? new LOD[0] : (LOD[])lods.Clone();
     }
 
     public static partial class Graphics { }

@@ -109,7 +109,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> m_Calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { if (call != null) m_Calls.Add(call); }
-        public void RemoveAllListeners() { m_Calls.Clear(); }
 
         public void Invoke()
         {
@@ -154,11 +153,6 @@ namespace UnityEngine.EventSystems
     public partial class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
-
-        protected virtual void OnEnable()
-        {
-            if (current == null) current = this;
-        }
 
         protected virtual void OnDestroy()
         {
@@ -341,9 +335,6 @@ namespace UnityEngine.UI
         {
             m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2);
         }
-
-        public void PopulateUIVertex(ref UIVertex vertex, int i) { vertex = m_Verts[i]; }
-        public void SetUIVertex(UIVertex vertex, int i) { m_Verts[i] = vertex; }
 
         // One vertex per triangle corner, three per triangle.
         public void GetUIVertexStream(List<UIVertex> stream)
