@@ -446,17 +446,12 @@ public partial class Player : Humanoid
     private float m_stamina = -1f;
     private bool m_sleeping;
     private bool m_inBed;
-    private bool m_teleporting;
-    private bool m_placeMode;
     private bool m_inShelter;
     private bool m_inInterior;
-    private bool m_godMode;
     private bool m_encumbered;
     private string m_emote = "";
     private float m_emoteUntil;
     private float m_attackDrawTime = -1f;
-    private GameObject m_hovering;
-    private Ship m_controlledShip;
     private Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     private Skills m_skills;
     private readonly List<Food> m_foods = new List<Food>();
@@ -705,7 +700,7 @@ public partial class Player : Humanoid
     // ---- stamina, eitr, carrying ----
     public float GetMaxStamina() { return m_baseStamina; }
     public float GetStamina() { return m_stamina < 0f ? GetMaxStamina() : m_stamina; }
-    public void UseStamina(float v) { if (!m_godMode) m_stamina = Mathf.Max(0f, GetStamina() - v); }
+    public void UseStamina(float v) { m_stamina = Mathf.Max(0f, GetStamina() - v); }
     public void AddStamina(float v) { m_stamina = Mathf.Min(GetMaxStamina(), GetStamina() + v); }
     public float GetMaxEitr() { return m_baseEitr; }
 
@@ -722,10 +717,10 @@ public partial class Player : Humanoid
     public bool IsSleeping() { return m_sleeping; }
     public bool InBed() { return m_inBed; }
     public void SetInBed(bool inBed) { m_inBed = inBed; }
-    public bool IsTeleporting() { return m_teleporting; }
-    public bool InPlaceMode() { return m_placeMode; }
-    public GameObject GetHoverObject() { return m_hovering; }
-    public Ship GetControlledShip() { return m_controlledShip; }
+    public bool IsTeleporting() { return false; }
+    public bool InPlaceMode() { return false; }
+    public GameObject GetHoverObject() { return null; }
+    public Ship GetControlledShip() { return null; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public void SetCurrentBiome(Heightmap.Biome biome) { m_currentBiome = biome; }
     public bool IsDrawingBow() { return m_attackDrawTime > 0f; }

@@ -20,7 +20,6 @@ public partial class Hud : MonoBehaviour
     public ValheimRadialConfig m_config;
     // One row per shown status effect: an icon with a name text below it.
     private List<RectTransform> m_statusEffects = new List<RectTransform>();
-    private bool m_userHidden;
 
     private void Awake()
     {
@@ -96,7 +95,7 @@ public partial class Hud : MonoBehaviour
 
     public static bool IsUserHidden()
     {
-        return m_instance != null && m_instance.m_userHidden;
+        return false;
     }
 }
 
