@@ -28,7 +28,7 @@ namespace WeldaVex.Tests
 
         private Player Me => world.Player;
 
-        private static float Strength(ItemDrop.ItemData raven) => StrengthTests.Strength(raven);
+        private static float Strength(ItemDrop.ItemData raven) => World.Strength(raven);
 
         private static void Away(ItemDrop.ItemData raven, bool away) => StrengthTests.Away(raven, away);
 

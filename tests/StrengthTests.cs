@@ -29,10 +29,7 @@ namespace WeldaVex.Tests
 
         private Player Me => world.Player;
 
-        internal static float Strength(ItemDrop.ItemData raven)
-        {
-            return float.Parse(raven.m_customData["RavenWatch_power"], CultureInfo.InvariantCulture);
-        }
+        internal static float Strength(ItemDrop.ItemData raven) => World.Strength(raven);
 
         internal static void Away(ItemDrop.ItemData raven, bool away)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -217,6 +218,12 @@ namespace WeldaVex.Tests
         public static string Data(ItemDrop.ItemData item, string key) => item.m_customData.GetValueOrDefault(key);
 
         public static string Data(Player p, string key) => p.m_customData.GetValueOrDefault(key);
+
+        /// <summary>A raven's strength as stored on its item, not held to its cap.</summary>
+        public static float Strength(ItemDrop.ItemData raven)
+        {
+            return float.Parse(raven.m_customData["RavenWatch_power"], CultureInfo.InvariantCulture);
+        }
 
         /// <summary>Clicks the first shown uGUI button with this caption.</summary>
         public static void Click(string caption)

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using PassiveTree;
 using SeneaLUI.Inv;
@@ -31,10 +30,7 @@ namespace WeldaVex.Tests
 
         private Player Me => _world.Player;
 
-        private static float Strength(ItemDrop.ItemData raven)
-        {
-            return float.Parse(raven.m_customData["RavenWatch_power"], CultureInfo.InvariantCulture);
-        }
+        private static float Strength(ItemDrop.ItemData raven) => World.Strength(raven);
 
         [Fact]
         public void TheSecondBeltMarksTheWornRavenAndLetsAStaleOneGo()
