@@ -431,8 +431,8 @@ namespace WeldaVex.Tests
             Assert.Contains("Забрати Хугіна", perch.GetHoverText());
 
             float before = Power.Get(hugin);
-            Loop.Run(60f);
-            // In the open a perch pays half its norm of 40 a day (1200 s): 1 a minute.
+            Loop.Run(62f);
+            // In the open a perch pays half its norm of 40 a day (1200 s): 1 a minute, paid in hundredths.
             Assert.True(Power.Get(hugin) - before >= 1f);
             Assert.Contains("просто неба · сила ×0.5 · норма 40 на день", perch.GetHoverText());
             Assert.Contains("сьогодні 1/40 сили", perch.GetHoverText());
@@ -451,6 +451,21 @@ namespace WeldaVex.Tests
             Loop.Run(1f);
             Assert.Equal(new[] { "Хугін: жердину зламано — летить до тебе", "Мунін: жердину зламано — летить до тебе" }, World.MessagesSince(shown));
             Assert.False(Perches.On(hugin) || Perches.On(munin) || PlayerZdo.GetBool("RavenWatch_PerchH", false) || PlayerZdo.GetBool("RavenWatch_PerchM", false));
+        }
+
+        [Fact]
+        public void APerchPaysItsRateAtSixtyFramesASecond()
+        {
+            // Each count is a few thousandths and strength keeps two decimals: the rest must not be lost or rounded up.
+            double day = EnvMan.instance.m_dayLengthSec;
+            ZNet.instance.SetNetTime(Math.Ceiling(ZNet.instance.GetTimeSeconds() / day) * day);
+            ItemDrop.ItemData hugin = _world.Seat(false, 1, 10f);
+            PlacePerch().Interact(_world.Player, false, false);
+            Loop.Run(1f);
+            float before = Power.Get(hugin);
+            Loop.Run(180f);
+            // In the open «Жердина» pays 20 a day of 1200 s: 3 in three minutes.
+            Assert.InRange(Power.Get(hugin) - before, 2.95f, 3.05f);
         }
 
         [Fact]

@@ -528,11 +528,14 @@ namespace WeldaVex
             float got = Gained(item, out at);
             float norm = s.PerDay > 0f ? s.PerDay : DailyCap;
             float dt = at > 0 ? (float)System.Math.Min(System.Math.Max(0, now - at), Power.GameDaySeconds()) : 0f;
-            float want = Mathf.Min(norm * s.Mul / Power.GameDaySeconds() * dt, norm - got);
-            if (want > 0f && Trust.Active(item))
+            float rate = norm * s.Mul / Power.GameDaySeconds(), want = Mathf.Min(rate * dt, norm - got);
+            // Power keeps two decimals: only whole hundredths are paid, and the time the rest stands for is counted again.
+            float paid = Mathf.Floor(want * 100f) / 100f;
+            if (want > 0f && rate > 0f) now -= (want - paid) / rate;
+            if (paid > 0f && Trust.Active(item))
             {
                 float before = Power.Get(item);
-                Power.SetValue(item, before + want);
+                Power.SetValue(item, before + paid);
                 // Only what fitted under the raven's strength counts against the norm.
                 got += Mathf.Max(0f, Power.Get(item) - before);
             }
