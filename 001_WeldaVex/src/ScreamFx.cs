@@ -198,7 +198,10 @@ namespace WeldaVex
                 {
                     // Not parented, so the burst stays where the scream began. It is cleaned up
                     // after 3 seconds.
-                    munin.m_despawnEffect.Create(at, p.transform.rotation, null, 3f);
+                    foreach (GameObject o in munin.m_despawnEffect.Create(at, p.transform.rotation))
+                    {
+                        UnityEngine.Object.Destroy(o, 3f);
+                    }
                 }
 
                 Player local = Player.m_localPlayer;
