@@ -84,7 +84,7 @@ namespace WeldaVex
                 case "AshlandsLava":
                 case "AshlandsOcean":
                     return Get(prof, PlayerStatType.DeathByBurning) + Get(prof, PlayerStatType.AshlandsLava)
-                        + Get(prof, PlayerStatType.Mistlands) + Get(prof, PlayerStatType.AshlandsOcean);
+                        + Get(prof, PlayerStatType.AshlandsOcean);
                 case "Poisoned": return Get(prof, PlayerStatType.DeathByPoisoned);
                 case "Freezing": return Get(prof, PlayerStatType.DeathByFreezing);
                 case "Tree": return Get(prof, PlayerStatType.DeathByTree);
