@@ -381,7 +381,7 @@ namespace WeldaVex
             if (_posed && _body != null && !_body.isVisible && Life != null && !Life.Stage) { return; }
             // On a perch and truly at rest: nothing is reposing, so re-doing this every frame
             // is pure churn. Rearm the instant anything is live.
-            if (Life != null && !Life.Active && Mathf.Abs(Sit - Mathf.Round(Sit)) < 0.001f
+            if (Life != null && !Life.Active && _busy == null && Mathf.Abs(Sit - Mathf.Round(Sit)) < 0.001f
                 && Mathf.Abs(Yaw) < 0.01f && Crouch < 0.001f && Mathf.Abs(LeanAdd) < 0.01f)
             {
                 // The still test requires Sit within 0.001 of a whole number, so a bird caught
