@@ -448,8 +448,14 @@ namespace WeldaVex.Tests
             string key = "rw_" + World.Data(hugin, "RavenWatch_id") + "_g2";
             ZoneSystem.instance.SetGlobalKey(key);
             _undo += () => ZoneSystem.instance.RemoveGlobalKey(key);
+            // the one brought back lies after it in the bag and stays
+            ItemDrop.ItemData back = hugin.Clone();
+            back.m_equipped = false;
+            back.m_customData["RavenWatch_gen"] = "2";
+            P.GetInventory().AddItem(back);
             Assert.Equal(new[] { echo }, World.Shown(() => Loop.Run(3f)));
             Assert.DoesNotContain(hugin, P.GetInventory().GetAllItems());
+            Assert.Contains(back, P.GetInventory().GetAllItems());
             Assert.Equal(0, kit.Zdo("RavenWatch_Shoulder"));
             Assert.False(P.m_customData.ContainsKey("RavenWatch_seatHugin"));
             Assert.Equal(6, kit.Count("Feathers"));

@@ -171,7 +171,7 @@ namespace WeldaVex
         private static void Crumble(Player p, Inventory inv, bool own)
         {
             List<ItemDrop.ItemData> dead = null;
-            // The first raven with a given id is kept; every later one with the same id in this
+            // The first non-stale raven with a given id is kept; every later one with the same id in this
             // scan is removed as a duplicate.
             var seen = new HashSet<string>();
             // У своїй сумці перевіряємо й пташок на полиці.
@@ -182,8 +182,9 @@ namespace WeldaVex
                 if (!RavenItem.IsRaven(item, out _)) continue;
                 string id = Id(item);
                 // Ravens with no id yet are never counted as duplicates.
-                bool dupe = id != null && !seen.Add(id);
-                if (dupe || Stale(item, p))
+                bool stale = Stale(item, p);
+                bool dupe = !stale && id != null && !seen.Add(id);
+                if (dupe || stale)
                 {
                     if (dead == null) dead = new List<ItemDrop.ItemData>();
                     dead.Add(item);
