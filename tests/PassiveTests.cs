@@ -23,7 +23,7 @@ namespace WeldaVex.Tests
             Me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
             Me.m_runSpeed = runSpeed;
             world.Clear();
-            ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoCraftCost.ToString());
+            ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.DeathKeepEquip.ToString());
         }
 
         private Player Me => world.Player;
@@ -241,13 +241,13 @@ namespace WeldaVex.Tests
             {
                 var munin = world.Seat(true, why == "level" ? 2 : 3, 50f);
                 Away(munin, why == "away");
-                if (why == "world") ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoCraftCost);
+                if (why == "world") ZoneSystem.instance.SetGlobalKey(GlobalKeys.DeathKeepEquip);
                 Hurt(100f);
                 Assert.Equal(why == "world", munin.m_equipped);
                 Assert.Equal(why == "world", Me.GetInventory().ContainsItem(munin));
                 world.Revive();
                 Loop.Run(6f);
-                ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoCraftCost.ToString());
+                ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.DeathKeepEquip.ToString());
                 world.Unseat();
             }
             Assert.DoesNotContain(World.MessagesSince(shown), s => s.StartsWith("Впертість!"));

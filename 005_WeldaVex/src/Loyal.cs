@@ -20,10 +20,9 @@ namespace WeldaVex
         internal static bool WorldKeeps()
         {
             var zs = ZoneSystem.instance;
-            // Under these global keys, gear is kept on death anyway, so the stay roll has nothing
+            // Under this global key, gear is kept on death anyway, so the stay roll has nothing
             // to add.
-            return zs != null && (zs.GetGlobalKey(GlobalKeys.WorldLevelLockedTools)
-                || zs.GetGlobalKey(GlobalKeys.NoCraftCost));
+            return zs != null && zs.GetGlobalKey(GlobalKeys.DeathKeepEquip);
         }
 
         private static readonly List<bool> Stayed = new List<bool>();

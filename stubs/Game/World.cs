@@ -60,8 +60,7 @@ public partial class PlayerStats
 // World-wide keys.
 public enum GlobalKeys
 {
-    NoCraftCost,
-    WorldLevelLockedTools
+    DeathKeepEquip
 }
 
 // The world's zones: flat ground and the world's global keys.
