@@ -286,6 +286,9 @@ namespace WeldaVex.Tests
         public void TheDiaryCountsTheHerosOwnKillsAndTheRavenRemembersANewLand()
         {
             ItemDrop.ItemData hugin = _world.Seat(false, 1);
+            // ten lands known from long ago fill its memory of lands: the oldest makes room
+            hugin.m_customData["RavenWatch_memory"] = string.Join(";",
+                Enumerable.Range(0, 10).Select(i => "biome|Land" + i + "|Meadows|0|0|-1|0|2|0|-9999|"));
             int kills = DiaryCount("вбивств");
             World.Hit(_ravens.Foe("Greydwarf"), 100f, P);
             World.Hit(_ravens.Foe("Neck"), 100f, _ravens.Foe("Wolf"));
@@ -294,6 +297,7 @@ namespace WeldaVex.Tests
             Assert.Equal(kills + 1, DiaryCount("вбивств"));
             Assert.Contains("|BlackForest|", World.Data(P, "RavenWatch_lands"));
             Assert.Contains("biome|BlackForest", hugin.m_customData["RavenWatch_memory"]);
+            Assert.DoesNotContain("biome|Land0|", hugin.m_customData["RavenWatch_memory"]);
         }
 
         [Fact]

@@ -125,8 +125,8 @@ namespace WeldaVex
             // Deaths fade over months and are cut by half a step for each telling. For example, W
             // 4 and N 2 at 30 days, never told, scores 8 / 2 = 4.
             if (m.Kind == "death") return m.W * m.N / (1 + age / 30f) / (1 + m.Told * 0.5f);
-            // Every other kind scores minus its day, so the oldest memory is the weakest.
-            return -m.Day;
+            // Every other kind scores its day, so the oldest memory is the weakest.
+            return m.Day;
         }
 
         static Mem Find(List<Mem> list, string kind)           { return list.Find(delegate(Mem m) { return m.Kind == kind; }); }
