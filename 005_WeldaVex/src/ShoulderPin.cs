@@ -294,7 +294,7 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 
         // Flight owns the pose this frame, so the landing, settle and arrival steps below are
         // skipped.
-        if (Life != null && AirStep(facing))
+        if (Life != null && !_arriveWaiting && AirStep(facing))
         {
             Life.Apply();
             return;
