@@ -69,22 +69,22 @@ namespace WeldaVex
             if (!TalentOn()) return;
             {
                 // put back the ravens that were worn, up to two utility items in all
-                int mine = 0;
+                int wornUtility = 0;
                 foreach (var it in p.GetInventory().GetEquippedItems())
-                    if (it.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) mine++;
+                    if (it.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) wornUtility++;
                 foreach (var it in p.GetInventory().GetAllItems())
                 {
-                    if (mine >= 2) break;
+                    if (wornUtility >= 2) break;
                     if (it.m_equipped || !RavenItem.IsRaven(it, out munin)) continue;
                     if (it.m_customData == null || !it.m_customData.ContainsKey(Key)) continue;
                     // Restoring is held only during the equip call, and finally clears it even if
                     // the equip throws.
                     RavenSeat.Restoring = true;
                     try { p.EquipItem(it, false); } finally { RavenSeat.Restoring = false; }
-                    if (it.m_equipped) { mine++; if (Plugin.Instance != null) Plugin.Instance.Log("Second belt: " + Plugin.RavenName(munin) + " is back on after loading."); }
+                    if (it.m_equipped) { wornUtility++; if (Plugin.Instance != null) Plugin.Instance.Log("Second belt: " + Plugin.RavenName(munin) + " is back on after loading."); }
                 }
                 // Once both slots are filled there is nothing left to restore.
-                if (mine >= 2) _restoreUntil = 0f;
+                if (wornUtility >= 2) _restoreUntil = 0f;
             }
         }
 

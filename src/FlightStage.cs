@@ -23,7 +23,7 @@ namespace WeldaVex
         internal static float Pitch = 12f;
         internal static float Zoom = 1f;
         internal static float RouteSize = 7f;
-        internal static float Slow = 1f;
+        internal static float Speed = 1f;
         internal static string Problem = "";
         private static float _radius = 0.5f;
 
@@ -342,15 +342,15 @@ namespace WeldaVex
                 return;
             }
             if (_seat != null && _seat.activeSelf) _seat.SetActive(false);
-            float dt = Time.deltaTime * Slow;
+            float dt = Time.deltaTime * Speed;
             // While paused, a single requested step advances exactly one frame's time and is then
             // used up.
-            if (Slow <= 0f && StepOnce > 0f)
+            if (Speed <= 0f && StepOnce > 0f)
             {
                 dt = StepOnce;
                 StepOnce = 0f;
             }
-            // The life animation follows the preview speed. For example Slow = 0.25 gives
+            // The life animation follows the preview speed. For example Speed = 0.25 gives
             // TimeScale 0.25, and a zero delta time gives 0 instead of dividing by zero.
             _life.TimeScale = Time.deltaTime > 0f ? dt / Time.deltaTime : 0f;
             _clock += dt;
@@ -441,24 +441,24 @@ namespace WeldaVex
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label("Швидкість перегляду", GUILayout.Width(140f));
-            float v = GUILayout.HorizontalSlider(Slow, 0f, 1f, GUILayout.Width(120f));
+            float v = GUILayout.HorizontalSlider(Speed, 0f, 1f, GUILayout.Width(120f));
             // Moves snap to 0.05 steps. The threshold keeps IMGUI float noise from re-rounding a
             // preset such as 0.1 on every frame.
-            if (Mathf.Abs(v - Slow) > 0.0001f) Slow = Mathf.Round(v * 20f) / 20f;
-            GUILayout.Label(Slow <= 0f ? "стоп" : "×" + Slow.ToString("0.00"), GUILayout.Width(48f));
+            if (Mathf.Abs(v - Speed) > 0.0001f) Speed = Mathf.Round(v * 20f) / 20f;
+            GUILayout.Label(Speed <= 0f ? "стоп" : "×" + Speed.ToString("0.00"), GUILayout.Width(48f));
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button(Slow <= 0f ? "▶" : "⏸", GUILayout.Width(36f))) Slow = Slow <= 0f ? 1f : 0f;
-            // The frame step only applies while paused, because Step reads StepOnce only when Slow
+            if (GUILayout.Button(Speed <= 0f ? "▶" : "⏸", GUILayout.Width(36f))) Speed = Speed <= 0f ? 1f : 0f;
+            // The frame step only applies while paused, because Step reads StepOnce only when Speed
             // ≤ 0.
-            GUI.enabled = Slow <= 0f;
+            GUI.enabled = Speed <= 0f;
             // About 1/30 s, which is one frame at 30 fps.
             if (GUILayout.Button("кадр ▶", GUILayout.Width(64f))) StepOnce = 0.033333333f;
             GUI.enabled = true;
-            if (GUILayout.Button("×0.1")) Slow = 0.1f;
-            if (GUILayout.Button("×0.25")) Slow = 0.25f;
-            if (GUILayout.Button("×0.5")) Slow = 0.5f;
-            if (GUILayout.Button("×1")) Slow = 1f;
+            if (GUILayout.Button("×0.1")) Speed = 0.1f;
+            if (GUILayout.Button("×0.25")) Speed = 0.25f;
+            if (GUILayout.Button("×0.5")) Speed = 0.5f;
+            if (GUILayout.Button("×1")) Speed = 1f;
             GUILayout.EndHorizontal();
         }
 

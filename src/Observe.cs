@@ -240,12 +240,11 @@ namespace WeldaVex
             _lastLook = look;
             _havePos = true;
             // When Senses is ready its values are read; otherwise the player is queried directly.
-            bool beat = Senses.Ready;
-            if (beat ? Senses.Swimming : p.IsSwimming()) Add(Ev.Swim, "", 0);
-            bool afloat = beat ? Senses.AtHelm : p.GetControlledShip() != null;
-            if (afloat) Add(Ev.Sail, "", 0);
-            if (beat ? Senses.Encumbered : p.IsEncumbered()) Add(Ev.Encumbered, "", 0);
-            Heightmap.Biome biome = beat ? Senses.Biome : p.GetCurrentBiome();
+            bool sensed = Senses.Ready;
+            if (sensed ? Senses.Swimming : p.IsSwimming()) Add(Ev.Swim, "", 0);
+            if (sensed ? Senses.AtHelm : p.GetControlledShip() != null) Add(Ev.Sail, "", 0);
+            if (sensed ? Senses.Encumbered : p.IsEncumbered()) Add(Ev.Encumbered, "", 0);
+            Heightmap.Biome biome = sensed ? Senses.Biome : p.GetCurrentBiome();
             if (biome != _lastBiome && biome != Heightmap.Biome.None)
             {
                 // The first biome after a reset is only recorded, never announced.
@@ -260,7 +259,7 @@ namespace WeldaVex
                 }
                 _lastBiome = biome;
             }
-            bool indoors = beat ? Senses.Underground : p.InInterior();
+            bool indoors = sensed ? Senses.Underground : p.InInterior();
             // Fires only on the step indoors, not on every indoor sample.
             if (indoors && !_wasInterior)
             {
@@ -269,7 +268,7 @@ namespace WeldaVex
                 Power.OnPlace(p, "dungeon:" + Power.Spot(p.transform.position), "нове підземелля");
             }
             _wasInterior = indoors;
-            bool night = beat ? Senses.Night && !Senses.Indoors && !Senses.Sleeping : EnvMan.IsNight() && !p.InShelter() && !p.IsSleeping();
+            bool night = sensed ? Senses.Night && !Senses.Indoors && !Senses.Sleeping : EnvMan.IsNight() && !p.InShelter() && !p.IsSleeping();
             if (night && !indoors)
                 Add(Ev.Night, "", 0);
             if (p.GetFoods().Count == 0)

@@ -161,7 +161,7 @@ namespace WeldaVex
             // Header of the list being read. It is empty before the first @ line and after any [
             // line, so lines there get the key "\n" plus their text and never match a built-in
             // part.
-            string matcher = "";
+            string header = "";
             // Read as UTF-8. A file saved in another encoding does not compare equal to the
             // built-ins, and its parts count as missing.
             foreach (var raw in File.ReadAllLines(path, Encoding.UTF8))
@@ -179,9 +179,9 @@ namespace WeldaVex
                 // The header is kept as written, with its "@" and spacing. Read trims after "@",
                 // so "@ рани" and "@рани" are one list there but different keys here, and parts
                 // under the spaced form count as missing.
-                if (s.StartsWith("@")) matcher = s;
-                else if (s.StartsWith("[")) { matcher = ""; have.Add(s); }
-                else have.Add(matcher + "\n" + s);
+                if (s.StartsWith("@")) header = s;
+                else if (s.StartsWith("[")) { header = ""; have.Add(s); }
+                else have.Add(header + "\n" + s);
             }
             // New block for the end of the file: a blank line, the mark, then only what is
             // missing.
@@ -563,7 +563,7 @@ namespace WeldaVex
                     var loose = new List<string>();
                     // Maps a variant's final text to its thread mark, so the mark can be found
                     // after the pick. Equal texts share one entry, and the last mark wins.
-                    Dictionary<string, string> tag = null;
+                    Dictionary<string, string> threadOf = null;
                     foreach (var raw in list)
                     {
                         string line = raw;
@@ -581,8 +581,8 @@ namespace WeldaVex
                         // for other threads are left out.
                         if (ThreadWant != null && Array.IndexOf(thread.Split('|'), ThreadWant) < 0) continue;
                         covered.Add(line);
-                        if (tag == null) tag = new Dictionary<string, string>();
-                        tag[line] = thread;
+                        if (threadOf == null) threadOf = new Dictionary<string, string>();
+                        threadOf[line] = thread;
                     }
                     // With no wanted thread, threaded and loose variants compete equally.
                     if (ThreadWant == null) covered.AddRange(loose);
@@ -595,7 +595,7 @@ namespace WeldaVex
                         // Only the first threaded pick of the call sets ThreadGot, and only with
                         // the first alternative of its mark: a chosen line marked "wolf|boar"
                         // gives "wolf", even when ThreadWant was "boar".
-                        if (ThreadGot == null && tag != null) { string g; if (tag.TryGetValue(line, out g)) ThreadGot = g.Split('|')[0]; }
+                        if (ThreadGot == null && threadOf != null) { string g; if (threadOf.TryGetValue(line, out g)) ThreadGot = g.Split('|')[0]; }
                     }
                     else if (!optional) return null;
                 }

@@ -34,8 +34,8 @@ namespace WeldaVex
 
         internal static float MaxWorn(bool munin)
         {
-            var sack = WornItem(munin);
-            return sack == null ? Trust.MinStrength : Trust.Strength(sack);
+            var worn = WornItem(munin);
+            return worn == null ? Trust.MinStrength : Trust.Strength(worn);
         }
 
         /// <summary>
@@ -70,8 +70,8 @@ namespace WeldaVex
 
         internal static int Current(bool munin)
         {
-            var sack = WornItem(munin);
-            return sack == null ? 0 : Mathf.FloorToInt(Get(sack));
+            var worn = WornItem(munin);
+            return worn == null ? 0 : Mathf.FloorToInt(Get(worn));
         }
 
         private static ItemDrop.ItemData WornItem(bool munin)

@@ -98,12 +98,12 @@ namespace WeldaVex
                 // or in the bag.
                 if (seat.Value != p || !seat.Key.m_equipped) { continue; }
 
-                bool munia;
-                if (!RavenItem.IsRaven(seat.Key, out munia)) { continue; }
+                bool isMunin;
+                if (!RavenItem.IsRaven(seat.Key, out isMunin)) { continue; }
 
                 if (!Shelf.Contains(seat.Key) && !bag.ContainsItem(seat.Key)) { continue; }
 
-                if (munia) { munin = seat.Key; }
+                if (isMunin) { munin = seat.Key; }
                 else { hugin = seat.Key; }
             }
         }
@@ -189,8 +189,8 @@ namespace WeldaVex
             // Copied first because the loop moves items elsewhere while walking them.
             foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(grid.GetAllItems()))
             {
-                bool munia;
-                if (!RavenItem.IsRaven(item, out munia)) { continue; }
+                bool isMunin;
+                if (!RavenItem.IsRaven(item, out isMunin)) { continue; }
 
                 // Added to the shelf before Sit, so Sit finds it held and does not try to take it
                 // from the bag.
@@ -243,9 +243,9 @@ namespace WeldaVex
             if (p == null || p != Player.m_localPlayer || IsSeated(item)) { return true; }
 
             // The shoulder being taken is told first and the sulk after.
-            ItemDrop.ItemData hugin, munin2;
-            RavenItem.Worn(p, out hugin, out munin2);
-            if ((munin ? munin2 : hugin) != null)
+            ItemDrop.ItemData hugin, muninItem;
+            RavenItem.Worn(p, out hugin, out muninItem);
+            if ((munin ? muninItem : hugin) != null)
             {
                 RavenMsg.Center(p, munin
                     ? "На лівому плечі вже сидить Мунін.\nДругого він заклює."
@@ -317,7 +317,7 @@ namespace WeldaVex
         {
             if (item == null) { return false; }
 
-            bool munia, worn = item.m_equipped;
+            bool isMunin, worn = item.m_equipped;
             if (Shelf.Contains(item))
             {
                 // Put back in the bag before the state below is touched: if it cannot
@@ -328,7 +328,7 @@ namespace WeldaVex
                 if (p == null || !FromShelf(p, item))
                 {
                     item.m_equipped = true;
-                    if (p != null && RavenItem.IsRaven(item, out munia)) { NoRoom(p, munia); }
+                    if (p != null && RavenItem.IsRaven(item, out isMunin)) { NoRoom(p, isMunin); }
                     return false;
                 }
             }
@@ -366,9 +366,9 @@ namespace WeldaVex
         // Whichever of Hugin and Munin sits there now; with no side given, Hugin.
         internal static ItemDrop.ItemData On(Player p, bool munin = false)
         {
-            ItemDrop.ItemData hugin, both;
-            RavenItem.Worn(p, out hugin, out both);
-            return munin ? both : hugin;
+            ItemDrop.ItemData hugin, muninItem;
+            RavenItem.Worn(p, out hugin, out muninItem);
+            return munin ? muninItem : hugin;
         }
 
 
@@ -429,11 +429,11 @@ namespace WeldaVex
                 }
             }
 
-            bool munia;
+            bool isMunin;
             foreach (ItemDrop.ItemData item in bag.GetAllItems())
             {
                 // A raven off the roster is off the shoulder too.
-                if (item.m_equipped && !Seated.ContainsKey(item) && RavenItem.IsRaven(item, out munia))
+                if (item.m_equipped && !Seated.ContainsKey(item) && RavenItem.IsRaven(item, out isMunin))
                 {
                     item.m_equipped = false;
                 }
@@ -472,7 +472,7 @@ namespace WeldaVex
                 if (shelfBag) { ToShelf(p, item); continue; }
 
                 // No room in the bag leaves it on the shelf, and says so once in a while.
-                if (!FromShelf(p, item) && RavenItem.IsRaven(item, out munia)) { NoRoom(p, munia); }
+                if (!FromShelf(p, item) && RavenItem.IsRaven(item, out isMunin)) { NoRoom(p, isMunin); }
             }
 
             // Any move changes what is worn, so the cached worn set is dropped.
@@ -488,10 +488,10 @@ namespace WeldaVex
             // The shelf first, then the ravens an older save marked as worn.
             ReadShelf(p);
 
-            bool munia;
+            bool isMunin;
             foreach (ItemDrop.ItemData item in p.GetInventory().GetAllItems())
             {
-                if (!RavenItem.IsRaven(item, out munia) || item.m_customData == null) { continue; }
+                if (!RavenItem.IsRaven(item, out isMunin) || item.m_customData == null) { continue; }
 
                 // The old marker is removed whatever happens, so it is handled once; a raven that
                 // is already equipped is left as it is.
@@ -523,17 +523,17 @@ namespace WeldaVex
 
             if (back == null) { return; }
 
-            bool munia;
+            bool isMunin;
             foreach (ItemDrop.ItemData item in back)
             {
                 // The mark is cleared even when the shoulder is already taken, so a refused raven
                 // is not tried again on every tick.
                 item.m_customData.Remove(ReseatKey);
 
-                if (!IsSeated(item) && RavenItem.IsRaven(item, out munia) && On(p, munia) == null
+                if (!IsSeated(item) && RavenItem.IsRaven(item, out isMunin) && On(p, isMunin) == null
                     && Sit(p, item, true) && Plugin.Instance != null)
                 {
-                    Plugin.Instance.Log(Plugin.RavenName(munia) + " is back on the shoulder from the grave");
+                    Plugin.Instance.Log(Plugin.RavenName(isMunin) + " is back on the shoulder from the grave");
                 }
             }
         }

@@ -167,12 +167,12 @@ namespace WeldaVex
 
         internal static void Find(Transform root, out Transform[] l, out Transform[] r)
         {
-            l = new Transform[3]; r = new Transform[3];
+            l = new Transform[Bones]; r = new Transform[Bones];
             string[] segment = { "wing1", "wing2", "wing3" };
             foreach (var t in root.GetComponentsInChildren<Transform>(true))
             {
                 string n = t.name.ToLowerInvariant();
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < Bones; i++)
                 {
                     if (n == segment[i] + ".l") l[i] = t;
                     else if (n == segment[i] + ".r") r[i] = t;
@@ -209,7 +209,7 @@ namespace WeldaVex
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             // Written without a byte-order mark, so the first line parses as a plain "1" or "0".
             File.WriteAllText(FilePath, sb.ToString(), new UTF8Encoding(false));
-            if ((UnityEngine.Object)Plugin.Instance != null) Plugin.Instance.Log("Wing keys saved: " + FilePath + "\n" + sb);
+            if (Plugin.Instance != null) Plugin.Instance.Log("Wing keys saved: " + FilePath + "\n" + sb);
         }
 
         internal static void Load()
@@ -250,10 +250,10 @@ namespace WeldaVex
                         Pose[k * stride, b / 3] = new Vector3(ax, ay, az);
                     }
                 }
-                foreach (string ln2 in lines)
+                foreach (string line in lines)
                 {
-                    if (!ln2.StartsWith("mods ")) continue;
-                    string[] t = ln2.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (!line.StartsWith("mods ")) continue;
+                    string[] t = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     float q;
                     if (t.Length > 1) WingMods.On = t[1] == "1";
                     if (t.Length > 2 && float.TryParse(t[2], NumberStyles.Float, inv, out q)) WingMods.Depth = q;
@@ -268,7 +268,7 @@ namespace WeldaVex
             }
             catch (Exception e)
             {
-                if ((UnityEngine.Object)Plugin.Instance != null) Plugin.Instance.Log("Wing keys unreadable: " + e.Message);
+                if (Plugin.Instance != null) Plugin.Instance.Log("Wing keys unreadable: " + e.Message);
             }
         }
     }

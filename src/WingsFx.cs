@@ -38,7 +38,7 @@ namespace WeldaVex
             try
             {
                 Feathers.Gust(p);
-                RavenFx.PlayStretched(Sound, ((UnityEngine.Component)p).transform.position + UnityEngine.Vector3.up * 1.2f,
+                RavenFx.PlayStretched(Sound, p.transform.position + UnityEngine.Vector3.up * 1.2f,
                     SoundStretch, SoundLouder);
                 ScreamFx.Caw(p, 1.3f, 0.7f);
             }

@@ -14,7 +14,7 @@ namespace WeldaVex
         {
             _pl = pl;
 
-            FootStep foot = pl != null ? ((UnityEngine.Component)pl).GetComponent<FootStep>() : null;
+            FootStep foot = pl != null ? pl.GetComponent<FootStep>() : null;
             // Foot bones are used only when both are present; otherwise Place falls back to fixed
             // offsets.
             if (foot != null && foot.m_feet != null && foot.m_feet.Length >= 2)
@@ -43,8 +43,8 @@ namespace WeldaVex
             }
 
             // No foot bones: just beside the player, near the ground.
-            _at[i].position = ((UnityEngine.Component)_pl).transform.position
-                + ((UnityEngine.Component)_pl).transform.right * (i == 0 ? -0.14f : 0.14f)
+            _at[i].position = _pl.transform.position
+                + _pl.transform.right * (i == 0 ? -0.14f : 0.14f)
                 + UnityEngine.Vector3.up * 0.08f;
         }
 

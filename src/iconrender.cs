@@ -51,9 +51,9 @@ internal static class IconRender
         {
             stage.transform.position = new Vector3(0f, 9000f, 0f);
 
-            GameObject shared = Shoulder.LocalModel(munin);
+            GameObject onShoulder = Shoulder.LocalModel(munin);
             GameObject copy = UnityEngine.Object.Instantiate(
-                shared != null ? shared : template.m_visual,
+                onShoulder != null ? onShoulder : template.m_visual,
                 stage.transform, false);
 
             foreach (ShoulderPin pin in copy.GetComponentsInChildren<ShoulderPin>(true))
@@ -75,7 +75,7 @@ internal static class IconRender
                 animator.enabled = false;
             }
 
-            if (shared == null)
+            if (onShoulder == null)
             {
                 // Parts of the template with a zero scale are reset to one.
                 foreach (Transform p in copy.GetComponentsInChildren<Transform>(true))
@@ -151,8 +151,7 @@ internal static class IconRender
             Vector3 dir = (Quaternion.AngleAxis(-35f, Vector3.up) * back
                 + Vector3.up * 0.25f).normalized;
 
-            GameObject camGo = new GameObject("Cam");
-            Camera cam = camGo.AddComponent<Camera>();
+            Camera cam = new GameObject("Cam").AddComponent<Camera>();
             cam.transform.SetParent(stage.transform, false);
             // A disabled camera renders only when Shot calls Render.
             cam.enabled = false;
@@ -242,7 +241,7 @@ internal static class IconRender
             if (opaque < Size * Size / 400)
             {
                 Why = "the picture came out empty (" + opaque + " pixels, model from "
-                    + (shared != null ? "the shoulder" : "the template") + ")";
+                    + (onShoulder != null ? "the shoulder" : "the template") + ")";
                 return null;
             }
 
@@ -257,7 +256,7 @@ internal static class IconRender
             Sprite sprite = Sprite.Create(tex, new Rect(0, 0, Out, Out), new Vector2(0.5f, 0.5f), 100f);
             sprite.name = munin ? "RavenWatch_MuninModelIcon" : "RavenWatch_HuginModelIcon";
             Why = "ok (" + opaque + " pixels, model from "
-                + (shared != null ? "the shoulder" : "the template") + ")";
+                + (onShoulder != null ? "the shoulder" : "the template") + ")";
             return sprite;
         }
         catch (Exception exc)
@@ -379,12 +378,12 @@ internal static class IconRender
         cam.Render();
         // ReadPixels reads from the active render texture. The previous one is put back
         // afterwards.
-        RenderTexture backInactive = RenderTexture.active;
+        RenderTexture previous = RenderTexture.active;
         RenderTexture.active = rt;
         Texture2D snap = new Texture2D(Size, Size, TextureFormat.RGBA32, false);
         snap.ReadPixels(new Rect(0, 0, Size, Size), 0, 0);
         snap.Apply();
-        RenderTexture.active = backInactive;
+        RenderTexture.active = previous;
         Color32[] result = snap.GetPixels32();
         // Only the pixel array is kept, so the readback texture is destroyed.
         UnityEngine.Object.Destroy(snap);
