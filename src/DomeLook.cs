@@ -266,7 +266,7 @@ namespace WeldaVex
         /// <summary>
         /// Found once and cached; can be null if neither shader exists.
         /// </summary>
-        static Shader Additive()
+        static Shader BlendShader()
         {
             if (_shader != null) return _shader;
             _shader = Shader.Find("Sprites/Default");
@@ -296,9 +296,9 @@ namespace WeldaVex
                 for (int x = 0; x < 128; x++)
                 {
                     // Torn, cloud-like rough patches.
-                    float r3 = Mathf.Clamp01(rough[x] * 2.2f - 1.6f)
+                    float patch = Mathf.Clamp01(rough[x] * 2.2f - 1.6f)
                         * (0.5f + 0.5f * Mathf.Sin(tt * 40f + x * 0.3f));
-                    float a = Mathf.Clamp01(band * 0.5f + lines * 0.9f + r3 * 0.35f);
+                    float a = Mathf.Clamp01(band * 0.5f + lines * 0.9f + patch * 0.35f);
                     tex.SetPixel(x, y, new Color(1f, 1f, 1f, a));
                 }
             }
@@ -306,7 +306,7 @@ namespace WeldaVex
             // SetPixel may follow.
             tex.Apply(true, true);
             // White texture, alpha as the opacity; the colour comes from the tint.
-            _shell = new Material(Additive());
+            _shell = new Material(BlendShader());
             _shell.name = "RavenWatch dome shell";
             _shell.mainTexture = tex;
             // Hidden and never saved, so the cached material stays across scene loads.
@@ -328,7 +328,7 @@ namespace WeldaVex
             if (_runeTex == null) _runeTex = LoadRunes();
             // A failed load is not cached, so the next call tries the resource again.
             if (_runeTex == null) return null;
-            _runes = new Material(Additive());
+            _runes = new Material(BlendShader());
             _runes.name = "RavenWatch dome runes";
             _runes.mainTexture = _runeTex;
             _runes.hideFlags = HideFlags.HideAndDontSave;

@@ -175,12 +175,11 @@ namespace WeldaVex
             {
                 // Holding the key at least 0.3 s counts as hold-and-release, which picks the
                 // hovered segment or closes. A shorter press leaves the wheel open for mouse use.
-                // The name "tap" is the reverse of what the test selects.
-                bool tap = Time.unscaledTime - _since >= 0.3f;
+                bool held = Time.unscaledTime - _since >= 0.3f;
                 // Cleared before picking, so this branch runs once per opening and a later release
                 // of the same key does nothing.
                 _key = KeyCode.None;
-                if (tap)
+                if (held)
                 {
                     // Index 6 is the centre, so releasing over it closes instead of firing the
                     // "both home" order.
@@ -225,8 +224,8 @@ namespace WeldaVex
             {
                 _items[i] = new Item();
             }
-            bool hasT = RavenSeat.On(p, false) != null;
-            bool hasM = RavenSeat.On(p, true) != null;
+            bool hasHugin = RavenSeat.On(p, false) != null;
+            bool hasMunin = RavenSeat.On(p, true) != null;
 
             if (_page == 0)
             {
@@ -239,14 +238,14 @@ namespace WeldaVex
                 _items[5] = OrderItem(p, true, 1);
                 _items[4] = OrderItem(p, true, 2);
                 _items[3] = MoreItem(true);
-                if (!hasT)
+                if (!hasHugin)
                 {
                     for (int i = 0; i < 3; i++)
                     {
                         _items[i].Shown = false;
                     }
                 }
-                if (!hasM)
+                if (!hasMunin)
                 {
                     for (int i = 3; i < 6; i++)
                     {
@@ -295,14 +294,14 @@ namespace WeldaVex
 
             // Button slots are 7 = Munin, 8 = both, 9 = Hugin, drawn left to right.
             _items[7] = PerchItem(p, true);
-            _items[7].Shown = hasM;
+            _items[7].Shown = hasMunin;
             _items[9] = PerchItem(p, false);
-            _items[9].Shown = hasT;
-            ItemDrop.ItemData th = RavenSeat.On(p, false);
-            ItemDrop.ItemData tm = RavenSeat.On(p, true);
+            _items[9].Shown = hasHugin;
+            ItemDrop.ItemData huginItem = RavenSeat.On(p, false);
+            ItemDrop.ItemData muninItem = RavenSeat.On(p, true);
             // If either raven is on a perch, the middle button recalls instead of sending both
             // out.
-            bool both = (th != null && Perches.On(th)) || (tm != null && Perches.On(tm));
+            bool both = (huginItem != null && Perches.On(huginItem)) || (muninItem != null && Perches.On(muninItem));
             _items[8] = new Item
             {
                 Title = both ? "Обидва\nз жердин" : "Обидва\nна жердину",
@@ -312,7 +311,7 @@ namespace WeldaVex
                     : "Обидва шукають найближчі вільні місця на жердинах до "
                     + Mathf.RoundToInt(Perches.FindRadius) + " м, які видно, і сідають.",
                 Usable = true,
-                Shown = hasT && hasM,
+                Shown = hasHugin && hasMunin,
                 Act = () => Perches.OrderBoth(Player.m_localPlayer)
             };
         }
@@ -470,7 +469,7 @@ namespace WeldaVex
                     float r = 115f * s;
                     Vector2 pos = c + new Vector2(Mathf.Sin(mid), -Mathf.Cos(mid)) * r;
                     Rect lr = new Rect(pos.x - 50f * s, pos.y - 22f * s, 100f * s, 44f * s);
-                    Label(lr, it.Title, _title, it.Usable ? Color.white : new Color(TexK, TexK, TexK), 14f * s);
+                    Label(lr, it.Title, _title, it.Usable ? Color.white : new Color(0.65f, 0.65f, 0.65f), 14f * s);
                 }
             }
             Rect cr = new Rect(c.x - R0 * s, c.y - R0 * s, 128f * s, 128f * s);
@@ -622,9 +621,9 @@ namespace WeldaVex
             _seg = new Texture2D[12];
             for (int i = 0; i < 6; i++)
             {
-                bool T = i < 3;
-                _seg[i * 2] = Ring(sz, k, A0[i], A1[i], T ? HFill : MFill, T ? HLine : MLine);
-                _seg[i * 2 + 1] = Ring(sz, k, A0[i], A1[i], T ? HHot : MHot, T ? HLine : MLine);
+                bool hugin = i < 3;
+                _seg[i * 2] = Ring(sz, k, A0[i], A1[i], hugin ? HFill : MFill, hugin ? HLine : MLine);
+                _seg[i * 2 + 1] = Ring(sz, k, A0[i], A1[i], hugin ? HHot : MHot, hugin ? HLine : MLine);
             }
             int cs = Mathf.CeilToInt(128f * s);
             _centre = Disc(cs, CFill, CLine);
@@ -666,8 +665,8 @@ namespace WeldaVex
             float center = size * 0.5f;
             float r0 = R1 * s;
             float r1 = R2 * s;
-            float lw = 2.5f * s;          // проміжок між сусідніми сегментами
-            float flat = 2f * s;           // товщина обводки
+            float halfGap = 2.5f * s;          // проміжок між сусідніми сегментами
+            float outline = 2f * s;           // товщина обводки
 
             for (int y = 0; y < size; y++)
             {
@@ -684,10 +683,10 @@ namespace WeldaVex
                         ang += 360f;
                     }
                     float dr = Mathf.Min(r - r0, r1 - r);
-                    // The angular distance is turned into pixels at radius r, then the half-gap lw
+                    // The angular distance is turned into pixels at radius r, then the half-gap
                     // is subtracted. This leaves an even-width gap between neighbouring segments
                     // at every radius.
-                    float da = Mathf.Min(ang - a0, a1 - ang) * Mathf.Deg2Rad * r - lw;
+                    float da = Mathf.Min(ang - a0, a1 - ang) * Mathf.Deg2Rad * r - halfGap;
                     float edge = Mathf.Min(dr, da);
                     // Pixels more than one pixel outside the shape are fully transparent. The last
                     // pixel fades in for anti-aliasing.
@@ -697,7 +696,7 @@ namespace WeldaVex
                         continue;
                     }
                     float a = Mathf.Clamp01(edge + 1f);
-                    Color col = edge < flat ? line : fill;
+                    Color col = edge < outline ? line : fill;
                     col.a *= a;
                     px[y * size + x] = col;
                 }

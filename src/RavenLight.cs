@@ -416,8 +416,8 @@ internal static class RavenLight
 
     private static Color Recolor(Color c, float h, float s)
     {
-        float keepH, keepS, v;
-        Color.RGBToHSV(c, out keepH, out keepS, out v);
+        float oldH, oldS, v;
+        Color.RGBToHSV(c, out oldH, out oldS, out v);
         // Example: with a warm target of hue about 0.12 and saturation 0.3, a blue with v=0.8
         // keeps v=0.8 and takes the new hue and saturation. The final `true` allows HDR, so v
         // above 1 in emission colors is kept rather than clipped.

@@ -184,7 +184,7 @@ namespace WeldaVex
             for (int k = 0; k < 10; k++)
             {
                 s.Append('k').Append(k + 1).Append('=');
-                for (int b = 0; b < 7; b++)
+                for (int b = 0; b < FlightTemplate.PoseBones; b++)
                 {
                     Vector3 p = t.Pose[k, b];
                     // Pose offsets are written with one decimal, so a value such as 12.34 reads
@@ -247,7 +247,7 @@ namespace WeldaVex
                         if (key.Length >= 2 && key[0] == 'k' && int.TryParse(key.Substring(1), out k) && k >= 1 && k <= 10)
                         {
                             string[] nums = value.Split(';');
-                            for (int b = 0; b < 7 && b < nums.Length; b++)
+                            for (int b = 0; b < FlightTemplate.PoseBones && b < nums.Length; b++)
                             {
                                 string[] p = nums[b].Split(',');
                                 float x, y, z;

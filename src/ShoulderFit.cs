@@ -222,7 +222,6 @@ namespace WeldaVex
             // best is the highest surface hit by the beam across all renderers and poses, so the
             // tallest piece of gear wins.
             float best = float.MinValue;
-            float beamSurface = float.MinValue;
             string beamWho = "";
 
             Vector3 at = p.transform.position;
@@ -291,7 +290,7 @@ namespace WeldaVex
                         float height = max.y - min.y;
                         // This is a plausibility test: the mesh's bounds must be between 3 cm and
                         // 3 m tall and lie near the seat, or the pose is taken to be mis-placed.
-                        bool belly = height > 0.03f && height < 3f
+                        bool nearSeat = height > 0.03f && height < 3f
                             && seat.y > min.y - 0.3f && seat.y < max.y + 0.5f
                             && seat.x > min.x - 0.5f && seat.x < max.x + 0.5f
                             && seat.z > min.z - 0.5f && seat.z < max.z + 0.5f;
@@ -300,7 +299,7 @@ namespace WeldaVex
                             .Append(" scale ").Append(r.transform.lossyScale.x.ToString("0.###")).Append(']');
                         // A skinned pose that misses the seat falls through to the next one. Pose
                         // 2 is always read, even when it misses.
-                        if (!belly && s != null && pose < 2) continue;
+                        if (!nearSeat && s != null && pose < 2) continue;
                         read++;
 
                         // Колонка вершин вокруг точки посадки.
@@ -350,7 +349,6 @@ namespace WeldaVex
                                 if (dy < -Below || dy > Above) continue;
                                 if (sy <= best) continue;
                                 best = sy;
-                                beamSurface = sy;
                                 beamWho = r.name;
                             }
                         }
@@ -370,7 +368,7 @@ namespace WeldaVex
 
             if (best > float.MinValue)
             {
-                how = $"поверхня під вороном: {beamWho} {Mathf.RoundToInt((beamSurface - seat.y) * 100)} см (промінь)";
+                how = $"поверхня під вороном: {beamWho} {Mathf.RoundToInt((best - seat.y) * 100)} см (промінь)";
                 // For example, a surface at seat + 0.02 with Margin 0.01 gives 0.03. A lift of
                 // 0.10 would clamp to MaxLift 0.08, and -0.30 to MinLift -0.2.
                 return Mathf.Clamp(best + Margin - seat.y, MinLift, MaxLift);

@@ -143,10 +143,10 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 	{
 		if (Player == null || FlyInSeconds <= 0f) return;
 		_arrival = true;
-		Vector3 back = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up).normalized;
-		Vector3 side = Vector3.Cross(Vector3.up, back) * (Munin ? -1f : 1f);
+		Vector3 fwd = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up).normalized;
+		Vector3 side = Vector3.Cross(Vector3.up, fwd) * (Munin ? -1f : 1f);
 		_from = Player.transform.position + Vector3.up * (FlyInUp + Random.Range(-1f, 1.5f))
-			- back * (FlyInBack + Random.Range(-1f, 1.5f)) + side * (FlyInSide + Random.Range(-1f, 1.5f));
+			- fwd * (FlyInBack + Random.Range(-1f, 1.5f)) + side * (FlyInSide + Random.Range(-1f, 1.5f));
 		_arriveLen = FlyInSeconds * Random.Range(0.85f, 1.2f);
 		_arriveArc = Random.Range(0.35f, 1f);
 		_arriveStart = Time.time + (Munin ? Random.Range(0.4f, 1.2f) : Random.Range(0f, 0.4f));
@@ -271,12 +271,12 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 		if (_quietSmoke != null) QuietSmoke();
 		bool underway = _landOn || _airMode != 0 || _arriveStart >= 0f;
 		if (underway) CalmSince = Time.time;
-		Vector3 shoulder = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up);
-		if (shoulder.sqrMagnitude < 0.0001f) return;
-		Quaternion rot = Quaternion.LookRotation(shoulder.normalized, Vector3.up);
+		Vector3 flatFwd = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up);
+		if (flatFwd.sqrMagnitude < 0.0001f) return;
+		Quaternion rot = Quaternion.LookRotation(flatFwd.normalized, Vector3.up);
 		float tilt = Munin ? Shoulder.MuninTilt : -Shoulder.HuginTilt;
 		// Both ravens face the way their owner faces.
-		float swing = Mathf.Atan2(shoulder.x, shoulder.z) * Mathf.Rad2Deg;
+		float swing = Mathf.Atan2(flatFwd.x, flatFwd.z) * Mathf.Rad2Deg;
 		_bodyYaw = _bodyYawSet && Time.frameCount - _bodyYawFrame < 3
 			? Mathf.LerpAngle(_bodyYaw, swing, Mathf.Clamp01(Time.deltaTime * (Munin ? Shoulder.TurnFollowMunin : Shoulder.TurnFollowHugin)))
 			: swing;
@@ -286,8 +286,8 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 		Vector3 offAt = Munin ? new Vector3(-Shoulder.Offset.x, Shoulder.Offset.y, Shoulder.Offset.z) : Shoulder.Offset;
 		base.transform.position = Bone.position + rot * offAt;
 		bool airNow = _airMode != 0 || _arriveStart >= 0f;
-		float seam = airNow ? 0f : ShoulderFit.Lift(Player, Munin, base.transform.position);
-		_lift = _liftSet ? Mathf.MoveTowards(_lift, seam, Time.deltaTime * (airNow || _landOn ? 1f : 0.6f)) : seam;
+		float fitLift = airNow ? 0f : ShoulderFit.Lift(Player, Munin, base.transform.position);
+		_lift = _liftSet ? Mathf.MoveTowards(_lift, fitLift, Time.deltaTime * (airNow || _landOn ? 1f : 0.6f)) : fitLift;
 		_liftSet = true;
 		base.transform.position += Vector3.up * (_lift - Shoulder.PerchDrop);
 		SeatNow = base.transform.position;
@@ -393,9 +393,9 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 	{
 		float dt = Time.deltaTime;
 		Vector3 before = base.transform.position;
-		Quaternion believedPost = base.transform.rotation;
+		Quaternion beforeRot = base.transform.rotation;
 		if (Time.time >= _hoverCheck) { _hoverCheck = Time.time + HoverEvery; _hoverWant = Shoulder.Hovering(Player); }
-		Vector3 ahead = ((Character)Player).GetVelocity();
+		Vector3 carry = Player.GetVelocity();
 		if (Time.time >= _outCheck) { _outCheck = Time.time + HoverEvery; _outNow = Outing.Of(Player, Munin); _ordNow = Orders.Of(Player, Munin); }
 		RavenMotor m = Motor;
 		// An order given while she hovers or is out: that flight yields at once.
@@ -404,7 +404,7 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 		{
 			if (_airMode == AirHover && Life != null) Life.Hovering = false;
 			_airMode = AirOrder;
-			BeginOrder(ahead, facing);
+			BeginOrder(carry, facing);
 		}
 		// On the perch: an order first, then hover, then an outing; otherwise she stays.
 		if (_airMode == 0)
@@ -413,34 +413,34 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 			if (_ordNow != 0 && !_landOn && !underway
 				&& AnimDirector.Take(gameObject, RavenAct.Command, this, "order: " + Orders.Names[_ordNow]))
 			{
-				_airMode = AirOrder; _airPos = before; _airTurn = believedPost;
-				BeginOrder(ahead, facing);
+				_airMode = AirOrder; _airPos = before; _airTurn = beforeRot;
+				BeginOrder(carry, facing);
 			}
 			else if (_hoverWant && !underway)
 			{
 				if (!AnimDirector.Take(gameObject, RavenAct.Hover, this, "dance")) return false;
-				_airMode = AirHover; _airSince = Time.time; _airPos = before; _airTurn = believedPost;
-				m.Launch(Vector3.up * 1.5f + ahead, _hover.Name, 1f);
+				_airMode = AirHover; _airSince = Time.time; _airPos = before; _airTurn = beforeRot;
+				m.Launch(Vector3.up * 1.5f + carry, _hover.Name, 1f);
 			}
 			else if (_outNow != 0 && !_landOn && !underway)
 			{ if (AnimDirector.Take(gameObject, RavenAct.Outing, this, _outNow == OutAlong ? "outing: along" : _outNow == OutScout ? "outing: scouting" : "outing: circling"))
 			{
-				_airMode = AirOut; _airSince = Time.time; _airPos = before; _airTurn = believedPost; _outMode = _outNow; _outEnd = -1f;
+				_airMode = AirOut; _airSince = Time.time; _airPos = before; _airTurn = beforeRot; _outMode = _outNow; _outEnd = -1f;
 				_ring = Random.Range(0f, 10f); // its own sky
 				Vector3 across = facing * new Vector3(Munin ? -1f : 1f, 0f, 0f);
-				m.Launch(Vector3.up * 2.5f + across * 1.2f + ahead, OutPlan(_outMode).Name, 1f);
+				m.Launch(Vector3.up * 2.5f + across * 1.2f + carry, OutPlan(_outMode).Name, 1f);
 			} else return false; }
 			else return false;
 		}
 		// Back to where she was in the air, not where the perch put her this frame.
 		base.transform.position = _airPos; base.transform.rotation = _airTurn;
-		if (m.Body == null) m.Launch(ahead, "", 1f);
+		if (m.Body == null) m.Launch(carry, "", 1f);
 		if (Vector3.Distance(_airPos, Player.transform.position) > FarAway)
 		{
-			Vector3 back = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up).normalized;
-			_airPos = Player.transform.position + Vector3.up * 5f - back * 6f;
+			Vector3 fwd = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up).normalized;
+			_airPos = Player.transform.position + Vector3.up * 5f - fwd * 6f;
 			base.transform.position = _airPos;
-			m.Body.Vel = ahead;
+			m.Body.Vel = carry;
 		}
 		// Turn to hover from the way back, or from an order or outing that has ended.
 		if (_hoverWant && (_airMode == AirRide
@@ -451,21 +451,21 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 		bool hovering = _airMode == AirHover && (_hoverWant || Time.time < _lingerUntil);
 		if (hovering || (_airMode == AirOut && _outNow != 0) || (_airMode == AirOrder && _ordNow != 0) || (_airMode == AirHover && _followUntil > Time.time)) _homeSince = -1f;
 		if (hovering) { _hoverEnd = -1f; _followUntil = -1f;
-			m.SetPlan(_hover.Name); _hover.Step(m, this, facing, ahead, dt);
+			m.SetPlan(_hover.Name); _hover.Step(m, this, facing, carry, dt);
 		}
 		else if (_airMode == AirOrder && _ordNow != 0)
 		{
 			if (_ordNow != _ordMode) { _ordMode = _ordNow; _outEnd = -1f; if (Orders.IsTrick(_ordMode)) _tricks[_ordMode - OrderLoop].Begin(); }
 			FlightPlan order = OrderPlan(_ordMode);
-			m.SetPlan(order.Name); order.Step(m, this, facing, ahead, dt);
+			m.SetPlan(order.Name); order.Step(m, this, facing, carry, dt);
 		}
 		else if (_airMode == AirOut && _outNow != 0)
 		{ FlightPlan plan = OutPlan(_outMode);
-			m.SetPlan(plan.Name); plan.Step(m, this, facing, ahead, dt);
+			m.SetPlan(plan.Name); plan.Step(m, this, facing, carry, dt);
 		}
-		else if (_airMode == AirHover && Following(ahead))
+		else if (_airMode == AirHover && Following(carry))
 		{
-			m.SetPlan(_trail.Name); _trail.Step(m, this, facing, ahead, dt);
+			m.SetPlan(_trail.Name); _trail.Step(m, this, facing, carry, dt);
 		}
 		else
 		{
@@ -480,14 +480,14 @@ internal class ShoulderPin : MonoBehaviour, IRavenUser
 				if (Time.time - _hoverEnd > 1.5f) { m.Body.MarkFinal(); levelDown = false; }
 			}
 			if (_airMode == AirOut || _airMode == AirOrder) { if (_outEnd < 0f) _outEnd = Time.time; }
-			float speed = _airMode == AirOut || _airMode == AirOrder ? m.Body.HomeSpeed(7f, ahead, Time.time - _outEnd)
-				: _airMode == AirRide ? m.Body.HomeSpeed(FlyInSpeed, ahead, Time.time - _airSince) : 4f;
+			float speed = _airMode == AirOut || _airMode == AirOrder ? m.Body.HomeSpeed(7f, carry, Time.time - _outEnd)
+				: _airMode == AirRide ? m.Body.HomeSpeed(FlyInSpeed, carry, Time.time - _airSince) : 4f;
 			if (m.Home(before, Player, speed, dt, false, _ring, levelDown, above) || Time.time - _homeSince > 25f)
 			{
 				if (ShoulderLife.LogLandings && object.ReferenceEquals(Player, Player.m_localPlayer) && Plugin.Instance != null)
 					Plugin.Instance.Log($"Landing (pin {_airMode}): facing {Mathf.RoundToInt(m.Body.YawOff(Player.transform.forward))}° off the owner's way, {Mathf.RoundToInt(Vector3.Distance(base.transform.position, before) * 100f)} cm from the seat, speed {m.Body.Speed:0.0}");
 				Vector3 was = base.transform.position; var wasRot = base.transform.rotation;
-				_airMode = 0; _homeSince = -1f; base.transform.position = before; base.transform.rotation = believedPost;
+				_airMode = 0; _homeSince = -1f; base.transform.position = before; base.transform.rotation = beforeRot;
 				LandFrom(was, wasRot);
 				return false; // on the perch
 			}

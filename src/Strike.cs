@@ -167,7 +167,7 @@ namespace WeldaVex
             var blow = Blow(munin, item);
             var starve = StarveMul(item);
             var by = tier == 0 ? "ще жодного боса з ним на плечі" : "найдальший бос, переможений з ним: " + BossNames[tier - 1];
-            var s = "Основа: " + R(baseV) + " (" + by + (munin ? "; Мунін б'є на " + R((MuninMul - 1f) * 100f) + "% сильніше" : "") + ")"
+            return "Основа: " + R(baseV) + " (" + by + (munin ? "; Мунін б'є на " + R((MuninMul - 1f) * 100f) + "% сильніше" : "") + ")"
                 + "\n+ вишкіл " + Level(item) + "-го рівня: +" + R(train) + "%"
                 + "\n+ довіра " + Trust.Level(item) + "-го рівня: +" + R(trust) + "%"
                 + "\n+ ситий: " + (fed > 0f ? "+" + R(fed) + "% (ще " + RavenAbilities.Clock(FedLeft(item)) + ")"
@@ -181,7 +181,6 @@ namespace WeldaVex
                 + "\nХто не помітив ворона, отримує перший удар критом (крім як у Тіні)."
                 + "\n\nУдар не залежить від твоєї зброї. Боса один виліт ранить не більше ніж на "
                 + R((munin ? BossCapMunin : BossCapHugin) * 100f) + "% здоров'я.";
-            return s;
         }
 
         private static string R(float v)
@@ -367,8 +366,8 @@ namespace WeldaVex
             var fwd = aim.forward;
             // How far the eye sits ahead of the camera along the aim. Adding it to range makes the
             // reach count from the eye rather than from a camera placed behind the player.
-            var left = Mathf.Max(0f, Vector3.Dot(eye - aim.position, fwd));
-            var maxDist = range + left;
+            var eyeAhead = Mathf.Max(0f, Vector3.Dot(eye - aim.position, fwd));
+            var maxDist = range + eyeAhead;
             RaycastHit hit;
             var pt = aim.position + fwd * maxDist;
             if (Physics.Raycast(aim.position, fwd, out hit, maxDist, Sight, QueryTriggerInteraction.Ignore))
@@ -450,20 +449,20 @@ namespace WeldaVex
             list.Add(best);
             if (!munin) return list;
 
-            var near2 = new List<Character>();
+            var nearFirst = new List<Character>();
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == best || !Prey(p, c)) continue;
                 // Extra targets only need to be visible from the first target, not from the
                 // player, and are not limited by the strike range.
                 if (Vector3.Distance(c.transform.position, best.transform.position) < MuninReach
-                    && SeenFrom(best.GetCenterPoint(), c)) near2.Add(c);
+                    && SeenFrom(best.GetCenterPoint(), c)) nearFirst.Add(c);
             }
-            near2.Sort((a, b) => Vector3.Distance(a.transform.position, best.transform.position)
+            nearFirst.Sort((a, b) => Vector3.Distance(a.transform.position, best.transform.position)
                 .CompareTo(Vector3.Distance(b.transform.position, best.transform.position)));
             // Adds at most two extra targets, nearest to the first target first, so the list never
             // holds more than three.
-            for (int i = 0; i < near2.Count && list.Count < 3; i++) list.Add(near2[i]);
+            for (int i = 0; i < nearFirst.Count && list.Count < 3; i++) list.Add(nearFirst[i]);
             return list;
         }
 
@@ -571,7 +570,7 @@ namespace WeldaVex
             hit.m_ranged = true;
             hit.m_skill = Skills.SkillType.None;
             // Мітка −(1 + шкода): за нею Cut повертає шкоду до задуманої.
-            hit.m_skillRaiseAmount = -1f - v;
+            hit.m_skillRaiseAmount = Marker - v;
             hit.SetAttacker(p);
             c.Damage(hit);
             // Checked before tally.Add, which is what makes "first" true only on the first peck
@@ -591,8 +590,8 @@ namespace WeldaVex
         // Якщо шкоду удару ворона щось збільшило, повертаємо її до задуманої.
         internal static void Cut(HitData hit)
         {
-            if (hit == null || hit.m_skillRaiseAmount > -1f) return;
-            var v = -1f - hit.m_skillRaiseAmount;
+            if (hit == null || hit.m_skillRaiseAmount > Marker) return;
+            var v = Marker - hit.m_skillRaiseAmount;
             var total = hit.GetTotalDamage();
             if (total > v && total > 0f) hit.m_damage.Modify(v / total);
         }
@@ -762,8 +761,8 @@ namespace WeldaVex
             int after = Tier(now);
             int i = Array.IndexOf(Bosses, pf);
             var deeper = after > before;
-            var was = BlowWithTier(munin, now, before);
-            var now2 = BlowWithTier(munin, now, after);
+            var blowBefore = BlowWithTier(munin, now, before);
+            var blowAfter = BlowWithTier(munin, now, after);
             Later.Add(new News
             {
                 // Мунін озивається на кілька секунд пізніше.
@@ -771,7 +770,7 @@ namespace WeldaVex
                 Munin = munin,
                 Tag = deeper ? "strike_stronger" : "strike_boss",
                 Corner = Plugin.RavenName(munin) + (deeper
-                    ? ": удар сильнішає — " + R(was) + " → " + R(now2)
+                    ? ": удар сильнішає — " + R(blowBefore) + " → " + R(blowAfter)
                     : " бачив, як упав " + BossNames[i])
             });
         }

@@ -24,16 +24,16 @@ namespace WeldaVex
                 // Found by name through reflection, so there is no compile-time dependency on the
                 // other add-on.
                 Type tips = AccessTools.TypeByName("SeneaLUI.Inv.Tips");
-                var w = tips != null
+                var category = tips != null
                     ? AccessTools.Method(tips, "Category", new[] { typeof(ItemDrop.ItemData) })
                     : null;
                 // Type or method not found: return quietly.
-                if (w == null)
+                if (category == null)
                 {
                     return;
                 }
                 new Harmony("valsarel.ravenwatch.talmevik")
-                    .Patch(w, postfix: new HarmonyMethod(typeof(TalmeVik), "CategoryPostfix"));
+                    .Patch(category, postfix: new HarmonyMethod(typeof(TalmeVik), "CategoryPostfix"));
                 if (Plugin.Instance != null)
                 {
                     Plugin.Instance.Log("TalmeVik UI: ravens are called ravens in the tooltip");
