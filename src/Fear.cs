@@ -61,7 +61,7 @@ namespace WeldaVex {
         pkg.Write(id);
       }
       // 0L targets every peer, so each client applies the same marks.
-      if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, new object[] { pkg });
+      if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, new object[] { pkg });
     }
 
     // Each client applies the marks it receives. We already marked at the sender.

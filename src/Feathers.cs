@@ -414,9 +414,9 @@ namespace WeldaVex
             // parts are switched off at once.
             try
             {
-                Raven tplMunin = Shoulder.Template(false);
-                if (tplMunin == null || tplMunin.m_despawnEffect == null || tplMunin.m_despawnEffect.m_effectPrefabs == null) return;
-                foreach (EffectList.EffectData fx in tplMunin.m_despawnEffect.m_effectPrefabs)
+                Raven tpl = Shoulder.Template(false);
+                if (tpl == null || tpl.m_despawnEffect == null || tpl.m_despawnEffect.m_effectPrefabs == null) return;
+                foreach (EffectList.EffectData fx in tpl.m_despawnEffect.m_effectPrefabs)
                 {
                     if (fx == null || fx.m_prefab == null || fx.m_prefab.GetComponentInChildren<AudioSource>(true) == null) continue;
                     GameObject burst = UnityEngine.Object.Instantiate(fx.m_prefab, at, Quaternion.identity);

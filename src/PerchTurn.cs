@@ -159,10 +159,10 @@ namespace WeldaVex
                     // Lines with fewer than seven numbers are dropped, and extra tokens are
                     // ignored. A number that fails to parse is left at 0.
                     if (parts.Length < 7) { continue; }
-                    float[] v2 = new float[7];
-                    for (int i = 0; i < 7; i++) { float.TryParse(parts[i], NumberStyles.Float, C, out v2[i]); }
-                    keys.Add(new Key { T = v2[0], Yaw = v2[1], Lift = v2[2], Crouch = v2[3],
-                                       Wings = v2[4], Lean = v2[5], Head = v2[6] });
+                    float[] values = new float[7];
+                    for (int i = 0; i < 7; i++) { float.TryParse(parts[i], NumberStyles.Float, C, out values[i]); }
+                    keys.Add(new Key { T = values[0], Yaw = values[1], Lift = values[2], Crouch = values[3],
+                                       Wings = values[4], Lean = values[5], Head = values[6] });
                 }
                 // The file counts only if it holds exactly Count key lines. Otherwise nothing is
                 // applied, including the seconds, and the current numbers stay.

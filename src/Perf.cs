@@ -56,9 +56,9 @@ namespace WeldaVex
             if (!On || Time.realtimeSinceStartup < _until) return;
             On = false;
             // Stopwatch ticks to milliseconds; _frames is at least 1 to avoid dividing by zero.
-            double ms = 1000.0 / Stopwatch.Frequency;
-            string report = "RavenWatch: у середньому " + (_ticks * ms / Mathf.Max(1, _frames)).ToString("0.000")
-                + " мс на кадр, найгірший кадр " + (_worst * ms).ToString("0.00")
+            double msPerTick = 1000.0 / Stopwatch.Frequency;
+            string report = "RavenWatch: у середньому " + (_ticks * msPerTick / Mathf.Max(1, _frames)).ToString("0.000")
+                + " мс на кадр, найгірший кадр " + (_worst * msPerTick).ToString("0.00")
                 + " мс (" + _frames + " кадрів)";
             if (Plugin.Instance != null) Plugin.Instance.Log(report);
             if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, report);

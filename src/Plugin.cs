@@ -1347,8 +1347,8 @@ namespace WeldaVex
         static bool WornButOut(Player p, bool munin)
         {
             if (!RavenItem.Enabled || p == null) return false;
-            RavenItem.Worn(p, out ItemDrop.ItemData hugin, out ItemDrop.ItemData munin2);
-            ItemDrop.ItemData it = munin ? munin2 : hugin;
+            RavenItem.Worn(p, out ItemDrop.ItemData hugin, out ItemDrop.ItemData muninIt);
+            ItemDrop.ItemData it = munin ? muninIt : hugin;
             // A raven that is not worn is never "out", so the caller keeps the roll and a wild
             // raven comes.
             if (it == null) return false;
@@ -1685,7 +1685,7 @@ namespace WeldaVex
         {
             if (!_windowOpen) return;
             // The window closes on its own when the player leaves the world.
-            if ((UnityEngine.Object)Player.m_localPlayer == null) { _windowOpen = false; return; }
+            if (Player.m_localPlayer == null) { _windowOpen = false; return; }
 
             // The style is built lazily inside OnGUI, because GUI.skin can only be read there. It
             // is rebuilt if the texture was lost.
@@ -1724,18 +1724,17 @@ namespace WeldaVex
                 : new List<ZNet.PlayerInfo>();
             foreach (ZNet.PlayerInfo pl in list)
             {
-                ZDOID zid = pl.m_characterID;
-                long uid = zid.UserID;
+                long uid = pl.m_characterID.UserID;
                 // Entries with no character (user id 0) cannot be targeted and are skipped.
                 if (uid == 0) continue;
-                bool mine = uid == _targetUid;
+                bool selected = uid == _targetUid;
                 bool muted = Mute.MutedOnline.Contains(uid);
                 GUILayout.BeginHorizontal();
                 bool m = GUILayout.Toggle(muted, " без воронів", GUILayout.Width(130f));
                 if (m != muted) Mute.Set(uid, m);
                 // A toggle drawn as a button. Clicking the selected player again does nothing,
-                // because `!mine` is false.
-                if (GUILayout.Toggle(mine, " " + pl.m_name, "Button") && !mine)
+                // because `!selected` is false.
+                if (GUILayout.Toggle(selected, " " + pl.m_name, "Button") && !selected)
                 {
                     _targetUid = uid;
                     _targetName = pl.m_name;
@@ -1796,11 +1795,11 @@ namespace WeldaVex
                 GUILayout.Label(_preview);
                 GUILayout.EndScrollView();
             }
-            bool selfMuted = _targetUid != 0 && Mute.MutedOnline.Contains(_targetUid);
+            bool targetMuted = _targetUid != 0 && Mute.MutedOnline.Contains(_targetUid);
             // The send button is greyed out until a player is chosen, and while the chosen player
             // is muted.
-            GUI.enabled = _targetUid != 0 && !selfMuted;
-            if (GUILayout.Button(_targetUid == 0 ? "Вибери гравця" : selfMuted ? _targetName + ": ворони вимкнені" : "Надіслати: " + _targetName, GUILayout.Height(32f)))
+            GUI.enabled = _targetUid != 0 && !targetMuted;
+            if (GUILayout.Button(_targetUid == 0 ? "Вибери гравця" : targetMuted ? _targetName + ": ворони вимкнені" : "Надіслати: " + _targetName, GUILayout.Height(32f)))
             {
                 var pkg = new ZPackage();
                 pkg.Write(_targetUid);

@@ -262,9 +262,9 @@ namespace WeldaVex
             Director.Spoke(Director.Voice.Hunger, 8f);
 
             // A composed line takes precedence if available, otherwise fall back to static
-            var aiLine = Plugin.Instance != null ? Plugin.Instance.ComposeTagged(p, munin, "hungry_ask") : null;
+            var composed = Plugin.Instance != null ? Plugin.Instance.ComposeTagged(p, munin, "hungry_ask") : null;
             // A composed line skips the stock pool and leaves LastLine untouched.
-            if (!string.IsNullOrEmpty(aiLine)) { RavenSkills.SayFromShoulder(p, munin, aiLine); return; }
+            if (!string.IsNullOrEmpty(composed)) { RavenSkills.SayFromShoulder(p, munin, composed); return; }
 
             // One pool per raven; the same line is not picked twice in a row.
             var lines = munin ? MuninAsks : HuginAsks;

@@ -147,9 +147,9 @@ namespace WeldaVex
             float u = Mathf.Clamp01((near - 4f) / 6f);
             if (u <= 0f) return Vector3.zero;
             float rise = _munin ? 0.6f : 1f;
-            float window = _munin ? 0.6f : 0.4f;
+            float hz = _munin ? 0.6f : 0.4f;
             return Vector3.up
-                * Mathf.Sin((Time.time + seed) * window * Mathf.PI * 2f) * rise * u;
+                * Mathf.Sin((Time.time + seed) * hz * Mathf.PI * 2f) * rise * u;
         }
 
 

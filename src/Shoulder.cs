@@ -231,10 +231,10 @@ namespace WeldaVex
                 if (zdo != null)
                 {
                     // Dress gets called with a null model as well when a bird is not drawn.
-                    var sw0 = Slow.Start();
+                    var t0 = Slow.Start();
                     Outfits.Dress(pair.Hugin, zdo.GetString("RavenWatch_OutfitH", ""));
                     Outfits.Dress(pair.Munin, zdo.GetString("RavenWatch_OutfitM", ""));
-                    Slow.End(sw0, "raven outfits");
+                    Slow.End(t0, "raven outfits");
                 }
             }
 
@@ -301,11 +301,11 @@ namespace WeldaVex
             // this does nothing.
             if (!want) { FlyOff(current, munin); return null; }
             if (current != null) return current;
-            var sw0 = Slow.Start();
+            var t0 = Slow.Start();
             // Make can return null when no template or bone is found. In that case the next tick
             // tries again.
             var made = Make(pl, munin, level);
-            Slow.End(sw0, (munin ? "Munin" : "Hugin") + " drawn on the shoulder");
+            Slow.End(t0, (munin ? "Munin" : "Hugin") + " drawn on the shoulder");
             return made;
         }
 
@@ -368,12 +368,12 @@ namespace WeldaVex
         {
             var go = ModelOf(pl, munin);
             if (go == null || !go.activeInHierarchy) return false;
-            var anim = go.GetComponent<ShoulderPin>();
-            if (anim == null || !anim.enabled || anim.InAir || anim.Landing) return false;
+            var pin = go.GetComponent<ShoulderPin>();
+            if (pin == null || !pin.enabled || pin.InAir || pin.Landing) return false;
             if (AnimDirector.Of(go) != RavenAct.None) return false;
             // CalmSince is read from the pin, so the timing follows the pin's own idea of when the
             // bird calmed.
-            return (Time.time - anim.CalmSince) >= seconds;
+            return (Time.time - pin.CalmSince) >= seconds;
         }
 
         /// <summary>
@@ -410,10 +410,10 @@ namespace WeldaVex
                 go = munin ? pair.Munin : pair.Hugin;
             if (go != null && go.activeInHierarchy)
             {
-                var pin0 = go.GetComponent<ShoulderPin>();
+                var pin = go.GetComponent<ShoulderPin>();
                 // A pinned bird that is not flying off returns null. A bird whose pin is gone or
                 // disabled speaks from its own transform.
-                return pin0 != null && pin0.enabled
+                return pin != null && pin.enabled
                     && go.GetComponent<ShoulderFlyOff>() == null ? null : go.transform;
             }
             // Flying a strike.

@@ -195,9 +195,9 @@ namespace WeldaVex
                 if (_body.Final || away < RavenFlight.TurnFrom) _body.FaceHint(_owner.transform.forward, 1f - Mathf.Min(dist, away) / RavenFlight.TurnFrom);
                 // Within 4 m on the last stretch the approach uses a turn factor of 2 instead of
                 // 0.
-                float spd = _body.Toward(target, _body.HomeSpeed(Strike.ReturnSpeed, pv, Time.time - _t0), true, _body.Final && dist < 4f ? 2f : 0f, dt, pv);
+                float left = _body.Toward(target, _body.HomeSpeed(Strike.ReturnSpeed, pv, Time.time - _t0), true, _body.Final && dist < 4f ? 2f : 0f, dt, pv);
                 // Touch down once the body says the spot is reached at a pace it can land at.
-                if (_body.CanLand(spd, pv))
+                if (_body.CanLand(left, pv))
                 {
                     if (ShoulderLife.LogLandings && ReferenceEquals(_owner, Player.m_localPlayer) && Plugin.Instance != null)
                         Plugin.Instance.Log("Landing (strike): facing " + Mathf.RoundToInt(_body.YawOff(_owner.transform.forward)) + "° off the owner's way, " + Mathf.RoundToInt(Vector3.Distance(transform.position, target) * 100f) + " cm from the seat, speed " + _body.Speed.ToString("0.0"));
@@ -209,10 +209,10 @@ namespace WeldaVex
             {
                 if (_phase == 1)
                 {
-                    float snap = _body.Toward(target, 6f, true, 2f, dt);
+                    float left = _body.Toward(target, 6f, true, 2f, dt);
                     // The climb ends within 0.5 m of the aim point or after max(0.6, gap × 2.5)
                     // seconds; a gap of 0.4 gives 1 second.
-                    if (snap < 0.5f || Time.time - _t0 > Mathf.Max(0.6f, Strike.SeriesGap * 2.5f)) Begin(_step, 0);
+                    if (left < 0.5f || Time.time - _t0 > Mathf.Max(0.6f, Strike.SeriesGap * 2.5f)) Begin(_step, 0);
                 }
                 else
                 {
@@ -278,9 +278,9 @@ namespace WeldaVex
             {
                 // The callback is cleared before it runs, so a second Land never reports the
                 // return twice.
-                Action go = _onHome;
+                Action onHome = _onHome;
                 _onHome = null;
-                try { go(); } catch (Exception e) { if (Plugin.Instance != null) Plugin.Instance.Log("Strike report failed: " + e.Message); }
+                try { onHome(); } catch (Exception e) { if (Plugin.Instance != null) Plugin.Instance.Log("Strike report failed: " + e.Message); }
             }
             AnimDirector.Release(gameObject, this);
             Feathers.EndTrail(_trail);
@@ -369,9 +369,9 @@ namespace WeldaVex
             if (RavenSpeech.Enabled)
             {
                 Raven r = talker.GetComponent<Raven>();
-                Raven.RavenText mood = r != null ? Plugin.CurrentText.Invoke(r) : null;
+                Raven.RavenText current = r != null ? Plugin.CurrentText.Invoke(r) : null;
                 // Lines whose key belongs to the guide get a fixed topic title.
-                if (mood != null && Guide.IsGuide(mood.m_key)) topic = "Провідник";
+                if (current != null && Guide.IsGuide(current.m_key)) topic = "Провідник";
                 RavenSpeech.Show(talker, offset, cullDistance, ttl, munin, topic, text,
                     talker.GetComponent<Raven>() != null);
                 // The line is shown by our own display; skip the native bubble.

@@ -77,7 +77,7 @@ internal sealed class TalkBubble : MonoBehaviour
         Mathf.Clamp(RavenSpeech.ReadSeconds(text) * 0.55f, 2.5f, 8f);
 
     // Think indicator before a raven speaks. Its length follows the line: short enough not to drag, long enough to read.
-    private static float Think(string text) => Mathf.Clamp(0.6f + (text != null ? text.Length : 0) / 90f, OlderScale, 1.8f);
+    private static float Think(string text) => Mathf.Clamp(0.6f + (text != null ? text.Length : 0) / 90f, 0.8f, 1.8f);
 
     /// <summary>
     /// False once the bubble is ending, so a fading bubble already counts as finished while it is
