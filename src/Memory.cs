@@ -206,9 +206,9 @@ namespace WeldaVex
             _fallHeight = 0f;
             int today = Day();
             string biome = p != null ? p.GetCurrentBiome().ToString() : "";
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 // The stored cause is "b" for a boss, "c" for a creature, and "x" for anything
                 // else. TagOf treats both "b" and "c" as a creature.
                 string cause = creature ? (boss ? "b" : "c") : "x";
@@ -251,7 +251,7 @@ namespace WeldaVex
                     Place(bad, p);
                     bad.Told = 0;
                 }
-                Save(tool, list);
+                Save(raven, list);
             }
         }
 
@@ -273,9 +273,9 @@ namespace WeldaVex
             int notch = Mathf.Max(1, Mathf.CeilToInt(_lowHp));
             _lowHp = float.MaxValue;
             Recent(p, "near", by, notch, 3);
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 Mem m = Find(list, "near");
                 // Only a closer call than the stored one replaces it.
                 if (m == null || notch < m.N)
@@ -284,7 +284,7 @@ namespace WeldaVex
                     m.N = notch; m.Who = by ?? ""; m.Day = Day();
                     Place(m, p);
                     m.Told = 0;
-                    Save(tool, list);
+                    Save(raven, list);
                 }
             }
         }
@@ -294,12 +294,12 @@ namespace WeldaVex
         internal static void OnBiome(Player p, string biome)
         {
             if (string.IsNullOrEmpty(biome) || biome == "None") return;
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 if (Find(list, "biome", biome) != null) continue;
                 Add(list, "biome", biome, p, 0, 2);
-                Save(tool, list);
+                Save(raven, list);
                 // These are set only when some raven learns a land for the first time, and only
                 // then does the raven announce it.
                 _newBiome = biome; _newBiomeAt = Time.time;
@@ -311,12 +311,12 @@ namespace WeldaVex
         {
             if (p == null) return;
             string biome = p.GetCurrentBiome().ToString();
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 if (Find(list, "dungeon", biome) != null) continue;
                 Add(list, "dungeon", biome, p, 0, 2);
-                Save(tool, list);
+                Save(raven, list);
             }
         }
 
@@ -328,11 +328,11 @@ namespace WeldaVex
             // one recent memory.
             if (what + who == _lastRecent && Time.time - _lastRecentAt < 60) return;
             _lastRecent = what + who; _lastRecentAt = Time.time;
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 Add(list, "recent", who, p, n, w).Extra = what;
-                Save(tool, list);
+                Save(raven, list);
             }
         }
 
@@ -383,9 +383,9 @@ namespace WeldaVex
                 if (h > worstN) { worstN = h; worst = k.Value; }
             }
             Player p = Player.m_localPlayer;
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 Mem m = Find(list, "slaughter");
                 // Only a bigger burst than the stored one replaces it.
                 if (m == null || _kills.Count > m.N)
@@ -394,7 +394,7 @@ namespace WeldaVex
                     m.N = _kills.Count; m.Who = worst; m.Day = Day();
                     Place(m, p);
                     m.Told = 0;
-                    Save(tool, list);
+                    Save(raven, list);
                 }
             }
         }
@@ -414,15 +414,15 @@ namespace WeldaVex
             foreach (Player q in Player.GetAllPlayers())
                 if (q != null && q != p && near.Count < 3 && Vector3.Distance(q.transform.position, p.transform.position) < 60)
                     near.Add(q.GetPlayerName());
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 Mem b = Find(list, "boss", prefab);
                 // Each boss is kept once. A repeat kill only raises the count, and the list of
                 // companions stays as first stored.
-                if (b != null) { b.N++; Save(tool, list); continue; }   // already remembered: only counted again
+                if (b != null) { b.N++; Save(raven, list); continue; }   // already remembered: only counted again
                 Add(list, "boss", prefab, p, 1, 6).Extra = string.Join(", ", near.ToArray());
-                Save(tool, list);
+                Save(raven, list);
             }
         }
 
@@ -439,26 +439,26 @@ namespace WeldaVex
         internal static void OnTame(string token)
         {
             Player p = Player.m_localPlayer;
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 if (Find(list, "tame", token) != null) continue;
                 Add(list, "tame", token, p, 0, 3);
-                Save(tool, list);
+                Save(raven, list);
             }
         }
 
         internal static void OnHome(Player p)
         {
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 bool near = false;
                 foreach (Mem m in list)
                     if (m.Kind == "home" && Distance(m, p) < 300) { near = true; break; }
                 if (near) continue;
                 Add(list, "home", "", p, list.FindAll(delegate(Mem m) { return m.Kind == "home"; }).Count + 1, 3);
-                Save(tool, list);
+                Save(raven, list);
             }
         }
 
@@ -474,12 +474,12 @@ namespace WeldaVex
         {
             if (!Metals.ContainsKey(prefab)) return;
             string metal = Metals[prefab];
-            foreach (ItemDrop.ItemData tool in Witnesses(p))
+            foreach (ItemDrop.ItemData raven in Witnesses(p))
             {
-                List<Mem> list = Load(tool);
+                List<Mem> list = Load(raven);
                 if (Find(list, "metal", metal) != null) continue;
                 Add(list, "metal", metal, p, 0, 3);
-                Save(tool, list);
+                Save(raven, list);
             }
         }
 
@@ -525,17 +525,17 @@ namespace WeldaVex
                 // recorded later.
                 if (ws.Count == 0) continue;
                 FriendsDone.Add(nm);
-                foreach (ItemDrop.ItemData tool in ws)
+                foreach (ItemDrop.ItemData raven in ws)
                 {
-                    List<Mem> list = Load(tool);
+                    List<Mem> list = Load(raven);
                     if (Find(list, "friend", nm) != null) continue;
                     Add(list, "friend", nm, p, 0, 3);
-                    Save(tool, list);
+                    Save(raven, list);
                 }
             }
             // Senses is used when it is ready; otherwise ship state comes from steering or
             // standing on a ship.
-            bool ship = object.ReferenceEquals(p, Player.m_localPlayer) && Senses.Ready ? Senses.OnShip : (p.GetControlledShip() != null || ((Character)p).GetStandingOnShip() != null);
+            bool ship = object.ReferenceEquals(p, Player.m_localPlayer) && Senses.Ready ? Senses.OnShip : (p.GetControlledShip() != null || p.GetStandingOnShip() != null);
             Vector3 pos = p.transform.position;
             if (ship)
             {
@@ -546,28 +546,28 @@ namespace WeldaVex
             else if (_onShip && Time.time - _offShipAt > 30)
             {
                 _onShip = false;
-                int miles = Mathf.RoundToInt(_voyage); _voyage = 0;
-                if (miles >= 1000)
-                foreach (ItemDrop.ItemData tool in Witnesses(p))
+                int metres = Mathf.RoundToInt(_voyage); _voyage = 0;
+                if (metres >= 1000)
+                foreach (ItemDrop.ItemData raven in Witnesses(p))
                 {
-                    List<Mem> list = Load(tool);
+                    List<Mem> list = Load(raven);
                     Mem v = Find(list, "voyage");
-                    if (v == null || miles > v.N)
+                    if (v == null || metres > v.N)
                     {
-                        if (v == null) v = Add(list, "voyage", "", p, miles, 3);
-                        v.N = miles; v.Day = Day();
+                        if (v == null) v = Add(list, "voyage", "", p, metres, 3);
+                        v.N = metres; v.Day = Day();
                         Place(v, p);
                         v.Told = 0;
-                        Save(tool, list);
+                        Save(raven, list);
                     }
                 }
             }
             if (_fallHeight > 0 && Time.time - _fallAt > 2)
             {
                 int h = Mathf.RoundToInt(_fallHeight); _fallHeight = 0;
-                foreach (ItemDrop.ItemData tool in Witnesses(p))
+                foreach (ItemDrop.ItemData raven in Witnesses(p))
                 {
-                    List<Mem> list = Load(tool);
+                    List<Mem> list = Load(raven);
                     Mem f = Find(list, "fall");
                     if (f == null || h > f.N)
                     {
@@ -575,7 +575,7 @@ namespace WeldaVex
                         f.N = h; f.Day = Day();
                         Place(f, p);
                         f.Told = 0;
-                        Save(tool, list);
+                        Save(raven, list);
                     }
                 }
             }
@@ -584,18 +584,18 @@ namespace WeldaVex
                 _tombAt = -1;
                 int minutes = Mathf.RoundToInt(_tombMinutes);
                 // only a long enough way back to the grave is worth saying
-                if (minutes >= 3) foreach (ItemDrop.ItemData tool in p.GetInventory().GetAllItems())
+                if (minutes >= 3) foreach (ItemDrop.ItemData raven in p.GetInventory().GetAllItems())
                 {
                     bool alt;
-                    if (!RavenItem.IsRaven(tool, out alt) || Loyal.TakeStayed(tool)) continue;
-                    if (!Trust.Active(tool) || Trust.Stranger(tool, p)) continue;
-                    List<Mem> list = Load(tool);
+                    if (!RavenItem.IsRaven(raven, out alt) || Loyal.TakeStayed(raven)) continue;
+                    if (!Trust.Active(raven) || Trust.Stranger(raven, p)) continue;
+                    List<Mem> list = Load(raven);
                     Mem tm = Find(list, "tomb");
                     if (tm == null || minutes > tm.N)
                     {
                         if (tm == null) tm = Add(list, "tomb", "", p, minutes, 3);
                         tm.N = minutes; tm.Day = Day(); tm.Told = 0;
-                        Save(tool, list);
+                        Save(raven, list);
                     }
                 }
             }

@@ -463,8 +463,8 @@ namespace WeldaVex
             if (Plugin.Instance == null) return;
 
             // Only out loud to someone listening.
-            Player mine = null;
-            Player heard = null;
+            Player listener = null;
+            Player owner = null;
             float hear = HearNear;
             Perches.Occupant hu = null;
             Perches.Occupant mu = null;
@@ -489,15 +489,15 @@ namespace WeldaVex
                 if (dd < hear)
                 {
                     hear = dd;
-                    mine = p;
+                    listener = p;
                 }
             }
             // Nobody living within HearNear of the perch: nothing is said.
-            if (mine == null) return;
+            if (listener == null) return;
 
             Perches.Occupant tended = hu != null ? hu : mu;
             foreach (Player p in Player.GetAllPlayers())
-                if (p != null && p.GetPlayerID() == tended.Pid) heard = p;
+                if (p != null && p.GetPlayerID() == tended.Pid) owner = p;
 
             // Only when both ravens are present does talk ever run between them, which here means the same
             // person carrying both.
@@ -525,7 +525,7 @@ namespace WeldaVex
                     // The exchange's whole length, summed per line, blocks any other line until it
                     // ends, plus the gap.
                     _speakFree = Time.time + seconds + GapSeconds;
-                    TalkBubble.PlayAt(this, bb, heard == Player.m_localPlayer);
+                    TalkBubble.PlayAt(this, bb, owner == Player.m_localPlayer);
                     Perches.SendTalk(Id, bb);
                     return;
                 }

@@ -248,11 +248,11 @@ namespace WeldaVex
         {
             try
             {
-                Raven munin = Shoulder.Template(false);
+                Raven hugin = Shoulder.Template(false);
                 Vector3 at = p.transform.position + Vector3.up * 1.1f;
-                if (munin != null && munin.m_despawnEffect != null)
+                if (hugin != null && hugin.m_despawnEffect != null)
                 {
-                    munin.m_despawnEffect.Create(at, p.transform.rotation, null, 1.4f);
+                    hugin.m_despawnEffect.Create(at, p.transform.rotation, null, 1.4f);
                 }
                 LastChance.Ring(at, new Color(0.08f, 0.08f, 0.10f, 1f), new Color(0.25f, 0.25f, 0.3f, 1f));
             }

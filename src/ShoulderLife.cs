@@ -20,7 +20,7 @@ namespace WeldaVex
         internal static float LookRange = 20f;
         internal static float BossRange = 40f;
         internal static float PlayerRange = 6f;
-        internal static float SleepyDegrees = MaxPitch;
+        internal static float SleepyDegrees = 35f;
         internal static float HunchDegrees = 15f;
 
         internal Player Player;
@@ -65,7 +65,7 @@ namespace WeldaVex
         internal static float TestOut, TestUp, TestElbow;
 
         internal static float FlapOut = 55f;
-        internal static float FlapUp = MaxPitch;
+        internal static float FlapUp = 35f;
         internal static float FlapBeat = 40f;
         internal static float FlapHz = 3f;
         internal static float HoverHz = 2.1f;
@@ -73,7 +73,7 @@ namespace WeldaVex
         internal static float GlideUp = 10f;
         internal static float GlideElbow = 45f;
         internal static float TakeOffUp = 20f;
-        internal static float TakeOffBeat = MaxYaw;
+        internal static float TakeOffBeat = 75f;
         internal static float TakeOffHz = 2.4f;
         // Running he holds his wings out and beats them a little.
         internal static float RunOut = 50f;
@@ -324,9 +324,9 @@ namespace WeldaVex
             Quaternion[] start = new Quaternion[bs.Length];
             Vector3[] startP = new Vector3[bs.Length];
             for (int i = 0; i < bs.Length; i++) { start[i] = bs[i].localRotation; startP[i] = bs[i].localPosition; }
-            float idle = clip.length;
+            float clipLength = clip.length;
             const int n = 240;
-            float step = idle / (n - 1);
+            float step = clipLength / (n - 1);
             Vector3[] way = new Vector3[n];
             for (int i = 0; i < n; i++) {
                 clip.SampleAnimation(_anim.gameObject, i * step);
@@ -334,7 +334,7 @@ namespace WeldaVex
             }
             // The skeleton is left on the clip's last frame before the idle sample. Every bone is
             // restored afterwards.
-            clip.SampleAnimation(_anim.gameObject, idle);
+            clip.SampleAnimation(_anim.gameObject, clipLength);
 
             // Where each root bone stands in the idle pose, for the perch after landing.
             AnimationClip idler = null;
@@ -365,16 +365,16 @@ namespace WeldaVex
             float touch = first * step;
             _landTouch = touch;
             _landA = Mathf.Max(0f, touch - LandLead);
-            _landB = Mathf.Min(idle, touch + LandAfter);
+            _landB = Mathf.Min(clipLength, touch + LandAfter);
             // A window shorter than 0.2 s falls back to the last 1.5 s of the clip.
-            if (_landB - _landA < 0.2f) { _landA = Mathf.Max(0f, idle - 1.5f); _landB = idle; }
+            if (_landB - _landA < 0.2f) { _landA = Mathf.Max(0f, clipLength - 1.5f); _landB = clipLength; }
 
             // How far along the landing the hip has got, as a curve.
             const int parts = 32;
             _landWay = new float[parts + 1];
             Vector3 from = Sample(way, step, _landA) - goal;
             float span = from.magnitude;
-            float far2 = 0f;
+            float reached = 0f;
             for (int i = 0; i <= parts; i++) {
                 float u = Mathf.Lerp(_landA, _landB, (float)i / parts);
                 // Progress is 1 minus the remaining distance over the starting distance. If the
@@ -382,12 +382,12 @@ namespace WeldaVex
                 float p = span > 0.0001f ? Mathf.Clamp01(1f - (Sample(way, step, u) - goal).magnitude / span) : Mathf.SmoothStep(0f, 1f, (float)i / parts);
                 // Taking the running maximum makes the curve never go backwards, even if the hip
                 // overshoots.
-                far2 = Mathf.Max(far2, p);
-                _landWay[i] = far2;
+                reached = Mathf.Max(reached, p);
+                _landWay[i] = reached;
             }
             // The last entry is forced to 1 so a finished landing always reads as complete.
             _landWay[parts] = 1f;
-            Log("Landing clip: " + clip.name + " (" + idle.ToString("0.00") + " s), touches down at " + touch.ToString("0.00") + " s, played "
+            Log("Landing clip: " + clip.name + " (" + clipLength.ToString("0.00") + " s), touches down at " + touch.ToString("0.00") + " s, played "
                 + _landA.ToString("0.00") + "–" + _landB.ToString("0.00") + " s");
         }
 
@@ -811,10 +811,8 @@ namespace WeldaVex
         // How high a wingtip is over the shoulders, as a share of the wing's reach.
         private float TipUp(AnimationClip clip, float time, Transform tip, Transform hip, Transform neck, Transform wl, Transform wr) {
             clip.SampleAnimation(_anim.gameObject, time);
-            Vector3 spine = neck.position - hip.position; Vector3 up;
-            up = spine.normalized;
-            Vector3 across = Vector3.ProjectOnPlane(wr.position - wl.position, up); Vector3 sideways;
-            sideways = across.normalized;
+            Vector3 up = (neck.position - hip.position).normalized;
+            Vector3 sideways = Vector3.ProjectOnPlane(wr.position - wl.position, up).normalized;
             Vector3 outward = Vector3.Cross(up, sideways).normalized;
             // Outward is flipped to point along the raven's up, so a raised tip reads as positive.
             if (Vector3.Dot(outward, transform.up) < 0f) outward = -outward;
@@ -939,8 +937,8 @@ namespace WeldaVex
                     pitch = -Mathf.Asin(Mathf.Clamp(Vector3.Dot(to.normalized, up), -1f, 1f)) * Mathf.Rad2Deg;
                 }
             }
-            yaw = Mathf.Clamp(yaw, -75f, MaxYaw);
-            pitch = Mathf.Clamp(pitch, -35f, MaxPitch);
+            yaw = Mathf.Clamp(yaw, -MaxYaw, MaxYaw);
+            pitch = Mathf.Clamp(pitch, -MaxPitch, MaxPitch);
             Quaternion look = Quaternion.AngleAxis(yaw, up) * Quaternion.AngleAxis(pitch, right);
             _gLook = Quaternion.RotateTowards(_gLook, look, (Munin ? 520f : 380f) * Time.deltaTime);
             if (_nodSet && Quaternion.Angle(_head.localRotation, _nodWrote) < 0.01f) _head.localRotation = _nodBase;
@@ -1230,7 +1228,7 @@ namespace WeldaVex
 
         private sealed class LegBone { public BoneTurn B; public int Kind; public bool Left; }
 
-        internal static float HopDip = 0.025f, HopUp = 0.04f, StepEvery = MaxPitch, StepSize = 0.025f;
+        internal static float HopDip = 0.025f, HopUp = 0.04f, StepEvery = 35f, StepSize = 0.025f;
         private float _lean;
         private float _airFor, _hopAt = -10f;
         internal static float BalanceFrom = 4f, BalanceFull = 9f;
@@ -1270,8 +1268,8 @@ namespace WeldaVex
                 yaw = _glanceYaw; pitch = _glancePitch;
             }
 
-            yaw = Mathf.Clamp(yaw, -75f, MaxYaw);
-            pitch = Mathf.Clamp(pitch, -35f, MaxPitch);
+            yaw = Mathf.Clamp(yaw, -MaxYaw, MaxYaw);
+            pitch = Mathf.Clamp(pitch, -MaxPitch, MaxPitch);
             return Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(pitch, right);
         }
 
@@ -1728,11 +1726,11 @@ namespace WeldaVex
             if (_jumpFlapAt > 0f && Time.time >= _jumpFlapAt) { Flap(_jumpFlapLen); _jumpFlapAt = 0f; }
             if (ground) _airFor = 0f;
             _onGround = ground;
-            float since2 = Time.time - _hopAt;
+            float sinceHop = Time.time - _hopAt;
             // The hop dips by HopDip over the first 0.08 s and then rises in a half-sine of height
-            // HopUp until 0.4 s. A negative since2 means the randomly delayed hop has not started
+            // HopUp until 0.4 s. A negative sinceHop means the randomly delayed hop has not started
             // yet.
-            float hop = since2 < 0f ? 0f : since2 < 0.08f ? -HopDip * (since2 / 0.08f) : since2 < 0.4f ? HopUp * Mathf.Sin((since2 - 0.08f) / 0.32f * Mathf.PI) : 0f;
+            float hop = sinceHop < 0f ? 0f : sinceHop < 0.08f ? -HopDip * (sinceHop / 0.08f) : sinceHop < 0.4f ? HopUp * Mathf.Sin((sinceHop - 0.08f) / 0.32f * Mathf.PI) : 0f;
 
             // A small step from side to side now and then, with a little lift.
             float fidget = (Munin ? 0.4f : 2f) / Nerves;
@@ -1749,10 +1747,10 @@ namespace WeldaVex
                     _stepNext = Time.time + UnityEngine.Random.Range(3f, 7f);   // busy: try again soon
                 }
             }
-            float u2 = Mathf.Clamp01((Time.time - _stepAt) / 0.3f);
-            _stepNow = Mathf.Lerp(_stepFrom, _stepTo, u2 * u2 * (3f - 2f * u2));
+            float stepU = Mathf.Clamp01((Time.time - _stepAt) / 0.3f);
+            _stepNow = Mathf.Lerp(_stepFrom, _stepTo, stepU * stepU * (3f - 2f * stepU));
             // The step lifts by up to 0.015 at its midpoint.
-            float arc = u2 < 1f ? Mathf.Sin(u2 * Mathf.PI) * 0.015f : 0f;
+            float arc = stepU < 1f ? Mathf.Sin(stepU * Mathf.PI) * 0.015f : 0f;
             // PinNudge is the combined offset from hop, step arc and sideways step. Only this
             // class writes it.
             PinNudge = Vector3.up * (hop + arc) + right * _stepNow;

@@ -78,14 +78,14 @@ namespace WeldaVex
             bgi.color = new Color(0.035f, 0.045f, 0.06f, 0.94f);
             bgi.raycastTarget = false;
 
-            RectTransform s1 = Child(bg, "side");
-            s1.anchorMin = Vector2.zero; s1.anchorMax = Vector2.one;
-            s1.offsetMin = s1.offsetMax = Vector2.zero;
-            c._side = s1.gameObject.AddComponent<Image>();
+            RectTransform side = Child(bg, "side");
+            side.anchorMin = Vector2.zero; side.anchorMax = Vector2.one;
+            side.offsetMin = side.offsetMax = Vector2.zero;
+            c._side = side.gameObject.AddComponent<Image>();
             c._side.sprite = RavenSpeech.Fill(); c._side.type = Image.Type.Sliced;
             c._side.color = new Color(clan.r, clan.g, clan.b, 0.4f);
             c._side.raycastTarget = false;
-            BandFill fill = s1.gameObject.AddComponent<BandFill>();
+            BandFill fill = side.gameObject.AddComponent<BandFill>();
             RectTransform ring = Child(go.transform, "frame");
             ring.anchorMin = Vector2.zero; ring.anchorMax = Vector2.one;
             ring.offsetMin = ring.offsetMax = Vector2.zero;

@@ -128,7 +128,7 @@ namespace WeldaVex
                 {
                     // The fractional phase is scaled to 0..10, a frame position across the ten
                     // keyframes; when paused the selected key is shown instead.
-                    WingStage.PoseKey(_stroke, _play ? (_phase - UnityEngine.Mathf.Floor(_phase)) * 10f : _key);
+                    WingStage.PoseKey(_stroke, _play ? (_phase - UnityEngine.Mathf.Floor(_phase)) * WingKeys.Keys : _key);
                 }
             }
 
@@ -332,16 +332,16 @@ namespace WeldaVex
 
             UnityEngine.GUILayout.BeginHorizontal();
             // Keys 0–4 are the downstroke and 5–9 the upstroke, so the row is split at 5.
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < WingKeys.Keys; i++)
             {
-                if (i == 5)
+                if (i == WingKeys.Half)
                 {
                     UnityEngine.GUILayout.EndHorizontal();
                     UnityEngine.GUILayout.Label("Підйом (з низу догори):");
                     UnityEngine.GUILayout.BeginHorizontal();
                 }
 
-                string label = i == 0 ? "1 верх" : (i == 5 ? (i + 1) + " низ" : (i + 1).ToString());
+                string label = i == 0 ? "1 верх" : (i == WingKeys.Half ? (i + 1) + " низ" : (i + 1).ToString());
 
                 // Choosing a key stops playback so the preview shows the frame being edited.
                 if (UnityEngine.GUILayout.Toggle(_key == i && !_play, label, "Button"))
@@ -358,7 +358,7 @@ namespace WeldaVex
             _scroll = UnityEngine.GUILayout.BeginScrollView(_scroll);
 
             string[] parts = { "Плече", "Лікоть", "Кисть" };
-            for (int p = 0; p < 3; p++)
+            for (int p = 0; p < WingKeys.Bones; p++)
             {
                 UnityEngine.GUILayout.Label(parts[p] + ":");
 
@@ -380,16 +380,16 @@ namespace WeldaVex
             if (UnityEngine.GUILayout.Button("Копія з попереднього"))
             {
                 // Previous key wraps around, so key 0 copies from key 9.
-                int up = (_key + 10 - 1) % 10;
+                int prev = (_key + WingKeys.Keys - 1) % WingKeys.Keys;
 
-                for (int p = 0; p < 3; p++)
+                for (int p = 0; p < WingKeys.Bones; p++)
                 {
-                    WingKeys.Pose[_key, p] = WingKeys.Pose[up, p];
+                    WingKeys.Pose[_key, p] = WingKeys.Pose[prev, p];
                 }
             }
             if (UnityEngine.GUILayout.Button("Скинути кадр"))
             {
-                for (int p = 0; p < 3; p++)
+                for (int p = 0; p < WingKeys.Bones; p++)
                 {
                     WingKeys.Pose[_key, p] = UnityEngine.Vector3.zero;
                 }
