@@ -175,9 +175,9 @@ namespace WeldaVex
             // scan is removed as a duplicate.
             var seen = new HashSet<string>();
             // У своїй сумці перевіряємо й пташок на полиці.
-            var own_all = new List<ItemDrop.ItemData>(inv.GetAllItems());
-            if (own) own_all.AddRange(RavenSeat.Shelved(p));
-            foreach (var item in own_all)
+            var all = new List<ItemDrop.ItemData>(inv.GetAllItems());
+            if (own) all.AddRange(RavenSeat.Shelved(p));
+            foreach (var item in all)
             {
                 if (!RavenItem.IsRaven(item, out _)) continue;
                 string id = Id(item);

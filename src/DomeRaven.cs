@@ -163,11 +163,11 @@ namespace WeldaVex
                     if (_body.Final || dist < RavenFlight.TurnFrom)
                         _body.FaceHint(_pin.Player.transform.forward, 1f - Mathf.Min(d, dist) / RavenFlight.TurnFrom);
                 }
-                float spd = _body.Toward(aim, _body.HomeSpeed(10f, owv, Time.time - _t0),
+                float left = _body.Toward(aim, _body.HomeSpeed(10f, owv, Time.time - _t0),
                     true, _body.Final && d < 4f ? 2f : 0f, dt, owv);
                 // The 40 s cap hands the bird back even if it never gets slow and close enough to
                 // land.
-                if (_body.CanLand(spd, owv) || Time.time - _t0 > 40f)
+                if (_body.CanLand(left, owv) || Time.time - _t0 > 40f)
                 {
                     if (_pin != null && _pin.Player != null && ShoulderLife.LogLandings
                         && ReferenceEquals(_pin.Player, Player.m_localPlayer) && Plugin.Instance != null)

@@ -93,10 +93,10 @@ namespace WeldaVex
             // Spread Forward metres over the whole climb and descent.
             float g = Mathf.Max(1f, -Physics.gravity.y);
             float mul = Trust.Mul(false, 0.05f);
-            // hDist is the total flight time up and down, 2·sqrt(2h/g). For h 12.5 that is about
+            // airTime is the total flight time up and down, 2·sqrt(2h/g). For h 12.5 that is about
             // 3.2 s, so 30 m forward needs about 9.4 m/s.
-            float hDist = 2f * Mathf.Sqrt(2f * Mathf.Max(1f, Height * mul) / g);
-            Vector3 push = run.normalized * (Forward * mul / hDist);
+            float airTime = 2f * Mathf.Sqrt(2f * Mathf.Max(1f, Height * mul) / g);
+            Vector3 push = run.normalized * (Forward * mul / airTime);
             vel.x = push.x;
             vel.z = push.z;
         }

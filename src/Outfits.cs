@@ -149,10 +149,10 @@ namespace WeldaVex
             if (lv < WardrobeLevel || lv >= TopLevel) return;
             // Candidates are released pieces opened by no level and not given before. Find must
             // know them, so the item exists in this database.
-            var every = Builtin.Keys.Where(k => k != "head" && k != "neck"
+            var candidates = Builtin.Keys.Where(k => k != "head" && k != "neck"
                 && !UnlockAt.ContainsKey(k) && !Gifts(item).Contains(k) && Find(k) != null).ToList();
-            if (every.Count == 0) return;
-            string pick = every[UnityEngine.Random.Range(0, every.Count)];
+            if (candidates.Count == 0) return;
+            string pick = candidates[UnityEngine.Random.Range(0, candidates.Count)];
             var held = Gifts(item); held.Add(pick);
             if (item.m_customData == null) item.m_customData = new Dictionary<string, string>();
             item.m_customData[GiftsKey] = string.Join(",", held.ToArray());

@@ -569,8 +569,8 @@ namespace WeldaVex
             // here, so item is never null after them.
             if (_dressMunin && munin == null) _dressMunin = false;
             if (!_dressMunin && hugin == null) _dressMunin = true;
-            bool munin2 = _dressMunin;
-            ItemDrop.ItemData item = munin2 ? munin : hugin;
+            bool dressMunin = _dressMunin;
+            ItemDrop.ItemData item = dressMunin ? munin : hugin;
 
             // Having both, choosing which to dress.
             if (hugin != null && munin != null)
@@ -588,7 +588,7 @@ namespace WeldaVex
                     bool who = m;
                     Button b = CloneButton(InventoryGui.instance.m_tabCraft, pick,
                         Plugin.RavenName(who), delegate { _dressMunin = who; _editing = null; Show(OutfitTab, true); });
-                    b.interactable = who != munin2;
+                    b.interactable = who != dressMunin;
                     LayoutElement le = b.gameObject.AddComponent<LayoutElement>();
                     le.preferredWidth = 200f;
                     le.minHeight = 38f;
@@ -596,10 +596,10 @@ namespace WeldaVex
                 }
             }
 
-            Header(munin2, Plugin.RavenName(munin2) + " — вбрання");
+            Header(dressMunin, Plugin.RavenName(dressMunin) + " — вбрання");
             // Dressing opens at settled trust level 3, or at any level while tuning. The locked
             // note below states that same 3.
-            bool writable = Outfits.Tuning || Trust.SettledLevel(item) >= 3;
+            bool writable = Outfits.Tuning || Trust.SettledLevel(item) >= Outfits.WardrobeLevel;
             if (!writable)
             {
                 // Not trusted enough yet: the stage is closed and a locked note shown instead.
@@ -610,11 +610,11 @@ namespace WeldaVex
                 v.gameObject.AddComponent<LayoutElement>().preferredHeight = PreviewSize;
                 Image vBack = v.gameObject.AddComponent<Image>();
                 vBack.color = new Color(0.08f, 0.065f, 0.05f, 1f);
-                TMP_Text note = Text(v, (munin2
+                TMP_Text note = Text(v, (dressMunin
                     ? "«Тільки спробуй щось на мене натягнути. Без пальців лишишся.»"
                     : "«Ще рано мене вбирати. Спершу доведи, що з тобою не соромно показатися на людях.»") +
-                    "\n\n<size=70%><color=" + Grey + ">" + Plugin.RavenName(munin2) + " ще не довіряє тобі настільки, " +
-                    "щоб дати себе вдягнути. Вбрання відкриється на " + 3 +
+                    "\n\n<size=70%><color=" + Grey + ">" + Plugin.RavenName(dressMunin) + " ще не довіряє тобі настільки, " +
+                    "щоб дати себе вдягнути. Вбрання відкриється на " + Outfits.WardrobeLevel +
                     "-му рівні довіри.</color></size>",
                     22f, TextAlignmentOptions.Center, new Color(0.9f, 0.78f, 0.49f));
                 Stretch(note.rectTransform, Vector2.zero, Vector2.one, new Vector2(40, 20), new Vector2(-40, -20));
@@ -641,7 +641,7 @@ namespace WeldaVex
 
             // The picture is attached only if the stage could be shown. Otherwise the dark box
             // stays empty.
-            if (OutfitStage.Show(munin2, item == null ? 1 : Trust.ShownLevel(munin2, item)))
+            if (OutfitStage.Show(dressMunin, item == null ? 1 : Trust.ShownLevel(dressMunin, item)))
             {
                 RawImage shot = Rect("Picture", preview).gameObject.AddComponent<RawImage>();
                 Stretch(shot.rectTransform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
@@ -661,11 +661,11 @@ namespace WeldaVex
             _into = side;
             // Everything OutfitSide writes goes into the side column. The finally clause points
             // later pieces back at the page even if OutfitSide throws.
-            try { OutfitSide(munin2, item); } finally { _into = null; }
+            try { OutfitSide(dressMunin, item); } finally { _into = null; }
 
             // Per slot, everything listed and how much of it is open to this raven.
             List<Outfits.Entry> catalog = Outfits.Catalog();
-            for (int slot = 0; slot <= 1; slot++)
+            for (int slot = Outfits.Head; slot <= Outfits.Neck; slot++)
             {
                 // A per-pass copy of the slot index for the filters below.
                 int Slot = slot;
@@ -674,12 +674,12 @@ namespace WeldaVex
                 // A slot with nothing listed gets no header at all. A slot that has listings but
                 // none open gets a header and a note.
                 if (all.Count == 0) continue;
-                Header(munin2, (Slot == 0 ? "На голову" : "На шию") + " (" + entries.Count + " із " + all.Count + ")", false);
+                Header(dressMunin, (Slot == Outfits.Head ? "На голову" : "На шию") + " (" + entries.Count + " із " + all.Count + ")", false);
                 if (entries.Count < all.Count)
                     Para(entries.Count == 0
                         ? "Поки нічого: відкриється з довірою."
                         : "Ще " + (all.Count - entries.Count) + " відкриються з довірою, частину ворон принесе від Одіна.", 14f, Grey);
-                if (entries.Count > 0) OutfitGrid(entries, item, munin2);
+                if (entries.Count > 0) OutfitGrid(entries, item, dressMunin);
             }
         }
 
@@ -687,7 +687,7 @@ namespace WeldaVex
         /// The parent for Para, ActionRow and FitButtons: the side column while OutfitSide runs,
         /// otherwise the page.
         /// </summary>
-        private static Transform Into { get { return _into != null ? (Transform)_into : _content; } }
+        private static Transform Into { get { return _into != null ? _into : _content; } }
 
         /// <summary>
         /// Side length of the square outfit picture, and the height of the locked note that
@@ -699,11 +699,11 @@ namespace WeldaVex
         // to fit the chosen piece.
         private static void OutfitSide(bool munin, ItemDrop.ItemData item)
         {
-            for (int i = 0; i <= 1; i++)
+            for (int i = Outfits.Head; i <= Outfits.Neck; i++)
             {
                 int slot = i;
                 Outfits.Entry worn = Outfits.Find(Outfits.WornOpen(item, slot));
-                string name = slot == 0 ? "На голові" : "На шиї";
+                string name = slot == Outfits.Head ? "На голові" : "На шиї";
                 if (worn == null) Para(name + ": нічого", 16f, Grey);
                 else ActionRow(name + ": <color=" + Gold + ">" + worn.Name + "</color>", "Зняти",
                     delegate { Outfits.Choose(munin, slot, null); Show(OutfitTab, true); });

@@ -148,7 +148,7 @@ namespace WeldaVex
             // can settle onto the shoulder without the probes pushing it off the body it is aiming
             // at.
             if (_owner != null) {
-                var d = _t.position - ((Component)_owner).transform.position;
+                var d = _t.position - _owner.transform.position;
                 if (d.sqrMagnitude < OwnerQuiet * OwnerQuiet) avoid = 0f;
             }
             var local = Player.m_localPlayer;
@@ -156,7 +156,7 @@ namespace WeldaVex
             // skip the ray probes entirely, which keeps remote birds from casting rays no one
             // would see the result of.
             if (avoid > 0f && _owner != null && local != null && !ReferenceEquals(_owner, local)
-                && (_t.position - ((Component)local).transform.position).sqrMagnitude > FarProbe * FarProbe) avoid = 0f;
+                && (_t.position - local.transform.position).sqrMagnitude > FarProbe * FarProbe) avoid = 0f;
             // On the final approach avoidance and any carried push are dropped at once, so the
             // landing aim is never nudged aside by an old obstacle reading.
             if (Body.Final) { avoid = 0f; _push = Vector3.zero; }
@@ -213,7 +213,7 @@ namespace WeldaVex
             var aim = hasPre && !Body.Final ? pre : Body.HomeAim(seat, owner);
             // Once the bird is within 0.35 m of the pre-seat point the approach is marked final
             // and from then on aims at the seat itself.
-            if (hasPre && !Body.Final && Vector3.Distance(_t.position, pre) < BuiltNerves) Body.MarkFinal();
+            if (hasPre && !Body.Final && Vector3.Distance(_t.position, pre) < 0.35f) Body.MarkFinal();
             if (Body.Final) aim += RavenFlight.FlyFix(gap, owner);
             else if (wave) aim += Body.Wave(gap, seed);
             if (owner != null && ReferenceEquals(owner, Player.m_localPlayer))
@@ -308,7 +308,7 @@ namespace WeldaVex
                 var dir = sp > 1f ? vel / sp : (aim - p).normalized;    // nose-on: where she is actually going
                 // The look distance scales with speed but stays between 1.5 and 8 m: at 10 m/s and
                 // LookAhead 0.6 it is 6 m.
-                var range = Mathf.Clamp(sp * LookAhead, BuiltClear, 8f);
+                var range = Mathf.Clamp(sp * LookAhead, 1.5f, 8f);
                 RaycastHit hit;
                 if (dir.sqrMagnitude > 0.5f && Physics.SphereCast(p, 0.25f, dir, out hit, range, Mask, QueryTriggerInteraction.Ignore))
                 {
@@ -371,7 +371,7 @@ namespace WeldaVex
             AvoidOn = true; LookAhead = BuiltLook; PushStrength = BuiltPush; GroundClear = BuiltClear;
             FlightBody.LaunchSeconds = 1.2f;
             FlightTemplates.On = true; FlightTemplates.SwitchMin = 3f; FlightTemplates.SwitchMax = 8f;
-            FlightTemplates.KeepChance = BuiltNerves; FlightTemplates.NoneWeight = 1f;
+            FlightTemplates.KeepChance = 0.35f; FlightTemplates.NoneWeight = 1f;
             FlightTemplates.BlendSeconds = 0.8f;
             ShoulderPin.FlyInUp = 5f; ShoulderPin.FlyInBack = 4f;
             ShoulderPin.FlyInSide = 3f; ShoulderPin.FlyInSpeed = 7f;

@@ -16,7 +16,7 @@ namespace WeldaVex
         /// The hash must stay tied to EffectName, since it is the key for looking up the running
         /// effect.
         /// </summary>
-        internal static readonly int Hash = "RavenWatch_Fury".GetStableHashCode();
+        internal static readonly int Hash = EffectName.GetStableHashCode();
 
         internal const string EffectName = "RavenWatch_Fury";
         const string NetKey = "RavenWatch_Fury";
@@ -104,18 +104,18 @@ namespace WeldaVex
             if (!ReferenceEquals(c, Player.m_localPlayer) || c == null || anim == null) return;
             bool swinging = c.InAttack();
 
-            bool restaging = !swinging && Reloading && c.InMinorAction();
+            bool reloading = !swinging && Reloading && c.InMinorAction();
             float speed = Speed(c);
-            if ((swinging || restaging) && speed > 1.0001f)
+            if ((swinging || reloading) && speed > 1.0001f)
             {
-                float mine = anim.speed;
+                float current = anim.speed;
                 // The animator is scaled only when its speed is not the value set here, so the
                 // boost is not applied again each frame. When something else changes the speed,
                 // the new value is taken as the base.
-                if (Mathf.Abs(mine - _set) > 0.0001f)
+                if (Mathf.Abs(current - _set) > 0.0001f)
                 {
-                    _before = mine;
-                    _set = mine * speed;
+                    _before = current;
+                    _set = current * speed;
                     anim.speed = _set;
                 }
                 return;
@@ -123,7 +123,7 @@ namespace WeldaVex
 
             // The earlier speed is restored only while the action still runs and the speed is
             // still ours. Once the action ends, the game's own speed is left untouched.
-            if (_set > 0f && (swinging || restaging) && Mathf.Abs(anim.speed - _set) <= 0.0001f) anim.speed = _before;
+            if (_set > 0f && (swinging || reloading) && Mathf.Abs(anim.speed - _set) <= 0.0001f) anim.speed = _before;
             _set = -1f;
         }
 

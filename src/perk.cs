@@ -260,8 +260,7 @@ internal static class Perks
             ItemDrop.ItemData item = munin ? m : h;
             // An away bird shows its away line in place of the shoulder line; the hungry mark is
             // still added to it.
-            string quirk = item != null && Trust.Away(item) ? (munin ? "Мунін відлетів" : "Хугін відлетів") : ShoulderLine(munin);
-            string name = quirk;
+            string name = item != null && Trust.Away(item) ? (munin ? "Мунін відлетів" : "Хугін відлетів") : ShoulderLine(munin);
             if (Trust.Hungry(item, p))
                 name = name + " <color=#FFB347>(голодний)</color>";
 
@@ -279,17 +278,17 @@ internal static class Perks
     {
         if (item == null || !Trust.Active(item)) return "";
 
-        int wants = Trust.HungryDays(item);
+        int hungryDays = Trust.HungryDays(item);
         // One hungry day drops the bar from five pips to two, two days to one, and three or more
         // to none. Each pip is drawn as two bars, so the bar is always ten bars long.
-        int pips = wants == 0 ? 5 : wants == 1 ? 2 : wants == 2 ? 1 : 0;
+        int pips = hungryDays == 0 ? 5 : hungryDays == 1 ? 2 : hungryDays == 2 ? 1 : 0;
         string bar = "<b><color=#9FD49F>" + new string('|', pips * 2) + "</color><color=#555555>" + new string('|', (5 - pips) * 2) + "</color></b>";
-        string cost = wants == 1 ? "голодний — нагодуй (книга воронів, «Довіра»)"
-                    : wants == 0 ? "ситий сьогодні"
-                    : "голодує вже " + wants + " дн. — довіра тане";
+        string note = hungryDays == 1 ? "голодний — нагодуй (книга воронів, «Довіра»)"
+                    : hungryDays == 0 ? "ситий сьогодні"
+                    : "голодує вже " + hungryDays + " дн. — довіра тане";
         // A full trust bar overrides the hunger text, but only when the bird is actually hungry.
-        if (Trust.Full(item) && wants > 0) cost = "шкала довіри повна: до обряду їжа не потрібна";
-        return "\nСитість: " + bar + " " + cost;
+        if (Trust.Full(item) && hungryDays > 0) note = "шкала довіри повна: до обряду їжа не потрібна";
+        return "\nСитість: " + bar + " " + note;
     }
 
     /// <summary>
@@ -343,8 +342,7 @@ internal static class Perks
         int at = 0;
         foreach (bool munin in new[] { false, true })
         {
-            // This builds the same names EffectName returns; the two must stay in step.
-            int hash = ("RavenWatch_" + (munin ? "Munin" : "Hugin") + "Passive").GetStableHashCode();
+            int hash = EffectName(munin).GetStableHashCode();
             int i = all.FindIndex(se => se != null && se.NameHash() == hash);
             if (i < 0) continue;
 
@@ -511,11 +509,11 @@ internal static class RavenSkillGainPatch
         // taken over skill gain.
         if (__instance == null || p == null || !ReferenceEquals(__instance, p.GetSkills()) || !PovTakesOver()) return;
 
-        float raveny = 1f;
+        float ravenFactor = 1f;
         foreach (StatusEffect se in p.GetSEMan().GetStatusEffects())
-            if (se is RavenPassive r) r.ModifyRaiseSkill(skillType, ref raveny);
+            if (se is RavenPassive r) r.ModifyRaiseSkill(skillType, ref ravenFactor);
 
-        factor *= raveny;
+        factor *= ravenFactor;
     }
 }
 
