@@ -53,9 +53,9 @@ namespace WeldaVex
             {
                 byte[] bytes = null;
 
-                string embedded = Path.Combine(RavenItem.IconDir, id + ".png");
-                if (File.Exists(embedded))
-                    bytes = File.ReadAllBytes(embedded);
+                string onDisk = Path.Combine(RavenItem.IconDir, id + ".png");
+                if (File.Exists(onDisk))
+                    bytes = File.ReadAllBytes(onDisk);
                 else
                 {
                     // The manifest resource name has to match the assembly's default namespace

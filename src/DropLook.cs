@@ -24,9 +24,9 @@ namespace WeldaVex
             if (!RavenItem.IsRaven(drop.m_itemData, out munin))
             {
                 // Drops named after a raven kind are dressed too.
-                string ward = drop.gameObject.name;
-                if (ward.StartsWith("RavenWatch_Munin")) munin = true;
-                else if (!ward.StartsWith("RavenWatch_Hugin")) return;
+                string goName = drop.gameObject.name;
+                if (goName.StartsWith("RavenWatch_Munin")) munin = true;
+                else if (!goName.StartsWith("RavenWatch_Hugin")) return;
             }
 
             Raven t = Shoulder.Template(munin);

@@ -42,13 +42,13 @@ namespace WeldaVex
             GUILayout.Label("<b>Тест у грі</b> (обраний ворон з твого плеча):");
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Слідом"))
-                _note = Outing.Start(me, _munin, 1) ? "Летить слідом." : Cannot();
+                _note = Outing.Start(me, _munin, Outing.Follow) ? "Летить слідом." : Cannot();
             if (GUILayout.Button("Коло"))
-                _note = Outing.Start(me, _munin, UnityEngine.Random.value < 0.5f ? 2 : 3) ? "Кружляє." : Cannot();
+                _note = Outing.Start(me, _munin, UnityEngine.Random.value < 0.5f ? Outing.CircleRight : Outing.CircleLeft) ? "Кружляє." : Cannot();
             if (GUILayout.Button("Широке коло"))
-                _note = Outing.Start(me, _munin, UnityEngine.Random.value < 0.5f ? 4 : 5) ? "Кружляє широко." : Cannot();
+                _note = Outing.Start(me, _munin, UnityEngine.Random.value < 0.5f ? Outing.WideRight : Outing.WideLeft) ? "Кружляє широко." : Cannot();
             if (GUILayout.Button("Розвідка"))
-                _note = Outing.Start(me, _munin, 6) ? "Полетів уперед." : Cannot();
+                _note = Outing.Start(me, _munin, Outing.Scout) ? "Полетів уперед." : Cannot();
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Обидва кружляють"))
@@ -256,12 +256,12 @@ namespace WeldaVex
                 if (FlightStage.Replay != null) { FlightStage.Replay = null; }
                 GUILayout.Space(6f); return;
             }
-            var live = FlightStage.Replay != null;
-            var on = GUILayout.Toggle(live, live ? " ⏹ Відтворення на картинці (натисни — назад до польоту)"
+            var replaying = FlightStage.Replay != null;
+            var on = GUILayout.Toggle(replaying, replaying ? " ⏹ Відтворення на картинці (натисни — назад до польоту)"
                     : $" ▶ Відтворити на картинці ({(_munin ? "Мунін" : "Хугін")}, {tk.Length:0.0} с)", "Button");
             // Every toggle of replay restarts it from zero and playing; the wide view is swapped
             // for orbit when replay starts.
-            if (on != live)
+            if (on != replaying)
             {
                 FlightStage.Replay = on ? tk : null;
                 FlightStage.ReplayT = 0f; FlightStage.ReplayPlay = true;
@@ -335,15 +335,15 @@ namespace WeldaVex
             if (go == null) go = me != null ? StrikeFlight.FlyerOf(me, munin) : null;   // or the one mid-strike
             if (go == null) { GUILayout.Label($"{name}: не на плечі"); return; }
             var mind = RavenMotor.Of(go, munin, me);
-            var was = AnimDirector.Of(go).ToString();
+            var act = AnimDirector.Of(go).ToString();
             if (mind == null || !mind.Airborne)
             {
-                GUILayout.Label($"{name}: {was}, не в повітрі");
+                GUILayout.Label($"{name}: {act}, не в повітрі");
                 return;
             }
             var b = mind.Body;
             GUILayout.Label(
-                $"{name}: {was} · «{mind.Plan}» · {b.Speed:0.0} м/с · до цілі {Vector3.Distance(go.transform.position, mind.Aim):0.0} м" +
+                $"{name}: {act} · «{mind.Plan}» · {b.Speed:0.0} м/с · до цілі {Vector3.Distance(go.transform.position, mind.Aim):0.0} м" +
                 (b.Final ? " · фінальний захід" : "") + (mind.Avoiding > 0.05f ? $" · обходить {mind.Avoiding:0.0} м" : ""));
         }
 

@@ -133,10 +133,10 @@ namespace WeldaVex
         internal static string Test(Player p, bool hugin, bool munin)
         {
             if (p == null || p.IsDead()) return "Персонаж мертвий.";
-            ItemDrop.ItemData worn, other;
-            RavenItem.Worn(p, out worn, out other);
-            hugin &= worn != null;
-            munin &= other != null;
+            ItemDrop.ItemData hItem, mItem;
+            RavenItem.Worn(p, out hItem, out mItem);
+            hugin &= hItem != null;
+            munin &= mItem != null;
             if (!hugin && !munin) return "Потрібного ворона нема на плечі.";
             Stayed.Clear();
             if (hugin) { Stayed.Add(false); Shoulder.Respawn(p, false); }

@@ -79,7 +79,7 @@ namespace WeldaVex
         {
             Player p = Player.m_localPlayer;
             // Nothing to do when neither raven is out.
-            if (p == null || Of(p, false) == 0 && Of(p, true) == 0) return;
+            if (p == null || Of(p, false) == None && Of(p, true) == None) return;
 
             string why = null;
             if (p.IsDead()) why = "you died";

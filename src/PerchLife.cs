@@ -527,7 +527,7 @@ namespace WeldaVex
         internal void Apply(Vector3 side)
         {
             if (!_found) Find();
-            Transform self = transform.parent;
+            Transform station = transform.parent;
             Vector3 up = Vector3.up;
             // Level forward, across the side axis.
             Vector3 fwd = Vector3.Cross(side, up).normalized;
@@ -537,7 +537,7 @@ namespace WeldaVex
             TurnStep(dt);
             FaceCheck();
             if (_act == Act.Step) _stepX = Mathf.MoveTowards(_stepX, _stepWant, dt * 0.12f);
-            Vector3 onSelf = (self != null ? self.right : side) * _stepX;
+            Vector3 onSelf = (station != null ? station.right : side) * _stepX;
             if (_act == Act.Step) onSelf += up * Env(_actLen) * 0.015f; // a small hop with the step
             if (_act == Act.Nudge && _look != null)
             {
@@ -592,7 +592,7 @@ namespace WeldaVex
                 }
                 target = _look.position + Vector3.up * _lookUp;
             }
-            else target = self != null ? self.TransformPoint(_glance) : transform.position + fwd;
+            else target = station != null ? station.TransformPoint(_glance) : transform.position + fwd;
             if (_asleep && !hasLook)
             {
                 wantYaw = 0f;

@@ -768,13 +768,13 @@ namespace WeldaVex
         /// <summary>A new bird from the game raven's look, at the size given, with nothing to collide.</summary>
         private static GameObject Body(bool munin, float size)
         {
-            Raven pool = Shoulder.Template(munin);
-            if (pool == null || pool.m_visual == null) return null;
-            GameObject go = Object.Instantiate(pool.m_visual);
+            Raven template = Shoulder.Template(munin);
+            if (template == null || template.m_visual == null) return null;
+            GameObject go = Object.Instantiate(template.m_visual);
             go.name = munin ? "RavenWatch_PerchMunin" : "RavenWatch_PerchHugin";
             go.SetActive(true);
             foreach (Collider col in go.GetComponentsInChildren<Collider>(true)) Object.Destroy(col);
-            Shared.RemoveExclamation(pool, go);
+            Shared.RemoveExclamation(template, go);
             Size(go, munin, size);
             return go;
         }
@@ -782,8 +782,8 @@ namespace WeldaVex
         /// <summary>Scales the bird to the game raven's size times this share, whatever it hangs under.</summary>
         private static void Size(GameObject bird, bool munin, float size)
         {
-            Raven pool = Shoulder.Template(munin);
-            Vector3 want = (pool != null && pool.m_visual != null ? pool.m_visual.transform.lossyScale : Vector3.one) * size;
+            Raven template = Shoulder.Template(munin);
+            Vector3 want = (template != null && template.m_visual != null ? template.m_visual.transform.lossyScale : Vector3.one) * size;
             Vector3 held = bird.transform.parent != null ? bird.transform.parent.lossyScale : Vector3.one;
             bird.transform.localScale = new Vector3(
                 want.x / Mathf.Max(0.0001f, Mathf.Abs(held.x)),
@@ -845,9 +845,9 @@ namespace WeldaVex
         internal static void Puff(GameObject bird, bool munin, string why)
         {
             if (bird == null) return;
-            Raven pool = Shoulder.Template(munin);
-            if (pool != null && pool.m_despawnEffect != null)
-                pool.m_despawnEffect.Create(bird.transform.position, bird.transform.rotation, null, 0.6f);
+            Raven template = Shoulder.Template(munin);
+            if (template != null && template.m_despawnEffect != null)
+                template.m_despawnEffect.Create(bird.transform.position, bird.transform.rotation, null, 0.6f);
             Hidden.Remove(bird);
             Object.Destroy(bird);
             if (Plugin.Instance != null) Plugin.Instance.Log("Perch: " + Plugin.RavenName(munin) + " vanished — " + why);

@@ -206,14 +206,14 @@ namespace WeldaVex
             var list = new List<KeyCode>();
             // Each modifier is reported by its left-hand code whichever side is held, so Right
             // Ctrl is recorded as LeftControl.
-            foreach (KeyCode sided in new[] { KeyCode.LeftShift, KeyCode.LeftControl, KeyCode.LeftAlt })
+            foreach (KeyCode left in new[] { KeyCode.LeftShift, KeyCode.LeftControl, KeyCode.LeftAlt })
             {
-                KeyCode generic = sided == KeyCode.LeftControl ? KeyCode.RightControl
-                    : sided == KeyCode.LeftShift ? KeyCode.RightShift : KeyCode.RightAlt;
+                KeyCode right = left == KeyCode.LeftControl ? KeyCode.RightControl
+                    : left == KeyCode.LeftShift ? KeyCode.RightShift : KeyCode.RightAlt;
                 // The modifier that is itself the main key being captured is skipped, so it is not
                 // listed as its own modifier.
-                if (sided == except || generic == except) continue;
-                if (Held(sided) || Held(generic)) list.Add(sided);
+                if (left == except || right == except) continue;
+                if (Held(left) || Held(right)) list.Add(left);
             }
             return list.ToArray();
         }
@@ -226,15 +226,15 @@ namespace WeldaVex
         {
             // The cache key carries the current shortcut text, so a changed binding never reads an
             // older result.
-            string awl = id + "|" + Get(id);
+            string cacheKey = id + "|" + Get(id);
             KeyValuePair<float, List<string>> hit;
             // A cached result is reused only if it is under ClashSeconds old and not stamped later
             // than the current unscaled time. Anything else is recomputed.
-            if (ClashCache.TryGetValue(awl, out hit)
+            if (ClashCache.TryGetValue(cacheKey, out hit)
                 && Time.unscaledTime - hit.Key < ClashSeconds && Time.unscaledTime >= hit.Key)
                 return new List<string>(hit.Value);
             var fresh = FindClashes(id);
-            ClashCache[awl] = new KeyValuePair<float, List<string>>(Time.unscaledTime, fresh);
+            ClashCache[cacheKey] = new KeyValuePair<float, List<string>>(Time.unscaledTime, fresh);
             return new List<string>(fresh);
         }
 

@@ -706,7 +706,7 @@ namespace WeldaVex
             pkg.Write(line);
             // Target 0 sends the line to everyone. Range and self-echo are filtered by the
             // receiver in OnSay.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcSay, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcSay, pkg);
         }
 
         // Over the speaker's head: the mod's own speech window when it's on,

@@ -577,7 +577,7 @@ namespace WeldaVex
                 pkg.Write(l.Munin);
                 pkg.Write(l.Text);
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcTalk, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcTalk, pkg);
         }
 
         private static void OnTalk(long sender, ZPackage pkg)

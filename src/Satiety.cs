@@ -56,7 +56,7 @@ namespace WeldaVex
         internal static float StartValue = 60f;
 
         private static readonly int[] _zoneFrame = { -1, -1 };
-        private static readonly int[] _zoneWorn = { 3, 3 };
+        private static readonly int[] _zoneWorn = { Fed, Fed };
 
         internal static readonly string[] ZoneWords =
         {
@@ -195,11 +195,11 @@ namespace WeldaVex
             // The floor keeps the division on the return line finite when PerDay is zero or
             // negative.
             var rate = Mathf.Max(0.000001f, Rate());
-            var now = v - rate * dt;
-            Store(item, now);
+            var after = v - rate * dt;
+            Store(item, after);
             // Returns how many seconds of the elapsed time were spent at zero, capped at dt.
-            // Example: v=5, rate 0.01/s, dt=1000 gives now=-5, so 500 seconds starving.
-            return now >= 0f ? 0f : Mathf.Min(dt, -now / rate);
+            // Example: v=5, rate 0.01/s, dt=1000 gives after=-5, so 500 seconds starving.
+            return after >= 0f ? 0f : Mathf.Min(dt, -after / rate);
         }
 
         internal static void Change(ItemDrop.ItemData item, float by)
@@ -608,8 +608,8 @@ namespace WeldaVex
             if (NextSteal[i] < 0f) { NextSteal[i] = Time.time + StealMinutes * 30f; return; }
             if (Time.time < NextSteal[i]) return;
 
-            string holding;
-            if (RavenSkills.OffShoulder(p, munin, out holding)) return;
+            string why;
+            if (RavenSkills.OffShoulder(p, munin, out why)) return;
 
             var tier = Tone.TierOf(Trust.Level(item));
             // At tier 3 and up the bird warns once and gives a minute's grace before it steals.
@@ -694,8 +694,8 @@ namespace WeldaVex
             // cooldown and a CorpseChance percent roll.
             if (p == null || !Draining(item) || Trust.Away(item) || Zone(item) > Empty) return;
             if (Time.time - _corpseAt < 60f || Random.value * 100f >= CorpseChance) return;
-            string holding;
-            if (RavenSkills.OffShoulder(p, true, out holding)) return;
+            string why;
+            if (RavenSkills.OffShoulder(p, true, out why)) return;
 
             _corpseAt = Time.time;
             Change(item, CorpseFill);
@@ -714,14 +714,14 @@ namespace WeldaVex
             if (drain) RollFav(item, munin);
 
             // Sync at most every few seconds per slot, or at once when the slot holds another bird.
-            if (!object.ReferenceEquals(SyncItem[i], item) || Time.time >= NextSync[i] || Time.time < NextSync[i] - 5f)
+            if (!object.ReferenceEquals(SyncItem[i], item) || Time.time >= NextSync[i] || Time.time < NextSync[i] - SyncSeconds)
             {
                 SyncItem[i] = item;
-                NextSync[i] = Time.time + 5f;
-                var short_ = Sync(item);
+                NextSync[i] = Time.time + SyncSeconds;
+                var starvedSeconds = Sync(item);
                 // Trust melts only for the time spent at zero. Example: 300 starving seconds in an
                 // 1800-second day melt one sixth of HungryLossPerDay.
-                if (short_ > 0f && drain) Trust.Melt(item, Trust.HungryLossPerDay * short_ / Power.GameDaySeconds());
+                if (starvedSeconds > 0f && drain) Trust.Melt(item, Trust.HungryLossPerDay * starvedSeconds / Power.GameDaySeconds());
             }
 
             if (p != null) Steal(p, munin, item);

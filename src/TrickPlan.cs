@@ -27,7 +27,7 @@ namespace WeldaVex
             Player player = pin.Player;
             float side = pin.Munin ? -1f : 1f;
             if (_phase == 0) {
-                Vector3 spot = _kind == 6
+                Vector3 spot = _kind == Orders.Dive
                     ? player.transform.position + Vector3.up * DiveUp + facing * new Vector3(side * 1.5f, 0f, 2f)
                     : player.transform.position + Vector3.up * 3f + facing * new Vector3(side * 1.2f, 0f, 2f);
                 float d = m.Steer(spot, Mathf.Max(6f, carry.magnitude + 4f), true, 1f, dt, carry, 1f);
@@ -66,7 +66,7 @@ namespace WeldaVex
             Vector3 up = Vector3.up;
             Vector3 target;
             Quaternion rot;
-            if (_kind == 4) { // переворот через крило
+            if (_kind == Orders.Roll) { // переворот через крило
                 float u = Mathf.Clamp01(t / RollSeconds);
                 // Smoothstep easing: the roll starts and ends slowly while forward travel stays
                 // linear in u.
@@ -74,7 +74,7 @@ namespace WeldaVex
                 target = _from + push + _fwd * (RollLength * u) + up * (Mathf.Sin(u * Mathf.PI) * 0.4f);
                 rot = Quaternion.LookRotation(_fwd, up) * Quaternion.AngleAxis(-side * 360f * u1, Vector3.forward);
                 if (u >= 1f) _phase = 2;
-            } else if (_kind == 5) { // петля
+            } else if (_kind == Orders.Loop) { // петля
                 float u = Mathf.Clamp01(t / LoopSeconds);
                 float a = u * u * (3f - 2f * u) * Mathf.PI * 2f;
                 Vector3 center = _from + up * LoopRadius;

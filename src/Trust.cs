@@ -148,8 +148,7 @@ namespace WeldaVex
 
         internal static string RankLine(bool munin, ItemDrop.ItemData item)
         {
-            int level = Level(item);
-            return "Довіра: <color=#FFD54F>" + Rank(munin, level) + "</color>";
+            return "Довіра: <color=#FFD54F>" + Rank(munin, Level(item)) + "</color>";
         }
 
         /// <summary>
@@ -159,14 +158,14 @@ namespace WeldaVex
         /// </summary>
         internal static string WakeText()
         {
-            int drole = 2;
+            int count = 2;
             string step = Heads.Split(',')[0];
             int colon = step.IndexOf(':');
-            if (colon > 0) int.TryParse(step.Substring(colon + 1).Trim(), out drole);
-            int d = drole % 10, t = drole % 100;
+            if (colon > 0) int.TryParse(step.Substring(colon + 1).Trim(), out count);
+            int d = count % 10, t = count % 100;
             string noun = d == 1 && t != 11 ? "трофей"
                 : d >= 2 && d <= 4 && (t < 12 || t > 14) ? "трофеї" : "трофеїв";
-            return drole + " " + noun + " Ейктюра";
+            return count + " " + noun + " Ейктюра";
         }
 
         /// <summary>
