@@ -171,8 +171,8 @@ namespace WeldaVex
         private static void Crumble(Player p, Inventory inv, bool own)
         {
             List<ItemDrop.ItemData> dead = null;
-            // The first non-stale raven with a given id is kept; every later one with the same id in this
-            // scan is removed as a duplicate.
+            // The first non-stale raven with a given id is kept; every later one with the same id
+            // in this scan is removed as a duplicate.
             var seen = new HashSet<string>();
             // У своїй сумці перевіряємо й пташок на полиці.
             var all = new List<ItemDrop.ItemData>(inv.GetAllItems());
