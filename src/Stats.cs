@@ -26,7 +26,7 @@ namespace WeldaVex
             Put(v, "trees_all", Get(prof, PlayerStatType.Tree), false);
             Put(v, "mines_all", Get(prof, PlayerStatType.Mines), false);
             Put(v, "fish_all", Get(prof, PlayerStatType.Fish), false);
-            Put(v, "fish_lost", Get(prof, PlayerStatType.FishCaught), false);
+            Put(v, "fish_lost", Get(prof, PlayerStatType.FishLost), false);
             Put(v, "built_all", Get(prof, PlayerStatType.BuildingsBuilt), false);
             Put(v, "portals_times", Get(prof, PlayerStatType.PortalsUsed), true);
             Put(v, "sleep_all", Get(prof, PlayerStatType.Sleep), false);

@@ -222,6 +222,23 @@ namespace WeldaVex.Tests
         }
 
         [Fact]
+        public void AQuickRavensLineCountsTheFishCaughtAndTheFishThatGotAway()
+        {
+            World.Set("3. Reactive Hugin", "Munin chance percent", 0);
+            Diary.ClearEvents();
+            PlayerStats stats = Game.instance.GetPlayerProfile().m_playerStats[0];
+            stats[PlayerStatType.Fish] = 7;
+            stats[PlayerStatType.FishLost] = 2;
+            _ravens.Edit("hugin_quips.txt", "[near_death] Спіймано {fish_all}, втекло {fish_lost}.");
+            Raven hugin = Ravens.Bird(false);
+            P.SetHealth(P.GetMaxHealth());
+            _ravens.NearDeath(P);
+            string line = Ravens.SaysWithin(hugin.gameObject, 90f);
+            stats[PlayerStatType.Fish] = stats[PlayerStatType.FishLost] = 0;
+            Assert.Contains("Спіймано 7, втекло 2.", Ravens.Plain(line));
+        }
+
+        [Fact]
         public void AQuickRavenSkipsADullEventAndWaitsOutTheBusyPauseAfterTheLastRaven()
         {
             World.Set("3. Reactive Hugin", "Munin chance percent", 0);

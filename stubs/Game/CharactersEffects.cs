@@ -7,7 +7,7 @@ using UnityEngine;
 
 public enum PlayerStatType
 {
-    Deaths, Jumps, Sleep, Berries, Tree, Mines, Fish, FishCaught, EnemyKills, BossKills, BuildingsBuilt, PortalsUsed,
+    Deaths, Jumps, Sleep, Berries, Tree, Mines, Fish, FishLost, EnemyKills, BossKills, BuildingsBuilt, PortalsUsed,
     FoodEaten, TombstonesOpenedOwn, DaysLoggedInRow, TimeInBase, DistanceTraveled, DistanceAir, DistanceSail,
     DeathByEnemyHit, DeathByFall, DeathByDrowning, DeathByBurning, DeathByFreezing, DeathByPoisoned, DeathByWater,
     DeathByTree, DeathByLava, DeathByVoidLava, DeathByAshlandsOcean
